@@ -14,5 +14,13 @@ namespace Zennevio.License
         账号停用 = 5,
         版本停用 = 6,
         网络断开 = 7,
+
+        // Other names the callers use for the same values (LicenseStatus.CanUse, 006 LicenseHost).
+        未初始化 = 未登录,
+        NotLoggedIn = 未登录,
+        None = 未登录,
+        Active = 正常,
+        OfflineGrace = 离线宽限,
+        OfflineExpired = 网络断开,
     }
 }
