@@ -3,9 +3,9 @@ namespace Zennevio.Geometry2 {
  /// <summary>
  /// Plain value pair; equality compares X and Y by value.
  /// </summary>
- public readonly record struct Point2(double X, double Y);
+ public readonly record struct P2(double X, double Y);
  /// <summary>
  /// Records compare by all fields, so two segments are equal only when every field matches.
  /// </summary>
- public sealed record EdgeSeg(string BoardId, Zennevio.Core.Face Face, int Part, Point2 PointA, Point2 PointB, bool Cut=false, bool Feature=false);
+ public sealed record EdgeSeg(string BoardId, Zennevio.Core.Face Face, int Part, P2 A, P2 B, bool Cut=false, bool Feature=false);
 }

@@ -11,11 +11,11 @@ public static class MlsFinder
 
     public static Pair? Find(Product p, ViewPlacement v, double px, double py, double radius, double min = 24, double max = 26)
     {
-        // Only the TopS view is handled; any other view yields null.
-        if (v.Kind != ViewKind.TopS) return null;
+        // Only the side view is handled; any other view yields null.
+        if (v.Kind != ViewKind.Side) return null;
         var mlx = ViewProjection.ToModel(v, true, px);
         var mlz = ViewProjection.ToModel(v, false, py);
-        var all = p.Boards.Where(b => b.Role is BoardRole.MlsShort or BoardRole.MlsLong).ToList();
+        var all = p.Boards.Where(b => b.Role is BoardRole.Door or BoardRole.DrawerFace).ToList();
         // With a cut position, only boards whose X extent contains the cut take part.
         var boards = v.CutAt is { } cutAt ? all.Where(b => b.Min.X <= cutAt && b.Max.X >= cutAt).ToList() : all;
         Pair? best = null; double bestKey = double.MaxValue;

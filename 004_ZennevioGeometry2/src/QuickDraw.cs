@@ -18,7 +18,7 @@ namespace Zennevio.Geometry2
         /// </summary>
         public const double Snap = 3.0;
         /// <summary>Classify a plan-mode drag into a QuickAdd, if it lies on a free edge.</summary>
-        public static QuickAdd? Classify(Product p, Point2 a, Point2 b)
+        public static QuickAdd? Classify(Product p, P2 a, P2 b)
         {
             if (p.Cabinet == null) return null;
             // A drag counts as straight when one coordinate differs by at most 0.5 and the other
@@ -38,8 +38,8 @@ namespace Zennevio.Geometry2
             {
                 var segs = ViewProjection.Project(p, v);
                 if (segs.Count == 0) continue;
-                double px0 = segs.Min(s => Math.Min(s.PointA.X, s.PointB.X)) - Snap, px1 = segs.Max(s => Math.Max(s.PointA.X, s.PointB.X)) + Snap;
-                double py0 = segs.Min(s => Math.Min(s.PointA.Y, s.PointB.Y)) - Snap, py1 = segs.Max(s => Math.Max(s.PointA.Y, s.PointB.Y)) + Snap;
+                double px0 = segs.Min(s => Math.Min(s.A.X, s.B.X)) - Snap, px1 = segs.Max(s => Math.Max(s.A.X, s.B.X)) + Snap;
+                double py0 = segs.Min(s => Math.Min(s.A.Y, s.B.Y)) - Snap, py1 = segs.Max(s => Math.Max(s.A.Y, s.B.Y)) + Snap;
                 // Both drag ends must fall inside the same view's padded box; the first view that
                 // matches wins.
                 if (!In(a, ref px0, ref px1, ref py0, ref py1) || !In(b, ref px0, ref px1, ref py0, ref py1)) continue;
@@ -67,7 +67,7 @@ namespace Zennevio.Geometry2
             }
             return null;
         }
-        private static QuickAdd? TryRestore(Product p, Point2 a, Point2 b, bool horiz)
+        private static QuickAdd? TryRestore(Product p, P2 a, P2 b, bool horiz)
         {
             // Works on a clone with removed flags cleared, so the product's own tweaks are
             // untouched while the hidden boards are rebuilt to find their geometry.
@@ -106,8 +106,8 @@ namespace Zennevio.Geometry2
         /// True when the point is within Snap of some vertical segment, with its Y inside that
         /// segment's range widened by Snap.
         /// </summary>
-        private static bool OnEdge(IReadOnlyList<EdgeSeg> segs, Point2 a) { foreach (var s in segs) { if (Math.Abs(s.PointA.X - s.PointB.X) > 1e-6) continue; if (Math.Abs(s.PointA.X - a.X) > Snap) continue; if (a.Y < Math.Min(s.PointA.Y, s.PointB.Y) - Snap || a.Y > Math.Max(s.PointA.Y, s.PointB.Y) + Snap) continue; return true; } return false; }
-        private static bool OnVert(IReadOnlyList<EdgeSeg> segs, Point2 a) { foreach (var s in segs) { if (Math.Abs(s.PointA.Y - s.PointB.Y) > 1e-6) continue; if (Math.Abs(s.PointA.Y - a.Y) > Snap) continue; if (a.X < Math.Min(s.PointA.X, s.PointB.X) - Snap || a.X > Math.Max(s.PointA.X, s.PointB.X) + Snap) continue; return true; } return false; }
-        private static bool In(Point2 a, ref double x0, ref double x1, ref double y0, ref double y1) => a.X >= x0 && a.X <= x1 && a.Y >= y0 && a.Y <= y1;
+        private static bool OnEdge(IReadOnlyList<EdgeSeg> segs, P2 a) { foreach (var s in segs) { if (Math.Abs(s.A.X - s.B.X) > 1e-6) continue; if (Math.Abs(s.A.X - a.X) > Snap) continue; if (a.Y < Math.Min(s.A.Y, s.B.Y) - Snap || a.Y > Math.Max(s.A.Y, s.B.Y) + Snap) continue; return true; } return false; }
+        private static bool OnVert(IReadOnlyList<EdgeSeg> segs, P2 a) { foreach (var s in segs) { if (Math.Abs(s.A.Y - s.B.Y) > 1e-6) continue; if (Math.Abs(s.A.Y - a.Y) > Snap) continue; if (a.X < Math.Min(s.A.X, s.B.X) - Snap || a.X > Math.Max(s.A.X, s.B.X) + Snap) continue; return true; } return false; }
+        private static bool In(P2 a, ref double x0, ref double x1, ref double y0, ref double y1) => a.X >= x0 && a.X <= x1 && a.Y >= y0 && a.Y <= y1;
     }
 }

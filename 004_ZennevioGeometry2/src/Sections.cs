@@ -24,8 +24,8 @@ namespace Zennevio.Geometry2
             // With no projected segments the box collapses to the origin point, so callers that
             // offset from it still get a finite position.
             if (segs.Count == 0) return (v.OriginX, v.OriginY, v.OriginX, v.OriginY);
-            return (segs.Min(a => Math.Min(a.PointA.X, a.PointB.X)), segs.Min(a => Math.Min(a.PointA.Y, a.PointB.Y)),
-                    segs.Max(a => Math.Max(a.PointA.X, a.PointB.X)), segs.Max(a => Math.Max(a.PointA.Y, a.PointB.Y)));
+            return (segs.Min(a => Math.Min(a.A.X, a.B.X)), segs.Min(a => Math.Min(a.A.Y, a.B.Y)),
+                    segs.Max(a => Math.Max(a.A.X, a.B.X)), segs.Max(a => Math.Max(a.A.Y, a.B.Y)));
         }
 
         /// <summary>Build (but don't add yet) a section at the model position of model-point (px,py).</summary>
@@ -60,7 +60,7 @@ namespace Zennevio.Geometry2
             // only the reference.
             var all = source.Views.Select(v => Extents(source, v)).ToList();
             var sb = Extents(source, sec);                 // section's natural box at 0,0
-            if (ViewAxes.Of(sec.Kind).V == Axis.Z)         // vertical cut → beside the elevation
+            if (ViewAxes.Of(sec.Kind).v == Axis.Z)         // vertical cut → beside the elevation
             { sec.AlignTo = refEl.Key; sec.AlignAxis = TextResources.GetText46(); sec.OriginY = refEl.OriginY;
                 // Subtracting sb.MinX puts the section's left edge, not its origin, 500 units
                 // right of the rightmost view. For example, with max X 1200 and sb.MinX -50,

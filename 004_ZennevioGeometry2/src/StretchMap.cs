@@ -8,7 +8,7 @@ namespace Zennevio.Geometry2;
 public static class StretchMap
 {
     private const double MinDelta = 1e-6;
-    public static IReadOnlyList<EditIntent> FromStretch(Product p, string viewKey, string boardId, Face lineFace, Point2 start, Point2 end, bool movedStart, bool movedEnd, double dx, double dy)
+    public static IReadOnlyList<EditIntent> FromStretch(Product p, string viewKey, string boardId, Face lineFace, P2 start, P2 end, bool movedStart, bool movedEnd, double dx, double dy)
     {
         var intents = new List<EditIntent>(1);
         var view = p.Views.FirstOrDefault(a => a.Key == viewKey);

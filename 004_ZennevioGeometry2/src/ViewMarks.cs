@@ -8,7 +8,11 @@ namespace Zennevio.Geometry2
     /// <summary>
     /// A mark drawn over a view: an open line, a cavity outline, a hole or a wall outline.
     /// </summary>
-    public sealed record ViewMark(string Key, MarkKind Kind, IReadOnlyList<Point2> Points, Point2 Center, double Radius, HoleKind HoleKind = default);
+    public sealed record ViewMark(string Key, MarkKind Kind, IReadOnlyList<P2> Points, P2 Center, double Radius, HoleKind HoleKind = default)
+    {
+        /// <summary>An outline mark: no centre, no radius.</summary>
+        public ViewMark(string Key, MarkKind Kind, IReadOnlyList<P2> Points) : this(Key, Kind, Points, default, 0) { }
+    }
 
     public static class ViewMarks
     {
@@ -24,7 +28,7 @@ namespace Zennevio.Geometry2
             var marks = new List<ViewMark>();
             var (across, up) = ViewAxes.Of(v.Kind);
             var (sx, sy) = ViewAxes.SignOf(v.Kind);
-            Point2 Page(double x, double y) => new(v.OriginX + sx * x, v.OriginY + sy * y);
+            P2 Page(double x, double y) => new(v.OriginX + sx * x, v.OriginY + sy * y);
             // The opening direction follows the side that carries the door's hinge holes.
             if (v.ShowOpenLines && v.Kind == ViewKind.Front && v.ShowDoors && v.CutAt == null)
                 foreach (var d in p.Boards.Where(x => x.Role == BoardRole.Door))
@@ -65,7 +69,7 @@ namespace Zennevio.Geometry2
                         // A probe point inside any non-back board sits in solid material, so no
                         // cavity is looked up there.
                         if (planes.Any(q => x > q.Min.X + Eps && x < q.Max.X - Eps && z > q.Min.Z + Eps && z < q.Max.Z - Eps)) continue;
-                        var cell = CellFinder.ResolveFront(structural, x, z, 0, ref reject);
+                        var cell = CellFinder.ResolveFront(structural, x, z, 0, out reject);
                         // The same cell is often reached from several grid probes; the set keeps
                         // one mark per cell key.
                         if (cell == null || !assigned.Add(cell.Key)
@@ -106,15 +110,15 @@ namespace Zennevio.Geometry2
                         // Holes in boards that start beyond the cut plane, or whose centre lies at
                         // or beyond it, are skipped; Eps keeps a hole sitting exactly on the cut
                         // out as well.
-                        if (ViewAxes.DepthOf(v.Kind).positiveFacing ? b.Min[coord] >= cut - Eps || h.Center[coord] >= cut - Eps : b.Max[coord] <= cut + Eps || h.Center[coord] <= cut + Eps) continue;
+                        if (ViewAxes.DepthOf(v.Kind).depthPositive ? b.Min[coord] >= cut - Eps || h.Center[coord] >= cut - Eps : b.Max[coord] <= cut + Eps || h.Center[coord] <= cut + Eps) continue;
                     }
-                    marks.Add(new ViewMark(Prefix + h.Id, MarkKind.Hole, Array.Empty<Point2>(), Page(h.Center[across], h.Center[up]), h.Diameter / 2, h.Kind));
+                    marks.Add(new ViewMark(Prefix + h.Id, MarkKind.Hole, Array.Empty<P2>(), Page(h.Center[across], h.Center[up]), h.Diameter / 2, h.Kind));
                 }
             }
             // The wall behind the cabinet is not a board; its outline is built from the cabinet's wall settings
             // and the extent of the boards.
             var cab = p.Cabinet;
-            if (cab != null && cab.Wall != WallPreset.None)
+            if (cab != null && (cab.Wall ?? WallPreset.None) != WallPreset.None)
             {
                 // The wall is drawn at least 40 thick and the gap is never negative, whatever the
                 // settings hold.
@@ -131,7 +135,7 @@ namespace Zennevio.Geometry2
                 var wallTop = Math.Max(cab.Height, p.Boards.Count > 0 ? p.Boards.Max(x => x.Max.Z) : cab.Height);
                 // The plan outline is left out for the starter lower template and for cabinets raised off the floor.
                 var showPlan = !string.Equals(cab.TemplateId, ConfigPlacementTemplate.StarterLowerTemplateId, StringComparison.OrdinalIgnoreCase) && wallFloor <= 5;
-                marks.AddRange(WallGeometry.Build(Prefix + "wall", v, left, right, body, envelopeDepth, wallFloor, wallTop, thick, cab.Wall, onlyFaceAndPlan: true, showPlan: showPlan));
+                marks.AddRange(WallGeometry.Build(Prefix + "wall", v, left, right, body, envelopeDepth, wallFloor, wallTop, thick, cab.Wall.Value, onlyFaceAndPlan: true, showPlan: showPlan));
             }
             // Hidden marks are removed last, so every kind of mark, the wall included, can be
             // hidden by its key.

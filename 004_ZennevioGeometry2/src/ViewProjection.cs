@@ -333,8 +333,8 @@ namespace Zennevio.Geometry2
                 if (s1 - s0 <= lw) continue;
                 if (skewed && view.CutAt is null && s1 - s0 < MinFragment) continue;
 
-                Point2 pt1 = far ? new Point2(view.OriginX + u0, view.OriginY + s0) : new Point2(view.OriginX + s0, view.OriginY + u0);
-                Point2 pt2 = far ? new Point2(view.OriginX + u0, view.OriginY + s1) : new Point2(view.OriginX + s1, view.OriginY + u0);
+                P2 pt1 = far ? new P2(view.OriginX + u0, view.OriginY + s0) : new P2(view.OriginX + s0, view.OriginY + u0);
+                P2 pt2 = far ? new P2(view.OriginX + u0, view.OriginY + s1) : new P2(view.OriginX + s1, view.OriginY + u0);
                 outline.Add(new EdgeSeg(item.Board.Id, face, index++, pt1, pt2, item.IsCut, false));
             }
         }
@@ -464,8 +464,8 @@ namespace Zennevio.Geometry2
                         if (visible.Count == 0) break;
                     }
 
-                    Point2 toPaper(double s)
-                        => new Point2(view.OriginX + x0 + dirX * s / length,
+                    P2 toPaper(double s)
+                        => new P2(view.OriginX + x0 + dirX * s / length,
                                       view.OriginY + y0 + dirY * s / length);
 
                     foreach (var (s0, s1) in visible)
