@@ -7,15 +7,15 @@ public static class CabinetBuilder
     public const string BackGroovePrefix = "bgv.";
     public const string HandlelessPrefix = "mls.";
 
-    private const string LeftSideKey = nameof(CabinetSpec.Thickness);
-    private const string RightSideKey = "RightThickness";
-    private const string TopKey = "TopThickness";
-    private const string BottomKey = "BottomThickness";
-    private const string ShelfKey = "ShelfThickness";
-    private const string KickKey = "KickThickness";
-    private const string BackKey = nameof(CabinetSpec.BackThickness);
-    private const string DoorKey = nameof(CabinetSpec.DoorThickness);
-    private const string UprightKey = "UprightThickness";
+    private const string LeftSideKey = ThickKeys.SideL;
+    private const string RightSideKey = ThickKeys.SideR;
+    private const string TopKey = ThickKeys.Top;
+    private const string BottomKey = ThickKeys.Bottom;
+    private const string ShelfKey = ThickKeys.Shelf;
+    private const string KickKey = ThickKeys.Kick;
+    private const string BackKey = ThickKeys.Back;
+    private const string DoorKey = ThickKeys.Door;
+    private const string UprightKey = ThickKeys.Upright;
 
     /// <summary>本体之外的占位:左右端板/收口条与上下收口条,与 Build 同口径。</summary>
     public static (double Left, double Right, double Top, double Bottom) Allowances(CabinetSpec s)
@@ -30,9 +30,9 @@ public static class CabinetBuilder
         // Front allowance exists only when the cabinet has some door or drawer face and the
         // overlay is not inset; inset doors sit inside the body depth.
         double front = s.EffectiveDoorCount > 0 || s.CellDoors.Count > 0 || s.Drawers.Count > 0
-            ? (s.Overlay == DoorOverlay.Inset ? 0 : s.T(nameof(CabinetSpec.DoorThickness)) + s.DoorBackGap) : 0;
+            ? (s.Overlay == DoorOverlay.Inset ? 0 : s.T(DoorKey) + s.DoorBackGap) : 0;
         double q = front;
-        double back = s.BackStyle == BackStyle.Surface ? s.T(nameof(CabinetSpec.BackThickness)) : 0;
+        double back = s.BackStyle == BackStyle.Surface ? s.T(BackKey) : 0;
         // Only the last end panel per side counts, matching Validate and ComputeFillers.
         foreach (var e in s.EndPanels.GroupBy(e => e.Left).Select(g => g.Last()))
         {
@@ -274,7 +274,7 @@ public static class CabinetBuilder
         var shelfZ = ComputeShelfPositions(s, innerBottom, innerTop, shelfT, res);
         // Inset doors take up the front of the body, so shelves start behind the door thickness
         // plus the setback.
-        double shelfY = (s.Overlay == DoorOverlay.Inset ? s.T(nameof(CabinetSpec.DoorThickness)) : 0) + s.ShelfFrontSetback;
+        double shelfY = (s.Overlay == DoorOverlay.Inset ? s.T(DoorKey) : 0) + s.ShelfFrontSetback;
         for (int i = 0; i < shelfZ.Count; i++)
             AddRuleBoard(res, CabinetIds.Shelf(i), $"层板{i + 1}", BoardRole.Shelf, i,
                 new Vec3(leftT, shelfY, shelfZ[i]),

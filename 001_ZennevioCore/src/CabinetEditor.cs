@@ -780,8 +780,8 @@ public static class CabinetEditor
         {
             if (id.StartsWith(L.T.bba(), StringComparison.Ordinal) || id.StartsWith(L.T.bbc(), StringComparison.Ordinal))
             {
-                // Fixed `Substring(4)` assumes both prefixes are four characters long.
-                string lid = id.Substring(4);
+                // The prefix that matched is cut by its own length.
+                string lid = id.Substring((id.StartsWith(L.T.bba(), StringComparison.Ordinal) ? L.T.bba() : L.T.bbc()).Length);
                 if (template.Lights.RemoveAll(x => x.Id == lid) > 0 && !names.Contains(L.T.ban()))
                     names.Add(L.T.ban());
                 if (template.Rods.RemoveAll(x => x.Id == lid) > 0 && !names.Contains(L.T.bbd()))

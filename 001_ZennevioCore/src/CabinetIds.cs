@@ -8,12 +8,15 @@ public static class CabinetIds
 {
     public const string SideLeft = "side.L";
     public const string SideRight = "side.R";
+    public const string LeftSide = SideLeft;
+    public const string RightSide = SideRight;
     public const string Top = "top";
     public const string Bottom = "bottom";
     public const string Back = "back";
     public const string Kick = "kick";
     public const string RearKick = "kick.rear";
     public const string KickBarPrefix = "kick.bar.";
+    public const string KickStretcher = KickBarPrefix;
     public const string AddedPrefix = "add.";
     public const string GroupPrefix = "grp.";
     public const string DrawerPrefix = "drw.";

@@ -35,11 +35,11 @@ public static class CabinetProducts
             // Keys are the entity kind prefix plus its Id, so a group, drawer and door sharing an
             // Id never collide.
             foreach (var g in p.Cabinet.Groups)
-                if (build.ReboundBoundaries.TryGetValue("group:" + g.Id, out var ids)) g.BoundaryIds = ids;
+                if (build.ReboundBoundaries.TryGetValue(CabinetIds.GroupPrefix + g.Id, out var ids)) g.BoundaryIds = ids;
             foreach (var d in p.Cabinet.Drawers)
-                if (build.ReboundBoundaries.TryGetValue("drawer:" + d.Id, out var ids)) d.BoundaryIds = ids;
+                if (build.ReboundBoundaries.TryGetValue(CabinetIds.DrawerPrefix + d.Id, out var ids)) d.BoundaryIds = ids;
             foreach (var cd in p.Cabinet.CellDoors)
-                if (build.ReboundBoundaries.TryGetValue("door:" + cd.Id, out var ids)) cd.BoundaryIds = ids;
+                if (build.ReboundBoundaries.TryGetValue(CabinetIds.CellDoorPrefix + cd.Id, out var ids)) cd.BoundaryIds = ids;
         }
 
         // Boards are assigned to the product before materials are resolved, because

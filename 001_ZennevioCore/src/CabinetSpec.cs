@@ -217,8 +217,8 @@ public sealed class CabinetSpec
     /// <summary>该板的缺省厚度。</summary>
     public double DefaultThickness(string key) => key switch
     {
-        厨.厚_门 => DoorThickness,
-        厨.厚_后板 => BackThickness,
+        厨.厚_门 or ThickKeys.Door => DoorThickness,
+        厨.厚_后板 or ThickKeys.Back => BackThickness,
         _ => Thickness,
     };
 

@@ -9,6 +9,8 @@ public enum AddedKind
 {
     Shelf,
     Upright,
+    PlateH = Shelf,
+    PlateV = Upright,
 }
 
 public enum Axis
@@ -41,12 +43,19 @@ public enum BoardRole
     Kick,
     Upright,
     DrawerFace,
+    DrawerFront = DrawerFace,
     DrawerSide,
     DrawerBack,
     DrawerBottom,
     DrawerStrip,
     EndPanel,
     HandlelessCore,
+    Drawer,
+    Adjustable,
+    LegCap,
+    Removed,
+    WallAgainst,
+    Backer = EndPanel,
 }
 
 public enum CellEdge
@@ -70,6 +79,7 @@ public enum DimCategory
 public enum DoorEdgeCover
 {
     跟随柜体,
+    跟随 = 跟随柜体,
     全盖,
     半盖,
     内嵌,
@@ -140,6 +150,7 @@ public enum Face
 public enum FillerStyle
 {
     无,
+    不做 = 无,
     收口条,
     L型收口,
 }
@@ -154,6 +165,7 @@ public enum GroupMode
 {
     Equal,
     FromEdge,
+    Grow = FromEdge,
 }
 
 public enum HandlePosition
@@ -195,6 +207,8 @@ public enum HoleKind
     PlatePilot,
     ShelfPin,
     Handle,
+    Hinge35 = HingeCup,
+    CupHandle = Handle,
 }
 
 public enum MaterialSlot
@@ -229,11 +243,16 @@ public enum WallPreset
     左靠墙右见光,
     右靠墙左见光,
     左右靠墙,
+    None = 无,
+    Standard = 左右靠墙,
+    Left = 左靠墙右见光,
+    Right = 右靠墙左见光,
 }
 
 public enum WidthMode
 {
     Fixed,
+    Manual = Fixed,
     Auto,
     Module,
 }

@@ -20,15 +20,6 @@ public readonly record struct Vec3(double X, double Y, double Z)
     };
 }
 
-/// <summary>面编号：0=XMin 1=XMax 2=YMin 3=YMax 4=ZMin 5=ZMax。偶数是 min 面，奇数是 max 面。</summary>
-public enum Face { XMin, XMax, YMin, YMax, ZMin, ZMax }
-
-/// <summary>
-/// Stored in saved documents, so reordering or inserting members changes the meaning of existing
-/// files.
-/// </summary>
-public enum BoardRole { Side, Rail, Shelf, Back, Door, Drawer, Leg, Rib, Frame }
-
 /// <summary>
 /// All face arithmetic here assumes the Face enum keeps its min/max interleaved order.
 /// </summary>
