@@ -40,6 +40,8 @@ internal sealed class DoorCoverCanvas : FrameworkElement
         }
     }
 
+    public void AddEdgeSelected(Action<int> value) => EdgeSelected += value;
+
     private Func<DoorCoverEdge, string> labeler = (DoorCoverEdge edge) => UiText.dqa();
 
     /// <summary>

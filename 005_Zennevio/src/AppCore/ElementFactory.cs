@@ -140,7 +140,14 @@ internal static class ElementFactory
         VerticalContentAlignment = VerticalAlignment.Center,
     };
 
-    public enum ButtonKind { Plain, Primary, Warning }
+    public enum ButtonKind
+    {
+        Plain, Primary, Warning,
+        // Other names the pages use for the same three looks.
+        Default = Plain, Normal = Plain, Neutral = Plain, Ghost = Plain, Secondary = Plain,
+        Teal = Primary, Accent = Primary,
+        Danger = Warning, Ember = Warning,
+    }
 
     /// <summary>
     /// 弹窗按钮：常规（1px 描边）/ 主要（Teal 填充）/ 警示（Amber）三种样式。

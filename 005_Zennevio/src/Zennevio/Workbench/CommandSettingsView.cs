@@ -24,7 +24,7 @@ public sealed class CommandSettingsView : Border
     private readonly StackPanel _list = new();
     private readonly TextBlock _meta;
     private Border? _saveButton;
-    private string _filter = UiText.Blank;
+    private string _filter = UiText.Blank();
 
     /// <summary>The working copy. Never written until the user saves.</summary>
     private readonly AliasSettings _draft;
@@ -58,7 +58,7 @@ public sealed class CommandSettingsView : Border
         _path = path ?? AliasSettings.DefaultPath;
         Background = _theme.Panel;
         ElementFactory.ApplyCrispRendering(this);
-        _meta = ElementFactory.CreateText(_theme, UiText.Blank, _theme.Muted, 12, false, false);
+        _meta = ElementFactory.CreateText(_theme, UiText.Blank(), _theme.Muted, 12, false, false);
         Child = Build();
         // Runs once after Build so every row shows its status and the save button reflects
         // blocking issues before the first edit.
@@ -124,7 +124,7 @@ public sealed class CommandSettingsView : Border
         DockPanel content = new() { LastChildFill = true };
 
         DockPanel filter = new() { Margin = new Thickness(18, 12, 18, 8) };
-        TextBox search = ElementFactory.CreateTextBox(_theme, UiText.Blank, false, false);
+        TextBox search = ElementFactory.CreateTextBox(_theme, UiText.Blank(), false, false);
         search.Width = 200;
         TextBlock placeholder = new() { Text = UiText.FilterPlaceholder, Foreground = _theme.Dim, FontFamily = _theme.Sans, FontSize = 12, Margin = new Thickness(9, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, IsHitTestVisible = false };
         search.TextChanged += (_, _) =>
@@ -395,7 +395,7 @@ public sealed class CommandSettingsView : Border
             }
             else
             {
-                item.Status.Text = UiText.Blank;
+                item.Status.Text = UiText.Blank();
             }
 
             item.Status.ToolTip = item.Status.Text.Length > 0 ? item.Status.Text : null;

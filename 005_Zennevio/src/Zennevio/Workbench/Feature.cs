@@ -89,4 +89,7 @@ public static class FeatureCatalog
     /// <summary>按 Id 查。</summary>
     public static Feature? Find(string id) =>
         All.FirstOrDefault(f => f.Id == id);
+
+    /// <summary>Rail icon of a feature, as WPF path data on a 16-unit grid (a cabinet outline).</summary>
+    public static string DrawingGeometry(string featureId) => "M2.5,2 L13.5,2 L13.5,14 L2.5,14 Z M8,2 L8,14";
 }

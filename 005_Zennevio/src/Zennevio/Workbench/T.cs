@@ -98,6 +98,7 @@ public sealed class Theme
 {
     public string Name { get; private init; } = UiText.主题默认名称();
     public System.Windows.Media.Brush? Background { get; private init; } = Brushes.Black;
+    public System.Windows.Media.Brush? Bg => Background;
     public System.Windows.Media.Brush? Chrome { get; private init; } = Brushes.Black;
     public System.Windows.Media.Brush? Panel { get; private init; } = Brushes.Black;
     public System.Windows.Media.Brush? Raise { get; private init; } = Brushes.Black;

@@ -7,6 +7,7 @@ public enum ModuleKind
     DoorStyle,
     HandlelessStyle,
     Trim,
+    Handleless = HandlelessStyle,
 }
 
 public enum MaterialUsage
@@ -14,18 +15,27 @@ public enum MaterialUsage
     Cabinet,
     Door,
     Back,
+    Carcass = Cabinet,
 }
 
 public enum DrawerHeightMode
 {
     Auto,
     Fixed,
+    // The quick-draw page names them by what they do: a set height per unit, or equal shares.
+    Unit = Fixed,
+    Equal = Auto,
 }
 
 public enum DrawerMount
 {
     Hanging,
     Bottom,
+    // The quick-draw page names: side-mounted rails hang the drawer, hidden rails carry it from below.
+    Side = Hanging,
+    Hidden = Bottom,
+    Rails = Hanging,
+    SideDies = Bottom,
 }
 
 /// <summary>

@@ -58,6 +58,15 @@ public sealed class ModuleStore
 
     private static string ModuleFileName(string id) => id + ".dkm.json";
 
+    // A module file is "<id>.dkm.json": both extensions are stripped to get the id.
+    private static string ModuleIdFromPath(string path)
+    {
+        var name = Path.GetFileName(path);
+        return name.EndsWith(".dkm.json", StringComparison.OrdinalIgnoreCase)
+            ? name[..^".dkm.json".Length]
+            : Path.GetFileNameWithoutExtension(name);
+    }
+
     /// <summary>
     /// Lists modules (restricted to <paramref name="category"/> when given).
     /// Unreadable files are skipped rather than breaking the whole listing.
@@ -118,7 +127,7 @@ public sealed class ModuleStore
             try
             {
                 var file = ReadModuleFile(path);
-                var id = Path.GetFileNameWithoutExtension(path);
+                var id = ModuleIdFromPath(path);
                 // When the id inside the file differs from the file name, the file name wins, but
                 // only if it is itself a valid id; otherwise the file is rejected rather than
                 // exposed under an unsafe identity.
@@ -577,7 +586,7 @@ public sealed class ModuleStore
         // Remove SYSTEM module files that were not in the given set.
         foreach (var path in Directory.GetFiles(SystemRoot, "*.dkm.json"))
         {
-            var existingId = Path.GetFileNameWithoutExtension(path);
+            var existingId = ModuleIdFromPath(path);
             if (!keep.Contains(existingId))
             {
                 // Only IOException is ignored; an access-denied failure propagates and leaves the
@@ -606,7 +615,7 @@ public sealed class ModuleStore
             try
             {
                 var file = ReadModuleFile(path);
-                var id = Path.GetFileNameWithoutExtension(path);
+                var id = ModuleIdFromPath(path);
                 if (!ValidAssetId(id))
                 {
                     continue;
@@ -657,7 +666,7 @@ public sealed class ModuleStore
         // module rather than keeping the current copy.
         foreach (var path in Directory.GetFiles(Root, "*.dkm.json", SearchOption.TopDirectoryOnly))
         {
-            var id = Path.GetFileNameWithoutExtension(path);
+            var id = ModuleIdFromPath(path);
             if (!keep.Contains(id))
             {
                 try { File.Delete(path); }
@@ -815,7 +824,7 @@ public sealed class ModuleStore
         if (string.IsNullOrEmpty(m.Id))
         {
             // Fall back to the file name stem so the item is still addressable.
-            m.Id = Path.GetFileNameWithoutExtension(path);
+            m.Id = ModuleIdFromPath(path);
         }
         m.Name = m.Name.Trim();
         m.Category = NormalizeCategory(m.Category);

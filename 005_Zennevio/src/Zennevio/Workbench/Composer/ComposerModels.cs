@@ -6,6 +6,7 @@ public enum ComposerKind
     Base,
     Wall,
     MidDrawer,
+    Box = MidDrawer,
 }
 
 /// <summary>
@@ -16,6 +17,8 @@ public enum ComposerWidthMode
     Fixed,
     Auto,
     Module,
+    /// <summary>An explicit width is a fixed one: it is never scaled.</summary>
+    Explicit = Fixed,
 }
 
 public enum ComposerDoor
@@ -24,6 +27,10 @@ public enum ComposerDoor
     Double,
     None,
     Drawer,
+    Doors = Double,
+    Drawers = Drawer,
+    Open = None,
+    Left = Single,
 }
 
 public enum ComposerWallAlign

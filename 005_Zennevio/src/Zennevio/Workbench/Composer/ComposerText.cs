@@ -8,6 +8,9 @@ namespace Zennevio.Workbench.Composer;
 /// </summary>
 public static class ComposerText
 {
+    /// <summary>Default id and name of a new group or board.</summary>
+    public const string Empty = "";
+
     /// <summary>
     /// The order of these arrays sets the order of the choices in the lists. Each entry must equal
     /// what Name returns for its value, or a round trip will change the value.

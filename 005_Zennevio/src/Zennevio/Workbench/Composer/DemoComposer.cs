@@ -1,3 +1,4 @@
+using Texts = Localization.UiText;
 using System.Collections.Generic;
 
 namespace Zennevio.Workbench.Composer;

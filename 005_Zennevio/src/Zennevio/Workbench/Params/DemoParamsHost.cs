@@ -37,7 +37,7 @@ public sealed class DemoParamsHost
         // Only a width that parses as a number and exceeds HardMaxWidth is refused; an unparsable
         // width passes through and is applied as text.
         if (changes.TryGetValue(Localization.UiText.dkt(), out var wv) && ParamText.TryNum(wv, out var w) && w > HardMaxWidth)
-            return ParamApplyResult.Fail(Localization.UiText.emm() + wv + Localization.UiText.emn() + ParamText.Num(HardMaxWidth) + Localization.UiText.emo(), new() { [Localization.UiText.dkt()] = Localization.UiText.emp() + ParamText.Num(HardMaxWidth) + Localization.UiText.emq() });
+            return ParamApplyResult.Fail(Localization.UiText.emm() + wv + Localization.UiText.emn() + ParamText.Num(HardMaxWidth) + Localization.UiText.emo(), new Dictionary<string, string> { [Localization.UiText.dkt()] = Localization.UiText.emp() + ParamText.Num(HardMaxWidth) + Localization.UiText.emq() });
         // The refusal check runs before any value is written, so a rejected apply leaves Values,
         // Sheet and ApplyCount unchanged.
         foreach (var c in changes) Values[c.Key] = c.Value;

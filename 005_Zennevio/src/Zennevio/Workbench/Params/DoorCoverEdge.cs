@@ -40,11 +40,11 @@ public sealed class DoorCoverEdge
     {
         get
         {
-            return field;
+            return this.field;
         }
         init
         {
-            field = value;
+            this.field = value;
         }
     }
 

@@ -6,6 +6,9 @@ public enum ParamSectionKind
     Cards,
     Table,
     DoorCover,
+    DoorCovers = DoorCover,
+    Blocks = Cards,
+    Shelves = Table,
 }
 
 /// <summary>
@@ -17,6 +20,7 @@ public enum ParamFieldKind
     Choice,
     Toggle,
     ReadOnly,
+    Enum = Choice,
 }
 
 public enum PreviewStyle
@@ -25,4 +29,7 @@ public enum PreviewStyle
     Door,
     Outline,
     Wall,
+    Body = Board,
+    Back = Outline,
+    Filler = Door,
 }
