@@ -6,31 +6,31 @@ using Zennevio.Workbench.Admin;
 using System;
 using System.Linq;
 
-namespace App.Capture;
+namespace App.Cabinet.Ui;
 
-internal static partial class BoardSolids
+internal static partial class BoardSolidBuilder
 {
     /// <summary>
     /// Returns how many solids were erased plus created. With skipSource set, solids are rebuilt
     /// even when the stored version matches.
     /// </summary>
-    public static int BuildSolids(Database db, Transaction tr, Product product, bool skipSource = false)
+    public static int RebuildBoardSolids(Database db, Transaction tr, Product product, bool skipSource = false)
     {
-        var metaMap = ProductStore.Load(db, tr, product.Id, StringTable.SolidMetaKey());
+        var metaMap = ProductStore.ReadSuffixedMap(db, tr, product.Id, StringTable.SolidMetaKey());
 
         // No placement and no earlier record means nothing to erase or build.
         if (!product.Solid3D.HasValue && 0 == metaMap.Count)
             return 0;
 
         string key = string.Join(StringTable.KeySeparator(), product.Boards.Where(p => p.Role != BoardRole.Unspecified)
-            .Select(p => $"{p.Size.X}({p.Size.Y},{p.Size.Z}):{(int)p.Role}"));
+            .Select(p => $"{p.Size(Axis.X)}({p.Size(Axis.Y)},{p.Size(Axis.Z)}):{(int)p.Role}"));
         // Any change in revision, placement, board count or a role-bearing board's size or role
         // changes this string and forces a rebuild.
         string version = !product.Solid3D.HasValue ? StringTable.StringAt5()
             : string.Format(StringTable.VersionFormat(), product.Revision, product.Solid3D.Value.X, product.Solid3D.Value.Y, product.Solid3D.Value.Z, product.Boards.Count, key);
         // True only if every recorded handle still resolves, so a solid erased by hand forces a
         // rebuild. An empty record counts as synced.
-        bool synced = metaMap.Where(p => p.Key != StringTable.VersionKey()).All(p => BoardWriter.TryGetObjectId(db, p.Value, out _));
+        bool synced = metaMap.Where(p => p.Key != StringTable.VersionKey()).All(p => ProductDrawer.TryGetEntityId(db, p.Value, out _));
 
         if ((!skipSource) && product.Solid3D.HasValue && metaMap.TryGetValue(StringTable.VersionKey(), out string prev) && prev == version && synced)
             return 0;
@@ -40,7 +40,7 @@ internal static partial class BoardSolids
         // 이전 데이터 제거
         foreach (var pair in metaMap.Where(p => p.Key != StringTable.VersionKey()))
         {
-            if (!BoardWriter.TryGetObjectId(db, pair.Value, out var id))
+            if (!ProductDrawer.TryGetEntityId(db, pair.Value, out var id))
                 continue;
             if (!(tr.GetObject(id, OpenMode.ForRead) is Entity ent))
                 continue;
@@ -61,9 +61,9 @@ internal static partial class BoardSolids
         // When the solid layer is off, old solids are still removed but none are built.
         if (product.Solid3D.HasValue && !BoardWriter.IsLayerOff(db, tr, StringTable.SolidLayerName()))
         {
-            BoardWriter.EnsureLayer(db, tr, StringTable.SolidLayerName(), LineWeight.ByLineWeightDefault);
+            ProductDrawer.EnsureLayer(db, tr, StringTable.SolidLayerName(), LineWeight.ByLineWeightDefault);
 
-            var materials = BoardWriter.LoadMaterials();
+            var materials = ProductDrawer.BuildMaterialLookup();
             var modelSpace = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
             var origin = new Vector3d(product.Solid3D.Value.X, product.Solid3D.Value.Y, product.Solid3D.Value.Z);
             foreach (var board in product.Boards)
@@ -102,7 +102,7 @@ internal static partial class BoardSolids
                     solid.Layer = StringTable.SolidLayerName();
 
                     // A material colour wins over the role's colour index.
-                    var color = BoardWriter.GetEffectiveColor(product, board.Id, materials);
+                    var color = ProductDrawer.GetBoardColor(product, board.Id, materials);
                     if (color is not null)
                         solid.Color = color;
                     else
@@ -120,7 +120,7 @@ internal static partial class BoardSolids
                     tr.AddNewlyCreatedDBObject(solid, true);
 
                     // The handle read below is only assigned once the solid is in the database.
-                    BoardConverter.WriteXData(solid, new ProductLink(product.Id, Zennevio.Core.ViewKind.Top, board.Id, Zennevio.Core.Face.Out, StringTable.ViewLayerName(), 0));
+                    BoardEntityReader.WriteXData(solid, new ProductReference(product.Id, Zennevio.Core.ViewKind.Top, board.Id, Zennevio.Core.Face.Out, StringTable.ViewLayerName(), 0));
 
                     metaMap[board.Id] = solid.Handle.ToString();
                     ret++;
@@ -133,7 +133,7 @@ internal static partial class BoardSolids
 
         // Saving an empty map clears the record.
         if (ret > 0 || metaMap.Count == 0)
-            ProductStore.Save(db, tr, product.Id, StringTable.SolidMetaKey(), metaMap);
+            ProductStore.WriteSuffixedMap(db, tr, product.Id, StringTable.SolidMetaKey(), metaMap);
 
         return ret;
     }

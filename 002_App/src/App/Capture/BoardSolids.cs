@@ -5,15 +5,15 @@ using Autodesk.AutoCAD.Geometry;
 using Zennevio.Core;
 using Zennevio.Geometry2;
 
-namespace App.Capture;
+namespace App.Cabinet.Ui;
 
 /// <summary>三维 3D 实体:板件、候选盒、孔位。</summary>
-internal static class BoardSolids
+internal static partial class BoardSolidBuilder
 {
     public const string SolidLayer = "SJ2_三维";
     const string RevLinePrefix = "#rev";
 
-    static Solid3d SolidForBoard(Board b, Vector3d off)
+    static Solid3d BoardSolid(Board b, Vector3d off)
     {
         BoardProfile profile = b.Profile;
         // A closed region needs at least three points; boards with fewer points, or with no
@@ -52,7 +52,7 @@ internal static class BoardSolids
         }
     }
 
-    static Solid3d SolidForCandidate(Vec3 min, Vec3 max, Vector3d off)
+    static Solid3d BoxSolid(Vec3 min, Vec3 max, Vector3d off)
     {
         double sx = max.X - min.X, sy = max.Y - min.Y, sz = max.Z - min.Z;
         if (sx <= 1e-6 || sy <= 1e-6 || sz <= 1e-6) return null;
@@ -64,7 +64,7 @@ internal static class BoardSolids
         return s;
     }
 
-    static Solid3d SolidForHole(Hole h, Vector3d off)
+    static Solid3d HoleSolid(Hole h, Vector3d off)
     {
         Axis ax = FaceInfo.AxisOf(h.Face);
         var c = new Solid3d();

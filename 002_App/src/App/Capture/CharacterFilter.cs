@@ -4,7 +4,7 @@ using System.Windows.Input;
 using App.Strings;
 using Autodesk.AutoCAD.ApplicationServices;
 
-namespace App.Capture;
+namespace App.Cabinet.Ui;
 
 /// <summary>按键补回车：焦点在 AutoCAD 主窗口时，对指定字符键补发一个回车。</summary>
 sealed class CharacterFilter : IDisposable
@@ -24,10 +24,10 @@ sealed class CharacterFilter : IDisposable
     void Pre(ref System.Windows.Interop.MSG msg, ref bool handled)
     {
         // Only character messages for this filter's own document are handled, and only while
-        // KeyRouter would route keys.
+        // KeyInterceptor would route keys.
         if (handled || msg.message != 0x0102    // WM_CHAR
             || Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument != _doc) return;
-        if (!KeyRouter.CanRouteKeys()) return;
+        if (!KeyInterceptor.CanRouteKeys()) return;
         if (System.Windows.Forms.Control.ModifierKeys != System.Windows.Forms.Keys.None) return;
         var c = char.ToUpperInvariant((char)msg.wParam.ToInt64());
         if (_keys.IndexOf(c) < 0) return;

@@ -7,10 +7,10 @@ using Autodesk.AutoCAD.Geometry;
 using Zennevio.Core;
 using Zennevio.Geometry2;
 
-namespace App.Capture;
+namespace App.Cabinet.Ui;
 
 /// <summary>开门线 / 内空线(1:1) / 孔位 / 墙体 —— AutoCAD 原生线宽。</summary>
-internal static partial class DrawingSync
+internal static partial class EntitySync
 {
     public const string OpenLineLayer = "SJ2_开门线";
     public const string CavityLayer = "SJ2_内空线";
@@ -25,7 +25,7 @@ internal static partial class DrawingSync
     {
         // The map holds view-key plus mark-key mapped to the handle string of the entity drawn for
         // it; it is written back only when something changed.
-        Dictionary<string, string> map = ProductStore.ReadProduct(db, tr, product.Id, SjKeys.XProductOpenLineKeys);
+        Dictionary<string, string> map = ProductStore.ReadSuffixedMap(db, tr, product.Id, SjKeys.XProductOpenLineKeys);
         bool hasWork = product.Views.Any(v => v.ShowOpenLines || v.ShowCavity || v.ShowHoles)
                        || (product.Cabinet?.Wall ?? 0) != 0;
         // Returns early only when nothing is shown and nothing was drawn before; if stale entries
@@ -47,7 +47,7 @@ internal static partial class DrawingSync
             string lk = view.Key + SjKeys.KeySep + m.Key;
             live.Add(lk);
             Entity existing = null;
-            if (map.TryGetValue(lk, out string h) && BoardWriter.TryParseHandle(db, h, out ObjectId id))
+            if (map.TryGetValue(lk, out string h) && ProductDrawer.TryGetEntityId(db, h, out ObjectId id))
                 existing = tr.GetObject(id, OpenMode.ForRead) as Entity;
             // An unchanged entity keeps its handle, and with it the SJ_ID link, so labels attached
             // to it do not flicker.
@@ -56,33 +56,33 @@ internal static partial class DrawingSync
             {
                 // If erasing is refused, the old entity stays and no duplicate is drawn; the
                 // stored handle also stays unchanged.
-                if (!BoardWriter.GuardErase(db, tr, existing)) continue;
+                if (!ProductDrawer.IsEntityLayerUnlocked(db, tr, existing)) continue;
                 existing.UpgradeOpen(); existing.Erase();
             }
             Entity ne = BuildMark(db, tr, m);
             // When GuardLayer returns true the new entity is dropped before it is appended, so it
             // must be disposed here to avoid leaking an unowned DBObject.
-            if (BoardWriter.GuardLayer(db, tr, ne.Layer)) { ne.Dispose(); continue; }
+            if (ProductDrawer.IsLayerLocked(db, tr, ne.Layer)) { ne.Dispose(); continue; }
             // Model space is opened for read and upgraded only when something is appended, so a
             // pass with no changes never opens it for write.
             if (!btr.IsWriteEnabled) btr.UpgradeOpen();
             btr.AppendEntity(ne);
             tr.AddNewlyCreatedDBObject(ne, true);
-            BoardConverter.ApplyTo(ne, new ProductLink(product.Id, view.Kind, m.Key, Face.X0, view.Key, 0));
+            BoardEntityReader.WriteXData(ne, new ProductReference(product.Id, view.Kind, m.Key, Face.X0, view.Key, 0));
             map[lk] = ne.Handle.ToString();
             n++;
         }
         // ToList copies the stale keys first, because the map is changed inside the loop.
         foreach (string k in map.Keys.Where(k => !live.Contains(k)).ToList())
         {
-            if (BoardWriter.TryParseHandle(db, map[k], out ObjectId id)
-                && tr.GetObject(id, OpenMode.ForRead) is Entity e && BoardWriter.GuardErase(db, tr, e))
+            if (ProductDrawer.TryGetEntityId(db, map[k], out ObjectId id)
+                && tr.GetObject(id, OpenMode.ForRead) is Entity e && ProductDrawer.IsEntityLayerUnlocked(db, tr, e))
             { e.UpgradeOpen(); e.Erase(); }
             // The key is dropped even when the entity is missing or its erase is refused, so a
             // stale handle is never retried.
             map.Remove(k); n++;
         }
-        if (n > 0) ProductStore.WriteProduct(db, tr, product.Id, SjKeys.XProductOpenLineKeys, map);
+        if (n > 0) ProductStore.WriteSuffixedMap(db, tr, product.Id, SjKeys.XProductOpenLineKeys, map);
         return n;
     }
 
@@ -90,7 +90,7 @@ internal static partial class DrawingSync
     public static int SyncWallBoards(Database db, Transaction tr, ElevationGroup group, Product p,
                                      IReadOnlyList<ViewPlacement> views)
     {
-        Dictionary<string, string> map = ProductStore.ReadProduct(db, tr, p.Id, SjKeys.XProductWallLineKeys);
+        Dictionary<string, string> map = ProductStore.ReadSuffixedMap(db, tr, p.Id, SjKeys.XProductWallLineKeys);
         // The && binds before ||, so a product with no boards returns at once, leaving any
         // recorded wall entities untouched; the Min and Max calls below need at least one board.
         if (group.Wall == 0 && map.Count == 0 || p.Boards.Count == 0) return 0;
@@ -125,21 +125,21 @@ internal static partial class DrawingSync
                 string lk = view.Key + SjKeys.KeySep + m.Key;
                 live.Add(lk);
                 Entity existing = null;
-                if (map.TryGetValue(lk, out string h) && BoardWriter.TryParseHandle(db, h, out ObjectId id))
+                if (map.TryGetValue(lk, out string h) && ProductDrawer.TryGetEntityId(db, h, out ObjectId id))
                     existing = tr.GetObject(id, OpenMode.ForRead) as Entity;
                 if (existing != null && MatchesMark(existing, m)) continue;
                 // Unlike the mark pass, a refused erase still builds a new entity here, and the
                 // map then points to the new handle.
-                if (existing != null && BoardWriter.GuardErase(db, tr, existing))
+                if (existing != null && ProductDrawer.IsEntityLayerUnlocked(db, tr, existing))
                 {
                     existing.UpgradeOpen(); existing.Erase();
                 }
                 Entity ne = BuildMark(db, tr, m);
-                if (BoardWriter.GuardLayer(db, tr, ne.Layer)) { ne.Dispose(); continue; }
+                if (ProductDrawer.IsLayerLocked(db, tr, ne.Layer)) { ne.Dispose(); continue; }
                 if (!btr.IsWriteEnabled) btr.UpgradeOpen();
                 btr.AppendEntity(ne);
                 tr.AddNewlyCreatedDBObject(ne, true);
-                BoardConverter.ApplyTo(ne, new ProductLink(p.Id, view.Kind, m.Key, Face.X0, view.Key, 0));
+                BoardEntityReader.WriteXData(ne, new ProductReference(p.Id, view.Kind, m.Key, Face.X0, view.Key, 0));
                 map[lk] = ne.Handle.ToString();
                 n++;
             }
@@ -147,12 +147,12 @@ internal static partial class DrawingSync
 
         foreach (string k in map.Keys.Where(k => !live.Contains(k)).ToList())
         {
-            if (BoardWriter.TryParseHandle(db, map[k], out ObjectId id)
-                && tr.GetObject(id, OpenMode.ForRead) is Entity e && BoardWriter.GuardErase(db, tr, e))
+            if (ProductDrawer.TryGetEntityId(db, map[k], out ObjectId id)
+                && tr.GetObject(id, OpenMode.ForRead) is Entity e && ProductDrawer.IsEntityLayerUnlocked(db, tr, e))
             { e.UpgradeOpen(); e.Erase(); }
             map.Remove(k); n++;
         }
-        if (n > 0) ProductStore.WriteProduct(db, tr, p.Id, SjKeys.XProductWallLineKeys, map);
+        if (n > 0) ProductStore.WriteSuffixedMap(db, tr, p.Id, SjKeys.XProductWallLineKeys, map);
         return n;
     }
 
@@ -181,7 +181,7 @@ internal static partial class DrawingSync
     {
         if (m.Kind == MarkKind.Hole)
         {
-            BoardWriter.GuardLayer(db, tr, HoleLayer, LineWeight.LineWeight018);
+            ProductDrawer.EnsureLayer(db, tr, HoleLayer, LineWeight.LineWeight018);
             // The radius is clamped to at least 0.5, so a zero or negative radius still gives a
             // valid circle.
             var c = new Circle(new Point3d(m.Center.X, m.Center.Y, 0), Vector3d.ZAxis, Math.Max(0.5, m.Radius));
@@ -192,7 +192,7 @@ internal static partial class DrawingSync
         }
         if (m.Kind == MarkKind.Note)
         {
-            BoardWriter.GuardLayer(db, tr, CavityLayer + "备注", LineWeight.LineWeight030);
+            ProductDrawer.EnsureLayer(db, tr, CavityLayer + "备注", LineWeight.LineWeight030);
             var note = new Polyline();
             for (int i = 0; i < m.Points.Count; i++) note.AddVertexAt(i, new Point2d(m.Points[i].X, m.Points[i].Y), 0, 0, 0);
             note.SetDatabaseDefaults(db);
@@ -201,7 +201,7 @@ internal static partial class DrawingSync
             return note;
         }
         string layer = m.Kind == MarkKind.OpenLine ? OpenLineLayer : CavityLayer;
-        BoardWriter.GuardLayer(db, tr, layer, LineWeight.ByLineWeightDefault);
+        ProductDrawer.EnsureLayer(db, tr, layer, LineWeight.ByLineWeightDefault);
         var pl = new Polyline();
         for (int i = 0; i < m.Points.Count; i++) pl.AddVertexAt(i, new Point2d(m.Points[i].X, m.Points[i].Y), 0, 0, 0);
         pl.SetDatabaseDefaults(db);

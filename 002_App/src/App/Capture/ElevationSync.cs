@@ -1,4 +1,4 @@
-namespace App.Capture;
+namespace App.Cabinet.Ui;
 
 using System.Runtime.CompilerServices;
 using System;
@@ -16,7 +16,7 @@ using Zennevio.Core;
 /// Пересборка элевации в чертеже: применение к продуктам, проекции, сечения,
 /// удаление продуктов и групп, реакция на правку размеров шкафа.
 /// </summary>
-internal static class ElevationSync
+internal static class ElevationSynchronizer
 {
     public static bool ApplyElevation(
         Database database,
@@ -29,7 +29,7 @@ internal static class ElevationSync
 
         foreach (ElevationMember t in group.Members)
         {
-            if (ProductStore.Find(database, transaction, t.ProductId) is Product p)
+            if (ProductStore.ReadProduct(database, transaction, t.ProductId) is Product p)
             {
                 intoLocal[t.ProductId] = p;
             }
@@ -46,7 +46,7 @@ internal static class ElevationSync
         // call still reports success.
         if (group.Members.Count == 0)
         {
-            RemoveGroup(database, transaction, group);
+            EraseGroup(database, transaction, group);
             editor.WriteMessage(StringTable.StringAt118() + group.Name + StringTable.GroupEmptiedText());
             return true;
         }
@@ -67,13 +67,13 @@ internal static class ElevationSync
         {
             if (!keep.Contains(stale))
             {
-                ProductStore.Delete(database, transaction, stale);
+                ProductStore.DeleteProductData(database, transaction, stale);
             }
         }
         foreach (Product p in o.Products)
         {
-            ProductStore.Save(database, transaction, p);
-            BoardWriter.Draw(database, transaction, p, false, false, null);
+            ProductStore.WriteProduct(database, transaction, p);
+            ProductDrawer.DrawProduct(database, transaction, p, false, false, null);
         }
 
         // Keys of the views on the real products; generated projections are filtered against these
@@ -82,7 +82,7 @@ internal static class ElevationSync
             o.Products.SelectMany(p => p.Views.Select(v => v.Key)), StringComparer.Ordinal);
         foreach (Product proj in o.GeneratedProducts)
         {
-            Product existing = ProductStore.Find(database, transaction, proj.Id);
+            Product existing = ProductStore.ReadProduct(database, transaction, proj.Id);
             // With reset, or when no projection is stored yet, stored views and user offsets are
             // ignored.
             if (!reset && existing != null)
@@ -131,19 +131,19 @@ internal static class ElevationSync
                     NormalizeProductKey(v.Key) == StringTable.SectionKey()
                     && !authoredProductKeys.Contains(StringTable.SectionKey()));
             }
-            ProductStore.Save(database, transaction, proj);
-            BoardWriter.Draw(database, transaction, proj, false, false, null);
+            ProductStore.WriteProduct(database, transaction, proj);
+            ProductDrawer.DrawProduct(database, transaction, proj, false, false, null);
         }
 
         // The group is saved from the engine result before the composite is rebuilt, so the
         // composite reads the updated group.
-        ElevationStore.SaveGroup(database, transaction, o.Group);
-        RefreshGroupProducts(database, transaction, o.Group, o.Products, o.GeneratedProducts);
+        ElevationRepository.Save(database, transaction, o.Group);
+        ApplyComposite(database, transaction, o.Group, o.Products, o.GeneratedProducts);
         editor.WriteMessage(StringTable.StringAt118() + o.Message);
         return true;
     }
 
-    public static void RefreshGroupProducts(
+    public static void ApplyComposite(
         Database database,
         Transaction transaction,
         ElevationGroup group,
@@ -156,13 +156,13 @@ internal static class ElevationSync
         Product composite0 = ElevationEngine.BuildComposite(group, intoLocal, cutsOld, true);
         List<ViewPlacement> cutPlacements = composite0.Views.ToList();
         Product composite = ElevationEngine.BuildComposite(group, intoLocal, cutsOld, false);
-        Dictionary<string, string> markup = ProductStore.LoadMarkup(database, transaction, composite.Id);
+        Dictionary<string, string> markup = ProductStore.ReadPageMap(database, transaction, composite.Id);
         // When drawing the composite reports true, its views become the group's sections, and cut
         // placements whose key the composite no longer has are dropped.
-        if (BoardWriter.Draw(database, transaction, composite, markup))
+        if (ProductDrawer.RemoveOrphanedEdges(database, transaction, composite, markup))
         {
             group.Sections = composite.Views.Select(c => c.Clone()).ToList();
-            ElevationStore.SaveGroup(database, transaction, group);
+            ElevationRepository.Save(database, transaction, group);
             cutPlacements = cutPlacements
                 .Where(c => !c.CutAt.HasValue || composite.Views.Any(x => x.Key == c.Key))
                 .ToList();
@@ -170,29 +170,29 @@ internal static class ElevationSync
         // A composite with no views and no markup is not saved.
         if (composite.Views.Count > 0 || markup.Count > 0)
         {
-            ProductStore.Save(database, transaction, composite);
-            BoardWriter.Draw(database, transaction, composite, false, false, null);
+            ProductStore.WriteProduct(database, transaction, composite);
+            ProductDrawer.DrawProduct(database, transaction, composite, false, false, null);
         }
-        DrawingSync.SyncWallBoards(database, transaction, group, composite0, cutPlacements);
+        EntitySync.SyncWallBoards(database, transaction, group, composite0, cutPlacements);
     }
 
-    internal static void RemoveGroup(Database database, Transaction transaction, ElevationGroup group)
+    internal static void EraseGroup(Database database, Transaction transaction, ElevationGroup group)
     {
-        ProductStore.Delete(database, transaction, StringTable.StringAt129() + group.Id);
+        ProductStore.DeleteProductData(database, transaction, StringTable.StringAt129() + group.Id);
         foreach (string stale in group.GeneratedProductIds)
         {
-            ProductStore.Delete(database, transaction, stale);
+            ProductStore.DeleteProductData(database, transaction, stale);
         }
-        ElevationStore.DeleteGroup(database, transaction, group.Id);
+        ElevationRepository.Delete(database, transaction, group.Id);
     }
 
     public static void RemoveProduct(
         Database database,
         Transaction transaction,
         Editor editor,
-        string productId) => RemoveProducts(database, transaction, editor, new[] { productId });
+        string productId) => RemoveGroupsByIds(database, transaction, editor, new[] { productId });
 
-    public static void RemoveProducts(
+    public static void RemoveGroupsByIds(
         Database database,
         Transaction transaction,
         Editor editor,
@@ -208,7 +208,7 @@ internal static class ElevationSync
         {
             return;
         }
-        foreach (ElevationGroup item2 in ElevationStore.LoadAll(database, transaction))
+        foreach (ElevationGroup item2 in ElevationRepository.GetAll(database, transaction))
         {
             if (!item2.Members.Any((ElevationMember m) => hashSet.Contains(m.ProductId)))
             {
@@ -222,29 +222,29 @@ internal static class ElevationSync
                     eg = ElevationEdit.Remove(eg, memberId);
                 }
             }
-            // RemoveGroup gets the original group, since it carries the full list of generated
+            // EraseGroup gets the original group, since it carries the full list of generated
             // product ids.
             if (eg.Members.Count == 0)
             {
-                RemoveGroup(database, transaction, item2);
+                EraseGroup(database, transaction, item2);
                 editor.WriteMessage(StringTable.StringAt118() + item2.Name + StringTable.GroupDeletedText());
             }
             else if (!ApplyElevation(database, transaction, editor, eg))
             {
-                ElevationStore.SaveGroup(database, transaction, eg);
+                ElevationRepository.Save(database, transaction, eg);
                 editor.WriteMessage(StringTable.StringAt118() + eg.Name + StringTable.GroupKeptText());
             }
         }
     }
 
-    public static void UpdateCabinetProduct(
+    public static void SyncProductElevation(
         Database database,
         Transaction transaction,
         Editor editor,
         Product before,
         Product after)
     {
-        ElevationGroup elevationGroup = ElevationStore.FindGroupByNameOrProduct(database, transaction, after.Id);
+        ElevationGroup elevationGroup = ElevationRepository.FindByKey(database, transaction, after.Id);
         if (elevationGroup == null)
         {
             return;
@@ -254,7 +254,7 @@ internal static class ElevationSync
         if (after.Id == StringTable.StringAt129() + elevationGroup.Id)
         {
             elevationGroup.Sections = after.Views.Select(c => c.Clone()).ToList();
-            ElevationStore.SaveGroup(database, transaction, elevationGroup);
+            ElevationRepository.Save(database, transaction, elevationGroup);
         }
         else if (before.Cabinet != null && after.Cabinet != null)
         {
@@ -340,14 +340,14 @@ internal static class ElevationSync
 
         // Refresh the composite and wall boards from the products as they are stored.
         List<Product> list = (from m in elevationGroup.Members
-                              select ProductStore.Find(database, transaction, m.ProductId) into p
+                              select ProductStore.ReadProduct(database, transaction, m.ProductId) into p
                               where p != null
                               select p).ToList();
         List<Product> list2 = (from id in elevationGroup.GeneratedProductIds
-                               select ProductStore.Find(database, transaction, id) into p
+                               select ProductStore.ReadProduct(database, transaction, id) into p
                                where p != null
                                select p).ToList();
-        RefreshGroupProducts(database, transaction, elevationGroup, list, list2);
+        ApplyComposite(database, transaction, elevationGroup, list, list2);
     }
 
     internal static string NormalizeProductKey(string key)

@@ -7,10 +7,10 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Zennevio.Core;
 
-namespace App.Capture;
+namespace App.Cabinet.Ui;
 
 /// <summary>晾衣杆 / 灯带配件。</summary>
-static class FittingBlockSync
+static class FittingBlocks
 {
     public const string LightStripBlockName = "SJ2_灯带", ClothesRodBlockName = "SJ2_衣杆";
 
@@ -31,7 +31,7 @@ static class FittingBlockSync
 
     /// <summary>设计块源文件（CAD 设计库 Blocks 目录）。</summary>
     public static string BlockDir => Path.Combine(
-        Path.GetDirectoryName(typeof(FittingBlockSync).Assembly.Location) ?? "",
+        Path.GetDirectoryName(typeof(FittingBlocks).Assembly.Location) ?? "",
         "CAD设计库文件", "图库设计库", "Blocks");
 
     public static string FittingBlockName(FittingKind kind) =>
@@ -55,7 +55,7 @@ static class FittingBlockSync
     /// </summary>
     public static int SyncProductFittings(Database db, Transaction tr, Product p)
     {
-        var slots = ProductStore.LoadFittingSlots(db, tr, p.Id);
+        var slots = ProductStore.ReadSuffixedMap(db, tr, p.Id, SjKeys.XProductFittingSlots);
         // With nothing in the model and nothing stored there is nothing to sync or erase, so model
         // space is never opened.
         if (p.Fittings.Count == 0 && slots.Count == 0) return 0;
@@ -89,7 +89,7 @@ static class FittingBlockSync
                 Entity? old = null;
                 // A stored handle that no longer resolves leaves old null, and a fresh entity is
                 // created.
-                if (slots.TryGetValue(slotKey, out var hStr) && BoardWriter.TryGetObjectId(db, hStr, out var oldId))
+                if (slots.TryGetValue(slotKey, out var hStr) && ProductDrawer.TryGetEntityId(db, hStr, out var oldId))
                     old = tr.GetObject(oldId, OpenMode.ForRead) as Entity;
                 if (old is BlockReference b)
                 {
@@ -111,20 +111,20 @@ static class FittingBlockSync
                 // later replaces the line.
                 if (old != null) { old.UpgradeOpen(); old.Erase(); }
                 var fresh = CreateFittingEntity(db, tr, space, f.Kind, origin, width, rotation, mirror, lay);
-                BoardConverter.SetLink(fresh, new ProductLink(p.Id, placement.Kind, f.Id, Face.Bottom, placement.Key, 0));
+                BoardEntityReader.WriteXData(fresh, new ProductReference(p.Id, placement.Kind, f.Id, Face.Bottom, placement.Key, 0));
                 slots[slotKey] = fresh.Handle.ToString();
                 touched++;
             }
         // ToList() takes a copy first, because slots is modified inside the loop.
         foreach (var orphan in slots.Keys.Where(k => !keep.Contains(k)).ToList())
         {
-            if (BoardWriter.TryGetObjectId(db, slots[orphan], out var oid))
+            if (ProductDrawer.TryGetEntityId(db, slots[orphan], out var oid))
                 tr.GetObject(oid, OpenMode.ForWrite).Erase();
             slots.Remove(orphan); touched++;
         }
         // Saved even when nothing changed, so the stored map always holds the handles of entities
         // created in this pass.
-        ProductStore.SaveFittingSlots(db, tr, p.Id, slots);
+        ProductStore.WriteSuffixedMap(db, tr, p.Id, SjKeys.XProductFittingSlots, slots);
         return touched;
     }
 
@@ -133,7 +133,7 @@ static class FittingBlockSync
         Point3d origin, double length, double rotation, bool mirror, string layer)
     {
         // The layer must exist before Layer is assigned to the new entity.
-        BoardWriter.EnsureLayer(db, tr, layer, LineWeight.ByLineWeightDefault);
+        ProductDrawer.EnsureLayer(db, tr, layer, LineWeight.ByLineWeightDefault);
         if (!space.IsWriteEnabled) space.UpgradeOpen();
         var blockId = ImportBlock(db, tr, FittingBlockName(kind));
         if (!blockId.IsNull)
@@ -177,7 +177,7 @@ static class FittingBlockSync
     static void WarnOnce(string message)
     {
         if (!Warned.Add(message)) return;
-        PaletteHost.LogMessage(message);
+        WorkbenchHost.ShowMessage(message);
     }
 
     /// <summary>取本图中的配件块；没有时从设计库 DWG 导入其中的动态块。</summary>

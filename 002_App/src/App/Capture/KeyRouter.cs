@@ -4,10 +4,10 @@ using System.Windows.Input;
 using App.Strings;
 using Autodesk.AutoCAD.ApplicationServices;
 
-namespace App.Capture;
+namespace App.Cabinet.Ui;
 
 /// <summary>按键路由：焦点在 AutoCAD 主窗口时吞掉目标键交给回调，回调处理后合成 Esc 取消当前命令。</summary>
-sealed class KeyRouter : IDisposable
+sealed class KeyInterceptor : IDisposable
 {
     readonly Document _doc;
     readonly string _keys;            // 目标键，大写
@@ -38,7 +38,7 @@ sealed class KeyRouter : IDisposable
         return true;
     }
 
-    public KeyRouter(Document doc, string keys, Func<string, bool> onKey)
+    public KeyInterceptor(Document doc, string keys, Func<string, bool> onKey)
     {
         _doc = doc; _keys = keys.ToUpperInvariant(); _onKey = onKey;
         System.Windows.Interop.ComponentDispatcher.ThreadPreprocessMessage += Pre;

@@ -311,7 +311,7 @@ namespace Zennevio.Cad {
                 KickSetback = cab.KickSetback,
                 ContinuousKick = cab.ContinuousKick,
                 HandleEnabled = cab.Handle.Enabled,
-                Wall = cab.Wall,
+                Wall = cab.Wall ?? WallPreset.None,
                 OriginX = x,
                 OriginY = layer == ElevationLayer.WallUpper ? baseY - wallBottom : baseY,
                 SyncAppearance = true

@@ -201,7 +201,7 @@ public sealed class AdminCommands
                 {
                     // Blocks the calling thread on the async refresh, because the host callback is
                     // synchronous.
-                    var (ok, message) = LicenseHost.RefreshAsync().GetAwaiter().GetResult();
+                    var (ok, message) = LicenseHost.RefreshTemplateCatalogAsync().GetAwaiter().GetResult();
                     return new CommitResult(ok, message);
                 },
                 DeleteTemplate = id =>

@@ -120,8 +120,8 @@ internal sealed class CabinetPropertyAdapter
     Zennevio.Core.FillerSpec WriteFiller(bool left)
     {
         var spec = left ? _spec : _spec;
-        return (left ? spec.LeftFiller : spec.RightFiller) ??=
-               new Zennevio.Core.FillerSpec { Style = Zennevio.Core.FillerStyle.None };
+        return left ? spec.LeftFiller ??= new Zennevio.Core.FillerSpec { Style = Zennevio.Core.FillerStyle.None }
+                    : spec.RightFiller ??= new Zennevio.Core.FillerSpec { Style = Zennevio.Core.FillerStyle.None };
     }
 
     /// <summary>

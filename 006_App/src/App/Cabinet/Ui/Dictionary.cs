@@ -79,5 +79,20 @@ namespace App.Cabinet.Ui
             // An empty product id counts as none.
             return vals.Length >= 2 && vals[1].Value is string h && h.Length > 0 ? h : null;
         }
+
+        // Names the callers use for the members above.
+        public static ProductReference? ReadReference(DBObject obj) => ReadXData(obj);
+        public static ProductReference? Read(DBObject obj) => ReadXData(obj);
+        public static ProductReference? ResolveProductRef(DBObject obj) => ReadXData(obj);
+        public static ProductReference? TryGetProduct(DBObject obj) => ReadXData(obj);
+        public static ProductReference? px(DBObject obj) => ReadXData(obj);
+        public static void px(Database db, Transaction tr) => EnsureRegApp(db, tr);
+        public static void px(Entity e, ProductReference owner) => WriteXData(e, owner);
+    }
+
+    internal static class DimStyleSync
+    {
+        public static ProductReference? ResolveProductRef(DBObject obj) => BoardEntityReader.ReadXData(obj);
+        public static void ResolveProductRef(Database db, Transaction tr) => BoardEntityReader.EnsureRegApp(db, tr);
     }
 }

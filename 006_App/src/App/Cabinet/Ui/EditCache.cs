@@ -5,7 +5,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Localization;
 using Zennevio.Core;
-using Zennevio.Core.ViewOps;
+using static Zennevio.Core.ViewOps;
 
 namespace App.Cabinet.Ui;
 

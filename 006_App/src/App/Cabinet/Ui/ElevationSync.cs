@@ -209,7 +209,7 @@ namespace App.Cabinet.Ui
                 KickSetback = grp.KickSetback ?? 50.0,
                 ContinuousKick = grp.ContinuousKick,
                 HandleEnabled = grp.HandleEnabled,
-                WallPreset = grp.Wall,
+                WallPreset = (ComposerWallPreset)grp.Wall,
 
                 // countertop
                 CountertopEnabled = grp.CountertopEnabled,
@@ -265,7 +265,7 @@ namespace App.Cabinet.Ui
                     WidthMode = widthMode,
                     WidthValue = member.Mode == WidthMode.Module ? grp.Module : member.FixedWidth,
                     Depth = member.DepthOverride ?? spec?.Depth,
-                    WallAlign = member.WallAlign,
+                    WallAlign = (ComposerWallAlign)member.WallAlign,
                     Elevation = member.ElevationOverride,
                     Height = member.HeightOverride,
                     LeftPanel = member.LeftPanel || leftEndPanel is not null,
@@ -302,7 +302,7 @@ namespace App.Cabinet.Ui
                     Thickness = fb.Thickness,
                     Depth = fb.Depth,
                     Rotated90 = fb.Rotated90,
-                    Joint = fb.Joint,
+                    Joint = Enum.Parse<FreeBoardJoint>(fb.Joint.ToString()),
                     MaterialId = fb.MaterialId
                 });
             }
@@ -1069,7 +1069,7 @@ namespace App.Cabinet.Ui
             stored.KickSetback = model.KickSetback;
             stored.ContinuousKick = model.ContinuousKick;
             stored.HandleEnabled = model.HandleEnabled;
-            stored.Wall = model.WallPreset;
+            stored.Wall = (WallPreset)model.WallPreset;
             stored.CountertopEnabled = model.CountertopEnabled;
             // The countertop thickness is stored as 0 when the countertop is off. On reload,
             // BuildModel turns 0 back into the 20 default.
@@ -1097,7 +1097,7 @@ namespace App.Cabinet.Ui
                 Thickness = b.Thickness,
                 Depth = b.Depth,
                 Rotated90 = b.Rotated90,
-                Joint = b.Joint,
+                Joint = Enum.Parse<ElevationBoardJoint>(b.Joint.ToString()),
                 MaterialId = b.MaterialId
             }).ToList();
 
@@ -1231,7 +1231,7 @@ namespace App.Cabinet.Ui
                                : groupModel.WidthValue,
                     Order = order++,
                     DepthOverride = groupModel.Depth,
-                    WallAlign = groupModel.WallAlign,
+                    WallAlign = (ElevationWallAlign)groupModel.WallAlign,
                     ElevationOverride = groupModel.Elevation,
                     HeightOverride = groupModel.Height,
                     LeftPanel = groupModel.LeftPanel,

@@ -7,6 +7,7 @@ using Zennevio.Core;
 using Zennevio.Workbench;
 using Zennevio.Workbench.Params;
 using static Localization.StringTable;
+using ParamState = Zennevio.Workbench.ParamState;
 
 namespace App.Cabinet.Ui
 {

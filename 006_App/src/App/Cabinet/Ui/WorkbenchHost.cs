@@ -97,7 +97,7 @@ internal static class WorkbenchHost
         foreach (var set in new[] { browserPalette, inspectorPalette })
             if (set != null) ApplyPanelAutoHide(set, value);
     }
-    public static void ApplyAutoRecognize() => workbench.Status.SetAutoRecognize(AutoAddState.AutoAdd, persist: false);
+    public static void ApplyAutoRecognize() => workbench.Status.SetAutoRecognize(AutoAddState.AutoAdd, notify: false);
     public static void InitializeWorkbench()
     {
         try
@@ -112,7 +112,7 @@ internal static class WorkbenchHost
             workbench.Inspector.Commit = CommitParam;
             workbench.Inspector.Restore = RestoreParam;
             AutoAddState.AutoAdd = AdminSettings.Load().General.AutoRecognize;
-            workbench.Status.SetAutoRecognize(AutoAddState.AutoAdd, persist: false);
+            workbench.Status.SetAutoRecognize(AutoAddState.AutoAdd, notify: false);
             workbench.Status.AutoRecognizeChanged = on =>
             {
                 AutoAddState.AutoAdd = on;
@@ -426,7 +426,7 @@ internal static class WorkbenchHost
             lastEditMs,
             editCount,
             -1,
-            elevationAware: true);
+            kernelOn: true);
 
         // If the current id is missing from the drawing, for example after a delete or a document
         // switch, the inspector is cleared but currentId is kept.
@@ -741,7 +741,7 @@ internal static class WorkbenchHost
             Key = it.Key,
             Label = it.Label,
             Value = it.Value,
-            State = it.State,
+            State = (Zennevio.Workbench.ParamState)it.State,
             Editable = editable,
             Choices = suggest,
             Hint = it.Key == StringTable.GetCachedString268() ? StringTable.GetCachedString1594() : StringTable.GetCachedString2()
