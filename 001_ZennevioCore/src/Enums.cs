@@ -11,6 +11,8 @@ public enum AddedKind
     Upright,
     PlateH = Shelf,
     PlateV = Upright,
+    Horizontal = Shelf,
+    Vertical = Upright,
 }
 
 public enum Axis
@@ -18,6 +20,9 @@ public enum Axis
     X,
     Y,
     Z,
+    Width = X,
+    Depth = Y,
+    Height = Z,
 }
 
 public enum BackStyle
@@ -25,6 +30,17 @@ public enum BackStyle
     Groove,
     Rabbet,
     Surface,
+    Inset = Groove,
+    Flush = Groove,
+    Solid = Groove,
+    Cavity = Rabbet,
+    Grooved = Rabbet,
+    Wrap = Rabbet,
+    Recessed = Rabbet,
+    Standard = Surface,
+    Applied = Surface,
+    None = Surface,
+    Overlay = Surface,
 }
 
 /// <summary>
@@ -56,6 +72,29 @@ public enum BoardRole
     Removed,
     WallAgainst,
     Backer = EndPanel,
+    LeftSide = SideLeft,
+    RightSide = SideRight,
+    Side = SideLeft,
+    Other = Generic,
+    Divider = Upright,
+    Plinth = Kick,
+    Filler = WallAgainst + 1,
+    Crown,
+    DividerL,
+    DividerR,
+    Machining,
+    LowerFrame,
+    Bracket,
+    Texture,
+    Unspecified = Generic,
+    Shelfs = Shelf,
+    False = Texture + 1,
+    Desk,
+    Board,
+    Paint,
+    DoorR,
+    DoorS,
+    Handle,
 }
 
 public enum CellEdge
@@ -74,6 +113,13 @@ public enum DimCategory
     Construction,
     Door,
     Holes,
+    OuterFrame = Total,
+    InnerFrame = Inner,
+    Rib = Construction,
+    Sub = Segment,
+    Cut = Door,
+    HolePositions = Holes,
+    HoleSizes,
 }
 
 public enum DoorEdgeCover
@@ -83,6 +129,8 @@ public enum DoorEdgeCover
     全盖,
     半盖,
     内嵌,
+    Auto = 跟随柜体,
+    Cover = 全盖,
 }
 
 public enum DoorOverlay
@@ -90,12 +138,21 @@ public enum DoorOverlay
     Full,
     Half,
     Inset,
+    HalfCoverLeft = Full,
+    HalfCoverRight = Half,
+    FullCover = Inset,
 }
 
 public enum DrawerMount
 {
     Top,
     Bottom,
+    Rails = Top,
+    SideRail = Top,
+    Overlay = Top,
+    SideDies = Bottom,
+    CenterSlide = Bottom,
+    Inset = Bottom,
 }
 
 public enum DrawerPart
@@ -125,6 +182,14 @@ public enum ElevationLayer
     Tall,
     Wall,
     MidDrawer,
+    Counter = Base,
+    Front = Base,
+    WallUpper = Wall,
+    Back = Wall,
+    Box = MidDrawer,
+    Hideout = MidDrawer + 1,
+    WallAuto,
+    WallTall,
 }
 
 public enum ElevationWallAlign
@@ -145,6 +210,14 @@ public enum Face
     YMax,
     ZMin,
     ZMax,
+    Left = XMin,
+    Right = XMax,
+    Front = YMin,
+    Back = YMax,
+    Bottom = ZMin,
+    Top = ZMax,
+    X0 = XMin,
+    Out = Front,
 }
 
 public enum FillerStyle
@@ -153,12 +226,22 @@ public enum FillerStyle
     不做 = 无,
     收口条,
     L型收口,
+    None = 无,
+    BackRail = 无,
+    Strip = 收口条,
+    Filler = 收口条,
+    Standard = 收口条,
+    SidePanel = 收口条,
+    Panel = L型收口,
+    Dual = L型收口,
+    SideDoorCover = L型收口,
 }
 
 public enum FittingKind
 {
     Light,
     Rod,
+    LiftRod,
 }
 
 public enum GroupMode
@@ -166,6 +249,9 @@ public enum GroupMode
     Equal,
     FromEdge,
     Grow = FromEdge,
+    Even = Equal,
+    Fixed = FromEdge,
+    Manual = FromEdge,
 }
 
 public enum HandlePosition
@@ -173,6 +259,10 @@ public enum HandlePosition
     Top,
     Middle,
     Bottom,
+    Center = Middle,
+    Auto = Middle,
+    Vertical = Top,
+    Horizontal = Bottom,
 }
 
 public enum HandlelessStyle
@@ -186,12 +276,22 @@ public enum HingeAvoid
     Down,
     Up,
     Nearest,
+    Shelf = Down,
+    Allow = Down,
+    Divider = Up,
+    Split = Up,
+    None = Nearest,
+    Move = Nearest,
 }
 
 public enum HingeLayoutMode
 {
     Spacing,
     Table,
+    Auto = Spacing,
+    Rule = Spacing,
+    Fixed = Table,
+    Total = Table,
 }
 
 public enum HingeSide
@@ -209,6 +309,11 @@ public enum HoleKind
     Handle,
     Hinge35 = HingeCup,
     CupHandle = Handle,
+    Hinge = HingeCup,
+    VisiblePatch = HingeCup,
+    Connect = Handle + 1,
+    Bottom,
+    Cavi,
 }
 
 public enum MaterialSlot
@@ -227,6 +332,8 @@ public enum ParamState
     Follow,
     Fixed,
     Override,
+    Editable = Fixed,
+    Following = Follow,
 }
 
 public enum ViewKind
@@ -234,6 +341,8 @@ public enum ViewKind
     Front,
     Side,
     Top,
+    Elevation = Front,
+    Outer = Front,
 }
 
 public enum WallPreset
