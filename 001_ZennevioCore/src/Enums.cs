@@ -20,9 +20,6 @@ public enum Axis
     X,
     Y,
     Z,
-    Width = X,
-    Depth = Y,
-    Height = Z,
 }
 
 public enum BackStyle

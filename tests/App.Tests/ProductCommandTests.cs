@@ -26,8 +26,8 @@ public sealed class ProductCommandTests : CadTest
         var id = Added("SJ2_BOARD", () => new Commands().CreateBoard(), "100,200", "600", "");
         var p = Stored(id)!;
         var board = Assert.Single(p.Boards);
-        Assert.Equal(600, board.Size(Axis.Width), 3);
-        Assert.Equal(720, board.Size(Axis.Height), 3);   // Enter keeps the default height
+        Assert.Equal(600, board.Size(Axis.X), 3);
+        Assert.Equal(720, board.Size(Axis.Z), 3);   // Enter keeps the default height
         var lines = Lines(id);
         Assert.NotEmpty(lines);
         Assert.All(lines, l => Assert.Equal(board.Id, l.Ref.BoardId));

@@ -248,7 +248,7 @@ namespace Zennevio.Cad
                     Axis horizontalAxis = ViewAxes.Of(targetPlacement.Kind).Item1;
                     Axis verticalAxis = ViewAxes.Of(targetPlacement.Kind).Item2;
                     Axis axis = vertical ? horizontalAxis : verticalAxis;
-                    if (axis == Axis.Width)
+                    if (axis == Axis.X)
                     {
                         var front = prod.Views.FirstOrDefault(v => v.Key == StringTable.GetCachedString524());
                         // For width and height the offset is the member's front origin minus the
@@ -258,7 +258,7 @@ namespace Zennevio.Cad
                             ? targetPlacement.OriginX - compositeView.OriginX
                             : (front.AutoOriginX ?? front.OriginX) - elevGroup.OriginX;
                     }
-                    else if (axis == Axis.Height)
+                    else if (axis == Axis.Z)
                     {
                         var front = prod.Views.FirstOrDefault(v => v.Key == StringTable.GetCachedString524());
                         offset = front == null
@@ -605,9 +605,9 @@ namespace Zennevio.Cad
             {
                 foreach (var brd0 in prod.Boards)
                     ed.WriteMessage(StringTable.GetCachedString596() + brd0.Name
-                        + StringTable.GetCachedString597() + brd0.Size(Axis.Width).ToString(StringTable.GetCachedString22())
-                        + StringTable.GetCachedString598() + brd0.Size(Axis.Depth).ToString(StringTable.GetCachedString22())
-                        + StringTable.GetCachedString599() + brd0.Size(Axis.Height).ToString(StringTable.GetCachedString22()));
+                        + StringTable.GetCachedString597() + brd0.Size(Axis.X).ToString(StringTable.GetCachedString22())
+                        + StringTable.GetCachedString598() + brd0.Size(Axis.Y).ToString(StringTable.GetCachedString22())
+                        + StringTable.GetCachedString599() + brd0.Size(Axis.Z).ToString(StringTable.GetCachedString22()));
                 return;
             }
 
@@ -1091,7 +1091,7 @@ namespace Zennevio.Cad
             var spec = copy.Prototype;
             // Only default materials with a positive thickness override the template, so a
             // zero-thickness entry leaves the template value.
-            var carcass = admin.Materials.Boards.FirstOrDefault(m => m.Usage == MaterialUsage.Carcass && m.IsDefault);
+            var carcass = admin.Materials.Boards.FirstOrDefault(m => m.Usage == MaterialUsage.Cabinet && m.IsDefault);
             if (carcass != null && carcass.Thickness > 0)
                 spec.Thickness = carcass.Thickness;
             var door = admin.Materials.Boards.FirstOrDefault(m => m.Usage == MaterialUsage.Door && m.IsDefault);

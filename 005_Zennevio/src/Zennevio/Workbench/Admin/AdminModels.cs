@@ -15,7 +15,6 @@ public enum MaterialUsage
     Cabinet,
     Door,
     Back,
-    Carcass = Cabinet,
 }
 
 public enum DrawerHeightMode

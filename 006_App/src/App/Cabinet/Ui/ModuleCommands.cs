@@ -102,11 +102,11 @@ internal static class ModuleCommands
             // width axis, because cabinets placed side by side add up rather than overlap.
             double width = products.Count == 1 && specs.Length == 1
                 ? specs[0].Width
-                : Extent(products, Axis.Width);
+                : Extent(products, Axis.X);
             // Depth and height take the largest cabinet value when any cabinet spec exists. Only
             // when there are none does it fall back to the board extent.
-            double depth = specs.Length > 0 ? specs.Max(spec => spec.Depth) : Extent(products, Axis.Depth);
-            double height = specs.Length > 0 ? specs.Max(spec => spec.Height) : Extent(products, Axis.Height);
+            double depth = specs.Length > 0 ? specs.Max(spec => spec.Depth) : Extent(products, Axis.Y);
+            double height = specs.Length > 0 ? specs.Max(spec => spec.Height) : Extent(products, Axis.Z);
 
             editor.WriteMessage($"{StringTable.GetCachedString87()}{products.Count}{StringTable.GetCachedString88()}");
             return new ModuleCapture
