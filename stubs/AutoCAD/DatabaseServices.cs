@@ -185,11 +185,6 @@ public class DBObject : Drawable
         Erased = false;
         Db?.RaiseErased(this, false);
     }
-
-    internal void CopyXDataTo(DBObject other)
-    {
-        foreach (var (app, items) in xdata) other.xdata.Add((app, new List<TypedValue>(items)));
-    }
 }
 
 public class Database : DisposableWrapper
