@@ -148,12 +148,12 @@ internal static class ElevationRepository
         transaction.GetObject(objectId, OpenMode.ForWrite).Erase();
     }
 
-    private static DBDictionary? GetRoot(Database database, Transaction transaction, bool create)
+    internal static DBDictionary? GetRoot(Database database, Transaction transaction, bool create, string name = DictionaryName)
     {
         var named = (DBDictionary)transaction.GetObject(database.NamedObjectsDictionaryId, OpenMode.ForRead);
-        if (named.Contains(DictionaryName))
+        if (named.Contains(name))
         {
-            return (DBDictionary)transaction.GetObject(named.GetAt(DictionaryName), OpenMode.ForRead);
+            return (DBDictionary)transaction.GetObject(named.GetAt(name), OpenMode.ForRead);
         }
 
         if (!create)
@@ -164,7 +164,7 @@ internal static class ElevationRepository
         // The named-object dictionary is opened for read above and must be writable before SetAt.
         named.UpgradeOpen();
         var dictionary = new DBDictionary();
-        named.SetAt(DictionaryName, dictionary);
+        named.SetAt(name, dictionary);
         transaction.AddNewlyCreatedDBObject(dictionary, true);
         return dictionary;
     }

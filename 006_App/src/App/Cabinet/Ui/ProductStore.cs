@@ -55,7 +55,7 @@ internal static class ProductStore
     public static void DeleteProductData(Database database, Transaction transaction, string productId)
     {
         ForgetBounds(database, productId);
-        DBDictionary? root = GetRoot(database, transaction, false);
+        DBDictionary? root = ElevationRepository.GetRoot(database, transaction, false, DictionaryName);
         if (root is null || !root.Contains(productId))
         {
             return;
@@ -77,7 +77,7 @@ internal static class ProductStore
 
     public static IEnumerable<string> EnumerateProductKeys(Database database, Transaction transaction)
     {
-        DBDictionary? root = GetRoot(database, transaction, false);
+        DBDictionary? root = ElevationRepository.GetRoot(database, transaction, false, DictionaryName);
         if (root is null)
         {
             yield break;
@@ -277,7 +277,7 @@ internal static class ProductStore
 
     private static DBDictionary? GetEntry(Database database, Transaction transaction, string productId, bool create)
     {
-        DBDictionary? root = GetRoot(database, transaction, create);
+        DBDictionary? root = ElevationRepository.GetRoot(database, transaction, create, DictionaryName);
         if (root is null)
         {
             return null;
@@ -302,25 +302,5 @@ internal static class ProductStore
         root.SetAt(productId, entry);
         transaction.AddNewlyCreatedDBObject(entry, true);
         return entry;
-    }
-
-    private static DBDictionary? GetRoot(Database database, Transaction transaction, bool create)
-    {
-        var named = (DBDictionary)transaction.GetObject(database.NamedObjectsDictionaryId, OpenMode.ForRead);
-        if (named.Contains(DictionaryName))
-        {
-            return (DBDictionary)transaction.GetObject(named.GetAt(DictionaryName), OpenMode.ForRead);
-        }
-
-        if (!create)
-        {
-            return null;
-        }
-
-        named.UpgradeOpen();
-        var dictionary = new DBDictionary();
-        named.SetAt(DictionaryName, dictionary);
-        transaction.AddNewlyCreatedDBObject(dictionary, true);
-        return dictionary;
     }
 }
