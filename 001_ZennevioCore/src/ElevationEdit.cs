@@ -14,7 +14,7 @@ public static class ElevationEdit
         string leftProductId, double d, out string error, string? rightProductId = null)
     {
         // Default message for the case where no single right neighbour is found; each early return
-        // below overwrites it, and it is left as is when the move succeeds.
+        // below overwrites it, and a successful move empties it.
         error = Translation.Get().ElevationMoveNeedsTwo;
         var c = g.Clone();
         // Geometry comes from the layout, not the group; the returned group is untouched on every
@@ -38,6 +38,7 @@ public static class ElevationEdit
         mA.Mode = WidthMode.Fixed; mA.FixedWidth = A.Width + d;
         mB.Mode = WidthMode.Fixed; mB.FixedWidth = B.Width - d;
         if (mA.FixedWidth <= 0 || mB.FixedWidth <= 0) { error = Translation.Get().ElevationMoveTooFar; return g; }
+        error = "";
         return c;
     }
     public static ElevationGroup SetWidth(ElevationGroup g, string productId, double width)

@@ -71,7 +71,6 @@ public enum BoardRole
     Backer = EndPanel,
     LeftSide = SideLeft,
     RightSide = SideRight,
-    Side = SideLeft,
     Other = Generic,
     Divider = Upright,
     Plinth = Kick,

@@ -12,7 +12,7 @@ namespace Autodesk.AutoCAD.EditorInput;
 //   editor.Enqueue("10,20", "5", "", "^C", "1A", "1A 1B")   answers for the Get* prompts, in order.
 //   editor.ReadAnswer = message => Console.ReadLine();      asked when the queue is empty (null = cancel);
 //                                                            with no queue and no ReadAnswer a prompt is cancelled.
-// Answers: "" is Enter (PromptStatus.None); "^C" is a cancel (PromptStatus.Cancel); a keyword (global,
+// Answers: "" is Enter (PromptStatus.None, or OK with the default value or keyword where the options set one); "^C" is a cancel (PromptStatus.Cancel); a keyword (global,
 // local or display name) gives PromptStatus.Keyword (OK for GetKeywords) with StringResult = global name;
 // a point is "x,y" or "x,y,z" ("@dx,dy" is relative to the base point or the last point); a number is
 // invariant culture; an entity is its handle in hex; a selection is handles separated by spaces or commas,
@@ -378,7 +378,7 @@ public sealed class Editor
         {
             string? a = Next(options.Message, options.Keywords);
             if (a == null) return new PromptDoubleResult(PromptStatus.Cancel);
-            if (a.Length == 0) return new PromptDoubleResult(PromptStatus.None);
+            if (a.Length == 0) return options.UseDefaultValue ? new PromptDoubleResult(PromptStatus.OK, options.DefaultValue) : new PromptDoubleResult(PromptStatus.None);
             if (options.Keywords.Match(a) is { } kw) return new PromptDoubleResult(PromptStatus.Keyword, 0, kw);
             if (TryNumber(a, out double d))
             {
@@ -396,7 +396,7 @@ public sealed class Editor
         {
             string? a = Next(options.Message, options.Keywords);
             if (a == null) return new PromptIntegerResult(PromptStatus.Cancel);
-            if (a.Length == 0) return new PromptIntegerResult(PromptStatus.None);
+            if (a.Length == 0) return options.UseDefaultValue ? new PromptIntegerResult(PromptStatus.OK, options.DefaultValue) : new PromptIntegerResult(PromptStatus.None);
             if (options.Keywords.Match(a) is { } kw) return new PromptIntegerResult(PromptStatus.Keyword, 0, kw);
             if (int.TryParse(a, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i))
             {
@@ -413,7 +413,7 @@ public sealed class Editor
         {
             string? a = Next(options.Message, options.Keywords);
             if (a == null) return new PromptResult(PromptStatus.Cancel);
-            if (a.Length == 0) return new PromptResult(PromptStatus.None);
+            if (a.Length == 0) return options.Keywords.Default.Length > 0 ? new PromptResult(PromptStatus.OK, options.Keywords.Default) : new PromptResult(PromptStatus.None);
             if (options.Keywords.Match(a) is { } kw) return new PromptResult(PromptStatus.OK, kw);
             Invalid("Invalid option keyword.");
         }

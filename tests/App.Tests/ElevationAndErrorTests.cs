@@ -26,7 +26,7 @@ public sealed class ElevationAndErrorTests : CadTest
         return l.Handle.ToString();
     }
 
-    [Fact] // J29: New, Remove, Extent, Trim and Add; a layout that breaks a member's size limits is refused
+    [Fact] // J29: New, Remove, Extent, Trim, Add and Boundary; a layout that breaks a member's size limits is refused
     public void Elevation_verbs_create_and_edit_a_group()
     {
         var a = Cabinet(0, 0);
@@ -53,6 +53,17 @@ public sealed class ElevationAndErrorTests : CadTest
         Elevation(StringTable.ElevAdd(), Pick(a), Pick(b));
         Assert.Equal(2, Groups()[0].Members.Count);
         Assert.Equal(1050, Stored(a)!.Cabinet!.Width + Stored(b)!.Cabinet!.Width, 3);
+
+        Elevation(StringTable.ElevTrim(), Pick(a), "", "40");   // Enter keeps the left trim
+        Assert.Equal((20.0, 40.0), (Groups()[0].LeftTrim, Groups()[0].RightTrim));
+        double wa = Stored(a)!.Cabinet!.Width, wb = Stored(b)!.Cabinet!.Width;
+        Assert.Equal(1040, wa + wb, 3);
+
+        Elevation(StringTable.ElevBoundary(), Pick(a), "100");
+        var fixedWidths = Groups()[0].Members.OrderBy(m => m.Order).Select(m => (m.Mode, m.FixedWidth));
+        Assert.Equal(new[] { (WidthMode.Fixed, wa + 100), (WidthMode.Fixed, wb - 100) }, fixedWidths);
+        Assert.Equal((wa + 100, wb - 100), (Stored(a)!.Cabinet!.Width, Stored(b)!.Cabinet!.Width));
+
     }
 
     [Fact]

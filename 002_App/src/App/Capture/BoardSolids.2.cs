@@ -108,7 +108,7 @@ internal static partial class BoardSolidBuilder
                     else
                         solid.ColorIndex = board.Role switch
                         {
-                            BoardRole.Side or BoardRole.Desk => 30,
+                            BoardRole.SideLeft or BoardRole.SideRight or BoardRole.Desk => 30,
                             BoardRole.Shelfs => 8,
                             BoardRole.Board or BoardRole.Paint => 41,
                             BoardRole.Door or BoardRole.DoorR or BoardRole.DoorS => 9,

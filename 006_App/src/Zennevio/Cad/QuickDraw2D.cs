@@ -166,7 +166,7 @@ public sealed class QuickDraw2D
             {
                 var product = ProductStore.ReadProduct(database, tr, key);
                 if (product?.Cabinet == null) continue;
-                foreach (var view in product.Views.Where(placement => placement.Kind == ViewKind.Front))
+                foreach (var view in product.Views.Where(placement => placement.Kind == ViewKind.Side))
                 {
                     var edges = Zennevio.Geometry2.ViewProjection.Project(product, view);
                     if (edges.Count == 0) continue;

@@ -498,7 +498,7 @@ internal static class WorkbenchHost
     }
     private static string GetRoleName(BoardRole role) => role switch
     {
-        BoardRole.Side => StringTable.GetCachedString289(),
+        BoardRole.SideLeft or BoardRole.SideRight => StringTable.GetCachedString289(),
         BoardRole.Top => StringTable.GetCachedString291(),
         BoardRole.Bottom => StringTable.GetCachedString285(),
         BoardRole.Back => StringTable.GetCachedString287(),
