@@ -1,12 +1,15 @@
 // The start: a stand-in start that does AutoCAD's part for the plug-in, and no more. It is not AutoCAD.
 // It opens one drawing on the AutoCAD stand-in (stubs/AutoCAD), loads the plug-in (PluginEntry.Initialize),
 // runs each SJ2_... command named on its command line through its [CommandMethod] between the command
-// events, answers the prompts from standard input (one answer a line, in the forms EditorInput.cs takes),
-// raises Idle after each command, prints a summary of model space and calls Terminate. Where Initialize or
+// events (and AutoCAD's own LINE: two points, one plain Line), answers the prompts from standard input (one answer a line, in the forms EditorInput.cs takes),
+// raises Idle after each command, prints a summary of model space with the entities' handles (a later run
+// answers an entity prompt with one of them) and calls Terminate. Where Initialize or
 // a command throws, it prints the exception and goes on, as AutoCAD does.
 //   dotnet run --project stubs/AcadHost -- SJ2_BOARD SJ2_CABINET < stubs/AcadHost/example.txt
 using System.Reflection;
+using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using Zennevio.Cad;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
@@ -23,7 +26,7 @@ var toRun = new List<string>(args);
 for (int next = 0; next < toRun.Count; next++)
 {
     string name = toRun[next].Trim().TrimStart('_', '.').ToUpperInvariant();
-    if (!commands.TryGetValue(name, out var method))
+    if (!commands.TryGetValue(name, out var method) && name != "LINE")
     {
         Console.WriteLine($"Unknown command \"{name}\".");
         continue;
@@ -31,6 +34,7 @@ for (int next = 0; next < toRun.Count; next++)
     Console.WriteLine($"\nCommand: {name}"); // AutoCAD starts each command on a new line
     Step(name, () => doc.RunCommand(name, () =>
     {
+        if (method == null) { DrawLine(doc); return; }
         object? target = null;
         if (!method.IsStatic && !instances.TryGetValue(method.DeclaringType!, out target))
             instances[method.DeclaringType!] = target = Activator.CreateInstance(method.DeclaringType!)!;
@@ -74,6 +78,22 @@ static void Step(string what, Action action)
     }
 }
 
+// AutoCAD's own LINE, as the host has it: two points, one plain Line appended to model space.
+static void DrawLine(Document doc)
+{
+    var first = doc.Editor.GetPoint("Specify first point:");
+    if (first.Status != PromptStatus.OK) return;
+    var next = doc.Editor.GetPoint(new PromptPointOptions("Specify next point:") { UseBasePoint = true, BasePoint = first.Value });
+    if (next.Status != PromptStatus.OK) return;
+    using var tr = doc.Database.TransactionManager.StartTransaction();
+    var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(doc.Database), OpenMode.ForWrite);
+    var line = new Line(first.Value, next.Value);
+    line.SetDatabaseDefaults(doc.Database);
+    ms.AppendEntity(line);
+    tr.AddNewlyCreatedDBObject(line, true);
+    tr.Commit();
+}
+
 // Every method marked [CommandMethod] in the plug-in, by global name (as AutoCAD finds them on load).
 static Dictionary<string, MethodInfo> FindCommands(Assembly assembly)
 {
@@ -93,7 +113,8 @@ static Dictionary<string, MethodInfo> FindCommands(Assembly assembly)
     return found;
 }
 
-// Model space by entity type and layer, and the products the plug-in stored in the drawing.
+// Model space by entity type and layer, and the products the plug-in stored in the drawing, with the
+// handles of their entities (each where few, else the first and the last).
 static void PrintModelSpace(Database db)
 {
     Console.WriteLine("Model space:");
@@ -106,16 +127,27 @@ static void PrintModelSpace(Database db)
     int total = 0;
     foreach (var g in groups)
     {
-        Console.WriteLine($"  {g.Key.Type,-18} layer {g.Key.Layer,-24} {g.Count(),5}");
+        Console.WriteLine($"  {g.Key.Type,-18} layer {g.Key.Layer,-24} {g.Count(),5}  handles {Handles(g.Select(e => e.Handle.ToString()))}");
         total += g.Count();
     }
     Console.WriteLine($"  {total} entities");
 
     var store = typeof(PluginEntry).Assembly.GetType("App.Cabinet.Ui.ProductStore");
     var enumerate = store?.GetMethod("EnumerateProductKeys", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
-    if (enumerate == null) return;
+    var pageMap = store?.GetMethod("ReadPageMap", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
+    if (enumerate == null || pageMap == null) return;
     var keys = ((IEnumerable<string>)enumerate.Invoke(null, new object[] { db, tr })!).ToList();
     Console.WriteLine($"Products stored: {keys.Count}");
-    foreach (var key in keys) Console.WriteLine($"  {key}");
+    foreach (var key in keys)
+    {
+        var map = (Dictionary<string, string>)pageMap.Invoke(null, new object[] { db, tr, key })!;
+        Console.WriteLine($"  {key}  handles {Handles(map.Values)}");
+    }
     tr.Commit();
+}
+
+static string Handles(IEnumerable<string> handles)
+{
+    var sorted = handles.OrderBy(h => Convert.ToInt64(h, 16)).ToList();
+    return sorted.Count <= 3 ? string.Join(" ", sorted) : $"{sorted[0]} .. {sorted[^1]}";
 }
