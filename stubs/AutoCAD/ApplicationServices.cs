@@ -7,7 +7,6 @@ using Autodesk.AutoCAD.EditorInput;
 //   Document doc = Application.DocumentManager.Add("Drawing1");  a new empty drawing (model space, layer 0,
 //                                                                 Standard styles, ACAD regapp), made active;
 //                                                                 raises DocumentCreated, DocumentActivated.
-//   Application.DocumentManager.Close(doc);                      raises DocumentToBeDestroyed, drops it.
 //   doc.Editor.Enqueue("0,0", "");                                prompt answers (see EditorInput.cs).
 //   doc.RunCommand("SJ2_X", () => new Commands().X());           raises CommandWillStart, runs the body, then
 //                                                                 CommandEnded, or CommandCancelled when a prompt
@@ -161,17 +160,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
             DocumentCreated?.Invoke(this, new DocumentCollectionEventArgs(doc));
             DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(doc));
             return doc;
-        }
-
-        /// <summary>Host: closes a drawing; the last other one becomes active.</summary>
-        public void Close(Document doc)
-        {
-            if (!documents.Contains(doc)) return;
-            DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs(doc));
-            documents.Remove(doc);
-            if (MdiActiveDocument != doc) return;
-            MdiActiveDocument = documents.LastOrDefault()!;
-            if (MdiActiveDocument != null) DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(MdiActiveDocument));
         }
     }
 }

@@ -227,10 +227,9 @@ public class RotatedDimension : Dimension
     public RotatedDimension(double rotation, Point3d line1Point, Point3d line2Point, Point3d dimensionLinePoint, string dimensionText, ObjectId dimensionStyle)
     {
         Rotation = rotation; XLine1Point = line1Point; XLine2Point = line2Point; DimLinePoint = dimensionLinePoint;
-        DimensionText = dimensionText; DimensionStyle = dimensionStyle;
+        DimensionStyle = dimensionStyle;
         if (dimensionStyle.Object is DimStyleTableRecord style) SetDimstyleData(style);
     }
-    internal string DimensionText { get; set; }
     public Point3d DimLinePoint { get; set; }
     public Point3d XLine1Point { get; set; }
     public Point3d XLine2Point { get; set; }
@@ -247,19 +246,14 @@ public class RotatedDimension : Dimension
     }
 }
 
-/// <summary>Holder only: records the modelling calls made on it.</summary>
+/// <summary>Holder only: the modelling calls are taken and not carried out.</summary>
 public class Solid3d : Entity
 {
-    internal readonly List<string> Operations = new();
-    internal Matrix3d Transform = Matrix3d.Identity;
-
     public Solid3d() { }
-    public void BooleanOperation(BooleanOperationType operation, Solid3d solid) => Operations.Add($"{operation}");
-    public void CreateBox(double xLen, double yLen, double zLen) => Operations.Add(FormattableString.Invariant($"Box {xLen} {yLen} {zLen}"));
-    public void CreateFrustum(double height, double xRadius, double yRadius, double topXRadius) =>
-        Operations.Add(FormattableString.Invariant($"Frustum {height} {xRadius} {yRadius} {topXRadius}"));
-    public void Extrude(Region region, double height, double taperAngle) => Operations.Add(FormattableString.Invariant($"Extrude {height} {taperAngle}"));
-    public override void TransformBy(Matrix3d transform) => Operations.Add("Transform " + transform.Translation);
+    public void BooleanOperation(BooleanOperationType operation, Solid3d solid) { }
+    public void CreateBox(double xLen, double yLen, double zLen) { }
+    public void CreateFrustum(double height, double xRadius, double yRadius, double topXRadius) { }
+    public void Extrude(Region region, double height, double taperAngle) { }
 }
 
 /// <summary>Holder only: keeps the curves it was made from.</summary>

@@ -54,23 +54,11 @@ public class RXClass : RXObject
     internal Type Type { get; }
 }
 
-/// <summary>Registration only: overrules are held, not applied to entities.</summary>
+/// <summary>Registration only: overrules are taken, not applied to entities.</summary>
 public class Overrule : RXObject
 {
-    internal static readonly List<(RXClass Class, Overrule Overrule)> Registered = new();
-    internal static bool IsOverruling;
-    internal string? XDataFilter;
-
-    public static bool Overruling { set => IsOverruling = value; }
-
-    public static void AddOverrule(RXClass targetClass, Overrule overrule, bool bAddAtLast)
-    {
-        if (bAddAtLast) Registered.Add((targetClass, overrule));
-        else Registered.Insert(0, (targetClass, overrule));
-    }
-
-    public static void RemoveOverrule(RXClass targetClass, Overrule overrule) =>
-        Registered.RemoveAll(r => r.Class == targetClass && r.Overrule == overrule);
-
-    public void SetXDataFilter(string regAppName) { XDataFilter = regAppName; }
+    public static bool Overruling { set { } }
+    public static void AddOverrule(RXClass targetClass, Overrule overrule, bool bAddAtLast) { }
+    public static void RemoveOverrule(RXClass targetClass, Overrule overrule) { }
+    public void SetXDataFilter(string regAppName) { }
 }

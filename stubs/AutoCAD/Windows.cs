@@ -32,9 +32,8 @@ namespace Autodesk.AutoCAD.Windows
     {
         internal readonly List<(string Name, Visual Control)> Palettes = new();
 
-        public PaletteSet(string name, Guid toolId) { Name = name; ToolId = toolId; }
+        public PaletteSet(string name, Guid toolId) { Name = name; }
         internal string Name { get; }
-        internal Guid ToolId { get; }
         public DockSides Dock { internal get; set; }
         public PaletteSetStyles Style { internal get; set; }
         public System.Drawing.Size MinimumSize { internal get; set; }
