@@ -36,24 +36,13 @@ internal static class ElevationRepository
         {
             try
             {
-                using ResultBuffer? data = ((Xrecord)transaction.GetObject(entry.Value, OpenMode.ForRead)).Data;
-                if (data is null)
+                string? json = ReadChunks(transaction, entry.Value);
+                if (json is null)
                 {
                     continue;
                 }
 
-                var builder = new StringBuilder();
-                foreach (TypedValue value in data)
-                {
-                    if (value.TypeCode == (short)DxfCode.Text)
-                    {
-                        // Only Text values are joined, in stored order, so the pieces rebuild the
-                        // JSON that Save wrote.
-                        builder.Append((string)value.Value!);
-                    }
-                }
-
-                ElevationGroup? group = JsonSerializer.Deserialize<ElevationGroup>(builder.ToString());
+                ElevationGroup? group = JsonSerializer.Deserialize<ElevationGroup>(json);
                 if (group is not null)
                 {
                     result.Add(group);
@@ -103,8 +92,35 @@ internal static class ElevationRepository
     public static void Save(Database database, Transaction transaction, ElevationGroup group)
     {
         // Never null here because create is true.
-        DBDictionary dictionary = GetRoot(database, transaction, true)!;
-        string json = JsonSerializer.Serialize(group);
+        WriteChunks(transaction, GetRoot(database, transaction, true)!, group.Id, JsonSerializer.Serialize(group));
+    }
+
+    /// <summary>The Text values of the Xrecord joined in stored order; null when it holds no data.</summary>
+    internal static string? ReadChunks(Transaction transaction, ObjectId id)
+    {
+        using ResultBuffer? data = ((Xrecord)transaction.GetObject(id, OpenMode.ForRead)).Data;
+        if (data is null)
+        {
+            return null;
+        }
+
+        var builder = new StringBuilder();
+        foreach (TypedValue value in data)
+        {
+            if (value.TypeCode == (short)DxfCode.Text)
+            {
+                // Only Text values are joined, in stored order, so the pieces rebuild the
+                // JSON that WriteChunks wrote.
+                builder.Append((string)value.Value!);
+            }
+        }
+
+        return builder.ToString();
+    }
+
+    /// <summary>Writes the text as an Xrecord of ChunkSize Text values under key in the dictionary.</summary>
+    internal static void WriteChunks(Transaction transaction, DBDictionary dictionary, string key, string json)
+    {
         var buffer = new ResultBuffer();
         for (int offset = 0; offset < json.Length; offset += ChunkSize)
         {
@@ -113,9 +129,9 @@ internal static class ElevationRepository
 
         // An existing record is overwritten in place, so saving the same Id twice keeps a single
         // entry.
-        if (dictionary.Contains(group.Id))
+        if (dictionary.Contains(key))
         {
-            ((Xrecord)transaction.GetObject(dictionary.GetAt(group.Id), OpenMode.ForWrite)).Data = buffer;
+            ((Xrecord)transaction.GetObject(dictionary.GetAt(key), OpenMode.ForWrite)).Data = buffer;
         }
         else
         {
@@ -127,14 +143,14 @@ internal static class ElevationRepository
             }
 
             var xrecord = new Xrecord { Data = buffer };
-            dictionary.SetAt(group.Id, xrecord);
+            dictionary.SetAt(key, xrecord);
             transaction.AddNewlyCreatedDBObject(xrecord, true);
         }
     }
 
-    public static void Delete(Database database, Transaction transaction, string id)
+    public static void Delete(Database database, Transaction transaction, string id, string name = DictionaryName)
     {
-        DBDictionary? dictionary = GetRoot(database, transaction, false);
+        DBDictionary? dictionary = GetRoot(database, transaction, false, name);
         if (dictionary is null || !dictionary.Contains(id))
         {
             return;

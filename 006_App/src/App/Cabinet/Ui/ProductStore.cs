@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using System.Text;
 using System.Text.Json;
 using Autodesk.AutoCAD.DatabaseServices;
 using Zennevio.Core;
@@ -22,7 +21,6 @@ internal static class ProductStore
     private const string PageKey = "PAGE";
     private const string LabelKey = "LABEL";
     private const string DimensionKey = "DIM";
-    private const int ChunkSize = 200;
 
     /// <summary>View extents per product, per database; dropped when the product is written or deleted.</summary>
     private static readonly Dictionary<Database, Dictionary<string, List<(double MinX, double MinY, double MaxX, double MaxY)>>> ViewBounds = new();
@@ -55,24 +53,18 @@ internal static class ProductStore
     public static void DeleteProductData(Database database, Transaction transaction, string productId)
     {
         ForgetBounds(database, productId);
-        DBDictionary? root = ElevationRepository.GetRoot(database, transaction, false, DictionaryName);
-        if (root is null || !root.Contains(productId))
+        DBDictionary? entry = GetEntry(database, transaction, productId, false);
+        if (entry is null)
         {
             return;
         }
 
-        root.UpgradeOpen();
-        ObjectId entryId = root.GetAt(productId);
-        // The entry is removed before its records are erased, so the dictionary never points at an
-        // erased object.
-        root.Remove(productId);
-        var entry = (DBDictionary)transaction.GetObject(entryId, OpenMode.ForWrite);
         foreach (DBDictionaryEntry item in entry)
         {
             transaction.GetObject(item.Value, OpenMode.ForWrite).Erase();
         }
 
-        entry.Erase();
+        ElevationRepository.Delete(database, transaction, productId, DictionaryName);
     }
 
     public static IEnumerable<string> EnumerateProductKeys(Database database, Transaction transaction)
@@ -224,56 +216,12 @@ internal static class ProductStore
         }
 
         DBDictionary? entry = GetEntry(database, transaction, productId, false);
-        if (entry is null || !entry.Contains(key))
-        {
-            return null;
-        }
-
-        using ResultBuffer? data = ((Xrecord)transaction.GetObject(entry.GetAt(key), OpenMode.ForRead)).Data;
-        if (data is null)
-        {
-            return null;
-        }
-
-        var builder = new StringBuilder();
-        foreach (TypedValue value in data)
-        {
-            if (value.TypeCode == (short)DxfCode.Text)
-            {
-                builder.Append((string)value.Value!);
-            }
-        }
-
-        return builder.ToString();
+        return entry is null || !entry.Contains(key) ? null : ElevationRepository.ReadChunks(transaction, entry.GetAt(key));
     }
 
+    // Never null here because create is true.
     private static void WriteText(Database database, Transaction transaction, string productId, string key, string text)
-    {
-        // Never null here because create is true.
-        DBDictionary entry = GetEntry(database, transaction, productId, true)!;
-        var buffer = new ResultBuffer();
-        for (int offset = 0; offset < text.Length; offset += ChunkSize)
-        {
-            buffer.Add(new TypedValue((short)DxfCode.Text, text.Substring(offset, Math.Min(ChunkSize, text.Length - offset))));
-        }
-
-        // An existing record is overwritten in place, so its ObjectId stays the same.
-        if (entry.Contains(key))
-        {
-            ((Xrecord)transaction.GetObject(entry.GetAt(key), OpenMode.ForWrite)).Data = buffer;
-        }
-        else
-        {
-            if (!entry.IsWriteEnabled)
-            {
-                entry.UpgradeOpen();
-            }
-
-            var xrecord = new Xrecord { Data = buffer };
-            entry.SetAt(key, xrecord);
-            transaction.AddNewlyCreatedDBObject(xrecord, true);
-        }
-    }
+        => ElevationRepository.WriteChunks(transaction, GetEntry(database, transaction, productId, true)!, key, text);
 
     private static DBDictionary? GetEntry(Database database, Transaction transaction, string productId, bool create)
     {
