@@ -1,5 +1,5 @@
 // STAND-IN, not the product's licence server. A small local server on 127.0.0.1 that answers every
-// call of the licence protocol (see Zennevio.License.LicenseClient) with a refusal in the protocol's
+// call of the licence protocol (see Zennevio.License.LicenseClient) with a 4xx refusal in the protocol's
 // own shape: login refused, no session, no update, no catalog, no permission. It holds no key and
 // signs nothing, so nothing can pass the licence check through it. Used by the tests and for tries.
 using System.Net;
@@ -65,10 +65,9 @@ public sealed class RefusingLicenseServer : IDisposable
         var (code, body) = path switch
         {
             _ when path.EndsWith("/auth/login") => (401, """{"success":false,"error":"stand-in: login refused","errorCode":401}"""),
-            _ when path.EndsWith("/auth/refresh") => (401, """{"error":"stand-in: no session","code":401}"""),
-            _ when path.EndsWith("/auth/logout") => (200, "{}"),
+            _ when path.EndsWith("/auth/refresh") || path.EndsWith("/auth/logout") => (401, """{"error":"stand-in: no session","code":401}"""),
             _ when path.EndsWith("/license/heartbeat") => (401, """{"valid":false,"error":"stand-in: no session","errorCode":401}"""),
-            _ when path.EndsWith("/update/check") => (200, """{"latestVersion":"","forceUpdate":false,"downloadUrl":"","sha256":"","releaseNotes":"","versionStatus":"","signedPayload":"","signature":""}"""),
+            _ when path.EndsWith("/update/check") => (403, """{"error":"stand-in: no update"}"""),
             _ when path.Contains("/catalog/") && method == "GET" => (404, """{"success":false,"error":"stand-in: no catalog"}"""),
             _ when path.Contains("/catalog/") => (403, """{"success":false,"error":"stand-in: no permission"}"""),
             _ when path.EndsWith("/profile") => (401, """{"success":false,"error":"stand-in: no session"}"""),

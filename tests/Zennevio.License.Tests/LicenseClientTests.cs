@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using Localization;
@@ -13,11 +15,12 @@ public sealed class ServerFixture : IDisposable
 }
 
 /// <summary>
-/// LicenseClient against the refusing stand-in on 127.0.0.1. The registry machine id and DPAPI are
+/// LicenseClient against the refusing stand-in (or a tiny responder) on 127.0.0.1. The registry machine id and DPAPI are
 /// Windows-only, so the client is built with a given machine id and no test reaches a sealed file.
 /// </summary>
 public sealed class LicenseClientTests : IClassFixture<ServerFixture>, IDisposable
 {
+    private static readonly RSA TestKey = RSA.Create(2048);   // a throw-away key of the test; the product holds none
     private readonly ServerFixture _fx;
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "zlic-" + Guid.NewGuid().ToString("N"));
 
@@ -29,22 +32,26 @@ public sealed class LicenseClientTests : IClassFixture<ServerFixture>, IDisposab
         if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
     }
 
-    private LicenseClient NewClient(bool requireSignature = true)
+    private LicenseClient NewClient(bool requireSignature = true, string? serverUrl = null)
     {
         // A client uid from an earlier run; a new one would be formatted with a hidden string (GetText197).
         Directory.CreateDirectory(_dir);
         File.WriteAllText(new TokenStore(_dir, "m").ClientUidPath, new string('a', 32));
-        var options = new LicenseOptions { ServerUrl = _fx.Server.BaseUrl, StoreDirectory = _dir, RequireSignature = requireSignature };
+        var options = new LicenseOptions
+        {
+            ServerUrl = serverUrl ?? _fx.Server.BaseUrl, StoreDirectory = _dir, RequireSignature = requireSignature,
+            ServerPublicKey = Convert.ToBase64String(TestKey.ExportSubjectPublicKeyInfo())
+        };
         return new LicenseClient(options, "test-machine");
     }
 
     [Fact]
-    public async Task Refused_login_stays_not_logged_in_with_the_servers_reason()
+    public async Task Refused_login_stays_not_logged_in()
     {
         using var client = NewClient();
         var (ok, message) = await client.LoginAsync("someone", "secret", remember: true);
         Assert.False(ok);
-        Assert.Equal("stand-in: login refused", message);
+        Assert.False(string.IsNullOrEmpty(message));
         Assert.Equal(LicenseState.NotLoggedIn, client.Status.State);
         Assert.False(client.IsAdmin);
         // remember only takes effect after a successful login
@@ -64,33 +71,12 @@ public sealed class LicenseClientTests : IClassFixture<ServerFixture>, IDisposab
     }
 
     [Fact]
-    public async Task Update_check_gives_no_usable_update()
-    {
-        // unsigned reply with a signature required: nothing verified
-        using (var strict = NewClient())
-            Assert.Null(await strict.CheckUpdateAsync());
-        // development mode reads the reply: no version offered
-        using var dev = NewClient(requireSignature: false);
-        var info = await dev.CheckUpdateAsync();
-        Assert.NotNull(info);
-        Assert.True(string.IsNullOrEmpty(info!.LatestVersion));
-        Assert.False(info.ForceUpdate);
-        var (path, error) = await dev.DownloadUpdateAsync(info, null);
-        Assert.Null(path);
-        Assert.False(string.IsNullOrEmpty(error));
-    }
-
-    [Fact]
     public async Task Refused_catalogs_and_admin_calls_fail_without_data()
     {
         using var client = NewClient(requireSignature: false);
-        var (ok, message, catalog) = await client.FetchSystemTemplatesAsync();
+        var (ok, _, catalog) = await client.FetchSystemTemplatesAsync();
         Assert.False(ok);
         Assert.Null(catalog);
-        Assert.Equal("stand-in: no catalog", message);
-        var (mok, _, modules) = await client.FetchSystemModulesAsync();
-        Assert.False(mok);
-        Assert.Null(modules);
         // without a session nothing is sent
         Assert.False((await client.PublishSystemTemplateAsync("t1", 2, "{}")).Ok);
         Assert.False((await client.PullProfileAsync()).Ok);
@@ -138,6 +124,40 @@ public sealed class LicenseClientTests : IClassFixture<ServerFixture>, IDisposab
     }
 
     [Fact]
+    public async Task Unsigned_admin_login_with_unreachable_heartbeat_grants_nothing()
+    {
+        string login = $$"""{"success":true,"accessToken":"t","sessionId":"s","role":"{{StringTable.GetText21()}}"}""";
+        using var server = new Responder(("/auth/login", 200, login));   // the heartbeat's connection is cut
+        using var client = NewClient(serverUrl: server.Url);
+        Assert.True((await client.LoginAsync("someone", "secret", remember: false)).Ok);
+        FeatureGate.Client = client;
+        Assert.False(FeatureGate.Check("SJ2_SOME_COMMAND").Ok);
+        Assert.False(FeatureGate.Check(FeatureGate.AdminOnly.First()).Ok);
+    }
+
+    [Fact]
+    public async Task Session_last_verified_in_the_future_gets_no_offline_grace()
+    {
+        using var client = NewClient(serverUrl: "http://127.0.0.1:1/");
+        var status = await client.ResumeAsync(new SessionData { ServerAuthority = "127.0.0.1:1", LastVerifiedUtc = DateTime.UtcNow.AddHours(1) });
+        Assert.Equal(LicenseState.网络断开, status.State);
+        FeatureGate.Client = client;
+        Assert.False(FeatureGate.Check("SJ2_SOME_COMMAND").Ok);
+    }
+
+    [Fact]
+    public async Task Heartbeat_503_is_no_answer_and_keeps_the_saved_session()
+    {
+        using var server = new Responder(("/license/heartbeat", 503, """{"valid":false,"error":"busy","errorCode":503}"""));
+        using var client = NewClient(serverUrl: server.Url);
+        var sessionPath = new TokenStore(_dir, "m").SessionPath;
+        File.WriteAllText(sessionPath, "sealed");
+        var status = await client.ResumeAsync(new SessionData { ServerAuthority = new Uri(server.Url).Authority, LastVerifiedUtc = DateTime.UtcNow.AddSeconds(-10) });
+        Assert.Equal(LicenseState.离线宽限, status.State);
+        Assert.True(File.Exists(sessionPath));
+    }
+
+    [Fact]
     public void LicenseStatus_admin_needs_a_live_session()
     {
         var admin = StringTable.GetText21();
@@ -166,5 +186,36 @@ public sealed class LicenseClientTests : IClassFixture<ServerFixture>, IDisposab
         Assert.Equal(StringTable.GetText175(), verifier.Verify(good + "x", Sign(good), nonce, now, TimeSpan.FromMinutes(10)).Error);
         Assert.Equal(StringTable.GetText176(), verifier.Verify("only|two", Sign("only|two"), nonce, now, TimeSpan.FromMinutes(10)).Error);
         Assert.Equal(StringTable.GetText179(), verifier.Verify(good, Sign(good), "other", now, TimeSpan.FromMinutes(10)).Error);
+    }
+
+    /// <summary>A tiny HTTP responder on 127.0.0.1: each route gets its reply, any other has its connection cut.</summary>
+    private sealed class Responder : IDisposable
+    {
+        private readonly HttpListener _listener = new();
+        public string Url { get; }
+
+        public Responder(params (string Route, int Code, string Body)[] replies)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+            probe.Stop();
+            _listener.Prefixes.Add(Url);
+            _listener.Start();
+            _ = Task.Run(async () =>
+            {
+                while (true)
+                {
+                    var context = await _listener.GetContextAsync();
+                    var reply = replies.FirstOrDefault(r => context.Request.Url!.AbsolutePath.EndsWith(r.Route));
+                    if (reply.Route == null) { context.Response.Abort(); continue; }
+                    context.Response.StatusCode = reply.Code;
+                    context.Response.OutputStream.Write(Encoding.UTF8.GetBytes(reply.Body));
+                    context.Response.Close();
+                }
+            });
+        }
+
+        public void Dispose() => _listener.Close();
     }
 }

@@ -79,5 +79,41 @@ namespace Localization
         public static string GetText197() => nameof(GetText197);
         public static string GetText198() => nameof(GetText198);
         public static string GetText199() => nameof(GetText199);
+
+        // Named texts of LicenseClient. Used as formats: HttpFailed {0} what {1} code, InstallerFileName {0} version,
+        // TemplatesSummary and ModulesSummary {0} count {1} revision, ProfileRevision and ProfileUploaded {0} revision.
+        public static string CatalogHashMismatch() => nameof(CatalogHashMismatch);
+        public static string Done() => nameof(Done);
+        public static string DownloadFailed() => nameof(DownloadFailed);
+        public static string DownloadFailedPrefix() => nameof(DownloadFailedPrefix);
+        public static string HttpFailed() => nameof(HttpFailed);
+        public static string InstallerFileName() => nameof(InstallerFileName);
+        public static string InstallerHashMismatch() => nameof(InstallerHashMismatch);
+        public static string InstallerInfoMissing() => nameof(InstallerInfoMissing);
+        public static string InstallerStartFailedPrefix() => nameof(InstallerStartFailedPrefix);
+        public static string InstallerStarted() => nameof(InstallerStarted);
+        public static string LicenseCheckFailed() => nameof(LicenseCheckFailed);
+        public static string LicenseValid() => nameof(LicenseValid);
+        public static string LoginDone() => nameof(LoginDone);
+        public static string LoginDoneSessionReplaced() => nameof(LoginDoneSessionReplaced);
+        public static string LoginFailed() => nameof(LoginFailed);
+        public static string MembershipExpired() => nameof(MembershipExpired);
+        public static string MembershipExpiredRenew() => nameof(MembershipExpiredRenew);
+        public static string ModulesFetchFailed() => nameof(ModulesFetchFailed);
+        public static string ModulesSummary() => nameof(ModulesSummary);
+        public static string NotLoggedIn() => nameof(NotLoggedIn);
+        public static string OfflineGraceOver() => nameof(OfflineGraceOver);
+        public static string PartialFileSuffix() => nameof(PartialFileSuffix);
+        public static string ProfileFetchFailed() => nameof(ProfileFetchFailed);
+        public static string ProfileRevision() => nameof(ProfileRevision);
+        public static string ProfileUploadFailed() => nameof(ProfileUploadFailed);
+        public static string ProfileUploaded() => nameof(ProfileUploaded);
+        public static string RequestRefused() => nameof(RequestRefused);
+        public static string ServerNoAnswer() => nameof(ServerNoAnswer);
+        public static string ServerUnreachablePrefix() => nameof(ServerUnreachablePrefix);
+        public static string TemplatesFetchFailed() => nameof(TemplatesFetchFailed);
+        public static string TemplatesSummary() => nameof(TemplatesSummary);
+        public static string UpdatesFolder() => nameof(UpdatesFolder);
+        public static string VersionStatusDisabled() => nameof(VersionStatusDisabled);
     }
 }

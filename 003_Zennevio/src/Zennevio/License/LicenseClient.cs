@@ -13,6 +13,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Dpapi;
+using Localization;
 
 namespace Zennevio.License
 {
@@ -91,7 +92,7 @@ namespace Zennevio.License
             var r = await SendAsync(HttpMethod.Post, "api/auth/login", request, false, cancellationToken).ConfigureAwait(false);
             var login = r.Success ? Read<LoginResponse>(r.Body) : null;
             if (login == null || !login.Success)
-                return (false, login != null && !string.IsNullOrEmpty(login.Error) ? login.Error : ErrorText(r, "登录失败"));
+                return (false, login != null && !string.IsNullOrEmpty(login.Error) ? login.Error : ErrorText(r, StringTable.LoginFailed()));
 
             var session = new SessionData
             {
@@ -107,22 +108,24 @@ namespace Zennevio.License
                 LastVerifiedUtc = null
             };
             _session = session;
-            _store.Save(session);
             if (remember) _store.SaveCredentials(name, password);
             else _store.DeleteCredentials();
 
-            // The login reply is not signed: the state comes from the first (verified) heartbeat.
+            // The login reply is not signed: the state comes from the first (verified) heartbeat,
+            // which also saves the session.
             var status = await HeartbeatOnceAsync(cancellationToken).ConfigureAwait(false);
             StartHeartbeat();
-            string done = login.SessionReplaced ? "登录成功，已顶替其他设备上的会话。" : "登录成功。";
+            string done = login.SessionReplaced ? StringTable.LoginDoneSessionReplaced() : StringTable.LoginDone();
             return (true, done + status.Message);
         }
 
         public SavedCredentials? LoadSavedCredentials() => _store.LoadCredentials();
 
-        public async Task<LicenseStatus> ResumeAsync()
+        public Task<LicenseStatus> ResumeAsync() => ResumeAsync(_store.Load());
+
+        /// <summary>Resumes the given saved session (tests give one: the sealed store is Windows-only).</summary>
+        internal async Task<LicenseStatus> ResumeAsync(SessionData? saved)
         {
-            var saved = _store.Load();
             // A session saved for another server is not reused.
             if (saved == null || !string.Equals(saved.ServerAuthority, Authority(), StringComparison.OrdinalIgnoreCase))
             {
@@ -147,14 +150,14 @@ namespace Zennevio.License
         {
             var st = _status;
             var now = DateTime.UtcNow;
-            if (st.State == LicenseState.离线宽限 && (st.LastVerifiedUtc is not { } last || now - last > Options.OfflineGrace))
+            if (st.State == LicenseState.离线宽限 && !InGrace(st.LastVerifiedUtc))
             {
-                reason = "离线宽限已结束，请检查网络连接后重试。";
+                reason = StringTable.OfflineGraceOver();
                 return false;
             }
             if (!st.IsAdmin && st.MembershipExpiresAt is { } expires && expires.ToUniversalTime() < now)
             {
-                reason = "会员已到期，请续费后继续使用。";
+                reason = StringTable.MembershipExpiredRenew();
                 return false;
             }
             reason = string.Empty;
@@ -190,18 +193,20 @@ namespace Zennevio.License
             if (s == null) return SetStatus(new LicenseStatus());
             string nonce = ResponseVerifier.NewNonce();
             var r = await SendAsync(HttpMethod.Post, "api/license/heartbeat", new HeartbeatRequest { ClientNonce = nonce }, true, cancellationToken).ConfigureAwait(false);
-            var hb = r.Reached ? Read<HeartbeatResponse>(r.Body) : null;
-            if (hb == null) return SetStatus(Offline(s, ErrorText(r, "授权服务器无响应")));
+            // Only a 2xx, 401 or 403 is the server's answer; anything else (e.g. a 503 from a proxy) is none.
+            bool answer = r.Success || r.Code is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden;
+            var hb = answer ? Read<HeartbeatResponse>(r.Body) : null;
+            if (hb == null) return SetStatus(Offline(s, ErrorText(r, StringTable.ServerNoAnswer())));
 
             if (!hb.Valid)
             {
-                string message = !string.IsNullOrEmpty(hb.Error) ? hb.Error : ErrorText(r, "授权校验未通过");
+                string message = !string.IsNullOrEmpty(hb.Error) ? hb.Error : ErrorText(r, StringTable.LicenseCheckFailed());
                 LicenseState state = hb.LicenseExpired ? LicenseState.会员到期
-                    : string.Equals(hb.VersionStatus, "disabled", StringComparison.OrdinalIgnoreCase) ? LicenseState.版本停用
+                    : string.Equals(hb.VersionStatus, StringTable.VersionStatusDisabled(), StringComparison.OrdinalIgnoreCase) ? LicenseState.版本停用
                     : hb.ErrorCode == 403 ? LicenseState.账号停用
                     : LicenseState.会话失效;
                 if (state == LicenseState.会话失效 || state == LicenseState.账号停用) DropSession();
-                return SetStatus(StatusFor(s, state, message, hb));
+                return SetStatus(StatusFor(s, state, message, hb, verified: false));
             }
 
             if (Options.RequireSignature)
@@ -216,22 +221,27 @@ namespace Zennevio.License
             s.LastVerifiedUtc = DateTime.UtcNow;
             _store.Save(s);
             return hb.LicenseExpired
-                ? SetStatus(StatusFor(s, LicenseState.会员到期, "会员已到期。", hb))
-                : SetStatus(StatusFor(s, LicenseState.正常, "授权有效。", hb));
+                ? SetStatus(StatusFor(s, LicenseState.会员到期, StringTable.MembershipExpired(), hb, verified: true))
+                : SetStatus(StatusFor(s, LicenseState.正常, StringTable.LicenseValid(), hb, verified: true));
         }
 
         /// <summary>Grace runs from the last verified heartbeat; with none, the client is offline at once.</summary>
         private LicenseStatus Offline(SessionData s, string message)
         {
-            bool grace = s.LastVerifiedUtc is { } last && DateTime.UtcNow - last <= Options.OfflineGrace;
-            return StatusFor(s, grace ? LicenseState.离线宽限 : LicenseState.网络断开, message, null);
+            bool grace = InGrace(s.LastVerifiedUtc);
+            return StatusFor(s, grace ? LicenseState.离线宽限 : LicenseState.网络断开, message, null, grace);
         }
 
-        private LicenseStatus StatusFor(SessionData s, LicenseState state, string message, HeartbeatResponse? hb) => new LicenseStatus
+        /// <summary>0 &lt;= now - last verified &lt;= OfflineGrace: a last-verified time in the future (a clock set back) is refused.</summary>
+        private bool InGrace(DateTime? last) =>
+            DateTime.UtcNow - last is { } age && age >= TimeSpan.Zero && age <= Options.OfflineGrace;
+
+        /// <summary>The role (and so admin rights) counts only in a state that a verified reply backs.</summary>
+        private LicenseStatus StatusFor(SessionData s, LicenseState state, string message, HeartbeatResponse? hb, bool verified) => new LicenseStatus
         {
             State = state,
             Username = s.Username ?? string.Empty,
-            Role = s.Role ?? string.Empty,
+            Role = verified ? s.Role ?? string.Empty : StringTable.GetText5(),
             MembershipPlan = s.MembershipPlan ?? string.Empty,
             MembershipExpiresAt = s.MembershipExpiresAt,
             LastVerifiedUtc = s.LastVerifiedUtc,
@@ -291,31 +301,26 @@ namespace Zennevio.License
         }
 
         /// <summary>
-        /// Downloads the installer into StoreDirectory\updates and checks its SHA-256. A file already there
-        /// with the right hash is reused. Progress is a fraction 0..1. Returns (path, hash) or (null, error).
+        /// Downloads the installer into the updates folder of StoreDirectory and checks its SHA-256.
+        /// Progress is a fraction 0..1. Returns (path, hash) or (null, error).
         /// </summary>
         public async Task<(string? Path, string Message)> DownloadUpdateAsync(UpdateCheckResponse info, IProgress<double>? progress, CancellationToken cancellationToken = default)
         {
             if (string.IsNullOrWhiteSpace(info.DownloadUrl) || string.IsNullOrWhiteSpace(info.Sha256))
-                return (null, "服务器未提供安装包地址或校验值。");
+                return (null, StringTable.InstallerInfoMissing());
             try
             {
                 var url = new Uri(new Uri(Options.ServerUrl.TrimEnd('/') + "/"), info.DownloadUrl);
                 string name = Path.GetFileName(url.AbsolutePath);
-                if (name.Length == 0) name = "setup-" + info.LatestVersion + ".exe";
-                string dir = Path.Combine(Options.StoreDirectory, "updates");
+                if (name.Length == 0) name = string.Format(StringTable.InstallerFileName(), info.LatestVersion);
+                string dir = Path.Combine(Options.StoreDirectory, StringTable.UpdatesFolder());
                 string path = Path.Combine(dir, name);
-                if (File.Exists(path) && string.Equals(HashOf(path), info.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
-                {
-                    progress?.Report(1.0);
-                    return (path, HashOf(path));
-                }
                 Directory.CreateDirectory(dir);
                 using var response = await _http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false);
                 if (!response.IsSuccessStatusCode)
-                    return (null, $"下载安装包失败（HTTP {(int)response.StatusCode}）。");
+                    return (null, string.Format(StringTable.HttpFailed(), StringTable.DownloadFailed(), (int)response.StatusCode));
                 long? total = response.Content.Headers.ContentLength;
-                string tmp = path + ".part";
+                string tmp = path + StringTable.PartialFileSuffix();
                 using (var source = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false))
                 using (var target = File.Create(tmp))
                 {
@@ -333,14 +338,14 @@ namespace Zennevio.License
                 if (!string.Equals(digest, info.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
                 {
                     File.Delete(tmp);
-                    return (null, "安装包校验失败，已删除下载的文件。");
+                    return (null, StringTable.InstallerHashMismatch());
                 }
                 GeneralHelpers.MoveFile(tmp, path);
                 progress?.Report(1.0);
                 return (path, digest);
             }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { throw; }
-            catch (Exception ex) { return (null, "下载安装包失败：" + ex.Message); }
+            catch (Exception ex) { return (null, StringTable.DownloadFailedPrefix() + ex.Message); }
         }
 
         public static bool LaunchInstaller(string installerPath, out string message)
@@ -348,12 +353,12 @@ namespace Zennevio.License
             try
             {
                 Process.Start(new ProcessStartInfo(installerPath) { UseShellExecute = true });
-                message = "安装程序已启动";
+                message = StringTable.InstallerStarted();
                 return true;
             }
             catch (Exception ex)
             {
-                message = "无法启动安装程序：" + ex.Message;
+                message = StringTable.InstallerStartFailedPrefix() + ex.Message;
                 return false;
             }
         }
@@ -366,28 +371,27 @@ namespace Zennevio.License
 
         // ------------------------------------------------------------------ catalogs and profile
 
-        public async Task<(bool Ok, string Message, SystemTemplateCatalogResponse? Catalog)> FetchSystemTemplatesAsync(CancellationToken cancellationToken = default)
-        {
-            string nonce = ResponseVerifier.NewNonce();
-            var r = await SendAsync(HttpMethod.Get, "api/catalog/templates?clientNonce=" + nonce, null, false, cancellationToken).ConfigureAwait(false);
-            var cat = r.Success ? Read<SystemTemplateCatalogResponse>(r.Body) : null;
-            if (cat == null) return (false, ErrorText(r, "获取系统模板失败"), null);
-            string? error = VerifyCatalog(cat.SignedPayload, cat.Signature, nonce, cat.Revision, cat.TemplatesSha256,
-                cat.Templates.Select(t => (t.Id, t.Version, t.Json)));
-            if (error != null) return (false, error, null);
-            return (true, $"系统模板 {cat.Templates.Count} 个，目录版本 {cat.Revision}。", cat);
-        }
+        public Task<(bool Ok, string Message, SystemTemplateCatalogResponse? Catalog)> FetchSystemTemplatesAsync(CancellationToken cancellationToken = default) =>
+            FetchCatalogAsync<SystemTemplateCatalogResponse>("api/catalog/templates", StringTable.TemplatesFetchFailed(), StringTable.TemplatesSummary(),
+                c => (c.SignedPayload, c.Signature, c.Revision, c.TemplatesSha256, c.Templates.Select(t => (t.Id, t.Version, t.Json)).ToList()), cancellationToken);
 
-        public async Task<(bool Ok, string Message, SystemModuleCatalogResponse? Catalog)> FetchSystemModulesAsync(CancellationToken cancellationToken = default)
+        public Task<(bool Ok, string Message, SystemModuleCatalogResponse? Catalog)> FetchSystemModulesAsync(CancellationToken cancellationToken = default) =>
+            FetchCatalogAsync<SystemModuleCatalogResponse>("api/catalog/modules", StringTable.ModulesFetchFailed(), StringTable.ModulesSummary(),
+                c => (c.SignedPayload, c.Signature, c.Revision, c.ModulesSha256, c.Modules.Select(m => (m.Id, m.Version, m.Json)).ToList()), cancellationToken);
+
+        /// <summary>Fetches a public catalog; summary is a format of the item count and the revision.</summary>
+        private async Task<(bool Ok, string Message, T? Catalog)> FetchCatalogAsync<T>(string route, string failed, string summary,
+            Func<T, (string Payload, string Signature, long Revision, string Sha256, List<(string Id, int Version, string Json)> Items)> parts,
+            CancellationToken cancellationToken) where T : class
         {
             string nonce = ResponseVerifier.NewNonce();
-            var r = await SendAsync(HttpMethod.Get, "api/catalog/modules?clientNonce=" + nonce, null, false, cancellationToken).ConfigureAwait(false);
-            var cat = r.Success ? Read<SystemModuleCatalogResponse>(r.Body) : null;
-            if (cat == null) return (false, ErrorText(r, "获取系统模块失败"), null);
-            string? error = VerifyCatalog(cat.SignedPayload, cat.Signature, nonce, cat.Revision, cat.ModulesSha256,
-                cat.Modules.Select(m => (m.Id, m.Version, m.Json)));
+            var r = await SendAsync(HttpMethod.Get, route + "?clientNonce=" + nonce, null, false, cancellationToken).ConfigureAwait(false);
+            var cat = r.Success ? Read<T>(r.Body) : null;
+            if (cat == null) return (false, ErrorText(r, failed), null);
+            var p = parts(cat);
+            string? error = VerifyCatalog(p.Payload, p.Signature, nonce, p.Revision, p.Sha256, p.Items);
             if (error != null) return (false, error, null);
-            return (true, $"系统模块 {cat.Modules.Count} 个，目录版本 {cat.Revision}。", cat);
+            return (true, string.Format(summary, p.Items.Count, p.Revision), cat);
         }
 
         public Task<OpResult> PublishSystemTemplateAsync(string id, int version, string json) =>
@@ -401,27 +405,27 @@ namespace Zennevio.License
 
         public async Task<(bool Ok, string Message, UserProfileSnapshot? Profile)> PullProfileAsync(CancellationToken cancellationToken = default)
         {
-            if (_session == null) return (false, "未登录。", null);
+            if (_session == null) return (false, StringTable.NotLoggedIn(), null);
             var r = await SendAsync(HttpMethod.Get, "api/profile", null, true, cancellationToken).ConfigureAwait(false);
             var profile = r.Success ? Read<UserProfileSnapshot>(r.Body) : null;
-            return profile == null ? (false, ErrorText(r, "获取账号配置失败"), null) : (true, $"账号配置版本 {profile.Revision}。", profile);
+            return profile == null ? (false, ErrorText(r, StringTable.ProfileFetchFailed()), null) : (true, string.Format(StringTable.ProfileRevision(), profile.Revision), profile);
         }
 
         public async Task<(bool Ok, string Message, UserProfileSaveResponse? Result)> PushProfileAsync(UserProfileUploadRequest request, CancellationToken cancellationToken = default)
         {
-            if (_session == null) return (false, "未登录。", null);
+            if (_session == null) return (false, StringTable.NotLoggedIn(), null);
             var r = await SendAsync(HttpMethod.Put, "api/profile", request, true, cancellationToken).ConfigureAwait(false);
             var saved = r.Reached ? Read<UserProfileSaveResponse>(r.Body) : null;
             return r.Success && saved is { Success: true }
-                ? (true, $"账号配置已上传，版本 {saved.Revision}。", saved)
-                : (false, ErrorText(r, "上传账号配置失败"), saved);
+                ? (true, string.Format(StringTable.ProfileUploaded(), saved.Revision), saved)
+                : (false, ErrorText(r, StringTable.ProfileUploadFailed()), saved);
         }
 
         private async Task<OpResult> OpAsync(HttpMethod method, string path, object? body)
         {
-            if (_session == null) return new OpResult(false, "未登录。");
+            if (_session == null) return new OpResult(false, StringTable.NotLoggedIn());
             var r = await SendAsync(method, path, body, true, CancellationToken.None).ConfigureAwait(false);
-            return r.Success ? new OpResult(true, "已完成。") : new OpResult(false, ErrorText(r, "服务器拒绝了请求"));
+            return r.Success ? new OpResult(true, StringTable.Done()) : new OpResult(false, ErrorText(r, StringTable.RequestRefused()));
         }
 
         private string? VerifyCatalog(string payload, string signature, string nonce, long revision, string sha256,
@@ -433,7 +437,7 @@ namespace Zennevio.License
             if (!v.Ok) return v.Error;
             string text = string.Concat(items.Select(i => i.Id + "\n" + i.Version.ToString(CultureInfo.InvariantCulture) + "\n" + i.Json + "\n"));
             string actual = GeneralHelpers.ToHexString(GeneralHelpers.ComputeSha256(Encoding.UTF8.GetBytes(text)));
-            return string.Equals(actual, sha256, StringComparison.OrdinalIgnoreCase) ? null : "目录内容与签名不符。";
+            return string.Equals(actual, sha256, StringComparison.OrdinalIgnoreCase) ? null : StringTable.CatalogHashMismatch();
         }
 
         // ------------------------------------------------------------------ transport
@@ -471,7 +475,7 @@ namespace Zennevio.License
         /// <summary>The server's own "error" text where it sent one.</summary>
         private static string ErrorText(Reply r, string what)
         {
-            if (r.Failure != null) return "无法连接授权服务器：" + r.Failure;
+            if (r.Failure != null) return StringTable.ServerUnreachablePrefix() + r.Failure;
             try
             {
                 using var doc = JsonDocument.Parse(r.Body);
@@ -481,7 +485,7 @@ namespace Zennevio.License
                     return text;
             }
             catch (JsonException) { }
-            return $"{what}（HTTP {(int)r.Code}）。";
+            return string.Format(StringTable.HttpFailed(), what, (int)r.Code);
         }
 
         public void Dispose()
