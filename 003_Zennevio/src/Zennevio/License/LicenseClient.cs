@@ -108,11 +108,11 @@ namespace Zennevio.License
                 LastVerifiedUtc = null
             };
             _session = session;
+            _store.Save(session);
             if (remember) _store.SaveCredentials(name, password);
             else _store.DeleteCredentials();
 
-            // The login reply is not signed: the state comes from the first (verified) heartbeat,
-            // which also saves the session.
+            // The login reply is not signed: the state comes from the first (verified) heartbeat.
             var status = await HeartbeatOnceAsync(cancellationToken).ConfigureAwait(false);
             StartHeartbeat();
             string done = login.SessionReplaced ? StringTable.LoginDoneSessionReplaced() : StringTable.LoginDone();
