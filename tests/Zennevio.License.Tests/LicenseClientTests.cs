@@ -124,12 +124,12 @@ public sealed class LicenseClientTests : IClassFixture<ServerFixture>, IDisposab
     }
 
     [Fact]
-    public async Task Unsigned_admin_login_with_unreachable_heartbeat_grants_nothing()
+    public async Task Unverified_admin_session_with_unreachable_heartbeat_grants_nothing()
     {
-        string login = $$"""{"success":true,"accessToken":"t","sessionId":"s","role":"{{StringTable.GetText21()}}"}""";
-        using var server = new Responder(("/auth/login", 200, login));   // the heartbeat's connection is cut
-        using var client = NewClient(serverUrl: server.Url);
-        Assert.True((await client.LoginAsync("someone", "secret", remember: false)).Ok);
+        // The session an unsigned login reply with an admin role leaves (a successful login saves it
+        // through DPAPI, which Linux lacks, so the test resumes it): no verified heartbeat backs it.
+        using var client = NewClient(serverUrl: "http://127.0.0.1:1/");
+        await client.ResumeAsync(new SessionData { ServerAuthority = "127.0.0.1:1", Role = StringTable.GetText21() });
         FeatureGate.Client = client;
         Assert.False(FeatureGate.Check("SJ2_SOME_COMMAND").Ok);
         Assert.False(FeatureGate.Check(FeatureGate.AdminOnly.First()).Ok);
