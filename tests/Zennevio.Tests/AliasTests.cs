@@ -74,6 +74,7 @@ public class AliasTests
         s.SetAliases(F0, new[] { "X1", "Y1" });
         s.SetAliases(F1, Array.Empty<string>());
         s.AllowOverride.Add("X1");
+        s.Team = "T1";
         s.Save(dir.File(name));
 
         var back = AliasSettings.Load(dir.File(name));
@@ -82,6 +83,7 @@ public class AliasTests
         Assert.Empty(back.For(F1));
         Assert.Equal(F2.Defaults, back.For(F2));
         Assert.Equal(new[] { "X1" }, back.AllowOverride);
+        Assert.Equal("T1", back.Team);
         Assert.Equal(2, FeatureCatalog.All.Count(back.IsChanged));
     }
 

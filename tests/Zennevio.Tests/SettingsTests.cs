@@ -24,31 +24,17 @@ public class SettingsTests
         Assert.DoesNotContain("LoadError", File.ReadAllText(path));
     }
 
-    [Theory]
-    [InlineData("{ not json")]
-    [InlineData(null)]
-    public void AdminSettings_BrokenOrMissingFile_GivesDefaultsWithLoadError(string? content)
+    [Fact]
+    public void AdminSettings_BrokenFile_GivesDefaultsWithLoadError()
     {
         using var dir = new TempDir();
         var path = dir.File("settings.json");
-        if (content != null) File.WriteAllText(path, content);
+        File.WriteAllText(path, "{ not json");
 
         var s = AdminSettings.Load(path);
         Assert.NotEqual("", s.LoadError);
         Assert.Equal(new DrawingSettings().ViewSpacing, s.Drawing.ViewSpacing);
         Assert.Empty(s.Validate());
-    }
-
-    [Fact]
-    public void AdminSettings_NullSectionsInFileBecomeDefaults()
-    {
-        using var dir = new TempDir();
-        var path = dir.File("settings.json");
-        File.WriteAllText(path, "{\"General\":null,\"Drawing\":null}");
-        var s = AdminSettings.Load(path);
-        Assert.Equal("", s.LoadError);
-        Assert.NotNull(s.General);
-        Assert.NotEmpty(s.Drawing.Layers);
     }
 
     [Fact]

@@ -50,5 +50,8 @@ namespace AppCore
                 triangleCount += 2;
             }
         }
+
+        /// <summary>The name Viewer3DView calls <see cref="AddBox"/> by.</summary>
+        public void qd(double x0, double y0, double z0, double x1, double y1, double z1, Box3D? box) => AddBox(x0, y0, z0, x1, y1, z1, box);
     }
 }

@@ -35,7 +35,14 @@ public static class UiText
     public static string Adm_PresetCreated() => nameof(Adm_PresetCreated);
     public static string Adm_PresetDeleted() => nameof(Adm_PresetDeleted);
     public static string Adm_Untitled() => nameof(Adm_Untitled);
+    public static string AdminSettingsFileName() => nameof(AdminSettingsFileName);
     public static string Alias() => nameof(Alias);
+    public static string AliasAutoCadClash() => nameof(AliasAutoCadClash);
+    public static string AliasBadFormat() => nameof(AliasBadFormat);
+    public static string AliasDuplicate() => nameof(AliasDuplicate);
+    public static string AliasFileReadFailed() => nameof(AliasFileReadFailed);
+    public static string AliasInternalClash() => nameof(AliasInternalClash);
+    public static string AliasSettingsFileName() => nameof(AliasSettingsFileName);
     public static string Auto() => nameof(Auto);
     public static string Back() => nameof(Back);
     public static string BackWall() => nameof(BackWall);
@@ -170,6 +177,7 @@ public static class UiText
     public static string Millimeters() => nameof(Millimeters);
     public static string Miter45() => nameof(Miter45);
     public static string Module() => nameof(Module);
+    public static string ModuleLibraryFolder() => nameof(ModuleLibraryFolder);
     public static string Name() => nameof(Name);
     public static string NoBoardsYet() => nameof(NoBoardsYet);
     public static string NoDoor() => nameof(NoDoor);
@@ -235,6 +243,13 @@ public static class UiText
     public static string SideOverTop() => nameof(SideOverTop);
     public static string Single() => nameof(Single);
     public static string SlideFactoryName() => nameof(SlideFactoryName);
+    public static string StatusBoards() => nameof(StatusBoards);
+    public static string StatusHoles() => nameof(StatusHoles);
+    public static string StatusLastUpdateMs() => nameof(StatusLastUpdateMs);
+    public static string StatusPlainLines() => nameof(StatusPlainLines);
+    public static string StatusProducts() => nameof(StatusProducts);
+    public static string StatusSnap() => nameof(StatusSnap);
+    public static string StatusUndoSteps() => nameof(StatusUndoSteps);
     public static string TallCabinet() => nameof(TallCabinet);
     public static string TelescopicSlideKind() => nameof(TelescopicSlideKind);
     public static string Thickness() => nameof(Thickness);

@@ -7,7 +7,7 @@ namespace App.Cabinet.Ui;
 static class SjKeys
 {
     /// <summary>Joins a view key and a mark key into one map entry key.</summary>
-    public const string KeySep = "|";
+    public static string KeySep => App.Strings.StringTable.MapKeySeparator();
 
     public const string XProductOpenLineKeys = nameof(XProductOpenLineKeys);
     public const string XProductWallLineKeys = nameof(XProductWallLineKeys);

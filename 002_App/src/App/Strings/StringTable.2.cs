@@ -31,6 +31,7 @@ namespace App.Strings
         public static string LengthName7() => nameof(LengthName7);
         public static string LightBlock() => nameof(LightBlock);
         public static string LocalBlockPrefix() => nameof(LocalBlockPrefix);
+        public static string MapKeySeparator() => nameof(MapKeySeparator);
         public static string MessageEnd() => nameof(MessageEnd);
         public static string MissingFilePrefix() => nameof(MissingFilePrefix);
         public static string NoDynamicBlock() => nameof(NoDynamicBlock);

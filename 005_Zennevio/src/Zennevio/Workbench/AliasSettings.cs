@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
+using Localization;
 using Zennevio.Workbench.Admin;
 
 namespace Zennevio.Workbench;
@@ -27,7 +28,7 @@ public sealed class AliasSettings
 {
     private static readonly Regex s_aliasPattern = new(@"^[\p{L}\p{Nd}_-]+$", RegexOptions.Compiled);
 
-    public static string DefaultPath => Path.Combine(AdminSettings.DataDirectory, "aliases.json");
+    public static string DefaultPath => Path.Combine(AdminSettings.DataDirectory, UiText.AliasSettingsFileName());
 
     /// <summary>Feature id → its custom aliases. Features not listed use their defaults.</summary>
     public Dictionary<string, string[]> Aliases { get; set; } = new();
@@ -107,16 +108,16 @@ public sealed class AliasSettings
             {
                 AliasIssue? issue = null;
                 if (!s_aliasPattern.IsMatch(alias))
-                    issue = new AliasIssue { FeatureId = f.Id, Blocking = true, Kind = IssueKind.Format, Message = $"快捷键格式不对：{alias}" };
+                    issue = new AliasIssue { FeatureId = f.Id, Blocking = true, Kind = IssueKind.Format, Message = UiText.AliasBadFormat() + alias };
                 else if (internals.Contains(alias) && !string.Equals(alias, f.Internal, StringComparison.OrdinalIgnoreCase))
-                    issue = new AliasIssue { FeatureId = f.Id, Blocking = true, Kind = IssueKind.Internal, Message = $"与内部命令重名：{alias}" };
+                    issue = new AliasIssue { FeatureId = f.Id, Blocking = true, Kind = IssueKind.Internal, Message = UiText.AliasInternalClash() + alias };
                 else if (owners[alias] > 1)
-                    issue = new AliasIssue { FeatureId = f.Id, Blocking = true, Kind = IssueKind.Duplicate, Message = $"快捷键重复：{alias}" };
+                    issue = new AliasIssue { FeatureId = f.Id, Blocking = true, Kind = IssueKind.Duplicate, Message = UiText.AliasDuplicate() + alias };
                 else if (acad.Contains(alias))
                     issue = new AliasIssue
                     {
                         FeatureId = f.Id, Blocking = !allowed.Contains(alias), Kind = IssueKind.AutoCad,
-                        Message = $"与 AutoCAD 命令重名：{alias}"
+                        Message = UiText.AliasAutoCadClash() + alias
                     };
                 yield return (f, alias, issue);
             }
@@ -139,7 +140,7 @@ public sealed class AliasSettings
         }
         catch (Exception ex)
         {
-            return new AliasSettings { LoadError = $"快捷键文件读取失败：{ex.Message}" };
+            return new AliasSettings { LoadError = UiText.AliasFileReadFailed() + ex.Message };
         }
     }
 
@@ -154,17 +155,18 @@ public sealed class AliasSettings
 
     private static bool IsCsv(string path) => path.EndsWith(".csv", StringComparison.OrdinalIgnoreCase);
 
-    // CSV: a header, then one row per command: id, name, aliases, overridden aliases.
+    // CSV: a header, then one row per command: id, name, aliases, overridden aliases, team.
     private string ToCsv()
     {
-        var sb = new StringBuilder("Id,Name,Aliases,AllowOverride\r\n");
+        var sb = new StringBuilder("Id,Name,Aliases,AllowOverride,Team\r\n");
         var allowed = new HashSet<string>(AllowOverride, StringComparer.OrdinalIgnoreCase);
         foreach (var f in FeatureCatalog.All)
         {
             var aliases = For(f);
             sb.Append(Csv(f.Id)).Append(',').Append(Csv(f.Name)).Append(',')
               .Append(Csv(string.Join(" ", aliases))).Append(',')
-              .Append(Csv(string.Join(" ", aliases.Where(allowed.Contains)))).Append("\r\n");
+              .Append(Csv(string.Join(" ", aliases.Where(allowed.Contains)))).Append(',')
+              .Append(Csv(Team)).Append("\r\n");
         }
         return sb.ToString();
     }
@@ -183,6 +185,7 @@ public sealed class AliasSettings
             if (feature != null) s.SetAliases(feature, aliases);
             else s.Aliases[row[0]] = aliases;
             if (row.Count > 3) s.AllowOverride.AddRange(Parse(row[3]));
+            if (row.Count > 4) s.Team = row[4];
         }
         return s;
     }

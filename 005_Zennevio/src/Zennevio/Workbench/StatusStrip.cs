@@ -40,14 +40,15 @@ public sealed class StatusStrip : Border
         FrameworkElement toggle = WorkbenchWidgets.CreateToggle(theme, vm.AutoRecognize, false, on => vm.SetAutoRecognize(on));
         DockPanel.SetDock(toggle, Dock.Right);
         row.Children.Add(toggle);
-        string stats = string.Join(UiText.dna(),
-            vm.Products.ToString(CultureInfo.InvariantCulture),
-            vm.Boards.ToString(CultureInfo.InvariantCulture),
-            vm.Holes.ToString(CultureInfo.InvariantCulture),
-            vm.PlainLines.ToString(CultureInfo.InvariantCulture),
-            vm.UndoSteps.ToString(CultureInfo.InvariantCulture),
-            vm.LastUpdateMs.ToString("0", CultureInfo.InvariantCulture),
-            vm.Snap);
+        // Each figure has its label; a negative figure (the host's "not counted") is left out.
+        var figures = new (string Label, double Value)[]
+        {
+            (UiText.StatusProducts(), vm.Products), (UiText.StatusBoards(), vm.Boards), (UiText.StatusHoles(), vm.Holes),
+            (UiText.StatusPlainLines(), vm.PlainLines), (UiText.StatusUndoSteps(), vm.UndoSteps), (UiText.StatusLastUpdateMs(), vm.LastUpdateMs),
+        };
+        string stats = string.Join(UiText.dna(), figures.Where(f => f.Value >= 0)
+            .Select(f => f.Label + f.Value.ToString("0", CultureInfo.InvariantCulture))
+            .Append(UiText.StatusSnap() + vm.Snap));
         row.Children.Add(ElementFactory.CreateText(theme, stats, vm.KernelOn ? theme.Muted! : theme.Amber!, 11.5, true, false));
         Child = row;
     }

@@ -338,14 +338,14 @@ public sealed class Viewer3DView : Border
         var num7 = Math.Floor(num / gridStep) * gridStep;
         while (num7 <= num2)
         {
-            builder.AddBox(num7 - 0.6, num3, num5, num7 + 0.6, num4, num5 + 0.6, null);
+            builder.qd(num7 - 0.6, num3, num5, num7 + 0.6, num4, num5 + 0.6, null);
             num7 += gridStep;
         }
 
         var num8 = Math.Floor(num3 / gridStep) * gridStep;
         while (num8 <= num4)
         {
-            builder.AddBox(num, num8 - 0.6, num5, num2, num8 + 0.6, num5 + 0.6, null);
+            builder.qd(num, num8 - 0.6, num5, num2, num8 + 0.6, num5 + 0.6, null);
             num8 += gridStep;
         }
 
@@ -404,7 +404,7 @@ public sealed class Viewer3DView : Border
             }
             else
             {
-                GetGroup(item, item2, flag, false).AddBox(box.X0, box.Y0, box.Z0, box.X1, box.Y1, box.Z1, box);
+                GetGroup(item, item2, flag, false).qd(box.X0, box.Y0, box.Z0, box.X1, box.Y1, box.Z1, box);
                 (flag ? frontEdges : bodyEdges).AddBeveledBox(box.X0, box.Y0, box.Z0, box.X1, box.Y1, box.Z1, 0.65);
             }
         }

@@ -6,5 +6,5 @@ namespace Zennevio.Cad;
 internal static class ExtKeys
 {
     public const string ToeKickHeight = ThickKeys.Kick;
-    public const string TopTrimHeight = "t.trim.top";
+    public static string TopTrimHeight => Localizer.ThickKeyTopTrim;
 }

@@ -85,6 +85,7 @@ internal static class Localizer
     public static string SystemModulePublishFailed => nameof(SystemModulePublishFailed);
     public static string SystemModulePublished => nameof(SystemModulePublished);
     public static string SystemModuleReplaced => nameof(SystemModuleReplaced);
+    public static string ThickKeyTopTrim => nameof(ThickKeyTopTrim);
     public static string UpdateAlreadyLatest => nameof(UpdateAlreadyLatest);
     public static string UpdateCannotGet => nameof(UpdateCannotGet);
     public static string UpdateFetchFailed => nameof(UpdateFetchFailed);

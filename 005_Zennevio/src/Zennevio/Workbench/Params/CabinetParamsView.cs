@@ -84,7 +84,7 @@ public sealed class CabinetParamsView : Border
         RefreshPreview();
     }
 
-    /// <summary>Whether a change was applied while the view was open.</summary>
+    /// <summary>Whether a change was applied, or the sheet confirmed, while the view was open.</summary>
     public bool Applied { get; private set; }
 
     /// <summary>Values typed but not yet applied.</summary>
@@ -120,9 +120,11 @@ public sealed class CabinetParamsView : Border
 
     private void ApplyPending()
     {
+        // OK with nothing typed confirms the sheet as it stands.
         if (Draft.Count == 0)
         {
-            CloseRequested?.Invoke(Applied);
+            Applied = true;
+            CloseRequested?.Invoke(true);
             return;
         }
         ParamApplyResult result = _apply(Draft.Snapshot());
@@ -134,9 +136,12 @@ public sealed class CabinetParamsView : Border
             return;
         }
         Applied = true;
+        // The view stays open on the fresh sheet and preview the host returns.
         Draft.Load(result.Sheet ?? Draft.Sheet, false);
-        if (result.Sheet?.Preview is { } p) _currentPreview = p;
-        CloseRequested?.Invoke(true);
+        _currentPreview = result.Preview ?? result.Sheet?.Preview ?? _currentPreview;
+        ShowResult(result, false);
+        BuildSections();
+        RefreshPreview();
     }
 
     private void Restore(string key)

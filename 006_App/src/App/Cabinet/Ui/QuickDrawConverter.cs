@@ -113,7 +113,7 @@ internal static class QuickDrawConverter
             d.Door.SideGap = v.Door.RevealLeft;
             d.Door.TopBottomGap = v.Door.RevealTop;
             d.Door.MidGap = v.Door.MidGap;
-            a.Save(AdminSettings.DefaultPath);
+            a.Save();
         }
         catch (System.Exception ex)
         {
