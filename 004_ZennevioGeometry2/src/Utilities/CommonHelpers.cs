@@ -1,15 +1,12 @@
 using System;
+using Zennevio.Core;
 
 namespace Utilities;
 
-/// <summary>数值夹取。</summary>
+/// <summary>数值夹取；整数交给 <see cref="Math2"/>。</summary>
 internal static class CommonHelpers
 {
-    /// <summary>把整数夹在 [min, max] 之间。</summary>
-    public static int ClampInt(int value, int min, int max) =>
-        Math.Clamp(value, min, max);
+    public static int ClampInt(int value, int min, int max) => Math2.Clamp(value, min, max);
 
-    /// <summary>把浮点数夹在 [min, max] 之间。</summary>
-    public static double ClampDouble(double value, double min, double max) =>
-        Math.Clamp(value, min, max);
+    public static double ClampDouble(double value, double min, double max) => Math.Clamp(value, min, max);
 }

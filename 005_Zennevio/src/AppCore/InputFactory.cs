@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Numerics;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -120,30 +121,25 @@ internal static class InputFactory
     /// Writes back only values that parse and lie within min..max; invalid text turns the border
     /// amber, a value other than the factory default turns it teal.
     /// </summary>
-    public static TextBox CreateDoubleBox(Theme theme, double value, Action<double> onChange, double? factoryDefault, double min, double max)
-    {
-        TextBox box = ElementFactory.CreateTextBox(theme, FormatDouble(value), true);
-        box.BorderBrush = Mark(theme, value, factoryDefault);
-        box.TextChanged += (_, _) =>
-        {
-            if (!TryParseDouble(box.Text, out double v) || v < min || v > max)
-            {
-                box.BorderBrush = theme.AmberLine;
-                return;
-            }
-            box.BorderBrush = Mark(theme, v, factoryDefault);
-            onChange(v);
-        };
-        return box;
-    }
+    public static TextBox CreateDoubleBox(Theme theme, double value, Action<double> onChange, double? factoryDefault, double min, double max) =>
+        CreateNumberBox(theme, FormatDouble(value), value, TryParseDouble, onChange, factoryDefault, min, max);
 
-    public static TextBox CreateIntBox(Theme theme, int value, Action<int> onChange, int? factoryDefault, int min, int max)
+    public static TextBox CreateIntBox(Theme theme, int value, Action<int> onChange, int? factoryDefault, int min, int max) =>
+        CreateNumberBox(theme, value.ToString(InvariantCulture), value,
+            (string text, out int v) => int.TryParse(text.Trim(), NumberStyles.Integer, InvariantCulture, out v),
+            onChange, factoryDefault, min, max);
+
+    private delegate bool NumberParser<T>(string text, out T value);
+
+    /// <summary>A number within [min, max]; out of range or unreadable marks the box and changes nothing.</summary>
+    private static TextBox CreateNumberBox<T>(Theme theme, string text, T value, NumberParser<T> parse, Action<T> onChange, T? factoryDefault, T min, T max)
+        where T : struct, INumber<T>
     {
-        TextBox box = ElementFactory.CreateTextBox(theme, value.ToString(InvariantCulture), true);
+        TextBox box = ElementFactory.CreateTextBox(theme, text, true);
         box.BorderBrush = Mark(theme, value, factoryDefault);
         box.TextChanged += (_, _) =>
         {
-            if (!int.TryParse(box.Text.Trim(), NumberStyles.Integer, InvariantCulture, out int v) || v < min || v > max)
+            if (!parse(box.Text, out T v) || v < min || v > max)
             {
                 box.BorderBrush = theme.AmberLine;
                 return;
@@ -291,8 +287,8 @@ internal static class InputFactory
         return theme.Text!;
     }
 
-    private static Brush Mark(Theme theme, double value, double? factoryDefault) =>
-        factoryDefault is { } d && Math.Abs(value - d) > 0.000001 ? theme.TealLine! : theme.Line!;
+    private static Brush Mark<T>(Theme theme, T value, T? factoryDefault) where T : struct, INumber<T> =>
+        factoryDefault is { } d && double.CreateChecked(T.Abs(value - d)) > 0.000001 ? theme.TealLine! : theme.Line!;
 
     private static Brush Solid(byte r, byte g, byte b) => WorkbenchWidgets.ToFrozenBrush(Color.FromRgb(r, g, b));
 
