@@ -80,12 +80,12 @@ public static class CellFinder
         return facility.Count > 0 ? Math.Max(face, facility.Min(b => b.Min.Y)) : face;
     }
 
+    public static Cell? ResolveFront(IReadOnlyList<Board> boards, double x, double z, out string? error) => ResolveFront(boards, x, z, 0, out error);
+
     /// <summary>
     /// Resolves the space on a vertical ray through (<paramref name="x"/>, <paramref name="z"/>), seeded
     /// halfway between the reference height and the nearest board above it.
     /// </summary>
-    public static Cell? ResolveFront(IReadOnlyList<Board> boards, double x, double z, out string? error) => ResolveFront(boards, x, z, 0, out error);
-
     public static Cell? ResolveFront(IReadOnlyList<Board> boards, double x, double z, double frontRef, out string? error)
     {
         var structural = boards.Where(IsStructural).ToList();

@@ -60,7 +60,7 @@ internal static partial class EntitySync
                 existing.UpgradeOpen(); existing.Erase();
             }
             Entity ne = BuildMark(db, tr, m);
-            // When GuardLayer returns true the new entity is dropped before it is appended, so it
+            // When its layer is locked the new entity is dropped before it is appended, so it
             // must be disposed here to avoid leaking an unowned DBObject.
             if (ProductDrawer.IsLayerLocked(db, tr, ne.Layer)) { ne.Dispose(); continue; }
             // Model space is opened for read and upgraded only when something is appended, so a

@@ -1,6 +1,6 @@
-// Generated from the call sites in the 002 files that join App.csproj: the getters above 370 and the
-// named members they call. The texts are not in the repository (EncodedBytes stays absent), so every
-// slot of CachedStrings holds its getter's name and every named member returns its own name.
+// The rest of the table for the 002 files that join App.csproj: the named members they call. The texts
+// are not in the repository (EncodedBytes stays absent), so every slot of CachedStrings holds its
+// getter's name and every named member returns its own name.
 namespace App.Strings
 {
     internal partial class StringTable

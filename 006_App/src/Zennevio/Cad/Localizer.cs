@@ -100,10 +100,3 @@ internal static class L
 
     public static string Format(string key, params object?[] args) => string.Format(key, args);
 }
-
-/// <summary>Environment switch that forces licence enforcement in a build without a public key.</summary>
-internal static class EnvKeys
-{
-    public const string PublicKey = "ZENNEVIO_LICENSE_DEV";
-    public const string PublicKeyOffToken = "1";
-}
