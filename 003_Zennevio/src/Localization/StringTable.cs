@@ -115,5 +115,20 @@ namespace Localization
         public static string TemplatesSummary() => nameof(TemplatesSummary);
         public static string UpdatesFolder() => nameof(UpdatesFolder);
         public static string VersionStatusDisabled() => nameof(VersionStatusDisabled);
+
+        // Named texts of LoginWindow.
+        public static string AccountLogin() => nameof(AccountLogin);
+        public static string AccountLoginHint() => nameof(AccountLoginHint);
+        public static string AccountOrEmail() => nameof(AccountOrEmail);
+        public static string AccountOrPasswordMissing() => nameof(AccountOrPasswordMissing);
+        public static string Close() => nameof(Close);
+        public static string Email() => nameof(Email);
+        public static string LoggingIn() => nameof(LoggingIn);
+        public static string Login() => nameof(Login);
+        public static string LoginFailedPrefix() => nameof(LoginFailedPrefix);
+        public static string MemberLogin() => nameof(MemberLogin);
+        public static string MemberLoginHint() => nameof(MemberLoginHint);
+        public static string Password() => nameof(Password);
+        public static string RememberPassword() => nameof(RememberPassword);
     }
 }

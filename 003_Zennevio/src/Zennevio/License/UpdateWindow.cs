@@ -49,30 +49,7 @@ namespace Zennevio.License
         public UpdateWindow(LicenseClient client, bool lightTheme = false)
         {
             _client = client ?? throw new ArgumentNullException(nameof(client));
-            if (lightTheme)
-            {
-                _backdrop = CreateBrush("#f6f6f6");
-                _card = CreateBrush("#ffffff");
-                _button = CreateBrush("#f6f6f6");
-                _border = CreateBrush("#c9c9c9");
-                _text = CreateBrush("#1f1f1f");
-                _secondaryText = CreateBrush("#615f5f");
-                _emphasis = CreateBrush("#337ea9");
-                _danger = CreateBrush("#c42b1c");
-                _warning = CreateBrush("#c75500");
-            }
-            else
-            {
-                _backdrop = CreateBrush("#1f1f1f");
-                _card = CreateBrush("#252525");
-                _button = CreateBrush("#303030");
-                _border = CreateBrush("#3d3d3d");
-                _text = CreateBrush("#ececec");
-                _secondaryText = CreateBrush("#b5b1b1");
-                _emphasis = CreateBrush("#6cc7f2");
-                _danger = CreateBrush("#ff857d");
-                _warning = CreateBrush("#ffb367");
-            }
+            ChoosePalette(lightTheme, out _backdrop, out _card, out _button, out _border, out _text, out _secondaryText, out _emphasis, out _danger, out _warning);
 
             ImageSource icon = LoadIcon("Zennevio.License._32.ico");
             if (icon != null)
@@ -349,7 +326,38 @@ namespace Zennevio.License
             _statusText.Text = $"正在下载 {_response.LatestVersion}... {percent:0}%";
         }
 
-        private static Brush CreateBrush(string hex)
+        /// <summary>
+        /// The brushes of the light or the dark theme; LoginWindow uses them too.
+        /// </summary>
+        internal static void ChoosePalette(bool lightTheme, out Brush backdrop, out Brush card, out Brush button, out Brush border, out Brush text, out Brush secondaryText, out Brush emphasis, out Brush danger, out Brush warning)
+        {
+            if (lightTheme)
+            {
+                backdrop = CreateBrush("#f6f6f6");
+                card = CreateBrush("#ffffff");
+                button = CreateBrush("#f6f6f6");
+                border = CreateBrush("#c9c9c9");
+                text = CreateBrush("#1f1f1f");
+                secondaryText = CreateBrush("#615f5f");
+                emphasis = CreateBrush("#337ea9");
+                danger = CreateBrush("#c42b1c");
+                warning = CreateBrush("#c75500");
+            }
+            else
+            {
+                backdrop = CreateBrush("#1f1f1f");
+                card = CreateBrush("#252525");
+                button = CreateBrush("#303030");
+                border = CreateBrush("#3d3d3d");
+                text = CreateBrush("#ececec");
+                secondaryText = CreateBrush("#b5b1b1");
+                emphasis = CreateBrush("#6cc7f2");
+                danger = CreateBrush("#ff857d");
+                warning = CreateBrush("#ffb367");
+            }
+        }
+
+        internal static Brush CreateBrush(string hex)
         {
             // Freezing makes the brush read-only, so it can be shared by many controls without
             // change tracking.
