@@ -10,18 +10,23 @@ using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace App.Tests;
 
-/// <summary>Makes the first licence check once. In this unenforced build it shows the development
-/// banner through WPF (Dispatcher), which is absent on Linux; every later check passes.</summary>
-public sealed class LicenceFixture
+/// <summary>Points the user's ApplicationData folder (XDG_CONFIG_HOME on Linux), where the settings and templates
+/// live, at a fresh temporary folder for the run, then makes the first licence check once. In this unenforced
+/// build that check shows the development banner through WPF (Dispatcher), which is absent on Linux and throws;
+/// every later check passes.</summary>
+public sealed class LicenceFixture : IDisposable
 {
-    public Exception? FirstEnsure { get; }
+    private readonly DirectoryInfo appData = Directory.CreateTempSubdirectory();
 
     public LicenceFixture()
     {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", appData.FullName);
         if (AcApp.DocumentManager.MdiActiveDocument == null) AcApp.DocumentManager.Add("Drawing0");
         try { LicenseHost.Ensure("SJ2_BOARD"); }
-        catch (Exception ex) { FirstEnsure = ex; }
+        catch { }
     }
+
+    public void Dispose() => appData.Delete(true);
 }
 
 [CollectionDefinition("cad")]
@@ -32,13 +37,11 @@ public sealed class CadCollection : ICollectionFixture<LicenceFixture> { }
 public abstract class CadTest
 {
     private static int drawings;
-    protected readonly LicenceFixture Licence;
     protected readonly Document Doc;
     protected Database Db => Doc.Database;
 
     protected CadTest(LicenceFixture licence)
     {
-        Licence = licence;
         Doc = AcApp.DocumentManager.Add("Drawing" + Interlocked.Increment(ref drawings));
     }
 

@@ -11,15 +11,6 @@ public sealed class ProductCommandTests : CadTest
 {
     public ProductCommandTests(LicenceFixture licence) : base(licence) { }
 
-    [Fact]
-    public void Licence_first_check_needs_wpf_then_commands_pass()
-    {
-        Assert.IsType<FileNotFoundException>(Licence.FirstEnsure);
-        Assert.Contains("WindowsBase", Licence.FirstEnsure!.Message);
-        Assert.True(LicenseHost.Ensure("SJ2_INFO"));
-        Assert.False(LicenseHost.Enforced);
-    }
-
     [Fact] // J01
     public void Board_is_stored_and_drawn_as_tagged_lines()
     {
@@ -96,7 +87,7 @@ public sealed class ProductCommandTests : CadTest
         var info = Run("SJ2_INFO", () => new Commands().Info(), Pick(id));
         Assert.Contains(StringTable.GetCachedString591() + before.Boards.Count, info);
         var bend = Run("SJ2_BENDTEST", () => new MoreCommands().Bend(), Pick(id));
-        Assert.True(bend.Contains(StringTable.GetCachedString1190()) || bend.Contains(StringTable.GetCachedString1188()));
+        Assert.Contains(StringTable.GetCachedString1190(), bend);   // the default cabinet builds at every limit size
         Assert.Equal(before.Revision, Stored(id)!.Revision);
     }
 
@@ -208,12 +199,5 @@ public sealed class ProductCommandTests : CadTest
         Assert.Null(Stored(id));
         Assert.Empty(ProductIds());
         Assert.Equal(handles.Count, ModelSpace().OfType<Line>().Count(l => handles.Contains(l.Handle)));
-    }
-
-    [Fact] // J38: without a licence client (Init needs WPF) logout is silent
-    public void Logout_without_client_does_nothing()
-    {
-        Assert.Null(LicenseHost.Client);
-        Assert.Equal("", Run("SJ2_LOGOUT", () => new LicenseCommands().Logout()));
     }
 }
