@@ -2,6 +2,7 @@ using System.Reflection;
 using App.Cabinet.Ui;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
+using Localization;
 using Zennevio.Cad;
 using Zennevio.Core;
 
@@ -82,13 +83,39 @@ public sealed class EditTrackingTests : CadTest
         Assert.Equal(start, RightSideLine(id).Line.StartPoint);
     }
 
-    [Fact] // J36: the toggle (turning a drawn line into a board needs CabinetEditor.AddCentered, whose id format is a hidden string)
-    public void AutoAdd_toggles_the_recognition_flag()
+    [Fact] // J36: with auto-add on, a line drawn over a removed shelf brings the shelf back when LINE ends
+    public void AutoAdd_restores_a_removed_shelf_drawn_over_its_place()
     {
-        bool was = AutoAddState.AutoAdd;
+        var id = Cabinet();
+        var p = Stored(id)!;
+        var shelf = p.Boards.First(b => b.Role == BoardRole.Shelf);
+        var open = p.Views.First(v => v.Kind == ViewKind.Front && !v.ShowDoors);
+        var edge = Lines(id).First(l => l.Ref.ViewId == open.Key && l.Ref.BoardId == shelf.Id && l.Ref.Face == Face.ZMax).Line;
+        var (a, b) = (edge.StartPoint, edge.EndPoint);
+        using (var tr = Db.TransactionManager.StartTransaction())
+        {
+            var removed = CabinetEditor.RemoveBoards(p, [shelf.Id]).Result;
+            ProductStore.WriteProduct(Db, tr, removed);
+            ProductDrawer.DrawProduct(Db, tr, removed);
+            tr.Commit();
+        }
+        Assert.DoesNotContain(Stored(id)!.Boards, x => x.Id == shelf.Id);
+        AutoAddState.AutoAdd = false;
         Run("SJ2_AUTOADD", () => new WorkbenchCommands().ToggleAutoAdd());
-        Assert.Equal(!was, AutoAddState.AutoAdd);
-        Run("SJ2_AUTOADD", () => new WorkbenchCommands().ToggleAutoAdd());
-        Assert.Equal(was, AutoAddState.AutoAdd);
+
+        // What the LINE hooks record: the command, then the drawn line. SetCommand would upper-case
+        // the name, and the placeholder EditCache compares with is lower-case, so it is stored as is.
+        EditCache.GetState(Db).Command2 = StringTable.csz();
+        using (var tr = Db.TransactionManager.StartTransaction())
+        {
+            var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(Db), OpenMode.ForWrite);
+            var drawn = new Line(a, b);
+            EditCache.RecordAppendedObject(Db, ms.AppendEntity(drawn));
+            tr.AddNewlyCreatedDBObject(drawn, true);
+            tr.Commit();
+        }
+        Settle(StringTable.csz());
+        Assert.Contains(Stored(id)!.Boards, x => x.Id == shelf.Id);
+        Assert.DoesNotContain(ModelSpace().OfType<Line>(), l => BoardEntityReader.ReadXData(l) == null);
     }
 }
