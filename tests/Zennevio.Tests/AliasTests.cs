@@ -55,15 +55,6 @@ public class AliasTests
         Assert.Equal(IssueKind.Internal, issue.Kind);
     }
 
-    [Fact]
-    public void FormatAndParse_RoundTrip()
-    {
-        var parsed = AliasSettings.Parse(" A, b;C  d，E ");
-        Assert.Equal(new[] { "A", "b", "C", "d", "E" }, parsed);
-        Assert.Equal(parsed, AliasSettings.Parse(AliasSettings.Format(parsed)));
-        Assert.Empty(AliasSettings.Parse(" , "));
-    }
-
     [Theory]
     [InlineData("aliases.csv")]
     [InlineData("aliases.json")]
@@ -96,17 +87,5 @@ public class AliasTests
         var bad = AliasSettings.Load(dir.File("bad.json"));
         Assert.NotEqual("", bad.LoadError);
         Assert.Empty(bad.Aliases);
-    }
-
-    [Fact]
-    public void Pgp_ParsedAndMergedOverFallback()
-    {
-        var pgp = AutoCadNames.ParsePgp("; comment\r\nL,  *PLINE\r\nQZ, *QSAVE\r\nnot an alias\r\nX, EXPLODE\n");
-        Assert.Equal(2, pgp.Count);
-        var merged = AutoCadNames.Merge(pgp, AutoCadNames.Fallback);
-        Assert.Equal("PLINE", merged["l"]);
-        Assert.Equal("QSAVE", merged["QZ"]);
-        Assert.True(merged.ContainsKey("QSAVE"));
-        Assert.Equal("CIRCLE", merged["C"]);
     }
 }

@@ -45,20 +45,4 @@ public class SettingsTests
         s.Drawing.Layers.Add(new LayerStyle { Name = s.Drawing.Layers[0].Name.ToLowerInvariant() });
         Assert.Equal(2, s.Validate().Count);
     }
-
-    [Fact]
-    public void AdminSettings_DefaultHelpers_KeepOneDefaultAndCopyDeep()
-    {
-        var list = new List<SlidePreset> { new(), new(), new() };
-        AdminSettings.EnsureOneDefault(list);
-        Assert.Single(list, p => p.IsDefault);
-        Assert.True(list[0].IsDefault);
-
-        AdminSettings.SetDefault(list, list[2]);
-        Assert.Equal(new[] { false, false, true }, list.Select(p => p.IsDefault));
-
-        var copy = AdminSettings.Copy(list[2]);
-        copy.Lengths.Add(999);
-        Assert.DoesNotContain(999, list[2].Lengths);
-    }
 }

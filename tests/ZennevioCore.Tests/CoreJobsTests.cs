@@ -106,31 +106,21 @@ public class CoreJobsTests
     [Fact]
     public void TemplateStore_saves_lists_loads_and_deletes_in_a_folder()
     {
-        var root = Path.Combine(Path.GetTempPath(), "zc_tpl_" + Guid.NewGuid().ToString("N"));
-        var old = TemplateStore.Root;
-        TemplateStore.Root = root;
-        try
-        {
-            var t = TemplateCatalog.Base();
-            t.Id = TemplateStore.NewId();
-            t.Prototype.Width = 650;
+        using var root = new TemplateRoot();
+        var t = TemplateCatalog.Base();
+        t.Id = TemplateStore.NewId();
+        t.Prototype.Width = 650;
 
-            Assert.True(TemplateStore.Save(t, out var error), error);
-            Assert.True(File.Exists(Path.Combine(root, t.Id + ".json")));
-            Assert.Empty(Directory.GetFiles(root, "*.tmp"));
-            var listed = Assert.Single(TemplateStore.List());
-            Assert.Equal(650, listed.Prototype.Width);
-            Assert.Equal(650, TemplateCatalog.Find(t.Id)!.Prototype.Width);
+        Assert.True(TemplateStore.Save(t, out var error), error);
+        Assert.True(File.Exists(Path.Combine(root.Path, t.Id + ".json")));
+        Assert.Empty(Directory.GetFiles(root.Path, "*.tmp"));
+        var listed = Assert.Single(TemplateStore.List());
+        Assert.Equal(650, listed.Prototype.Width);
+        Assert.Equal(650, TemplateCatalog.Find(t.Id)!.Prototype.Width);
 
-            Assert.True(TemplateStore.Delete(t.Id));
-            Assert.Empty(TemplateStore.List());
-            Assert.Null(TemplateCatalog.Find(t.Id));
-        }
-        finally
-        {
-            TemplateStore.Root = old;
-            if (Directory.Exists(root)) Directory.Delete(root, true);
-        }
+        Assert.True(TemplateStore.Delete(t.Id));
+        Assert.Empty(TemplateStore.List());
+        Assert.Null(TemplateCatalog.Find(t.Id));
     }
 
     [Fact]

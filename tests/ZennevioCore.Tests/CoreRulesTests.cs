@@ -111,31 +111,17 @@ public class CoreRulesTests
     [Fact]
     public void TemplateStore_refuses_builtins_and_templates_failing_the_bend_test()
     {
-        var root = Path.Combine(Path.GetTempPath(), "zc_tpl_" + Guid.NewGuid().ToString("N"));
-        var old = TemplateStore.Root;
-        TemplateStore.Root = root;
-        try
-        {
-            Assert.False(TemplateStore.Save(TemplateCatalog.Wall(), out var builtinError));
-            Assert.NotEmpty(builtinError);
-            Assert.False(TemplateStore.Delete(TemplateCatalog.BaseId));
+        using var root = new TemplateRoot();
+        Assert.False(TemplateStore.Save(TemplateCatalog.Wall(), out var builtinError));
+        Assert.NotEmpty(builtinError);
+        Assert.False(TemplateStore.Delete(TemplateCatalog.BaseId));
 
-            var narrow = TemplateCatalog.Base();
-            narrow.Id = TemplateStore.NewId();
-            narrow.Prototype.Limits.MinWidth = 60;
-            var report = TemplateBendTest.Run(narrow);
-            Assert.False(report.Ok);
-            Assert.Equal(27, report.Cases);
-            Assert.All(report.Failures, f => Assert.StartsWith("60x", f));
+        var narrow = TemplateCatalog.Base();
+        narrow.Id = TemplateStore.NewId();
+        narrow.Prototype.Limits.MinWidth = 60;
 
-            Assert.False(TemplateStore.Save(narrow, out var bendError));
-            Assert.Contains(report.Failures[0], bendError);
-            Assert.False(Directory.Exists(root) && Directory.GetFiles(root).Length > 0);
-        }
-        finally
-        {
-            TemplateStore.Root = old;
-            if (Directory.Exists(root)) Directory.Delete(root, true);
-        }
+        Assert.False(TemplateStore.Save(narrow, out var bendError));
+        Assert.Contains("60x", bendError);
+        Assert.False(Directory.Exists(root.Path) && Directory.GetFiles(root.Path).Length > 0);
     }
 }

@@ -9,8 +9,10 @@ namespace ZennevioGeometry2.Tests;
 public class GeometryTests
 {
     // Default base cabinet 800 x 560 x 720: sides 18, kick 100, bottom 100..118, shelf 401..419,
-    // top 702..720, two doors. Views: bnx front with doors at 0,0; bny front without doors at
-    // 1300,0; bnz side at 3160,0; avv top at 0,-1060.
+    // top 702..720, two doors. Views: front with doors at 0,0; front without doors (open) at
+    // 1300,0; side at 3160,0; top (plan) at 0,-1060.
+    static readonly string Front = j.fh.bnx(), Open = j.fh.bny(), SideView = j.fh.bnz(), Plan = j.fh.avv();
+    static readonly string Shelf0 = CabinetIds.Shelf(0), Door0 = CabinetIds.Door(0);
     static Product Cabinet()
     {
         var p = CabinetFactory.Create(TemplateCatalog.Base(), null, null, null, 0, 0, out var error);
@@ -29,24 +31,24 @@ public class GeometryTests
     public void Project_PlacesBoardOutlinesInFrontSideAndTopViews()
     {
         var p = Cabinet();
-        var front = ViewProjection.Project(p, View(p, "bny"));
+        var front = ViewProjection.Project(p, View(p, Open));
         Assert.True(Has(front, "side.L", 1300, 0, 1300, 720));
         Assert.True(Has(front, "side.L", 1318, 0, 1318, 720));
-        Assert.True(Has(front, "片层板前缀0", 1318, 419, 2082, 419));
-        Assert.DoesNotContain(front, s => s.BoardId.StartsWith("片门前缀"));
+        Assert.True(Has(front, Shelf0, 1318, 419, 2082, 419));
+        Assert.DoesNotContain(front, s => s.BoardId.StartsWith(厨.片门前缀));
 
         // Doors shown: they hide the carcass behind them, but not the side's outer edge.
-        var withDoors = ViewProjection.Project(p, View(p, "bnx"));
-        Assert.True(Has(withDoors, "片门前缀0", 1.5, 100, 1.5, 720));
-        Assert.DoesNotContain(withDoors, s => s.BoardId == "片层板前缀0");
+        var withDoors = ViewProjection.Project(p, View(p, Front));
+        Assert.True(Has(withDoors, Door0, 1.5, 100, 1.5, 720));
+        Assert.DoesNotContain(withDoors, s => s.BoardId == Shelf0);
         Assert.True(Has(withDoors, "side.L", 0, 0, 0, 720));
 
         // Side view runs with -Y to the right: the door front (Y 0) is the rightmost edge.
-        var side = ViewProjection.Project(p, View(p, "bnz"));
-        Assert.True(Has(side, "片门前缀0", 3160, 100, 3160, 720));
+        var side = ViewProjection.Project(p, View(p, SideView));
+        Assert.True(Has(side, Door0, 3160, 100, 3160, 720));
         Assert.Equal(3160 - 560, side.Min(s => Math.Min(s.A.X, s.B.X)), 6);
 
-        var top = ViewProjection.Project(p, View(p, "avv"));
+        var top = ViewProjection.Project(p, View(p, Plan));
         Assert.True(Has(top, "top", 18, -1060 + 20, 18, -1060 + 560) || Has(top, "side.L", 18, -1060 + 20, 18, -1060 + 560));
         Assert.Equal(-1060, top.Min(s => Math.Min(s.A.Y, s.B.Y)), 6);
         Assert.Equal(800, top.Max(s => Math.Max(s.A.X, s.B.X)), 6);
@@ -58,8 +60,8 @@ public class GeometryTests
         var p = Cabinet();
         var cut = new ViewPlacement { Id = "cut", Kind = ViewKind.Front, CutAt = 300, ShowDoors = true };
         var segs = ViewProjection.Project(p, cut);
-        Assert.DoesNotContain(segs, s => s.BoardId.StartsWith("片门前缀") || s.BoardId == "kick");
-        Assert.Contains(segs, s => s.BoardId == "片层板前缀0" && s.Cut);
+        Assert.DoesNotContain(segs, s => s.BoardId.StartsWith(厨.片门前缀) || s.BoardId == "kick");
+        Assert.Contains(segs, s => s.BoardId == Shelf0 && s.Cut);
         Assert.Contains(segs, s => s.BoardId == "kick.rear" && !s.Cut);
     }
 
@@ -67,11 +69,11 @@ public class GeometryTests
     public void Sections_CutsACabinetAndRefusesACutOutsideIt()
     {
         var p = Cabinet();
-        Assert.True(Sections.TryCreate(p, "bny", 1700, 300, true, out var sec, out var msg), msg);
+        Assert.True(Sections.TryCreate(p, Open, 1700, 300, true, out var sec, out var msg), msg);
         Assert.Equal(ViewKind.Side, sec.Kind);
         Assert.Equal(400, sec.CutAt!.Value, 6);
         // Beside the reference elevation, aligned on Y, 500 clear of the rightmost view.
-        Assert.Equal("bnx", sec.AlignTo);
+        Assert.Equal(Front, sec.AlignTo);
         Assert.Equal(0, sec.OriginY, 6);
         Assert.Equal(3160 + 500, Sections.Extents(p, sec).MinX, 6);
         var outcome = Sections.AddPlaced(p, sec, msg);
@@ -79,7 +81,7 @@ public class GeometryTests
         Assert.Equal(5, outcome.Result.Views.Count);
         Assert.Equal(4, p.Views.Count);
 
-        Assert.False(Sections.TryCreate(p, "bny", 1250, 300, true, out _, out var outside));
+        Assert.False(Sections.TryCreate(p, Open, 1250, 300, true, out _, out var outside));
         Assert.False(Sections.TryCreate(p, "nope", 1700, 300, true, out _, out var noView));
         Assert.NotEqual(outside, noView);
     }
@@ -93,7 +95,7 @@ public class GeometryTests
         Assert.Equal(AddedKind.Shelf, shelf!.Kind);
         Assert.Equal(300, shelf.Center, 6);
         Assert.Equal(400, shelf.Ref, 6);
-        Assert.Equal("bny", shelf.ViewKey);
+        Assert.Equal(Open, shelf.ViewKey);
 
         var upright = QuickDraw.Classify(p, new P2(1700, 118), new P2(1700, 401));
         Assert.NotNull(upright);
@@ -109,10 +111,10 @@ public class GeometryTests
     public void QuickDraw_RestoresARemovedShelfDrawnOverItsPlace()
     {
         var p = Cabinet();
-        p.Cabinet!.Tweaks["片层板前缀0"] = new BoardTweak { Removed = true };
+        p.Cabinet!.Tweaks[Shelf0] = new BoardTweak { Removed = true };
         var add = QuickDraw.Classify(p, new P2(1318, 410), new P2(2082, 410));
         Assert.NotNull(add);
-        Assert.Equal("片层板前缀0", add!.RestoreBoardId);
+        Assert.Equal(Shelf0, add!.RestoreBoardId);
         Assert.Equal(410, add.Center, 6);
     }
 
@@ -140,13 +142,13 @@ public class GeometryTests
     public void ViewMarks_MarksHingeHolesAndDoorOpenings()
     {
         var p = Cabinet();
-        var v = View(p, "bnx");
+        var v = View(p, Front);
         v.ShowOpenLines = true; v.ShowHoles = true;
         var marks = ViewMarks.For(p, v);
         var open = marks.Where(m => m.Kind == MarkKind.OpenLine).ToList();
         Assert.Equal(2, open.Count);
         // The left door hinges on its left edge: apex there, both ends on the knob edge.
-        var left = open.Single(m => m.Key == ViewMarks.Prefix + "片门前缀0");
+        var left = open.Single(m => m.Key == ViewMarks.Prefix + Door0);
         Assert.Equal(new[] { new P2(398.5, 100), new P2(1.5, 410), new P2(398.5, 720) }, left.Points);
         var holes = marks.Where(m => m.Kind == MarkKind.Hole).ToList();
         Assert.Equal(4, holes.Count);
@@ -162,7 +164,7 @@ public class GeometryTests
     public void ViewMarks_MarksTheCavitiesOfTheOpenCarcass()
     {
         var p = Cabinet();
-        var v = View(p, "bny");
+        var v = View(p, Open);
         v.ShowCavity = true;
         var cavities = ViewMarks.For(p, v).Where(m => m.Kind == MarkKind.Cavity).ToList();
         Assert.Equal(2, cavities.Count);
@@ -174,16 +176,16 @@ public class GeometryTests
     {
         var p = Cabinet();
         p.Cabinet!.Wall = WallPreset.Standard;
-        var front = ViewMarks.For(p, View(p, "bnx")).Where(m => m.Kind == MarkKind.Wall).ToList();
+        var front = ViewMarks.For(p, View(p, Front)).Where(m => m.Kind == MarkKind.Wall).ToList();
         Assert.Equal(2, front.Count);
         Assert.All(front, m => Assert.StartsWith(ViewMarks.Prefix + "wall", m.Key));
         // Only the face and the plan get a wall; the plan is left out for the starter lower cabinet.
-        Assert.DoesNotContain(ViewMarks.For(p, View(p, "bnz")), m => m.Kind == MarkKind.Wall);
-        Assert.DoesNotContain(ViewMarks.For(p, View(p, "avv")), m => m.Kind == MarkKind.Wall);
+        Assert.DoesNotContain(ViewMarks.For(p, View(p, SideView)), m => m.Kind == MarkKind.Wall);
+        Assert.DoesNotContain(ViewMarks.For(p, View(p, Plan)), m => m.Kind == MarkKind.Wall);
         p.Cabinet.TemplateId = "other";
-        Assert.Single(ViewMarks.For(p, View(p, "avv")), m => m.Kind == MarkKind.Wall);
+        Assert.Single(ViewMarks.For(p, View(p, Plan)), m => m.Kind == MarkKind.Wall);
         p.Cabinet.Wall = WallPreset.None;
-        Assert.DoesNotContain(ViewMarks.For(p, View(p, "bnx")), m => m.Kind == MarkKind.Wall);
+        Assert.DoesNotContain(ViewMarks.For(p, View(p, Front)), m => m.Kind == MarkKind.Wall);
     }
 
     [Fact]
@@ -191,10 +193,10 @@ public class GeometryTests
     {
         var p = Cabinet();
         // Drag the shelf's top edge (both ends) up by 10 in the open front view.
-        var moved = StretchMap.FromStretch(p, "bny", "片层板前缀0", Face.ZMax, new P2(1318, 419), new P2(2082, 419), true, true, 0, 10);
-        Assert.Equal(new EditIntent("片层板前缀0", Face.ZMax, 10), Assert.Single(moved));
+        var moved = StretchMap.FromStretch(p, Open, Shelf0, Face.ZMax, new P2(1318, 419), new P2(2082, 419), true, true, 0, 10);
+        Assert.Equal(new EditIntent(Shelf0, Face.ZMax, 10), Assert.Single(moved));
         // The side view runs mirrored: dragging the door front to the right pulls it forward (-Y).
-        var side = StretchMap.FromStretch(p, "bnz", "片门前缀0", Face.YMin, new P2(3160, 100), new P2(3160, 720), true, true, 5, 0);
+        var side = StretchMap.FromStretch(p, SideView, Door0, Face.YMin, new P2(3160, 100), new P2(3160, 720), true, true, 5, 0);
         Assert.Equal(-5, Assert.Single(side).Delta, 6);
     }
 
@@ -205,7 +207,7 @@ public class GeometryTests
     {
         var p = Cabinet();
         var chains = Dimensioner.ForProduct(p, new DimOptions { TextHeight = 2.5, FirstGapFactor = 2, LayerGapFactor = 3 });
-        var open = chains.Where(c => c.Key.StartsWith("bny|")).ToList();
+        var open = chains.Where(c => c.Key.StartsWith(Open + "|")).ToList();
         var total = open.Single(c => c.Category == DimCategory.Total && c.Horizontal);
         Assert.Equal(new[] { 800d }, Lengths(total));
         Assert.Equal(new[] { 720d }, Lengths(open.Single(c => c.Category == DimCategory.Total && !c.Horizontal)));
@@ -216,7 +218,7 @@ public class GeometryTests
         Assert.Equal((DimSide.Bottom, 0d, -12.5), (total.Side, total.ExtFrom, total.LinePos));
 
         // Doors: reveals 1.5 and 3 are too small for their text, which is lifted off the line.
-        var doors = chains.Single(c => c.Key.StartsWith("bnx|") && c.Category == DimCategory.Door && c.Horizontal);
+        var doors = chains.Single(c => c.Key.StartsWith(Front + "|") && c.Category == DimCategory.Door && c.Horizontal);
         Assert.Equal(new[] { 1.5, 397, 3, 397, 1.5 }, Lengths(doors));
         Assert.Equal(DimSide.Top, doors.Side);
         Assert.Equal(new[] { 0, 2, 4 }, doors.Small.OrderBy(i => i));
@@ -229,15 +231,15 @@ public class GeometryTests
     {
         var p = Cabinet();
         p.Dims = new DimSettings();
-        p.Dims.Views["bny"] = new List<DimCategory> { DimCategory.Total };
-        var open = Dimensioner.ForProduct(p, new DimOptions()).Where(c => c.Key.StartsWith("bny|")).ToList();
+        p.Dims.Views[Open] = new List<DimCategory> { DimCategory.Total };
+        var open = Dimensioner.ForProduct(p, new DimOptions()).Where(c => c.Key.StartsWith(Open + "|")).ToList();
         Assert.Equal(2, open.Count);
         Assert.All(open, c => Assert.Equal(DimCategory.Total, c.Category));
 
-        var bnx = View(p, "bnx");
+        var bnx = View(p, Front);
         bnx.ShowHoles = true;
-        p.Dims.Views["bnx"] = new List<DimCategory> { DimCategory.Holes };
-        var holes = Dimensioner.ForProduct(p, new DimOptions()).Single(c => c.Key.StartsWith("bnx|") && c.Horizontal);
+        p.Dims.Views[Front] = new List<DimCategory> { DimCategory.Holes };
+        var holes = Dimensioner.ForProduct(p, new DimOptions()).Single(c => c.Key.StartsWith(Front + "|") && c.Horizontal);
         Assert.Equal(new[] { 0d, 24, 776 }, holes.Breaks);
 
         p.Dims.Enabled = false;
