@@ -4,6 +4,7 @@ using Zennevio.Core.Localization;
 namespace ZennevioCore.Tests;
 
 /// <summary>One test per job the plug-in builds on Core.</summary>
+[Collection("TemplateStore.Root")]
 public class CoreJobsTests
 {
     internal static Product NewBase() =>

@@ -4,6 +4,7 @@ using Zennevio.Core.Localization;
 namespace ZennevioCore.Tests;
 
 /// <summary>Rules, branches and error paths the jobs rest on.</summary>
+[Collection("TemplateStore.Root")]
 public class CoreRulesTests
 {
     [Fact]

@@ -2,7 +2,8 @@ using Zennevio.Core;
 
 namespace ZennevioCore.Tests;
 
-/// <summary>Points TemplateStore.Root at a fresh folder under the temp path; puts it back and removes the folder on dispose.</summary>
+/// <summary>Points TemplateStore.Root at a fresh folder under the temp path; puts it back and removes the folder on dispose.
+/// The classes that use it share the collection "TemplateStore.Root", so they do not run at the same time.</summary>
 public sealed class TemplateRoot : IDisposable
 {
     private readonly string old = TemplateStore.Root;
