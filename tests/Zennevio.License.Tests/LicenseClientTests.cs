@@ -158,6 +158,32 @@ public sealed class LicenseClientTests : IClassFixture<ServerFixture>, IDisposab
     }
 
     [Fact]
+    public async Task Installer_already_downloaded_is_used_again_only_with_the_right_hash()
+    {
+        using var client = NewClient();   // the refusing stand-in refuses every download
+        string dir = Path.Combine(_dir, StringTable.UpdatesFolder());
+        Directory.CreateDirectory(dir);
+        string path = Path.Combine(dir, "setup.exe");
+        File.WriteAllText(path, "installer");
+        string hash = Dpapi.GeneralHelpers.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("installer")));   // the client's hex form
+        double reported = 0;
+        var info = new UpdateCheckResponse { DownloadUrl = "updates/setup.exe", Sha256 = hash.ToUpperInvariant() };
+        var (found, digest) = await client.DownloadUpdateAsync(info, new SyncProgress(v => reported = v));
+        Assert.Equal(path, found);
+        Assert.Equal(hash, digest);
+        Assert.Equal(1.0, reported);
+
+        info.Sha256 = new string('0', 64);
+        Assert.Null((await client.DownloadUpdateAsync(info, null)).Path);
+        Assert.True(File.Exists(path));
+    }
+
+    private sealed class SyncProgress(Action<double> report) : IProgress<double>
+    {
+        public void Report(double value) => report(value);
+    }
+
+    [Fact]
     public void LicenseStatus_admin_needs_a_live_session()
     {
         var admin = StringTable.GetText21();

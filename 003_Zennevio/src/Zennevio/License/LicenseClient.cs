@@ -302,6 +302,7 @@ namespace Zennevio.License
 
         /// <summary>
         /// Downloads the installer into the updates folder of StoreDirectory and checks its SHA-256.
+        /// An installer already there with the expected SHA-256 is used again without a request.
         /// Progress is a fraction 0..1. Returns (path, hash) or (null, error).
         /// </summary>
         public async Task<(string? Path, string Message)> DownloadUpdateAsync(UpdateCheckResponse info, IProgress<double>? progress, CancellationToken cancellationToken = default)
@@ -315,6 +316,11 @@ namespace Zennevio.License
                 if (name.Length == 0) name = string.Format(StringTable.InstallerFileName(), info.LatestVersion);
                 string dir = Path.Combine(Options.StoreDirectory, StringTable.UpdatesFolder());
                 string path = Path.Combine(dir, name);
+                if (File.Exists(path) && HashOf(path) is var had && string.Equals(had, info.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
+                {
+                    progress?.Report(1.0);
+                    return (path, had);
+                }
                 Directory.CreateDirectory(dir);
                 using var response = await _http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false);
                 if (!response.IsSuccessStatusCode)
