@@ -1340,7 +1340,7 @@ public static class CabinetBuilder
                 Board door = AddRuleBoard(res, $"{CabinetIds.CellDoorPrefix}{cd.Id}.{k}", name, BoardRole.Door, doorIndex,
                     new Vec3(x, y0, z0), new Vec3(x + dw, y1, z1));
                 ApplyHaitang(door, res, k == 0 ? leftP?.HaitangFlat : null, k == count - 1 ? rightP?.HaitangFlat : null);
-                result.Add((door, doorIndex, side, side == HingeSide.Left ? lb : rb));
+                result.Add((door, doorIndex, side, side == HingeSide.Left ? (k == 0 ? lb : null) : (k == count - 1 ? rb : null)));
                 doorIndex++;
                 x += dw + cd.MidGap;
             }

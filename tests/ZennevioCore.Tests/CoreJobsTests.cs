@@ -72,6 +72,13 @@ public class CoreJobsTests
         var door = CellEditor.AddCellDoor(p, x, z, q, 1);
         Assert.True(door.Ok, door.Message);
         Assert.Single(door.Result.Cabinet!.CellDoors);
+        // The middle leaf of three has no board at its hinge edge, so it gets no plate holes.
+        var three = CellEditor.AddCellDoor(p, x, z, q, 3);
+        Assert.True(three.Ok, three.Message);
+        var middle = CabinetIds.CellDoorPrefix + three.Result.Cabinet!.CellDoors[0].Id + ".1";
+        var middleHinges = three.Result.Holes.Where(h => h.BoardId == middle && h.Kind == HoleKind.HingeCup).Select(h => h.Group).ToList();
+        Assert.NotEmpty(middleHinges);
+        Assert.DoesNotContain(three.Result.Holes, h => h.Kind == HoleKind.PlatePilot && middleHinges.Contains(h.Group));
 
         var light = CellEditor.AddLight(p, x, z, q);
         Assert.True(light.Ok, light.Message);
