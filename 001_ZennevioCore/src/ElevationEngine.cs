@@ -167,9 +167,10 @@ public static class ElevationEngine
             panels += (items[i].LeftPanel ? g.PanelThickness : 0) + (items[i].RightPanel ? g.PanelThickness : 0);
             if (items[i].Mode == WidthMode.Manual)
             {
-                // Manual mode uses FixedWidth when it is set, and the cabinet's current width
-                // otherwise.
-                double mw = items[i].FixedWidth > Eps ? items[i].FixedWidth : products[items[i].ProductId].Cabinet.Width;
+                // Manual mode uses FixedWidth when it is set, and otherwise the cabinet's current
+                // width less the end panels that an earlier apply added to it.
+                var mc = products[items[i].ProductId].Cabinet;
+                double mw = items[i].FixedWidth > Eps ? items[i].FixedWidth : mc.Width - mc.EndPanels.Sum(ep => ep.Thickness);
                 widths[i] = mw; used += mw;
             }
             else autoIdx.Add(i);
@@ -739,6 +740,8 @@ public static class ElevationEngine
                 frontY = Math.Max(0, groupDepth - (depthExt - overhang)) - overhang;
             }
             else if (ext.Id.Contains(j.fh.boh())) frontY = groupDepth - depthExt - (placedBoard?.Y ?? 0);
+            else if (ext.Id.Contains(j.fh.bof()) && layout.Places.Any(wp => wp.Layer == ElevationLayer.Wall && g.Find(wp.ProductId)?.WallAlign == ElevationWallAlign.Front
+                && Left(wp, g) < xs + ext.Boards[0].Size(Axis.X) && Right(wp, g) > xs)) frontY = 0;
             else frontY = Math.Max(0, groupDepth - depthExt);
             foreach (var b in ext.Boards) final.Boards.Add(OffsetBoard(b, ext.Id, xs, frontY, zsBoard));
         }

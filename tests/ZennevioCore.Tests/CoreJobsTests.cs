@@ -109,6 +109,14 @@ public class CoreJobsTests
         Assert.Equal(places[0].X + places[0].Width, places[1].X, 3);
         var rebuilt = outcome.Products.Single(pr => pr.Id == a.Id);
         Assert.Equal(places.Single(pl => pl.ProductId == a.Id).Width, rebuilt.Cabinet!.Width, 3);
+
+        // A manual member with an end panel keeps its width when the group is applied again.
+        g.Members[0].Mode = WidthMode.Manual;
+        g.Members[0].LeftPanel = true;
+        var first = ElevationEngine.Apply(g, products);
+        var again = ElevationEngine.Apply(g, first.Products.ToDictionary(pr => pr.Id));
+        Assert.True(again.Ok, again.Message);
+        Assert.Equal(first.Products.Single(pr => pr.Id == a.Id).Cabinet!.Width, again.Products.Single(pr => pr.Id == a.Id).Cabinet!.Width, 3);
     }
 
     [Fact]
