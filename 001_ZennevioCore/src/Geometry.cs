@@ -42,8 +42,8 @@ public static class FaceInfo
     public static string Name(Face f) => f switch
     {
         Face.XMin => "左侧",   Face.XMax => "右侧",
-        Face.YMin => "底部",   Face.YMax => "顶部",
-        Face.ZMin => "背面",   _ => "前面",
+        Face.YMin => "前面",   Face.YMax => "背面",
+        Face.ZMin => "底部",   _ => "顶部",
     };
 
     /// <summary>轴方向的可读名。</summary>
