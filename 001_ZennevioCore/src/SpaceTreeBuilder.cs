@@ -214,19 +214,18 @@ public static class SpaceTreeBuilder
             node.SplitAxis = Axis.Z;
             double curMinZ = mn.Z;
             int cnt = 0;
-            // Indexes 2/3 are bottom/top only at the root order; in deeper nodes the list has been
-            // reordered, and these indexes may hold other boards.
+            // Indexes 2/3 hold bottom/top, since both merges keep the root order of the sides.
             string prevId = boundIds.Count > 2 ? boundIds[2] : j.fh.auy();
             string poppedId = boundIds.Count > 3 ? boundIds[3] : j.fh.auy();
             string curId = prevId;
 
-            // Unlike the X version, this one keeps the parent's remaining bounds first and adds
-            // the new bottom/top boards after them.
+            // This one keeps the parent's first two bounds (the X sides) in front, puts the new
+            // bottom/top boards at index 2/3, and adds the parent's other bounds after them.
             List<string> MergeNotPopped(string a, string b)
             {
-                return boundIds
-                    .Where(id => id != prevId && id != poppedId)
+                return boundIds.Take(2)
                     .Concat(new[] { a, b })
+                    .Concat(boundIds.Skip(2).Where(id => id != prevId && id != poppedId))
                     .Where(id => !string.IsNullOrEmpty(id))
                     .Distinct()
                     .ToList();
