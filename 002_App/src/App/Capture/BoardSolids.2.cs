@@ -66,6 +66,7 @@ internal static partial class BoardSolidBuilder
             var materials = ProductDrawer.BuildMaterialLookup();
             var modelSpace = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
             var origin = new Vector3d(product.Solid3D.Value.X, product.Solid3D.Value.Y, product.Solid3D.Value.Z);
+            bool failed = false;
             foreach (var board in product.Boards)
             {
                 try
@@ -125,10 +126,11 @@ internal static partial class BoardSolidBuilder
                     metaMap[board.Id] = solid.Handle.ToString();
                     ret++;
                 }
-                catch (System.Exception ex) { System.Diagnostics.Trace.WriteLine(ex); }
+                catch (System.Exception ex) { failed = true; System.Diagnostics.Trace.WriteLine(ex); }
             }
 
-            metaMap[StringTable.VersionKey()] = version;
+            if (!failed)
+                metaMap[StringTable.VersionKey()] = version;
         }
 
         // Saving an empty map clears the record.
