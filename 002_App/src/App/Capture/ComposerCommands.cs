@@ -350,7 +350,7 @@ namespace App.Capture
                         }
                     }
                 }
-                else
+                else if (place.Kind != ComposerKind.Open)
                 {
                     spec.DoorCount = DoorCountOf(grp.Door);
                 }
