@@ -292,10 +292,10 @@ namespace App.Capture
                             // board. tShift runs along the dimension and tOffset across it.
                             Vector3d offsetDir = ch.Side switch
                             {
-                                DimSide.Left   => new Vector3d(tShift, -tOffset, 0),
-                                DimSide.Right  => new Vector3d(tShift,  tOffset, 0),
-                                DimSide.Bottom => new Vector3d(-tOffset, tShift, 0),
-                                _              => new Vector3d( tOffset, tShift, 0),   // Top
+                                DimSide.Left   => new Vector3d(-tOffset, tShift, 0),
+                                DimSide.Right  => new Vector3d( tOffset, tShift, 0),
+                                DimSide.Bottom => new Vector3d(tShift, -tOffset, 0),
+                                _              => new Vector3d(tShift,  tOffset, 0),   // Top
                             };
                             // Dimtmove 1 lets the text move on its own without dragging the
                             // dimension line along.
