@@ -32,7 +32,8 @@ namespace App.Capture
         {
             // The member is looked up again by ProductId in the cloned group; if it is not found
             // there, the original member is kept.
-            return new ElevationPlacement(Group.Clone(), Group.Find(Member.ProductId) ?? Member, MemberOuterX, MemberZ);
+            var clonedGroup = Group.Clone();
+            return new ElevationPlacement(clonedGroup, clonedGroup.Find(Member.ProductId) ?? Member, MemberOuterX, MemberZ);
         }
 
         public ElevationEngine.OuterExtent ComputeExtent(CabinetSpec spec)
