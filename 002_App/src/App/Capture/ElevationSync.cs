@@ -79,7 +79,7 @@ internal static class ElevationSynchronizer
         // Keys of the views on the real products; generated projections are filtered against these
         // so they only show views the products themselves have.
         HashSet<string> authoredProductKeys = new HashSet<string>(
-            o.Products.SelectMany(p => p.Views.Select(v => v.Key)), StringComparer.Ordinal);
+            o.Products.SelectMany(p => p.Views.Select(v => NormalizeProductKey(v.Key))), StringComparer.Ordinal);
         foreach (Product proj in o.GeneratedProducts)
         {
             Product existing = ProductStore.ReadProduct(database, transaction, proj.Id);
