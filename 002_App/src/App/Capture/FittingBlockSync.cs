@@ -102,9 +102,9 @@ static class FittingBlocks
                     b.Position = origin;
                     b.Rotation = rotation;
                     b.ScaleFactors = mirror ? new Scale3d(1, -1, 1) : new Scale3d(1, 1, 1);
-                    SetModelLength(b, width);
-                    touched++;
-                    continue;
+                    if (SetModelLength(b, width)) { touched++; continue; }
+                    b.Erase();
+                    old = null;
                 }
                 // Only a block reference can be updated in place. Any other entity, such as a
                 // fallback polyline, is erased and redrawn, so a block that becomes available
