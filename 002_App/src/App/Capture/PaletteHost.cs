@@ -993,7 +993,7 @@ namespace App.Capture
                 Key = c.Key,
                 Label = c.Label,
                 Value = c.Value,
-                State = c.State,
+                State = ((c.State == Zennevio.Core.ParamState.Override) ? Zennevio.Workbench.ParamState.Override : Zennevio.Workbench.ParamState.Default),
                 Editable = editable,
                 Choices = enums,
                 Hint = ((c.Key == StringTable.StringAt255()) ? StringTable.StringAt1508() : StringTable.StringAt5())
