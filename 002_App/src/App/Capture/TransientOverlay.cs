@@ -73,7 +73,10 @@ namespace App.Capture
                     tm.AddTransient(l, TransientDrawingMode.DirectTopmost, 128, new IntegerCollection());
                     // Each line is kept so ClearTransients can erase and dispose exactly what was
                     // added here.
-                    docState.transients.Add(l);
+                    lock (docState.transients)
+                    {
+                        docState.transients.Add(l);
+                    }
                 }
             }
         }
@@ -83,21 +86,24 @@ namespace App.Capture
             DatabaseState docState = For(db ?? CurrentDb);
             // Skips the TransientManager lookup when nothing is drawn, for example when Forget
             // runs on a document with no preview.
-            if (docState.transients.Count == 0)
+            lock (docState.transients)
             {
-                return;
-            }
+                if (docState.transients.Count == 0)
+                {
+                    return;
+                }
 
-            TransientManager tm = TransientManager.CurrentTransientManager;
-            foreach (Line l in docState.transients)
-            {
-                tm.EraseTransient(l, new IntegerCollection());
-                // The lines are never added to a database, so they must be disposed here once
-                // erased.
-                l.Dispose();
-            }
+                TransientManager tm = TransientManager.CurrentTransientManager;
+                foreach (Line l in docState.transients)
+                {
+                    tm.EraseTransient(l, new IntegerCollection());
+                    // The lines are never added to a database, so they must be disposed here once
+                    // erased.
+                    l.Dispose();
+                }
 
-            docState.transients.Clear();
+                docState.transients.Clear();
+            }
         }
 
         public static void Forget(Database db)
