@@ -216,7 +216,7 @@ public sealed class AdminCommands
                         return new CommitResult(false, StringTable.StringAt1555());
                     LicenseClient.OpResult result = client.PublishSystemModuleAsync(m.Id, m.Version, draft).GetAwaiter().GetResult();
                     if (!result.Ok)
-                        return new CommitResult(true, StringTable.StringAt1556() + result.Message);
+                        return new CommitResult(false, StringTable.StringAt1556() + result.Message);
                     return new CommitResult(true, string.Format(StringTable.StringAt1557(), m.Name, m.Version));
                 },
                 DeleteSystemModule = id =>
