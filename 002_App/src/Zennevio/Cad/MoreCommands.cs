@@ -1067,9 +1067,14 @@ public sealed class MoreCommands
             var o = CabinetEditor.Replace(p, spec);
             if (!o.Ok) { ed.WriteMessage(StringTable.StringAt118() + o.Message); return; }
             using var tr = db.TransactionManager.StartTransaction();
-            // These writes are not made with tracking suspended, unlike the other edit paths.
-            ProductStore.Write(db, tr, o.Result);
-            BoardWriter.Write(db, tr, o.Result, false, false, null);
+            // These writes are made with tracking suspended, like the other edit paths.
+            EditTracker.Suspended = true;
+            try
+            {
+                ProductStore.Write(db, tr, o.Result);
+                BoardWriter.Write(db, tr, o.Result, false, false, null);
+            }
+            finally { EditTracker.Suspended = false; }
             tr.Commit();
             ed.UpdateScreen();
             ed.WriteMessage(string.Format(StringTable.StringAt1152(), spec.Wall, spec.WallThickness));
