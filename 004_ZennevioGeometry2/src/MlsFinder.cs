@@ -33,7 +33,7 @@ public static class MlsFinder
             var cross = Math.Min(low.Max.Y, up.Max.Y) - Math.Max(low.Min.Y, up.Min.Y);
             if (cross < 1) continue;
             var gapOffset = mlz - (low.Max.Z + gap / 2);
-            var crossOffset = mlx - low.Min.Y;
+            var crossOffset = mlx - (Math.Max(low.Min.Y, up.Min.Y) + cross / 2);
             // Distance from the pick to the gap centre, plus a penalty for straying from 25; e.g.
             // a gap of 26 adds 0.15.
             var score = Math.Sqrt(gapOffset * gapOffset + crossOffset * crossOffset) + 0.15 * Math.Abs(gap - 25);

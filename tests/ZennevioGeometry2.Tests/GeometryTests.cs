@@ -135,6 +135,8 @@ public class GeometryTests
         Assert.NotNull(pair);
         Assert.Equal(("low", "up", 25d), (pair!.LowerId, pair.UpperId, pair.Gap));
         Assert.Null(MlsFinder.Find(p, side, 0, 600, 20));
+        // Depth runs to the left in the side view: a pick at -9 is the middle of the 18 deep pair.
+        Assert.NotNull(MlsFinder.Find(p, side, -9, 412, 5));
         Assert.Null(MlsFinder.Find(p, new ViewPlacement { Kind = ViewKind.Front }, 0, 412, 20));
     }
 
