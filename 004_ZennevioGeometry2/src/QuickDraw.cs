@@ -80,6 +80,11 @@ namespace Zennevio.Geometry2
             if (restored.Count == 0) return null;
             foreach (var v in p.Views)
             {
+                var segs = ViewProjection.Project(p, v);
+                if (segs.Count == 0) continue;
+                double px0 = segs.Min(s => Math.Min(s.A.X, s.B.X)) - Snap, px1 = segs.Max(s => Math.Max(s.A.X, s.B.X)) + Snap;
+                double py0 = segs.Min(s => Math.Min(s.A.Y, s.B.Y)) - Snap, py1 = segs.Max(s => Math.Max(s.A.Y, s.B.Y)) + Snap;
+                if (!In(a, ref px0, ref px1, ref py0, ref py1) || !In(b, ref px0, ref px1, ref py0, ref py1)) continue;
                 var (H, V) = ViewAxes.Of(v.Kind);
                 foreach (var bd in restored)
                 {
