@@ -560,7 +560,7 @@ namespace AppCore
             }
 
             var wb = new System.Windows.Media.Imaging.WriteableBitmap(512, 512, 96, 96,
-                          System.Windows.Media.PixelFormats.Bgra32, null);
+                          System.Windows.Media.PixelFormats.Pbgra32, null);
             var buffer = new byte[512 * 512 * 4];
             bool isFineGrain = grainStyle == UiText.drv();
             // The shadow is about 15% darker and the highlight about 7% toward white. For example,
@@ -615,7 +615,7 @@ namespace AppCore
                     }
 
                     int idx = (y * 512 + x) * 4;
-                    // Bgra32 channels are premultiplied by alpha here. For example, with alpha
+                    // Pbgra32 channels are premultiplied by alpha here. For example, with alpha
                     // 128, a blue of 200 becomes 100.
                     buffer[idx] = (byte)(bC * alpha / 255);
                     buffer[idx + 1] = (byte)(gC * alpha / 255);
