@@ -458,7 +458,12 @@ internal sealed class CabinetViewport : Border
         viewport.Children.Add(highlightVisual);
         viewport.Children.Add(overlayVisual);
         // The static Rendering handler keeps this control alive while it is subscribed.
-        CompositionTarget.Rendering += OnRendering;
+        Loaded += (sender, e) =>
+        {
+            CompositionTarget.Rendering -= OnRendering;
+            CompositionTarget.Rendering += OnRendering;
+        };
+        Unloaded += (sender, e) => CompositionTarget.Rendering -= OnRendering;
         // A transparent background makes empty space receive mouse events, so orbit works off the
         // model.
         inputSurface = new Border
@@ -1341,11 +1346,14 @@ internal sealed class CabinetViewport : Border
         MixDouble(model.TotalDepth);
         MixLong(model.ContinuousKick ? 1 : 0);
         MixDouble(model.KickHeight);
+        MixDouble(model.WallGap);
+        MixDouble(model.KickSetback);
         foreach (ComposerGroup group in model.Groups)
         {
             MixString(group.Id);
             MixString(group.MaterialId);
             MixString(group.DoorMaterialId);
+            MixLong((int)group.Door);
         }
         foreach (ComposerPlace place in layout.Places)
         {
