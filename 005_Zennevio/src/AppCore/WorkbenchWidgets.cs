@@ -14,7 +14,7 @@ internal static class WorkbenchWidgets
 {
     public static bool IsDarkTheme(Theme theme)
     {
-        return Luminance(theme.Background) > 0.5;
+        return Luminance(theme.Background) < 0.5;
     }
 
     public static Brush ErrorBrush(Theme theme)
