@@ -94,7 +94,12 @@ public sealed class Viewer3DView : Border
         viewport.Children.Add(gridVisual);
         // Camera changes from mouse input are coalesced: handlers only set cameraDirty and the
         // camera moves at most once per rendered frame.
-        CompositionTarget.Rendering += new EventHandler(OnRendering);
+        Loaded += (_, _) =>
+        {
+            CompositionTarget.Rendering -= new EventHandler(OnRendering);
+            CompositionTarget.Rendering += new EventHandler(OnRendering);
+        };
+        Unloaded += (_, _) => CompositionTarget.Rendering -= new EventHandler(OnRendering);
         // Groups are filled before being attached to visuals; BuildModel clears and refills the
         // same groups later, so the visuals never need reassigning.
         BuildModel();
