@@ -128,7 +128,7 @@ public static class WorkbenchChrome
         <Style.Triggers>
             <Trigger Property=""IsMouseOver"" Value=""True"">
                 <Setter Property=""Background"" Value=""{{DynamicResource WbChrome}}""/>
-                <Setter Property=""Foreground"" Value=""{{DynamicResource WbBg}}""/>
+                <Setter Property=""Foreground"" Value=""{{DynamicResource WbApp}}""/>
             </Trigger>
         </Style.Triggers>
     </Style>
@@ -143,10 +143,10 @@ public static class WorkbenchChrome
         <Setter Property=""VerticalOffset"" Value=""6""/>
     </Style>
 
-    <Style TargetType=""{{x:Type Button}}"" BasedOn=""{{StaticResource WbIconButton}}"">
+    <Style TargetType=""{{x:Type Button}}"" x:Key=""WbChromeButton"" BasedOn=""{{StaticResource WbIconButton}}"">
         <Setter Property=""Content"" Value=""X""/>
     </Style>
-    <Style TargetType=""{{x:Type ToolTip}}"" BasedOn=""{{StaticResource WbToolTip}}""/>
+    <Style TargetType=""{{x:Type ToolTip}}"" x:Key=""WbChromeToolTip"" BasedOn=""{{StaticResource WbToolTip}}""/>
     <Style TargetType=""{{x:Type Button}}"" x:Key=""WbToolButton"">
         <Setter Property=""Background"" Value=""Transparent""/>
         <Setter Property=""Foreground"" Value=""{{DynamicResource WbText}}""/>
