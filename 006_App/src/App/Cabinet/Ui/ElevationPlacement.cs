@@ -31,9 +31,10 @@ internal sealed class ElevationPlacement
     /// </summary>
     public ElevationPlacement Copy()
     {
+        var group = Group.Clone();
         return new ElevationPlacement(
-            Group.Clone(),
-            Group.Find(Member.ProductId) ?? Member,
+            group,
+            group.Find(Member.ProductId) ?? Member,
             MemberOuterX,
             MemberZ);
     }
