@@ -402,13 +402,17 @@ namespace App.Cabinet.Ui
                         }
                     }
                 }
-                else spec.DoorCount = group.Door switch
+                else
                 {
-                    ComposerDoor.Open => 0,
-                    ComposerDoor.Left => 1,
-                    ComposerDoor.Doors => 2,
-                    _ => (int?)null
-                };
+                    spec.Drawers.Clear();
+                    spec.DoorCount = group.Door switch
+                    {
+                        ComposerDoor.Open => 0,
+                        ComposerDoor.Left => 1,
+                        ComposerDoor.Doors => 2,
+                        _ => (int?)null
+                    };
+                }
 
                 // End panels and panel wrap fillers
                 ApplyPanels(spec, model.PanelThickness, group);
@@ -1198,10 +1202,29 @@ namespace App.Cabinet.Ui
                     var spec = (customSpecs.TryGetValue(groupModel.Id, out var cached)
                         ? cached : product.Cabinet).Clone();
                     spec.Depth = depth;
-                    // Drawer groups keep the spec's existing door count, which drawer seeding has
-                    // already set.
-                    if (groupModel.Door != ComposerDoor.Drawers)
+                    // Drawer groups keep the spec's existing drawers and door count; a spec with
+                    // no drawers gets a default drawer stack seeded.
+                    if (groupModel.Door == ComposerDoor.Drawers)
                     {
+                        if (spec.Drawers.Count == 0)
+                        {
+                            spec.DoorCount = 0;
+                            var stub = new Product { Name = groupModel.Name, Cabinet = spec.Clone() };
+                            if (CabinetProducts.TryRebuild(stub, out _))
+                            {
+                                var dq = new Zennevio.Core.QuickDrawSettings();
+                                dq.Drawer.Count = Math.Max(2,
+                                    Math.Min(4, (int)Math.Round(spec.Height / 240.0)));
+                                var outcome = CellEditor.AddDrawer(
+                                    stub, spec.Width / 2.0, spec.Height / 2.0, dq);
+                                if (outcome.Ok && outcome.Result.Cabinet is not null)
+                                    spec = outcome.Result.Cabinet;
+                            }
+                        }
+                    }
+                    else
+                    {
+                        spec.Drawers.Clear();
                         spec.DoorCount = groupModel.Door switch
                         {
                             ComposerDoor.Open => 0,
