@@ -313,9 +313,12 @@ internal static class WorkbenchHost
             {
                 ProductReference reference = BoardEntityReader.ResolveProductRef(tr.GetObject(id, OpenMode.ForRead));
                 if (reference == null) continue;
-                // Only a single-entity selection focuses a board; with several entities picked the
-                // inspector shows the product without a board focus group.
-                var focusBoard = r.Value.Count == 1 ? reference.BoardId : null;
+                // A board is focused when one entity is picked, or when every picked entity belongs
+                // to the same board of the same product; otherwise the inspector shows the product
+                // without a board focus group.
+                var focusBoard = r.Value.Count == 1 || r.Value.GetObjectIds().All(o =>
+                    BoardEntityReader.ResolveProductRef(tr.GetObject(o, OpenMode.ForRead)) is ProductReference other &&
+                    other.ProductId == reference.ProductId && other.BoardId == reference.BoardId) ? reference.BoardId : null;
                 if (reference.ProductId != currentId || currentBoardId != focusBoard)
                 {
                     currentId = reference.ProductId;
