@@ -256,11 +256,9 @@ public sealed class AdminCommands
                     if (client == null || !client.IsAdmin)
                         return new CommitResult(false, Localizer.SystemModuleNoPermission);
                     var r = client.PublishSystemModuleAsync(item.Id, item.Version, tag).GetAwaiter().GetResult();
-                    // A failed publish still yields a true result, with only the message carrying
-                    // the failure.
                     return r.Ok
                         ? new CommitResult(true, $"{Localizer.SystemModulePublished}{item.Name} v{item.Version}{Localizer.SystemModuleReplaced}")
-                        : new CommitResult(true, Localizer.SystemModulePublishFailed + r.Message);
+                        : new CommitResult(false, Localizer.SystemModulePublishFailed + r.Message);
                 },
                 DeleteSystemModule = id =>
                 {
