@@ -1870,9 +1870,25 @@ public sealed class MoreCommands
 
         using var tr = db.TransactionManager.StartTransaction();
 
-        ProductStore.WriteProduct(db, tr, r.Result);
+        EditCache.Suspended = true;
 
-        ProductDrawer.DrawProduct(db, tr, r.Result, false, false, null);
+        try
+
+        {
+
+            ProductStore.WriteProduct(db, tr, r.Result);
+
+            ProductDrawer.DrawProduct(db, tr, r.Result, false, false, null);
+
+        }
+
+        finally
+
+        {
+
+            EditCache.Suspended = false;
+
+        }
 
         tr.Commit();
 
