@@ -357,10 +357,12 @@ namespace App.Capture
                         ProductLink b = BoardConverter.Read(tr.GetObject(imp, OpenMode.ForRead));
                         if (b != null)
                         {
-                            // A board key is kept only when exactly one object is selected. With
-                            // several objects, the inspector shows the product without a board
-                            // section.
-                            string boardKeyUnderCursor = ((psr.Value.Count == 1) ? b.BoardId : null);
+                            // A board key is kept when one object is selected, or when every
+                            // selected object belongs to the same board of the same product. Otherwise
+                            // the inspector shows the product without a board section.
+                            string boardKeyUnderCursor = ((psr.Value.Count == 1 || psr.Value.GetObjectIds().All((ObjectId o) =>
+                                BoardConverter.Read(tr.GetObject(o, OpenMode.ForRead)) is ProductLink other &&
+                                other.ProductId == b.ProductId && other.BoardId == b.BoardId)) ? b.BoardId : null);
                             // The first selected object that reads as a product decides the focus,
                             // and the method returns right after it. A refresh is queued only when
                             // the product or board key actually changed, so repeated selection
