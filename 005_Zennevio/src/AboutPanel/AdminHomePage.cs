@@ -510,7 +510,7 @@ namespace AboutPanel
 			return InputFactory.CreateScrollViewer(stackPanel);
 		}
 
-		public override bool IsDirty()
+		public override bool ResetToDefaults()
 		{
 			Ctx.Draft.General = new GeneralSettings();
 			Ctx.Draft.CloudSync = new CloudSyncSettings();

@@ -23,5 +23,5 @@ internal abstract class AdminPage
     /// Called by the view's page command. The pages that override it put their section of the
     /// draft back to factory defaults and return true, after which the view rebuilds the page.
     /// </summary>
-    public virtual bool IsDirty() => false;
+    public virtual bool ResetToDefaults() => false;
 }

@@ -103,7 +103,7 @@ internal sealed class AliasSettingsPage : AdminPage {
     /// <summary>
     /// Replaces the current draft with fresh default settings and always returns true.
     /// </summary>
-    public override bool IsDirty() { view = CreateView(new AliasSettings()); return true; }
+    public override bool ResetToDefaults() { view = CreateView(new AliasSettings()); return true; }
     public CommitResult LoadFromFile(string fileToLoad) {
         var loaded = AliasSettings.Load(fileToLoad);
         // On a load error the current view is kept, so a bad file never discards the draft being

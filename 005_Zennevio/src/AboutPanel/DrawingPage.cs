@@ -51,7 +51,7 @@ internal sealed class DrawingPage : AdminPage
         return InputFactory.CreateScrollViewer(root);
     }
 
-    public override bool IsDirty()
+    public override bool ResetToDefaults()
     {
         // Resetting replaces the whole drawing draft with shipped defaults and always reports a
         // change.

@@ -69,7 +69,7 @@ namespace AboutPanel
         /// <summary>
         /// Calling this replaces the whole draft hardware library and always reports true.
         /// </summary>
-        public override bool IsDirty()
+        public override bool ResetToDefaults()
         {
             // Replaces the hardware libraries with a fresh built-in library.
             Ctx.Draft.Hardware = new HardwareLibrary();

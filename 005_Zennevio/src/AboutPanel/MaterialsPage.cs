@@ -41,7 +41,7 @@ internal sealed class MaterialsPage : AdminPage
         return panel;
     }
 
-    public override bool IsDirty()
+    public override bool ResetToDefaults()
     {
         // Resetting replaces the whole board library with shipped defaults and always reports a
         // change.

@@ -37,10 +37,10 @@ internal sealed class ModulesPage : AdminPage
         Render();
         return root;
     }
-    public override bool IsDirty()
+    public override bool ResetToDefaults()
     {
         // This replaces the draft's module settings with a fresh default object on every call and
-        // always reports dirty. Any share path typed into the draft is discarded when this runs.
+        // always returns true. Any share path typed into the draft is discarded when this runs.
         Ctx.Draft.Modules = new ModuleSettings();
         return true;
     }

@@ -85,7 +85,7 @@ namespace AboutPanel
             return InputFactory.CreateScrollViewer(root);
         }
 
-        public override bool IsDirty()
+        public override bool ResetToDefaults()
         {
             Ctx.Draft.QuickDraw=new QuickDrawDefaults();
             return true;

@@ -228,7 +228,7 @@ public sealed partial class AdminView : Border
         // right button groups.
         var commandBar = new DockPanel { Margin = new Thickness(16, 0, 8, 0), LastChildFill = true };
         var left = new StackPanel { Orientation = Orientation.Horizontal };
-        left.Children.Add(ElementFactory.CreateButton(_theme, UiText.fhu(), ElementFactory.ButtonKind.Primary, ApplyPage, UiText.fhv()));
+        left.Children.Add(ElementFactory.CreateButton(_theme, UiText.fhu(), ElementFactory.ButtonKind.Primary, ResetPage, UiText.fhv()));
         left.Children.Add(ElementFactory.CreateButton(_theme, UiText.dmv(), ElementFactory.ButtonKind.Neutral, ImportFile, UiText.fhw()));
         left.Children.Add(ElementFactory.CreateButton(_theme, UiText.dmw(), ElementFactory.ButtonKind.Neutral, ExportFile, UiText.fhx()));
         DockPanel.SetDock(left, Dock.Left);

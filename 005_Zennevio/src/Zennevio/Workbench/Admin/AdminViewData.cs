@@ -30,12 +30,12 @@ public sealed partial class AdminView
 
     private void OnSaveClicked() => Save();
 
-    private void ApplyPage()
+    private void ResetPage()
     {
-        // Apply changes only the view: the page is rebuilt from the draft and nothing is written
-        // to file.
+        // Puts the page's section of the draft back to factory defaults and rebuilds the page from
+        // the draft; nothing is written to file.
         AdminPage page = _pages[_pageIndex];
-        if (page.IsDirty())
+        if (page.ResetToDefaults())
         {
             // The page reference is taken before the rebuild, so its title stays valid for the
             // message after ShowPage.
@@ -44,7 +44,7 @@ public sealed partial class AdminView
         }
         else
         {
-            // A page with no changes reports a warning rather than success.
+            // A page with no defaults to restore reports a warning rather than success.
             SetStatus(UiText.est() + page.Title + UiText.fhz(), false);
         }
     }
