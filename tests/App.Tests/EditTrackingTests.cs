@@ -8,7 +8,7 @@ using Zennevio.Core;
 
 namespace App.Tests;
 
-/// <summary>Edit tracking (J43) and auto-add (J36). PluginEntry.Initialize stops at LicenseHost.Init
+/// <summary>Edit tracking and auto-add. PluginEntry.Initialize stops at LicenseHost.Init
 /// (WPF) here, so its hooks are not attached: the tests drive what the hooks drive, the overrule and
 /// EditCache, and then the settlement the CommandEnded hook runs.</summary>
 public sealed class EditTrackingTests : CadTest
@@ -43,7 +43,7 @@ public sealed class EditTrackingTests : CadTest
         return Lines(id).First(l => l.Ref.ViewId == Front(p).Key && l.Ref.BoardId == side.Id && l.Ref.Face == Face.XMax);
     }
 
-    [Fact] // J43 grip edit; then J09 follow on the same board
+    [Fact] // Grip edit; then follow on the same board
     public void Grip_edit_is_settled_into_the_product_and_redrawn()
     {
         var id = Cabinet();
@@ -66,7 +66,7 @@ public sealed class EditTrackingTests : CadTest
         Assert.Equal((after.Revision + 1, 640.0), (Stored(id)!.Revision, Stored(id)!.Cabinet!.Width));
     }
 
-    [Fact] // J43: an edit under a command the settlement cannot place is undone from the stored data
+    [Fact] // An edit under a command the settlement cannot place is undone from the stored data
     public void Edit_under_an_unknown_command_is_redrawn_from_stored_data()
     {
         var id = Cabinet();
@@ -83,7 +83,7 @@ public sealed class EditTrackingTests : CadTest
         Assert.Equal(start, RightSideLine(id).Line.StartPoint);
     }
 
-    [Fact] // J36: with auto-add on, a line drawn over a removed shelf brings the shelf back when LINE ends
+    [Fact] // With auto-add on, a line drawn over a removed shelf brings the shelf back when LINE ends
     public void AutoAdd_restores_a_removed_shelf_drawn_over_its_place()
     {
         var id = Cabinet();

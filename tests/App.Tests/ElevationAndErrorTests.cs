@@ -7,7 +7,7 @@ using Zennevio.Core;
 
 namespace App.Tests;
 
-/// <summary>SJ2_ELEVATION verbs (J29) and the rules the commands rest on: picks that are not
+/// <summary>SJ2_ELEVATION verbs and the rules the commands rest on: picks that are not
 /// products, cancelled prompts, empty selections.</summary>
 public sealed class ElevationAndErrorTests : CadTest
 {
@@ -26,7 +26,7 @@ public sealed class ElevationAndErrorTests : CadTest
         return l.Handle.ToString();
     }
 
-    [Fact] // J29: New, Remove, Extent, Trim, Add and Boundary; a layout that breaks a member's size limits is refused
+    [Fact] // New, Remove, Extent, Trim, Add and Boundary; a layout that breaks a member's size limits is refused
     public void Elevation_verbs_create_and_edit_a_group()
     {
         var a = Cabinet(0, 0);

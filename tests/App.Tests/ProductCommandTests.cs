@@ -6,12 +6,12 @@ using Zennevio.Core;
 
 namespace App.Tests;
 
-/// <summary>The product commands (jobs J01-J28), each run as AutoCAD runs it, with queued answers.</summary>
+/// <summary>The product commands, each run as AutoCAD runs it, with queued answers.</summary>
 public sealed class ProductCommandTests : CadTest
 {
     public ProductCommandTests(LicenceFixture licence) : base(licence) { }
 
-    [Fact] // J01
+    [Fact]
     public void Board_is_stored_and_drawn_as_tagged_lines()
     {
         var id = Added("SJ2_BOARD", () => new Commands().CreateBoard(), "100,200", "600", "");
@@ -25,7 +25,7 @@ public sealed class ProductCommandTests : CadTest
         Assert.Contains(lines, l => l.Line.StartPoint.X == 100 || l.Line.EndPoint.X == 100);
     }
 
-    [Fact] // J02
+    [Fact]
     public void Cabinet_is_built_from_the_default_template_with_default_views()
     {
         var id = Cabinet(0, 0);
@@ -37,7 +37,7 @@ public sealed class ProductCommandTests : CadTest
         Assert.All(p.Views, v => Assert.Contains(v.Key, drawnViews));
     }
 
-    [Fact] // J03
+    [Fact]
     public void Section_adds_a_cut_view_placed_by_the_jig()
     {
         var id = Cabinet();
@@ -49,7 +49,7 @@ public sealed class ProductCommandTests : CadTest
         Assert.Contains(Lines(id), l => l.Ref.ViewId == cut.Key);
     }
 
-    [Fact] // J04: the "all" keyword adds the views a product is missing
+    [Fact] // The "all" keyword adds the views a product is missing
     public void AddView_all_restores_a_missing_view()
     {
         var id = Cabinet();
@@ -68,7 +68,7 @@ public sealed class ProductCommandTests : CadTest
         Assert.Equal(full.Revision + 1, after.Revision);
     }
 
-    [Fact] // J05
+    [Fact]
     public void CopyProduct_makes_an_independent_copy_at_the_offset()
     {
         var id = Board();
@@ -79,7 +79,7 @@ public sealed class ProductCommandTests : CadTest
         Assert.Equal(Lines(id).Count, Lines(copy).Count);
     }
 
-    [Fact] // J10 and J24: read-only reports
+    [Fact] // Read-only reports
     public void Info_and_bendtest_report_without_writing()
     {
         var id = Cabinet();
@@ -91,7 +91,7 @@ public sealed class ProductCommandTests : CadTest
         Assert.Equal(before.Revision, Stored(id)!.Revision);
     }
 
-    [Fact] // J11
+    [Fact]
     public void Rebuild_redraws_a_board_line_erased_from_the_drawing()
     {
         var id = Cabinet();
@@ -107,7 +107,7 @@ public sealed class ProductCommandTests : CadTest
         Assert.Equal(count, Lines(id).Count);
     }
 
-    [Fact] // J12 and J13: auto dimensions on, hole display, hole dims, dimensions off
+    [Fact] // Auto dimensions on, hole display, hole dims, dimensions off
     public void Dimension_and_hole_toggles_change_the_stored_product()
     {
         var id = Cabinet();
@@ -126,7 +126,7 @@ public sealed class ProductCommandTests : CadTest
         Assert.False(Stored(id)!.Dims!.Enabled);
     }
 
-    [Fact] // J17: the style keyword replaces the cabinet spec
+    [Fact] // The style keyword replaces the cabinet spec
     public void Back_panel_style_is_replaced()
     {
         var id = Cabinet();
@@ -134,7 +134,7 @@ public sealed class ProductCommandTests : CadTest
         Assert.Equal(BackStyle.Inset, Stored(id)!.Cabinet!.BackStyle);
     }
 
-    [Fact] // J18: a click 100 mm left of a single cabinet adds a left filler
+    [Fact] // A click 100 mm left of a single cabinet adds a left filler
     public void Trim_beside_a_single_cabinet_adds_a_filler()
     {
         var id = Cabinet(1000, 0);
@@ -147,7 +147,7 @@ public sealed class ProductCommandTests : CadTest
         Assert.True(after.Boards.Count > before.Boards.Count);
     }
 
-    [Fact] // J21: a click in a door-less elevation toggles its cavity marks; a click in an empty 2D gap draws a marker
+    [Fact] // A click in a door-less elevation toggles its cavity marks; a click in an empty 2D gap draws a marker
     public void Cavity_tool_toggles_a_view_and_marks_a_drawn_gap()
     {
         var id = Cabinet();
@@ -169,7 +169,7 @@ public sealed class ProductCommandTests : CadTest
         Assert.Single(ModelSpace().OfType<Polyline>(), l => l.GetPoint2dAt(0).Y < -4000);
     }
 
-    [Fact] // J23
+    [Fact]
     public void Check_lists_every_product_and_writes_nothing()
     {
         var a = Cabinet();
@@ -179,7 +179,7 @@ public sealed class ProductCommandTests : CadTest
         Assert.Equal(0, Stored(a)!.Revision + Stored(b)!.Revision);
     }
 
-    [Fact] // J25: an anchor point, then the clear keyword
+    [Fact] // An anchor point, then the clear keyword
     public void Solid3d_anchor_is_set_then_cleared()
     {
         var id = Board();
@@ -190,7 +190,7 @@ public sealed class ProductCommandTests : CadTest
         Assert.Null(Stored(id)!.Solid3D);
     }
 
-    [Fact] // J28
+    [Fact]
     public void Explode_keeps_plain_lines_and_deletes_the_product()
     {
         var id = Board();

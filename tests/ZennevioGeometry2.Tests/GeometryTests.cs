@@ -238,8 +238,8 @@ public class GeometryTests
         Assert.Equal(2, open.Count);
         Assert.All(open, c => Assert.Equal(DimCategory.Total, c.Category));
 
-        var bnx = View(p, Front);
-        bnx.ShowHoles = true;
+        var front = View(p, Front);
+        front.ShowHoles = true;
         p.Dims.Views[Front] = new List<DimCategory> { DimCategory.Holes };
         var holes = Dimensioner.ForProduct(p, new DimOptions()).Single(c => c.Key.StartsWith(Front + "|") && c.Horizontal);
         Assert.Equal(new[] { 0d, 24, 776 }, holes.Breaks);
