@@ -344,8 +344,7 @@ public sealed class Editor
     private Entity? EntityByHandle(string a)
     {
         if (!long.TryParse(a, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out long h)) return null;
-        var db = document.Database;
-        return db.TryGetObjectId(new Handle(h), out var id) && !id.IsErased ? id.Object as Entity : null;
+        return document.Database.TryGetObjectId(new Handle(h), out var id) && !id.IsErased ? id.Object as Entity : null;
     }
 
     private void Invalid(string what) => Console.WriteLine(what);

@@ -207,8 +207,7 @@ namespace Dpapi {
         {
             if (obj is IndexRange)
             {
-                IndexRange other = (IndexRange)obj;
-                return Equals(other);
+                return Equals((IndexRange)obj);
             }
             return false;
         }
@@ -341,17 +340,15 @@ namespace Dpapi {
             {
                 throw new ArgumentNullException(StringTable.GetText2());
             }
-            (int, int) tuple = range.GetOffsetAndLength(array.Length);
-            int item = tuple.Item1;
-            int item2 = tuple.Item2;
-            if (item2 == 0)
+            var (offset, count) = range.GetOffsetAndLength(array.Length);
+            if (count == 0)
             {
                 // Every empty result is the same shared, zero-length instance. Callers must not
                 // rely on getting a distinct array.
                 return Array.Empty<T>();
             }
-            T[] result = new T[item2];
-            Array.Copy(array, item, result, 0, item2);
+            T[] result = new T[count];
+            Array.Copy(array, offset, result, 0, count);
             return result;
         }
     }

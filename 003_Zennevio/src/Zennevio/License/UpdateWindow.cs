@@ -256,16 +256,16 @@ namespace Zennevio.License
                 // The Install button only opens the folder holding the file, so it is shown even
                 // when launching the installer fails.
                 _installButton.Visibility = Visibility.Visible;
-                string error;
+                string launchMessage;
                 // The out text becomes the status message in both cases. On success it is followed
                 // by a hint to finish the setup wizard.
-                if (LicenseClient.LaunchInstaller(path, out error))
+                if (LicenseClient.LaunchInstaller(path, out launchMessage))
                 {
-                    SetStatus(error + "，请按安装向导完成。", true);
+                    SetStatus(launchMessage + "，请按安装向导完成。", true);
                 }
                 else
                 {
-                    SetStatus(error, false);
+                    SetStatus(launchMessage, false);
                 }
             }
             catch (OperationCanceledException)
@@ -455,14 +455,14 @@ namespace Zennevio.License
             // the rest of the width and wraps.
             grid.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(82) });
             grid.ColumnDefinitions.Add(new ColumnDefinition());
-            TextBlock l = new TextBlock() { Text = label, Foreground = _secondaryText };
+            TextBlock labelText = new TextBlock() { Text = label, Foreground = _secondaryText };
             // The brush passed in here sets the starting colour. CheckAsync later changes the
             // latest-version colour to show the state.
             value.Foreground = brush;
             value.FontWeight = FontWeights.SemiBold;
             value.TextWrapping = TextWrapping.Wrap;
             Grid.SetColumn(value, 1);
-            grid.Children.Add(l);
+            grid.Children.Add(labelText);
             grid.Children.Add(value);
             return grid;
         }
