@@ -72,12 +72,12 @@ public static class CellFinder
     /// </summary>
     private static double CaseFrontRef(IReadOnlyList<Board> structural, double face)
     {
-        var facility = structural
+        var reaching = structural
             .Where(b => b.Role is not BoardRole.EndPanel and not BoardRole.Back && b.Max.Y > face + Eps)
             .ToList();
         // With no board reaching above the face, the face itself is the reference; a board
         // starting below it cannot pull the reference lower.
-        return facility.Count > 0 ? Math.Max(face, facility.Min(b => b.Min.Y)) : face;
+        return reaching.Count > 0 ? Math.Max(face, reaching.Min(b => b.Min.Y)) : face;
     }
 
     public static Cell? ResolveFront(IReadOnlyList<Board> boards, double x, double z, out string? error) => ResolveFront(boards, x, z, 0, out error);

@@ -41,13 +41,13 @@ public static class ProductEditor
         // whole request is refused. Zero deltas are dropped, and the first of each group is kept.
         foreach (var duplicateGroup in intents.GroupBy(intent => (intent.BoardId, intent.Face)))
         {
-            var last = duplicateGroup.First();
-            if (duplicateGroup.Any(intent => !Tolerance.Same(intent.Delta, last.Delta)))
+            var first = duplicateGroup.First();
+            if (duplicateGroup.Any(intent => !Tolerance.Same(intent.Delta, first.Delta)))
             {
                 message = BoardEditor.Columns.Conflict;
                 return false;
             }
-            if (!Tolerance.IsZero(last.Delta)) clean.Add(last);
+            if (!Tolerance.IsZero(first.Delta)) clean.Add(first);
         }
         // Once zero moves are filtered out, nothing is left to apply.
         if (clean.Count == 0) { message = BoardEditor.Columns.Zero; return false; }

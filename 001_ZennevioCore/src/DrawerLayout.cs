@@ -62,9 +62,9 @@ public static class DrawerLayout
             return r;
         }
         // Bottom mount stacks up from Zb; otherwise the stack hangs from Zt.
-        double zZero = bottom ? Zb : Zt - stack;        // bottom of the stack
-        double zHead = bottom ? Zb + stack : Zt;        // top of the stack
-        r.StackBottom = zZero; r.StackTop = zHead;
+        double stackBottom = bottom ? Zb : Zt - stack;  // bottom of the stack
+        double stackTop = bottom ? Zb + stack : Zt;     // top of the stack
+        r.StackBottom = stackBottom; r.StackTop = stackTop;
         // The stack bounds are already set, so a result with an error here still reports them.
         if (d.BottomThickness <= 0)
         { r.Error = "底板厚70が0以下です"; return r; }
@@ -115,23 +115,23 @@ public static class DrawerLayout
                 // The front rail is cut off at the cell back if RailDepth would run past it.
                 double frontEnd = Math.Min(B, frontStart + d.RailDepth);
                 if (frontEnd > frontStart + 1)
-                    Lozenge(DrawerPart.Rail, 0, left, y0, frontStart,
-                        zZero, y1, frontEnd, zHead, r);
+                    AddPiece(DrawerPart.Rail, 0, left, y0, frontStart,
+                        stackBottom, y1, frontEnd, stackTop, r);
                 // The back rail ends at B and never starts before the front rail ends. If they
                 // would meet, it is skipped as too short.
                 double backStart = Math.Max(frontEnd, B - d.RailDepth);
                 if (B > backStart + 1)
-                    Lozenge(DrawerPart.Rail, 1, left, y0, backStart,
-                        zZero, y1, B, zHead, r);
+                    AddPiece(DrawerPart.Rail, 1, left, y0, backStart,
+                        stackBottom, y1, B, stackTop, r);
             }
         }
         // Installation sides run the full stack height to the cell back.
         if (inst > 1e-6)
         {
-            Lozenge(DrawerPart.InstallSide, -1, true, L + side, channelY,
-                zZero, L + side + inst, B, zHead, r);
-            Lozenge(DrawerPart.InstallSide, -1, false, R - side - inst, channelY,
-                zZero, R - side, B, zHead, r);
+            AddPiece(DrawerPart.InstallSide, -1, true, L + side, channelY,
+                stackBottom, L + side + inst, B, stackTop, r);
+            AddPiece(DrawerPart.InstallSide, -1, false, R - side - inst, channelY,
+                stackBottom, R - side, B, stackTop, r);
         }
         // Drawer faces and boxes.
         for (int k = 0; k < n; k++)
@@ -141,37 +141,37 @@ public static class DrawerLayout
                 ? Zb + d.BottomGap + k * (fh + d.MidGap)
                 : Zt - d.TopGap - k * (fh + d.MidGap) - fh;
             double topFace = bottomFace + fh;
-            Lozenge(DrawerPart.Face, k,
+            AddPiece(DrawerPart.Face, k,
                 false, L + side, faceY0, bottomFace, R - side, faceY1, topFace, r);
             // Box height.
             double bIn = Math.Max(bottomFace + Math.Max(20, d.BoxBottomOffset),
                                   Zb + 20);
             // Box height is floored to whole mm and leaves at least 8 mm under the face top.
-            double over = Math.Floor(topFace - Math.Max(8, d.BoxTopClearance) - bIn);
+            double boxHeight = Math.Floor(topFace - Math.Max(8, d.BoxTopClearance) - bIn);
             // The box must be taller than the drop plus the bottom board, or the bottom would not
             // fit inside the sides.
-            if (over <= Math.Max(1, d.BottomDrop + bottomT))
+            if (boxHeight <= Math.Max(1, d.BottomDrop + bottomT))
             { r.Error = $"{fh:0}mm板高ではボックス高さが足りません"; return r; }
-            double bTop = bIn + over;
+            double bTop = bIn + boxHeight;
             double bBase = bIn + Math.Max(0, d.BottomDrop);
-            Lozenge(DrawerPart.BoxSide, k, true, innerX0,
+            AddPiece(DrawerPart.BoxSide, k, true, innerX0,
                 boxYa, bIn, innerX0 + s, boxYb, bTop, r);
-            Lozenge(DrawerPart.BoxSide, k, false, innerX1 - s,
+            AddPiece(DrawerPart.BoxSide, k, false, innerX1 - s,
                 boxYa, bIn, innerX1, boxYb, bTop, r);
-            Lozenge(DrawerPart.BoxBottom, k, false,
+            AddPiece(DrawerPart.BoxBottom, k, false,
                 innerX0 + s - stub, boxYa, bBase,
                 innerX1 - s + stub, boxYb, bBase + bottomT, r);
             // The back stands on the bottom board and spans between the box sides.
-            Lozenge(DrawerPart.BoxBack, k, false, innerX0 + s, boxYb - s,
+            AddPiece(DrawerPart.BoxBack, k, false, innerX0 + s, boxYb - s,
                 bBase + bottomT, innerX1 - s, boxYb, bTop, r);
             if (d.HasInnerFront)
-                Lozenge(DrawerPart.InnerFront, k, false, innerX0 + s, boxYa,
+                AddPiece(DrawerPart.InnerFront, k, false, innerX0 + s, boxYa,
                     bBase + bottomT, innerX1 - s, boxYa + s, bTop, r);
         }
         // Upper shelf above the stack.
         if (bottom && shelfT > 1e-6)
-            Lozenge(DrawerPart.UpperShelf, -1, false, L, faceY0, zHead, R, B,
-                zHead + shelfT, r);
+            AddPiece(DrawerPart.UpperShelf, -1, false, L, faceY0, stackTop, R, B,
+                stackTop + shelfT, r);
         // Vertical offset: every piece shifts along Z; negative offset =
         // downward. The shifted pieces must stay inside the cell.
         if (Math.Abs(d.OffsetZ) > 1e-6)
@@ -240,7 +240,7 @@ public static class DrawerLayout
         _ => "T",
     };
 
-    private static void Lozenge(DrawerPart part, int index, bool left,
+    private static void AddPiece(DrawerPart part, int index, bool left,
         double x0, double y0, double z0, double x1, double y1, double z1, Result r)
         => r.Pieces.Add(new DrawerPiece(part, index, left,
             new Vec3(x0, y0, z0), new Vec3(x1, y1, z1)));

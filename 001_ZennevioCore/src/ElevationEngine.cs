@@ -280,13 +280,13 @@ public static class ElevationEngine
         foreach (var place in placesInOrder)
         {
             var cab = rebuilt[place.ProductId].Cabinet;
-            double edgeEase = g.CountertopEnabled && place.Layer == ElevationLayer.Base
+            double overhang = g.CountertopEnabled && place.Layer == ElevationLayer.Base
                 ? Math.Max(0, g.CountertopOverhang) : 0;
             displayDepth[place.ProductId] = sideCur + cab.Depth;
             // Each depth column takes the cabinet depth, plus the countertop overhang for base
             // cabinets, plus half a gap. For example, depth 560, overhang 20 and gap 100 move the
             // cursor 630.
-            sideCur = sideCur + cab.Depth + edgeEase + g.ViewGap / 2;
+            sideCur = sideCur + cab.Depth + overhang + g.ViewGap / 2;
         }
         // The side elevation row starts half a gap after the last depth column.
         double sideZ = sideCur + g.ViewGap / 2;
@@ -351,8 +351,8 @@ public static class ElevationEngine
                         {
                             // The slot is found by matching this exact view instance, because
                             // pending entries keep no product id.
-                            var ok = refSlots.First(kv => kv.Key.Key == key && ReferenceEquals(rebuilt[kv.Key.ProductId].Views.FirstOrDefault(v => v.CutAt == null && v.Key == key), t.View)).Value;
-                            t.View.UserPlaced = true; t.View.AutoOriginX = ok.X; t.View.AutoOriginY = ok.Y;
+                            var slot = refSlots.First(kv => kv.Key.Key == key && ReferenceEquals(rebuilt[kv.Key.ProductId].Views.FirstOrDefault(v => v.CutAt == null && v.Key == key), t.View)).Value;
+                            t.View.UserPlaced = true; t.View.AutoOriginX = slot.X; t.View.AutoOriginY = slot.Y;
                         }
                 }
             }
@@ -795,26 +795,26 @@ public static class ElevationEngine
     static double Right(MemberPlace p, ElevationGroup group)
         => p.X + p.Width + (group.Find(p.ProductId)?.RightPanel ?? false ? group.PanelThickness : 0);
 
-    internal static Board OffsetBoard(Board b, string key, double ox, double fy, double oz)
+    internal static Board OffsetBoard(Board b, string key, double ox, double oy, double oz)
     {
         BoardProfile? profile = null;
         if (b.Profile is { } source)
         {
             // Profile points are 2D in the plane across the extrude axis. Each offset is mapped
             // onto the U and V axes that plane uses.
-            double delta = source.ExtrudeAxis == Axis.X ? fy : ox;
-            double flat = source.ExtrudeAxis == Axis.Z ? fy : oz;
+            double du = source.ExtrudeAxis == Axis.X ? oy : ox;
+            double dv = source.ExtrudeAxis == Axis.Z ? oy : oz;
             profile = new BoardProfile
             {
                 ExtrudeAxis = source.ExtrudeAxis,
-                Points = source.Points.Select(pt => new Vec2(pt.U + delta, pt.V + flat)).ToList()
+                Points = source.Points.Select(pt => new Vec2(pt.U + du, pt.V + dv)).ToList()
             };
         }
         // Board ids are prefixed with the owning product key, so boards from different members
         // stay unique in the composite.
         return new Board { Id = key + j.fh.bok() + b.Id, Name = b.Name, Role = b.Role, Index = b.Index,
-            Min = new Vec3(b.Min.X + ox, b.Min.Y + fy, b.Min.Z + oz),
-            Max = new Vec3(b.Max.X + ox, b.Max.Y + fy, b.Max.Z + oz),
+            Min = new Vec3(b.Min.X + ox, b.Min.Y + oy, b.Min.Z + oz),
+            Max = new Vec3(b.Max.X + ox, b.Max.Y + oy, b.Max.Z + oz),
             Profile = profile, MaterialId = b.MaterialId };
     }
 }

@@ -94,9 +94,9 @@ public static class TemplateStore
         var path = Path.Combine(SystemRoot, t.Id + ".json");
         // Writing to a .tmp file first and then handing it to Adopt keeps a half-written file from
         // taking the final .json name.
-        var raw = path + ".tmp";
-        File.WriteAllText(raw, JsonSerializer.Serialize(t, JsonOpt), new UTF8Encoding(false));
-        TemplateVerifier.Adopt(raw, path);
+        var tmp = path + ".tmp";
+        File.WriteAllText(tmp, JsonSerializer.Serialize(t, JsonOpt), new UTF8Encoding(false));
+        TemplateVerifier.Adopt(tmp, path);
         return true;
     }
 
@@ -166,9 +166,9 @@ public static class TemplateStore
         { error = "模板未通过折弯灌测,不保存:" + (report.Failures.FirstOrDefault() ?? "未产出有效几何"); return false; }
         Directory.CreateDirectory(Root);
         var path = Path.Combine(Root, t.Id + ".json");
-        var raw = path + ".tmp";
-        File.WriteAllText(raw, JsonSerializer.Serialize(t, JsonOpt), new UTF8Encoding(false));
-        TemplateVerifier.Adopt(raw, path);
+        var tmp = path + ".tmp";
+        File.WriteAllText(tmp, JsonSerializer.Serialize(t, JsonOpt), new UTF8Encoding(false));
+        TemplateVerifier.Adopt(tmp, path);
         return true;
     }
 

@@ -23,10 +23,10 @@ public static class ViewOps
             var view = product.Views.FirstOrDefault(v => v.Key == group.Key);
             if (view == null) return new EditOutcome(false, source, "找不到要移动的视图");
             // 移动的线数按**去重后的唯一标注线**计。
-            var totalLines = group.Select(m => m.LineKey).Distinct().Count();
+            var movedLines = group.Select(m => m.LineKey).Distinct().Count();
             // A view missing from linesPerView is refused. The whole view must move together,
             // never only some of its lines.
-            if (!linesPerView.TryGetValue(group.Key, out var lineTotal) || totalLines < lineTotal)
+            if (!linesPerView.TryGetValue(group.Key, out var lineTotal) || movedLines < lineTotal)
                 return new EditOutcome(false, source, "至少保留一条尺寸线");
 
             var first = group.First();
@@ -43,11 +43,11 @@ public static class ViewOps
             view.UserPlaced = true;
             // The alignment is cleared after it is recorded, so the message can say whether a link
             // was removed.
-            var realigned2 = !string.IsNullOrEmpty(view.AlignTo);
+            var wasAligned = !string.IsNullOrEmpty(view.AlignTo);
             view.AlignTo = "";
             view.AlignAxis = "";
             info.Add((string.IsNullOrEmpty(view.Label) ? view.Key : view.Label)
-                     + (realigned2 ? "(已解除与参考视图的对齐)" : ""));
+                     + (wasAligned ? "(已解除与参考视图的对齐)" : ""));
         }
 
         // This runs after every view has moved, so views still aligned to a moved view follow its

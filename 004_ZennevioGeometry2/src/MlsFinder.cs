@@ -13,8 +13,8 @@ public static class MlsFinder
     {
         // Only the side view is handled; any other view yields null.
         if (v.Kind != ViewKind.Side) return null;
-        var mlx = ViewProjection.ToModel(v, true, px);
-        var mlz = ViewProjection.ToModel(v, false, py);
+        var pickY = ViewProjection.ToModel(v, true, px);
+        var pickZ = ViewProjection.ToModel(v, false, py);
         var all = p.Boards.Where(b => b.Role is BoardRole.Door or BoardRole.DrawerFace).ToList();
         // With a cut position, only boards whose X extent contains the cut take part.
         var boards = v.CutAt is { } cutAt ? all.Where(b => b.Min.X <= cutAt && b.Max.X >= cutAt).ToList() : all;
@@ -32,8 +32,8 @@ public static class MlsFinder
             if (span < 8) continue;
             var cross = Math.Min(low.Max.Y, up.Max.Y) - Math.Max(low.Min.Y, up.Min.Y);
             if (cross < 1) continue;
-            var gapOffset = mlz - (low.Max.Z + gap / 2);
-            var crossOffset = mlx - (Math.Max(low.Min.Y, up.Min.Y) + cross / 2);
+            var gapOffset = pickZ - (low.Max.Z + gap / 2);
+            var crossOffset = pickY - (Math.Max(low.Min.Y, up.Min.Y) + cross / 2);
             // Distance from the pick to the gap centre, plus a penalty for straying from 25; e.g.
             // a gap of 26 adds 0.15.
             var score = Math.Sqrt(gapOffset * gapOffset + crossOffset * crossOffset) + 0.15 * Math.Abs(gap - 25);

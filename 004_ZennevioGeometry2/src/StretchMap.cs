@@ -23,7 +23,7 @@ public static class StretchMap
             return intents;
         }
         var (alongAxis, crossAxis) = ViewAxes.Of(view.Kind);
-        var (px, py) = ViewAxes.SignOf(view.Kind);
+        var (sx, sy) = ViewAxes.SignOf(view.Kind);
         var lineAlongX = FaceInfo.AxisOf(lineFace) == alongAxis;
         // A single-end drag with more than 0.5 of motion along the line is treated as no resize.
         if (Math.Abs(lineAlongX ? dx : dy) > .5) return intents;
@@ -37,7 +37,7 @@ public static class StretchMap
         else if (Math.Abs(position - board.Max[positionAxis]) <= 0.0001) positionFace = FaceInfo.Of(positionAxis, true);
         else return intents;
         // View sign corrects for axes that run opposite to the model direction.
-        var positionDelta = lineAlongX ? py * dy : px * dx;
+        var positionDelta = lineAlongX ? sy * dy : sx * dx;
         if (Math.Abs(positionDelta) > MinDelta) intents.Add(new EditIntent(boardId, positionFace, positionDelta));
         return intents;
     }

@@ -33,11 +33,11 @@ namespace Zennevio.Geometry2
             if (v.ShowOpenLines && v.Kind == ViewKind.Front && v.ShowDoors && v.CutAt == null)
                 foreach (var d in p.Boards.Where(x => x.Role == BoardRole.Door))
                 {
-                    var vertical = p.Holes.Where(h => h.Kind == HoleKind.Hinge35 && h.BoardId == d.Id).ToList();
-                    if (vertical.Count == 0) continue;
+                    var hingeHoles = p.Holes.Where(h => h.Kind == HoleKind.Hinge35 && h.BoardId == d.Id).ToList();
+                    if (hingeHoles.Count == 0) continue;
                     // A door whose hinge holes average left of its middle opens on the right, so
                     // the apex goes on the hinge edge and the two ends on the knob edge.
-                    var hingeRight = vertical.Average(h => h.Center.X) < (d.Min.X + d.Max.X) / 2;
+                    var hingeRight = hingeHoles.Average(h => h.Center.X) < (d.Min.X + d.Max.X) / 2;
                     var hx = hingeRight ? d.Min.X : d.Max.X;
                     var knobX = hingeRight ? d.Max.X : d.Min.X;
                     var mid = (d.Min.Z + d.Max.Z) / 2;

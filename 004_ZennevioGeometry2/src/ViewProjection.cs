@@ -9,7 +9,7 @@ namespace Zennevio.Geometry2
     /// <summary>View-plane projection: combined silhouette + feature edges.</summary>
     public static class ViewProjection
     {
-        private const double lw = 1e-6;
+        private const double Eps = 1e-6;
 
         /// <summary>Degenerate filter in drawing units.</summary>
         public const double MinFragment = 5.0;
@@ -44,15 +44,15 @@ namespace Zennevio.Geometry2
                     // the cut and marked as cut.
                     if (past)
                     {
-                        if (dLo >= cut - lw) continue;
-                        if (dHi > cut + lw) { truncated = true; dHi = cut; }
+                        if (dLo >= cut - Eps) continue;
+                        if (dHi > cut + Eps) { truncated = true; dHi = cut; }
                     }
                     else
                     {
                         // Mirror of the other direction: keep only the part beyond the cut, so a
                         // board lying entirely on the near side is skipped.
-                        if (dHi <= cut + lw) continue;
-                        if (dLo < cut - lw) { truncated = true; dLo = cut; }
+                        if (dHi <= cut + Eps) continue;
+                        if (dLo < cut - Eps) { truncated = true; dLo = cut; }
                     }
                 }
 
@@ -103,13 +103,13 @@ namespace Zennevio.Geometry2
                         {
                             double lineCoord = sign * coord;
                             List<double> depths = prof.Points
-                                .Where(q => Math.Abs((sourceAxis == targetAxis ? q.U : q.V) - lineCoord) <= lw)
+                                .Where(q => Math.Abs((sourceAxis == targetAxis ? q.U : q.V) - lineCoord) <= Eps)
                                 .Select(q => sourceAxis == depth ? q.U : q.V)
                                 .ToList();
                             if (view.CutAt is double limit)
                                 depths = past
-                                    ? depths.Where(z => z < limit + lw).Select(z => Math.Min(z, limit)).ToList()
-                                    : depths.Where(z => z > limit - lw).Select(z => Math.Max(z, limit)).ToList();
+                                    ? depths.Where(z => z < limit + Eps).Select(z => Math.Min(z, limit)).ToList()
+                                    : depths.Where(z => z > limit - Eps).Select(z => Math.Max(z, limit)).ToList();
                             if (depths.Count == 0) return item.Near;
                             // Past-direction depths are negated to match Near, so the largest
                             // model depth is the nearest.
@@ -180,31 +180,31 @@ namespace Zennevio.Geometry2
                     surface = host.Max[depth];
                     if (view.CutAt is { } cut)
                     {
-                        if (host.Min[depth] >= cut - lw) continue;
+                        if (host.Min[depth] >= cut - Eps) continue;
                         surface = Math.Min(surface, cut);
                     }
                     // The groove must open on the visible face of its host.
-                    if (g.Max[depth] < surface - lw) continue;
-                    if (g.Min[depth] >= surface - lw) continue;
+                    if (g.Max[depth] < surface - Eps) continue;
+                    if (g.Min[depth] >= surface - Eps) continue;
                 }
                 else
                 {
                     surface = host.Min[depth];
                     if (view.CutAt is { } cut)
                     {
-                        if (host.Max[depth] <= cut + lw) continue;
+                        if (host.Max[depth] <= cut + Eps) continue;
                         surface = Math.Max(surface, cut);
                     }
-                    if (g.Min[depth] > surface + lw) continue;
-                    if (g.Max[depth] <= surface + lw) continue;
+                    if (g.Min[depth] > surface + Eps) continue;
+                    if (g.Max[depth] <= surface + Eps) continue;
                 }
 
                 // A temporary board carrying the groove box so rectOutline can treat it like any
                 // other item; it has no profile and no role.
-                var ga = new Board { Id = g.Id, Name = g.Name, Min = g.Min, Max = g.Max };
+                var grooveBox = new Board { Id = g.Id, Name = g.Name, Min = g.Min, Max = g.Max };
                 double u0 = hSign * g.Min[first], u1 = hSign * g.Max[first];
                 double v0 = vSign * g.Min[second], v1 = vSign * g.Max[second];
-                ProjectedBoard item = new ProjectedBoard(ga, order++,
+                ProjectedBoard item = new ProjectedBoard(grooveBox, order++,
                     Math.Min(u0, u1), Math.Max(u0, u1), Math.Min(v0, v1), Math.Max(v0, v1),
                     past ? -surface : surface, false,
                     FaceInfo.Of(first, hSign < 0), FaceInfo.Of(first, hSign > 0),
@@ -290,17 +290,17 @@ namespace Zennevio.Geometry2
                 double lo = far ? other.StartU : other.StartV, hi = far ? other.EndU : other.EndV;
                 // Another item hides this edge only when it is nearer by more than the tolerance;
                 // equal depths go to the tie rule below.
-                bool nearer = other.Near < item.Near - lw;
+                bool nearer = other.Near < item.Near - Eps;
                 // On a depth tie the earlier item wins, and only when it has no profile; it hides
                 // only edges lying on its own boundary, so shared coplanar outlines are drawn
                 // once.
-                bool tie = !nearer && Math.Abs(other.Near - item.Near) <= lw
+                bool tie = !nearer && Math.Abs(other.Near - item.Near) <= Eps
                     && other.Order < item.Order && other.Board.Profile == null;
                 if (nearer)
                 {
                     // An edge outside the occluder's span on the fixed axis cannot be hidden by
                     // it.
-                    if (u0 < lo - lw || u0 > hi + lw) continue;
+                    if (u0 < lo - Eps || u0 > hi + Eps) continue;
                     // A nearer profiled board hides by its polygon, not its bounding box, so
                     // slanted cut-outs leave the edge visible.
                     if (other.Board.Profile is { ExtrudeAxis: var pe, Points.Count: >= 3 } prof
@@ -313,7 +313,7 @@ namespace Zennevio.Geometry2
                 }
                 else if (!tie)
                     continue;
-                else if (Math.Abs(u0 - lo) > lw && Math.Abs(u0 - hi) > lw)
+                else if (Math.Abs(u0 - lo) > Eps && Math.Abs(u0 - hi) > Eps)
                     continue;
 
                 subtractOcc(visible, far ? other.StartV : other.StartU, far ? other.EndV : other.EndU);
@@ -323,14 +323,14 @@ namespace Zennevio.Geometry2
             // Skewed means the edge was cut into pieces; only then are short leftovers under
             // MinFragment dropped, and never in a section view.
             bool skewed = visible.Count != 1
-                || Math.Abs(visible[0].s0 - v0) > lw || Math.Abs(visible[0].s1 - v1) > lw;
+                || Math.Abs(visible[0].s0 - v0) > Eps || Math.Abs(visible[0].s1 - v1) > Eps;
             // Segment indices continue from firstIndex so several edges on one face get distinct
             // numbers.
             int index = firstIndex;
             foreach (var (s0, s1) in visible)
             {
                 // Zero-length spans left by subtraction are never emitted.
-                if (s1 - s0 <= lw) continue;
+                if (s1 - s0 <= Eps) continue;
                 if (skewed && view.CutAt is null && s1 - s0 < MinFragment) continue;
 
                 P2 pt1 = far ? new P2(view.OriginX + u0, view.OriginY + s0) : new P2(view.OriginX + s0, view.OriginY + u0);
@@ -360,13 +360,13 @@ namespace Zennevio.Geometry2
                 double a0 = far ? qu : qv, b0 = far ? qv : qu;
                 double a1 = far ? ru : rv, b1 = far ? rv : ru;
                 // Edges parallel to the line only hide it where they lie exactly on it.
-                if (Math.Abs(a0 - a1) <= lw)
+                if (Math.Abs(a0 - a1) <= Eps)
                 {
                     // Profile edge running along the line itself.
-                    if (Math.Abs(line - a0) <= lw)
+                    if (Math.Abs(line - a0) <= Eps)
                     {
                         double lo = Math.Min(b0, b1), hi = Math.Max(b0, b1);
-                        if (hi - lo > lw) subtractOcc(visible, lo, hi);
+                        if (hi - lo > Eps) subtractOcc(visible, lo, hi);
                     }
                 }
                 else if ((a0 <= line && a1 > line) || (a1 <= line && a0 > line))
@@ -407,13 +407,13 @@ namespace Zennevio.Geometry2
                 double x1 = hSign * (along ? r.U : r.V);
                 double y1 = vSign * (along ? r.V : r.U);
                 // Repeated points give no edge.
-                if (Math.Abs(x0 - x1) <= lw && Math.Abs(y0 - y1) <= lw) continue;
+                if (Math.Abs(x0 - x1) <= Eps && Math.Abs(y0 - y1) <= Eps) continue;
 
-                if (Math.Abs(x0 - x1) <= lw)
+                if (Math.Abs(x0 - x1) <= Eps)
                 {
                     // A straight profile edge is given the nearer of the two box faces by
                     // position; any x that does not match StartU is treated as the end face.
-                    Face face = Math.Abs(x0 - item.StartU) <= lw ? item.FaceStartU : item.FaceEndU;
+                    Face face = Math.Abs(x0 - item.StartU) <= Eps ? item.FaceStartU : item.FaceEndU;
                     int index = faceIndex.GetValueOrDefault(face, 0);
                     int before = outline.Count;
                     rectOutline(outline, items, item, true, x0, Math.Min(y0, y1), Math.Max(y0, y1), face, view, visible, index);
@@ -421,9 +421,9 @@ namespace Zennevio.Geometry2
                     // edges on the same face keep increasing numbers.
                     faceIndex[face] = index + Math.Max(1, outline.Count - before);
                 }
-                else if (Math.Abs(y0 - y1) <= lw)
+                else if (Math.Abs(y0 - y1) <= Eps)
                 {
-                    Face face = Math.Abs(y0 - item.StartV) <= lw ? item.FaceStartV : item.FaceEndV;
+                    Face face = Math.Abs(y0 - item.StartV) <= Eps ? item.FaceStartV : item.FaceEndV;
                     int index = faceIndex.GetValueOrDefault(face, 0);
                     int before = outline.Count;
                     rectOutline(outline, items, item, false, y0, Math.Min(x0, x1), Math.Max(x0, x1), face, view, visible, index);
@@ -443,7 +443,7 @@ namespace Zennevio.Geometry2
                     foreach (ProjectedBoard other in items)
                     {
                         // Only strictly nearer items hide slanted edges; ties do not.
-                        if (other.Order == item.Order || other.Near >= item.Near - lw) continue;
+                        if (other.Order == item.Order || other.Near >= item.Near - Eps) continue;
 
                         // Slab test against the occluder's box; a zero dirX or dirY cannot reach
                         // here because straight edges were handled above.
@@ -469,7 +469,7 @@ namespace Zennevio.Geometry2
                                       view.OriginY + y0 + dirY * s / length);
 
                     foreach (var (s0, s1) in visible)
-                        if (s1 - s0 > lw)
+                        if (s1 - s0 > Eps)
                             outline.Add(new EdgeSeg(item.Board.Id, item.FaceEndU, slantIndex++,
                                 toPaper(s0), toPaper(s1), item.IsCut, false));
                 }
@@ -534,11 +534,11 @@ namespace Zennevio.Geometry2
             {
                 var (e0, e1) = segs[k];
                 // Overlaps within the tolerance count as no overlap, so touching spans survive.
-                if (hi <= e0 + lw || lo >= e1 - lw) continue;
+                if (hi <= e0 + Eps || lo >= e1 - Eps) continue;
                 segs.RemoveAt(k);
                 int insert = k;
-                if (lo > e0 + lw) segs.Insert(insert++, (e0, lo));
-                if (hi < e1 - lw) segs.Insert(insert, (hi, e1));
+                if (lo > e0 + Eps) segs.Insert(insert++, (e0, lo));
+                if (hi < e1 - Eps) segs.Insert(insert, (hi, e1));
             }
         }
 
