@@ -226,7 +226,7 @@ public static class CabinetEditor
                 // The shelf's position minus its existing ZMin tweak gives the position the rule
                 // would place it at. Storing that plus the bottom drag avoids counting the tweak
                 // twice once the new height is set.
-                double baseZ = board.Min.Z - (tweak?.Offsets[4] ?? 0);
+                double baseZ = board.Min.Z - (tweak?.Offsets[(int)Face.ZMin] ?? 0);
                 if (Math.Abs(lo) > Epsilon)
                 {
                     spec.ShelfZ[board.Index.ToString()] = baseZ + lo;
@@ -483,7 +483,7 @@ public static class CabinetEditor
         double cx = (b.Min.X + b.Max.X) / 2;
         return p.Boards.Where(q => q.Id != b.Id &&
                 (q.Role is BoardRole.Bottom or BoardRole.Shelf) &&
-                q.Max.Z <= b.Min.Z + 1e-6 && q.Min.X <= cx && q.Max.X >= cx)
+                q.Max.Z <= b.Min.Z + Epsilon && q.Min.X <= cx && q.Max.X >= cx)
             .Select(q => q.Max.Z).DefaultIfEmpty(0).Max();
     }
 

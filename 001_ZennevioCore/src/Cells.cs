@@ -41,7 +41,7 @@ public static class CellFinder
         var back = Bound(Face.ZMin); var front = Bound(Face.ZMax);
         var top = Bound(Face.YMax); var floor = Bound(Face.YMin);
         if (left is null || right is null || back is null || front is null || top is null
-            || (floor is null && bounds[2] != "")) return null;
+            || (floor is null && bounds[(int)Face.YMin] != "")) return null;
         var structural = boards.Where(IsStructural).ToArray();
         var frontRef = CaseFrontRef(structural, 0);
         // The probe is the centre of the gap between opposite bounding boards, e.g. left ending at
@@ -146,15 +146,15 @@ public static class CellFinder
             {
                 // The floor may be open; then the reference height stands in and its id stays
                 // empty.
-                min[1] = below is not null ? below.Max.Y : frontRef;
-                boundedBy[2] = below is null ? "" : below.Id;
+                min[(int)Axis.Y] = below is not null ? below.Max.Y : frontRef;
+                boundedBy[(int)Face.YMin] = below is null ? "" : below.Id;
                 if (above is null)
                 {
                     error = "No board closes the space above the seed.";
                     return null;
                 }
-                max[1] = above.Min.Y;
-                boundedBy[3] = above.Id;
+                max[(int)Axis.Y] = above.Min.Y;
+                boundedBy[(int)Face.YMax] = above.Id;
             }
             else
             {

@@ -81,7 +81,7 @@ public static class ProductEditor
         // tolerance, fails the edit and returns the untouched source.
         foreach (var board in product.Boards)
             foreach (var axis in Enum.GetValues<Axis>())
-                if (board.Size(axis) < 1 - 0.000001)
+                if (board.Size(axis) < Tolerance.MinBoardSize - Tolerance.Length)
                     return new(false, source, $"{board.Name} {FaceInfo.AxisName(axis)} {1d:0.###} mm 미만은 만들 수 없어요.");
         var residuals = new List<string>();
         foreach (var ((id, axis), expected) in original)
@@ -111,7 +111,7 @@ public static class ProductEditor
             var maxShift = newMax[axis] - oldMax[axis];
             // If neither side moved on this axis, the coordinate is left as it is, so a face move
             // only drags points along its own axis.
-            if (Math.Abs(minShift) <= 0.000001 && Math.Abs(maxShift) <= 0.000001) return value;
+            if (Math.Abs(minShift) <= Tolerance.Length && Math.Abs(maxShift) <= Tolerance.Length) return value;
             // Ties go to the min side. Example: old span 0..600 with the max side moved by +50; a
             // point at 400 becomes 450, and a point at 200 stays put.
             return Math.Abs(value - oldMin[axis]) <= Math.Abs(oldMax[axis] - value) ? value + minShift : value + maxShift;
