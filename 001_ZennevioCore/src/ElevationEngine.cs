@@ -554,10 +554,9 @@ public static class ElevationEngine
                 // sits on the run's highest top.
                 double depth = run.items.Max(m => products[m.ProductId].Cabinet.Depth) + Math.Max(0, group.CountertopOverhang);
                 var cols = run.items.Select(m => Column(m) + depth).ToList();
-                var bp = BuildBoard(j.fh.boc() + group.Id + j.fh.bod() + run.runId, j.fh.boe(),
-                                    run.minX, run.maxZ, run.maxX - run.minX, thick,
-                                    depth, frontBaseline, cols);
-                extras.Add(bp);
+                extras.Add(BuildBoard(j.fh.boc() + group.Id + j.fh.bod() + run.runId, j.fh.boe(),
+                                      run.minX, run.maxZ, run.maxX - run.minX, thick,
+                                      depth, frontBaseline, cols));
             }
         }
         if (group.WallBottomPanelEnabled)
@@ -575,10 +574,9 @@ public static class ElevationEngine
                 double frontY = run.items.Any(m => group.Find(m.ProductId)?.WallAlign == ElevationWallAlign.Front)
                     ? topBaseline - maxFront + depth : topBaseline;
                 var cols = run.items.Select(m => Column(m) + depth).ToList();
-                var bp = BuildBoard(j.fh.boc() + group.Id + j.fh.bof() + run.runId, j.fh.bog(),
-                                    run.minX, minZ, run.maxX - run.minX, thick,
-                                    depth, frontY, cols);
-                extras.Add(bp);
+                extras.Add(BuildBoard(j.fh.boc() + group.Id + j.fh.bof() + run.runId, j.fh.bog(),
+                                      run.minX, minZ, run.maxX - run.minX, thick,
+                                      depth, frontY, cols));
             }
         }
         foreach (var fb in group.FreeBoards)

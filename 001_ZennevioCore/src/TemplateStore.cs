@@ -135,8 +135,7 @@ public static class TemplateStore
         // 清掉中心之外的 .json
         foreach (var f in Directory.GetFiles(SystemRoot, "*.json"))
         {
-            var nameWithoutExt = Path.GetFileNameWithoutExtension(f);
-            if (!kept.Contains(nameWithoutExt))
+            if (!kept.Contains(Path.GetFileNameWithoutExtension(f)))
             {
                 // Only IOException is swallowed. A locked file stays in place and the rest are
                 // still cleaned.
@@ -260,8 +259,7 @@ public static class TemplateStore
         // were written.
         foreach (var f in Directory.GetFiles(Root, "*.json"))
         {
-            var nameWithoutExt = Path.GetFileNameWithoutExtension(f);
-            if (!kept.Contains(nameWithoutExt))
+            if (!kept.Contains(Path.GetFileNameWithoutExtension(f)))
             {
                 try { File.Delete(f); } catch (IOException) { }
             }
