@@ -6,7 +6,7 @@ namespace Zennevio.Core;
 /// </summary>
 public sealed class CabinetSpec
 {
-    #region 三段式厚度与拉槽（D4/D13）
+    #region 三段式厚度与拉槽
 
     public string TemplateId { get; set; } = 厨.金柜模板;
     public int TemplateVersion { get; set; } = 1;
@@ -50,7 +50,7 @@ public sealed class CabinetSpec
 
     #endregion
 
-    #region 底座与上盖（D5/D9/D10）
+    #region 底座与上盖
 
     /// <summary>默认底座高；每柜可单独设置。</summary>
     public double KickHeightDefault { get; set; } = 100;
@@ -82,7 +82,7 @@ public sealed class CabinetSpec
 
     #endregion
 
-    #region 门（D6）
+    #region 门
 
     /// <summary>单门宽上限；扣除两侧余量后的宽度 ≤ 此值用 1 门。</summary>
     public double MaxSingleDoorWidth { get; set; } = 600;
@@ -122,7 +122,7 @@ public sealed class CabinetSpec
 
     public Dictionary<string, double> HingeZ { get; set; } = new();
 
-    #region 内部设施（D7）
+    #region 内部设施
 
     public List<BoardGroup> Groups { get; set; } = new();
     public List<DrawerUnit> Drawers { get; set; } = new();
@@ -133,7 +133,7 @@ public sealed class CabinetSpec
 
     #endregion
 
-    #region 封板（D7/D14）
+    #region 封板
 
     public FillerSpec? LeftFiller { get; set; }
     public FillerSpec? RightFiller { get; set; }
