@@ -14,11 +14,11 @@ using static AppCore.InputFactory;
 namespace AboutPanel;
 
 /// <summary>关于。版本 / 组件 / 更新 / 数据存储。版本来自工具本体（Ctx.Host）。</summary>
-internal sealed class AboutView(PageContext context, Func<string> getModelFilter, Func<string> getNote, Func<string> getStatus) : AdminPage(context)
+internal sealed class AboutView(PageContext context, Func<string> getSettingsPath, Func<string> getModuleRoot, Func<string> getLoadError) : AdminPage(context)
 {
-    private readonly Func<string> getModelFilter = getModelFilter;
-    private readonly Func<string> getNote = getNote;
-    private readonly Func<string> getStatus = getStatus;
+    private readonly Func<string> getSettingsPath = getSettingsPath;
+    private readonly Func<string> getModuleRoot = getModuleRoot;
+    private readonly Func<string> getLoadError = getLoadError;
 
     public override string Key => "about";
     public override string Title => "关于";
@@ -96,9 +96,9 @@ internal sealed class AboutView(PageContext context, Func<string> getModelFilter
 
         root.Children.Add(CreateSectionCard(Th, "数据存储", "跟随工具（便携版）；已保存的 JSON 与日志不会因升级被改写", out var store));
         store.Children.Add(PathRow("数据目录：", DataDirectory, false));
-        store.Children.Add(PathRow("模型库缓存：", getModelFilter(), true));
+        store.Children.Add(PathRow("模型库缓存：", getSettingsPath(), true));
         store.Children.Add(PathRow("借名册：", string.IsNullOrWhiteSpace(Ctx.Host.AliasPath) ? AliasSettings.DefaultPath : Ctx.Host.AliasPath, true));
-        store.Children.Add(PathRow("备注：", getNote(), false));
+        store.Children.Add(PathRow("备注：", getModuleRoot(), false));
         // The team share row appears only when a path is configured; an empty string hides it.
         if (Ctx.Draft.Modules.TeamSharePath.Length > 0)
         {
@@ -107,7 +107,7 @@ internal sealed class AboutView(PageContext context, Func<string> getModelFilter
         store.Children.Add(PathRow("日志目录：", LogDirectory, false));
 
         // 当前处理
-        var status = getStatus();
+        var status = getLoadError();
         // The current-processing card is built only when there is a status to show, and it is read
         // once when the view is built, so later changes do not appear until the page is rebuilt.
         if (status.Length > 0)

@@ -19,8 +19,8 @@ namespace AboutPanel
 
 		public override string Title => UiText.fir();
 
-		public ElevationPage(PageContext a)
-			: base(a)
+		public ElevationPage(PageContext ctx)
+			: base(ctx)
 		{
 		}
 
@@ -449,8 +449,8 @@ namespace AboutPanel
 
 		public override string Title => UiText.dmb();
 
-		public GeneralSettingsPage(PageContext a)
-			: base(a)
+		public GeneralSettingsPage(PageContext ctx)
+			: base(ctx)
 		{
 		}
 

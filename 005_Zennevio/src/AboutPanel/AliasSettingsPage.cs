@@ -69,8 +69,8 @@ internal sealed class AliasSettingsPage : AdminPage {
     }
 
     /// <summary>刷新本页当前编辑草稿的状态文字。</summary>
-    void Save() {
-        // Despite its name this only refreshes the status line and writes nothing to disk.
+    void RefreshStatus() {
+        // This only refreshes the status line and writes nothing to disk.
         // Blocking issues take priority over the changed count.
         var d = view?.Draft;
         if (d is null) { statusText.Text = UiText.ShortcutsReady(); return; }
@@ -118,8 +118,8 @@ internal sealed class AliasSettingsPage : AdminPage {
         catch (Exception ex) { return new CommitResult(false, UiText.ShortcutsSaveFailedPrefix() + ex.Message); }
     }
 
-    void OnViewEdited(object? sender, TextChangedEventArgs e) => Save();
-    void OnViewEdited(object? sender, RoutedEventArgs e) => Save();
+    void OnViewEdited(object? sender, TextChangedEventArgs e) => RefreshStatus();
+    void OnViewEdited(object? sender, RoutedEventArgs e) => RefreshStatus();
 
     CommandSettingsView CreateView(AliasSettings aliases) {
         var view = new CommandSettingsView(aliases, Acad, AliasPath, Th);
@@ -155,7 +155,7 @@ internal sealed class AliasSettingsPage : AdminPage {
         head.Children.Add(headBar);
         head.Children.Add(view);
         // Runs after building so the status reflects a draft replaced while the page was hidden.
-        Save();
+        RefreshStatus();
 
         return head;
     }

@@ -20,33 +20,33 @@ internal sealed class DrawingPage : AdminPage
     /// Column widths shared by the header and every layer row so cells line up; negative entries
     /// are read by the grid factory, positive ones are fixed widths.
     /// </summary>
-    private static readonly double[] WoodCols = { -1.3, -1.2, 130, 120, 120 };
+    private static readonly double[] LayerColumns = { -1.3, -1.2, 130, 120, 120 };
 
     public override FrameworkElement BuildView()
     {
         // Edits write straight into the draft's drawing settings; a fresh DrawingSettings supplies
         // the shipped defaults used to mark modified cells.
-        DrawingSettings a = Ctx.Draft.Drawing;
-        DrawingSettings d = new();
+        DrawingSettings drawing = Ctx.Draft.Drawing;
+        DrawingSettings defaults = new();
 
         StackPanel root = new() { Margin = new(0, 0, 0, 16) };
         root.Children.Add(InputFactory.CreateNoteBlock(Th, UiText.Drawing(), UiText.DrawingLedger()));
 
-        Border group = InputFactory.CreateSectionCard(Th, UiText.Layers(), $"{a.Layers.Count}{UiText.LayersSuffix()}",
+        Border group = InputFactory.CreateSectionCard(Th, UiText.Layers(), $"{drawing.Layers.Count}{UiText.LayersSuffix()}",
             out StackPanel rows);
-        rows.Children.Add(InputFactory.CreateTableHeader(Th, WoodCols, new[] { UiText.LyrName(), UiText.LyrPurpose(), UiText.LyrColor(),
+        rows.Children.Add(InputFactory.CreateTableHeader(Th, LayerColumns, new[] { UiText.LyrName(), UiText.LyrPurpose(), UiText.LyrColor(),
                                     UiText.LyrLineWeight(), UiText.LyrOnSheet() }));
-        foreach (LayerStyle layer in a.Layers)
-            rows.Children.Add(LayerLine(layer, d.Layers.FirstOrDefault(j => j.Name == layer.Name)));
+        foreach (LayerStyle layer in drawing.Layers)
+            rows.Children.Add(LayerLine(layer, defaults.Layers.FirstOrDefault(j => j.Name == layer.Name)));
         root.Children.Add(group);
 
         Border view = InputFactory.CreateSectionCard(Th, UiText.Laying(), UiText.Blank(), out StackPanel viewRows);
         viewRows.Children.Add(InputFactory.CreateFormRow(Th, UiText.ViewSpacing(),
-            InputFactory.CreateDoubleBox(Th, a.ViewSpacing, v => a.ViewSpacing = v,
-                        d.ViewSpacing, 0, 20000), UiText.Millimeters(), UiText.ViewSpacingSuffix(), 128, 150));
+            InputFactory.CreateDoubleBox(Th, drawing.ViewSpacing, v => drawing.ViewSpacing = v,
+                        defaults.ViewSpacing, 0, 20000), UiText.Millimeters(), UiText.ViewSpacingSuffix(), 128, 150));
         viewRows.Children.Add(InputFactory.CreateFormRow(Th, UiText.DimLayerFactor(),
-            InputFactory.CreateDoubleBox(Th, a.DimLayerFactor, v => a.DimLayerFactor = v,
-                        d.DimLayerFactor, 0.5, 20), UiText.Ratio(), UiText.DimLayerFactorSuffix(), 128, 150));
+            InputFactory.CreateDoubleBox(Th, drawing.DimLayerFactor, v => drawing.DimLayerFactor = v,
+                        defaults.DimLayerFactor, 0.5, 20), UiText.Ratio(), UiText.DimLayerFactorSuffix(), 128, 150));
         root.Children.Add(view);
         return InputFactory.CreateScrollViewer(root);
     }
@@ -64,7 +64,7 @@ internal sealed class DrawingPage : AdminPage
     //added beyond the defaults.
     private UIElement LayerLine(LayerStyle layer, LayerStyle? def)
     {
-        Grid g = InputFactory.CreateColumnGrid(WoodCols);
+        Grid g = InputFactory.CreateColumnGrid(LayerColumns);
         g.MinHeight = 30;
 
         InputFactory.AddToColumn(g, 0, ElementFactory.CreateText(Th, layer.Name, Th.Text, 12.5, true, false));
@@ -120,11 +120,11 @@ internal sealed class DrawingPage : AdminPage
         if (t.Length == 0 || t == UiText.NoLineWeight() || t == UiText.NoneDash()) { applied = -1; return true; }
         if (!InputFactory.TryParseDouble(t, out applied)) return false; // "x" / unparsable
         double target = applied;
-        var ok = DrawingSettings.LineWeights.Where(w => Math.Abs(w - target) < 0.000001).ToList();
-        if (ok.Count == 0) return false;
+        var matches = DrawingSettings.LineWeights.Where(w => Math.Abs(w - target) < 0.000001).ToList();
+        if (matches.Count == 0) return false;
         // Snap to the listed value so the stored weight is exactly one of LineWeights, not the
         // parsed approximation.
-        applied = ok[0];
+        applied = matches[0];
         return true;
     }
 }

@@ -84,37 +84,37 @@ namespace AboutPanel
         {
             // A fresh preset that is never stored; its values are the fallbacks each box uses for
             // the matching field.
-            HingePreset draft = new HingePreset();
+            HingePreset defaults = new HingePreset();
             (StackPanel left, StackPanel right) = HardwareColumns(host);
 
             left.Children.Add(TextRow(UiText.Field_Brand(), editing.Brand,
                 v => editing.Brand = v, UiText.Blank()));
             // The cup diameter is held to 1–100 mm and the cup depth to 1–50 mm. The other hinge
             // offsets only need to be non-negative, up to NumRow's default maximum of 10000.
-            left.Children.Add(NumRow(UiText.Label_CupDiameter(), editing.CupDiameter, draft.CupDiameter,
+            left.Children.Add(NumRow(UiText.Label_CupDiameter(), editing.CupDiameter, defaults.CupDiameter,
                 v => editing.CupDiameter = v, UiText.Hint_CupDiameter(), min: 1, max: 100));
-            left.Children.Add(NumRow(UiText.Label_CupDepth(), editing.CupDepth, draft.CupDepth,
+            left.Children.Add(NumRow(UiText.Label_CupDepth(), editing.CupDepth, defaults.CupDepth,
                 v => editing.CupDepth = v, UiText.Blank(), min: 1, max: 50));
-            left.Children.Add(NumRow(UiText.Label_K(), editing.K, draft.K,
+            left.Children.Add(NumRow(UiText.Label_K(), editing.K, defaults.K,
                 v => editing.K = v, UiText.Hint_K(), min: 0));
-            left.Children.Add(NumRow(UiText.Label_PilotSpacing(), editing.PilotSpacing, draft.PilotSpacing,
+            left.Children.Add(NumRow(UiText.Label_PilotSpacing(), editing.PilotSpacing, defaults.PilotSpacing,
                 v => editing.PilotSpacing = v, UiText.Hint_PilotSpacing(), min: 0));
-            left.Children.Add(NumRow(UiText.Label_PilotOffset(), editing.PilotOffset, draft.PilotOffset,
+            left.Children.Add(NumRow(UiText.Label_PilotOffset(), editing.PilotOffset, defaults.PilotOffset,
                 v => editing.PilotOffset = v, UiText.Hint_PilotOffset(), min: 0));
-            left.Children.Add(NumRow(UiText.Label_PlateFront(), editing.PlateFront, draft.PlateFront,
+            left.Children.Add(NumRow(UiText.Label_PlateFront(), editing.PlateFront, defaults.PlateFront,
                 v => editing.PlateFront = v, UiText.Hint_PlateFront(), min: 0));
 
-            right.Children.Add(NumRow(UiText.Label_PlatePitch(), editing.PlatePitch, draft.PlatePitch,
+            right.Children.Add(NumRow(UiText.Label_PlatePitch(), editing.PlatePitch, defaults.PlatePitch,
                 v => editing.PlatePitch = v, UiText.Hint_PlatePitch(), min: 0));
-            right.Children.Add(NumRow(UiText.Label_EndTop(), editing.EndTop, draft.EndTop,
+            right.Children.Add(NumRow(UiText.Label_EndTop(), editing.EndTop, defaults.EndTop,
                 v => editing.EndTop = v, UiText.Hint_EndTop(), min: 0));
-            right.Children.Add(NumRow(UiText.Label_EndBottom(), editing.EndBottom, draft.EndBottom,
+            right.Children.Add(NumRow(UiText.Label_EndBottom(), editing.EndBottom, defaults.EndBottom,
                 v => editing.EndBottom = v, UiText.Hint_EndBottom(), min: 0));
             // The maximum spacing has a floor of 50 mm, so a small or zero value cannot set a
             // spacing limit that makes no sense.
-            right.Children.Add(NumRow(UiText.Label_MaxSpacing(), editing.MaxSpacing, draft.MaxSpacing,
+            right.Children.Add(NumRow(UiText.Label_MaxSpacing(), editing.MaxSpacing, defaults.MaxSpacing,
                 v => editing.MaxSpacing = v, UiText.Hint_MaxSpacing(), min: 50, max: 5000));
-            right.Children.Add(NumRow(UiText.Label_ShelfAvoid(), editing.ShelfAvoid, draft.ShelfAvoid,
+            right.Children.Add(NumRow(UiText.Label_ShelfAvoid(), editing.ShelfAvoid, defaults.ShelfAvoid,
                 v => editing.ShelfAvoid = v, UiText.Hint_ShelfAvoid(), min: 0));
             // The stored direction is the localized label itself, so both the comparison below and
             // the write-back use these same UiText strings.
@@ -135,12 +135,12 @@ namespace AboutPanel
         {
             // A fresh preset that is never stored; it only supplies the fallback values for the
             // boxes below.
-            HandlePreset draft = new HandlePreset();
-            host.Children.Add(NumRow(UiText.Label_HoleSpacing(), editing.HoleSpacing, draft.HoleSpacing,
+            HandlePreset defaults = new HandlePreset();
+            host.Children.Add(NumRow(UiText.Label_HoleSpacing(), editing.HoleSpacing, defaults.HoleSpacing,
                 v => editing.HoleSpacing = v, UiText.Hint_HoleSpacing(), min: 0));
-            host.Children.Add(NumRow(UiText.Label_EdgeDistance(), editing.EdgeDistance, draft.EdgeDistance,
+            host.Children.Add(NumRow(UiText.Label_EdgeDistance(), editing.EdgeDistance, defaults.EdgeDistance,
                 v => editing.EdgeDistance = v, UiText.Hint_EdgeDistance(), min: 0));
-            host.Children.Add(NumRow(UiText.Label_EndDistance(), editing.EndDistance, draft.EndDistance,
+            host.Children.Add(NumRow(UiText.Label_EndDistance(), editing.EndDistance, defaults.EndDistance,
                 v => editing.EndDistance = v, UiText.Hint_EndDistance(), min: 0));
         }
 
@@ -148,16 +148,16 @@ namespace AboutPanel
         {
             // A fresh preset that is never stored; it only supplies the fallback values for the
             // boxes below.
-            ShelfPinPreset draft = new ShelfPinPreset();
+            ShelfPinPreset defaults = new ShelfPinPreset();
             // The bore diameter is held to 1–20 mm and the bore depth to 1–50 mm, so a zero-sized
             // hole cannot be entered.
-            host.Children.Add(NumRow(UiText.Label_BoreDiameter(), editing.HoleDiameter, draft.HoleDiameter,
+            host.Children.Add(NumRow(UiText.Label_BoreDiameter(), editing.HoleDiameter, defaults.HoleDiameter,
                 v => editing.HoleDiameter = v, UiText.Blank(), min: 1, max: 20));
-            host.Children.Add(NumRow(UiText.Label_BoreDepth(), editing.HoleDepth, draft.HoleDepth,
+            host.Children.Add(NumRow(UiText.Label_BoreDepth(), editing.HoleDepth, defaults.HoleDepth,
                 v => editing.HoleDepth = v, UiText.Blank(), min: 1, max: 50));
-            host.Children.Add(NumRow(UiText.Label_FrontBack(), editing.FrontBack, draft.FrontBack,
+            host.Children.Add(NumRow(UiText.Label_FrontBack(), editing.FrontBack, defaults.FrontBack,
                 v => editing.FrontBack = v, UiText.Hint_FrontBack(), min: 0));
-            host.Children.Add(NumRow(UiText.Field_BelowBoard(), editing.BelowBoard, draft.BelowBoard,
+            host.Children.Add(NumRow(UiText.Field_BelowBoard(), editing.BelowBoard, defaults.BelowBoard,
                 v => editing.BelowBoard = v, UiText.Hint_BelowBoard(), min: 0, max: 50));
         }
 
@@ -168,7 +168,7 @@ namespace AboutPanel
         {
             // A fresh preset that is never stored; only its Lengths are used, formatted as the
             // fallback text for the list box.
-            SlidePreset draft = new SlidePreset();
+            SlidePreset defaults = new SlidePreset();
             host.Children.Add(TextRow(UiText.Field_Brand(), editing.Brand,
                 v => editing.Brand = v, UiText.Blank()));
             host.Children.Add(TextRow(UiText.Label_SlideKind(), editing.Kind,
@@ -177,7 +177,7 @@ namespace AboutPanel
             // fit.
             host.Children.Add(InputFactory.CreateFormRow(Th, UiText.Hw_Lengths(),
                 InputFactory.CreateIntListBox(Th, editing.Lengths, v => editing.Lengths = v,
-                    InputFactory.FormatIntList(draft.Lengths)),
+                    InputFactory.FormatIntList(defaults.Lengths)),
                 UiText.Num_Unit_mm(), UiText.Hint_SlideLengths(),
                 LabelWidth, 260));
         }

@@ -110,9 +110,9 @@ namespace AboutPanel
             });
             FrameworkElement frameworkElement = BuildGallery();
             grid.Children.Add(frameworkElement);
-            FrameworkElement frameworkElement2 = BuildDetailPanel();
-            Grid.SetColumn(frameworkElement2, 2);
-            grid.Children.Add(frameworkElement2);
+            FrameworkElement detailPanel = BuildDetailPanel();
+            Grid.SetColumn(detailPanel, 2);
+            grid.Children.Add(detailPanel);
             dockPanel.Children.Add(grid);
             // The same root Border is returned every time and only its child is replaced. Whoever
             // hosts the page keeps one element, and rebuilds replace its content.
@@ -331,7 +331,7 @@ namespace AboutPanel
 
         private void AddParamGroup(StackPanel panel, ParamGroup group)
         {
-            DockPanel dockPanel = new DockPanel
+            DockPanel header = new DockPanel
             {
                 Margin = new Thickness(0.0, 8.0, 0.0, 3.0)
             };
@@ -340,42 +340,42 @@ namespace AboutPanel
             // same holds for the value and label in each row below.
             if (group.Note.Length > 0)
             {
-                TextBlock textBlock = ElementFactory.CreateText(Th, group.Note, Th.Dim, 11.0, false, false);
-                DockPanel.SetDock(textBlock, Dock.Right);
-                dockPanel.Children.Add(textBlock);
+                TextBlock note = ElementFactory.CreateText(Th, group.Note, Th.Dim, 11.0, false, false);
+                DockPanel.SetDock(note, Dock.Right);
+                header.Children.Add(note);
             }
-            dockPanel.Children.Add(ElementFactory.CreateText(Th, group.Title, Th.Dim, 11.0, false, false));
-            panel.Children.Add(dockPanel);
+            header.Children.Add(ElementFactory.CreateText(Th, group.Title, Th.Dim, 11.0, false, false));
+            panel.Children.Add(header);
             foreach (ParamRow row in group.Rows)
             {
                 DockPanel dockPanel2 = new DockPanel
                 {
                     Margin = new Thickness(0.0, 2.0, 0.0, 2.0)
                 };
-                TextBlock textBlock2 = ElementFactory.CreateText(Th, (row.Unit.Length > 0) ? (row.Value + UiText.drk() + row.Unit) : row.Value, Th.Text, 12.5, true, false);
-                textBlock2.Margin = (new Thickness(8.0, 0.0, 0.0, 0.0));
+                TextBlock valueText = ElementFactory.CreateText(Th, (row.Unit.Length > 0) ? (row.Value + UiText.drk() + row.Unit) : row.Value, Th.Text, 12.5, true, false);
+                valueText.Margin = (new Thickness(8.0, 0.0, 0.0, 0.0));
                 // Overridden values are shown in amber so they stand out from inherited ones.
                 if (row.State == ParamState.Override)
                 {
-                    textBlock2.Foreground = (Th.Amber);
+                    valueText.Foreground = (Th.Amber);
                 }
-                DockPanel.SetDock(textBlock2, Dock.Right);
-                dockPanel2.Children.Add(textBlock2);
-                TextBlock textBlock3 = ElementFactory.CreateText(Th, row.Label, Th.Muted, 12.5, false, false);
+                DockPanel.SetDock(valueText, Dock.Right);
+                dockPanel2.Children.Add(valueText);
+                TextBlock labelText = ElementFactory.CreateText(Th, row.Label, Th.Muted, 12.5, false, false);
                 if (row.Hint.Length > 0)
                 {
-                    textBlock3.ToolTip = row.Hint;
+                    labelText.ToolTip = row.Hint;
                 }
-                dockPanel2.Children.Add(textBlock3);
+                dockPanel2.Children.Add(labelText);
                 panel.Children.Add(dockPanel2);
             }
         }
 
         private void AddBendSection(StackPanel panel)
         {
-            TextBlock textBlock = ElementFactory.CreateText(Th, UiText.dco(), Th.Dim, 11.0, false, false);
-            textBlock.Margin = (new Thickness(0.0, 12.0, 0.0, 4.0));
-            panel.Children.Add(textBlock);
+            TextBlock heading = ElementFactory.CreateText(Th, UiText.dco(), Th.Dim, 11.0, false, false);
+            heading.Margin = (new Thickness(0.0, 12.0, 0.0, 4.0));
+            panel.Children.Add(heading);
             BendTestReport bend = _vm.Bend;
             if (bend == null)
             {
@@ -424,25 +424,25 @@ namespace AboutPanel
                 -1.0
                 });
                 InputFactory.AddToColumn(grid, 0, ElementFactory.CreateText(Th, @case.Ok ? UiText.gce() : UiText.gcd(), @case.Ok ? Th.Teal : Th.Amber, 12.0, false, true));
-                TextBlock textBlock2 = new TextBlock
+                TextBlock caseText = new TextBlock
                 {
                     FontFamily = Th.Sans,
                     FontSize = 12.0,
                     Foreground = Th.Text,
                     TextWrapping = TextWrapping.Wrap
                 };
-                textBlock2.Inlines.Add(new Run(@case.Label)
+                caseText.Inlines.Add(new Run(@case.Label)
                 {
                     FontFamily = Th.Mono
                 });
                 if (@case.Message.Length > 0)
                 {
-                    textBlock2.Inlines.Add(new Run(UiText.dmz() + @case.Message)
+                    caseText.Inlines.Add(new Run(UiText.dmz() + @case.Message)
                     {
                         Foreground = (@case.Ok ? Th.Muted : Th.Amber)
                     });
                 }
-                InputFactory.AddToColumn(grid, 1, textBlock2);
+                InputFactory.AddToColumn(grid, 1, caseText);
                 grid.Margin = (new Thickness(0.0, 2.0, 0.0, 2.0));
                 panel.Children.Add(grid);
             }

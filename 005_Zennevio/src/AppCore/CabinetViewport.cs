@@ -786,9 +786,9 @@ internal sealed class CabinetViewport : Border
         Model3DGroup boxGroup = new Model3DGroup();
         BoardMeshBuilder edges = new BoardMeshBuilder();
         BoardMeshBuilder profileEdges = new BoardMeshBuilder();
-        // Boards are batched by colour, header and polygon flag, so each distinct look becomes one
+        // Boards are batched by colour, grain and polygon flag, so each distinct look becomes one
         // GeometryModel3D instead of one per board.
-        Dictionary<(Color Color, string Header, bool Polygon), BoardMeshBuilder> buckets = new Dictionary<(Color, string, bool), BoardMeshBuilder>();
+        Dictionary<(Color Color, string Grain, bool Polygon), BoardMeshBuilder> buckets = new Dictionary<(Color, string, bool), BoardMeshBuilder>();
         int count = 0;
         if (hostBoxes != null && hostBoxes.Count > 0)
         {
@@ -813,28 +813,28 @@ internal sealed class CabinetViewport : Border
                         };
                     }
                 }
-                string header;
+                string grain;
                 Color color;
                 if (!whiteModel)
                 {
-                    (color, header) = BoardMeshBuilder.ResolveBoardColor(item.MaterialId, item.Kind, materials, null);
+                    (color, grain) = BoardMeshBuilder.ResolveBoardColor(item.MaterialId, item.Kind, materials, null);
                 }
                 else
                 {
                     color = BoardMeshBuilder.GetFaceColor(item.Kind, false);
-                    header = UiL.dru();
+                    grain = UiL.dru();
                 }
                 IReadOnlyList<Point> outline = item.Outline;
                 // Outlines with three or more points are drawn as extruded polygons. Fewer points
                 // fall back to the axis-aligned box from X0..X1, Y0..Y1, Z0..Z1.
                 if (outline != null && outline.Count >= 3)
                 {
-                    Bucket(color, header, true).AddPolygon(box, outline);
+                    Bucket(color, grain, true).AddPolygon(box, outline);
                     profileEdges.AddProfileEdges(item, outline, 0.7);
                 }
                 else
                 {
-                    Bucket(color, header, false).AddBox(item.X0, item.Y0, item.Z0, item.X1, item.Y1, item.Z1, box);
+                    Bucket(color, grain, false).AddBox(item.X0, item.Y0, item.Z0, item.X1, item.Y1, item.Z1, box);
                     edges.AddBeveledBox(item.X0, item.Y0, item.Z0, item.X1, item.Y1, item.Z1, 0.65);
                 }
                 count++;
@@ -859,37 +859,37 @@ internal sealed class CabinetViewport : Border
                         break;
                 }
                 Color carcassColor;
-                string carcassHeader;
+                string carcassGrain;
                 if (!whiteModel)
                 {
-                    (carcassColor, carcassHeader) = BoardMeshBuilder.ResolveBoardColor(group?.MaterialId, Box3DKind.Carcass, materials, fillColor);
+                    (carcassColor, carcassGrain) = BoardMeshBuilder.ResolveBoardColor(group?.MaterialId, Box3DKind.Carcass, materials, fillColor);
                 }
                 else
                 {
                     carcassColor = BoardMeshBuilder.GetFaceColor(Box3DKind.Carcass, false);
-                    carcassHeader = UiL.dru();
+                    carcassGrain = UiL.dru();
                 }
                 double y = FlipY(place.Y, place.Depth);
                 Box3D carcass = new Box3D(place.X, y, place.Z, place.X + place.Width, y + place.Depth, place.Top, group?.Name ?? place.GroupId, Box3DKind.Carcass, 'Z', null, place.GroupId, UiL.epr(), false, group?.MaterialId);
-                Bucket(carcassColor, carcassHeader, false).AddBox(place.X, y, place.Z, place.X + place.Width, y + place.Depth, place.Top, carcass);
+                Bucket(carcassColor, carcassGrain, false).AddBox(place.X, y, place.Z, place.X + place.Width, y + place.Depth, place.Top, carcass);
                 edges.AddBeveledBox(place.X, y, place.Z, place.X + place.Width, y + place.Depth, place.Top, 0.65);
                 count++;
                 if (place.PanelLeft > 0.0)
                 {
                     Box3D leftPanel = new Box3D(place.OuterX, y, place.Z, place.X, y + place.Depth, place.Top, UiL.eps(), Box3DKind.Carcass, 'Z', null, place.GroupId, UiL.ept(), false, group?.MaterialId);
                     Color panelColor;
-                    string panelHeader;
+                    string panelGrain;
                     if (!whiteModel)
                     {
                         panelColor = SandColor;
-                        panelHeader = UiL.drq();
+                        panelGrain = UiL.drq();
                     }
                     else
                     {
                         panelColor = BoardMeshBuilder.GetFaceColor(Box3DKind.Carcass, false);
-                        panelHeader = UiL.dru();
+                        panelGrain = UiL.dru();
                     }
-                    Bucket(panelColor, panelHeader, false).AddBox(leftPanel.X0, leftPanel.Y0, leftPanel.Z0, leftPanel.X1, leftPanel.Y1, leftPanel.Z1, leftPanel);
+                    Bucket(panelColor, panelGrain, false).AddBox(leftPanel.X0, leftPanel.Y0, leftPanel.Z0, leftPanel.X1, leftPanel.Y1, leftPanel.Z1, leftPanel);
                     edges.AddBeveledBox(leftPanel.X0, leftPanel.Y0, leftPanel.Z0, leftPanel.X1, leftPanel.Y1, leftPanel.Z1, 0.65);
                     count++;
                 }
@@ -897,18 +897,18 @@ internal sealed class CabinetViewport : Border
                 {
                     Box3D rightPanel = new Box3D(place.X + place.Width, y, place.Z, place.OuterRight, y + place.Depth, place.Top, UiL.epu(), Box3DKind.Carcass, 'Z', null, place.GroupId, UiL.epv(), false, group?.MaterialId);
                     Color panelColor;
-                    string panelHeader;
+                    string panelGrain;
                     if (!whiteModel)
                     {
                         panelColor = SandColor;
-                        panelHeader = UiL.drq();
+                        panelGrain = UiL.drq();
                     }
                     else
                     {
                         panelColor = BoardMeshBuilder.GetFaceColor(Box3DKind.Carcass, false);
-                        panelHeader = UiL.dru();
+                        panelGrain = UiL.dru();
                     }
-                    Bucket(panelColor, panelHeader, false).AddBox(rightPanel.X0, rightPanel.Y0, rightPanel.Z0, rightPanel.X1, rightPanel.Y1, rightPanel.Z1, rightPanel);
+                    Bucket(panelColor, panelGrain, false).AddBox(rightPanel.X0, rightPanel.Y0, rightPanel.Z0, rightPanel.X1, rightPanel.Y1, rightPanel.Z1, rightPanel);
                     edges.AddBeveledBox(rightPanel.X0, rightPanel.Y0, rightPanel.Z0, rightPanel.X1, rightPanel.Y1, rightPanel.Z1, 0.65);
                     count++;
                 }
@@ -922,17 +922,17 @@ internal sealed class CabinetViewport : Border
                     double kickBack = Math.Min(y + place.Depth, kickFront + 18.0);
                     Box3D kick = new Box3D(place.OuterX, kickFront, place.Z, place.OuterRight, kickBack, place.Z + model.KickHeight, UiL.epw(), Box3DKind.Front, 'Z', null, place.GroupId, UiL.egg(), false, null);
                     Color kickColor;
-                    string kickHeader;
+                    string kickGrain;
                     if (!whiteModel)
                     {
-                        (kickColor, kickHeader) = BoardMeshBuilder.ResolveBoardColor(group?.DoorMaterialId ?? group?.MaterialId, Box3DKind.Front, materials, null);
+                        (kickColor, kickGrain) = BoardMeshBuilder.ResolveBoardColor(group?.DoorMaterialId ?? group?.MaterialId, Box3DKind.Front, materials, null);
                     }
                     else
                     {
                         kickColor = BoardMeshBuilder.GetFaceColor(Box3DKind.Front, false);
-                        kickHeader = UiL.dru();
+                        kickGrain = UiL.dru();
                     }
-                    Bucket(kickColor, kickHeader, false).AddBox(kick.X0, kick.Y0, kick.Z0, kick.X1, kick.Y1, kick.Z1, kick);
+                    Bucket(kickColor, kickGrain, false).AddBox(kick.X0, kick.Y0, kick.Z0, kick.X1, kick.Y1, kick.Z1, kick);
                     edges.AddBeveledBox(kick.X0, kick.Y0, kick.Z0, kick.X1, kick.Y1, kick.Z1, 0.65);
                     count++;
                 }
@@ -975,26 +975,26 @@ internal sealed class CabinetViewport : Border
             bool isMetal = autoBoard.BoardId.StartsWith(UiL.epx(), StringComparison.Ordinal);
             Box3D board = new Box3D(autoBoard.X, y, autoBoard.Z, autoBoard.X + autoBoard.Width, y + autoBoard.Depth, autoBoard.Z + autoBoard.Height, autoBoard.Side, Box3DKind.Carcass, 'Z', null, null, autoBoard.BoardId, true, null);
             Color boardColor;
-            string boardHeader;
+            string boardGrain;
             if (!whiteModel)
             {
                 if (!isMetal)
                 {
                     boardColor = SandColor;
-                    boardHeader = UiL.drq();
+                    boardGrain = UiL.drq();
                 }
                 else
                 {
                     boardColor = Color.FromRgb(126, 136, 144);
-                    boardHeader = UiL.drv();
+                    boardGrain = UiL.drv();
                 }
             }
             else
             {
                 boardColor = BoardMeshBuilder.GetFaceColor(Box3DKind.Carcass, isMetal);
-                boardHeader = UiL.dru();
+                boardGrain = UiL.dru();
             }
-            Bucket(boardColor, boardHeader, false).AddBox(board.X0, board.Y0, board.Z0, board.X1, board.Y1, board.Z1, board);
+            Bucket(boardColor, boardGrain, false).AddBox(board.X0, board.Y0, board.Z0, board.X1, board.Y1, board.Z1, board);
             edges.AddBeveledBox(board.X0, board.Y0, board.Z0, board.X1, board.Y1, board.Z1, 0.65);
             count++;
         }
@@ -1002,28 +1002,28 @@ internal sealed class CabinetViewport : Border
         {
             double y = FlipY(boardPlace.Y, boardPlace.Depth);
             FreeBoard freeBoard = model.FindBoard(boardPlace.BoardId);
-            string boardHeader;
+            string boardGrain;
             Color boardColor;
             if (!whiteModel)
             {
-                (boardColor, boardHeader) = BoardMeshBuilder.ResolveBoardColor(freeBoard?.MaterialId, Box3DKind.Carcass, materials, SandColor);
+                (boardColor, boardGrain) = BoardMeshBuilder.ResolveBoardColor(freeBoard?.MaterialId, Box3DKind.Carcass, materials, SandColor);
             }
             else
             {
                 boardColor = BoardMeshBuilder.GetFaceColor(Box3DKind.Carcass, false);
-                boardHeader = UiL.dru();
+                boardGrain = UiL.dru();
             }
             Box3D board = new Box3D(boardPlace.X, y, boardPlace.Z, boardPlace.X + boardPlace.Width, y + boardPlace.Depth, boardPlace.Z + boardPlace.Height, freeBoard?.Name ?? boardPlace.BoardId, Box3DKind.Carcass, 'Z', null, null, boardPlace.BoardId, true, freeBoard?.MaterialId);
-            Bucket(boardColor, boardHeader, false).AddBox(board.X0, board.Y0, board.Z0, board.X1, board.Y1, board.Z1, board);
+            Bucket(boardColor, boardGrain, false).AddBox(board.X0, board.Y0, board.Z0, board.X1, board.Y1, board.Z1, board);
             edges.AddBeveledBox(board.X0, board.Y0, board.Z0, board.X1, board.Y1, board.Z1, 0.65);
             count++;
         }
-        foreach (KeyValuePair<(Color Color, string Header, bool Polygon), BoardMeshBuilder> bucket in buckets)
+        foreach (KeyValuePair<(Color Color, string Grain, bool Polygon), BoardMeshBuilder> bucket in buckets)
         {
-            (Color bucketColor, string bucketHeader, bool polygon) = bucket.Key;
+            (Color bucketColor, string bucketGrain, bool polygon) = bucket.Key;
             // Metal boards in the normal colour mode reuse the single grey material built in the
             // constructor. Every other bucket gets a fresh wood-grain material per rebuild.
-            Material material = (!whiteModel && bucketColor == Color.FromRgb(126, 136, 144) && bucketHeader == UiL.drv() && !polygon) ? greyMaterial : BoardMeshBuilder.CreateWoodGrainMaterial(bucketColor, bucketHeader, 255);
+            Material material = (!whiteModel && bucketColor == Color.FromRgb(126, 136, 144) && bucketGrain == UiL.drv() && !polygon) ? greyMaterial : BoardMeshBuilder.CreateWoodGrainMaterial(bucketColor, bucketGrain, 255);
             GeometryModel3D geometryModel = bucket.Value.CreateModel(material, polygon);
             if (geometryModel != null)
             {
@@ -1108,9 +1108,9 @@ internal sealed class CabinetViewport : Border
             return depth - offset - size;
         }
 
-        BoardMeshBuilder Bucket(Color color, string header, bool polygon = false)
+        BoardMeshBuilder Bucket(Color color, string grain, bool polygon = false)
         {
-            (Color, string, bool) key = (color, header, polygon);
+            (Color, string, bool) key = (color, grain, polygon);
             if (!buckets.TryGetValue(key, out BoardMeshBuilder builder))
             {
                 builder = new BoardMeshBuilder();

@@ -18,8 +18,8 @@ namespace AppCore
     {
         private readonly PageContext _ctx;
         private readonly Theme Th;
-        private readonly string _newKey;
-        private readonly string _namesKey;
+        private readonly string _title;
+        private readonly string _subtitle;
         /// <summary>
         /// A getter rather than a list, so edits always apply to whatever list the draft holds now.
         /// </summary>
@@ -39,13 +39,13 @@ namespace AppCore
         private readonly StackPanel _list = new StackPanel();
         private T _selected;
 
-        public PresetListEditor(PageContext ctx, string newKey, string namesKey, Func<List<T>> items,
+        public PresetListEditor(PageContext ctx, string title, string subtitle, Func<List<T>> items,
             Func<T> create, Action<StackPanel, T> editor)
         {
             _ctx = ctx;
             Th = ctx.Th;
-            _newKey = newKey;
-            _namesKey = namesKey;
+            _title = title;
+            _subtitle = subtitle;
             _items = items;
             _create = create;
             _editor = editor;
@@ -69,7 +69,7 @@ namespace AppCore
             }
 
             // The whole card is rebuilt on each Refresh; only _body and _list survive.
-            Border card = InputFactory.CreateSectionCard(Th, _newKey, _namesKey, out StackPanel stack);
+            Border card = InputFactory.CreateSectionCard(Th, _title, _subtitle, out StackPanel stack);
 
             // A fixed list column, a narrow gap, and the editor filling the rest.
             Grid body = new Grid();

@@ -183,15 +183,14 @@ internal static class WorkbenchWidgets
     public static FrameworkElement CreateDropdown(Theme theme, IReadOnlyList<string> labels, string selected, bool amber,
         System.Action<string> onChange, double minWidth = 120.0, bool fill = false)
     {
-        Theme g = theme;
-        TextBlock MenuFaceT = ElementFactory.CreateText(g, selected, amber ? g.Amber : g.Text, 12.5, false, false);
-        TextBlock arrow = ElementFactory.CreateText(g, UiText.drl(), g.Dim, 11.0, false, false);
+        TextBlock faceText = ElementFactory.CreateText(theme, selected, amber ? theme.Amber : theme.Text, 12.5, false, false);
+        TextBlock arrow = ElementFactory.CreateText(theme, UiText.drl(), theme.Dim, 11.0, false, false);
         arrow.Margin = new Thickness(6.0, 0.0, 0.0, 0.0);
         DockPanel.SetDock(arrow, System.Windows.Controls.Dock.Right);
         Border face = new Border
         {
-            Background = g.Background,
-            BorderBrush = amber ? g.AmberLine : g.Line,
+            Background = theme.Background,
+            BorderBrush = amber ? theme.AmberLine : theme.Line,
             BorderThickness = new Thickness(1.0),
             CornerRadius = new CornerRadius(3.0),
             Padding = new Thickness(7.0, 3.0, 6.0, 3.0),
@@ -200,7 +199,7 @@ internal static class WorkbenchWidgets
                 Children =
                 {
                     arrow,
-                    MenuFaceT
+                    faceText
                 }
             },
             Cursor = System.Windows.Input.Cursors.Hand,
@@ -219,21 +218,21 @@ internal static class WorkbenchWidgets
             AllowsTransparency = true,
             Child = new Border
             {
-                Background = g.Raise,
-                BorderBrush = g.Line,
+                Background = theme.Raise,
+                BorderBrush = theme.Line,
                 BorderThickness = new Thickness(1.0),
                 Child = menu,
                 MinWidth = minWidth
             }
         };
-        Brush restLine = (Brush)(amber ? ((object)g.AmberLine) : ((object)g.Line));
+        Brush restLine = (Brush)(amber ? ((object)theme.AmberLine) : ((object)theme.Line));
         // The teal hover outline is shown only in the non-amber style. MouseLeave always restores
         // the resting amber or plain line.
         face.MouseEnter += delegate
         {
             if (!amber)
             {
-                face.BorderBrush = g.TealLine;
+                face.BorderBrush = theme.TealLine;
             }
         };
         face.MouseLeave += delegate
@@ -251,8 +250,8 @@ internal static class WorkbenchWidgets
                 menu.Children.Add(ElementFactory.CreateClickable(new TextBlock
                 {
                     Text = lbl,
-                    Foreground = (Brush)((lbl == selected) ? g.Teal : g.Text),
-                    FontFamily = g.Sans,
+                    Foreground = (Brush)((lbl == selected) ? theme.Teal : theme.Text),
+                    FontFamily = theme.Sans,
                     FontSize = 12.5,
                     Margin = new Thickness(10.0, 4.0, 10.0, 4.0)
                 }, delegate
@@ -266,10 +265,10 @@ internal static class WorkbenchWidgets
                         // The face text is updated directly because this control is not rebuilt. A
                         // selected value missing from labels still shows on the face, but no menu
                         // item is highlighted.
-                        MenuFaceT.Text = t;
+                        faceText.Text = t;
                         onChange(t);
                     }
-                }, Brushes.Transparent, g.TealSoft, null));
+                }, Brushes.Transparent, theme.TealSoft, null));
             }
             // The menu is at least as wide as the face. For example, with minWidth 120 and a face
             // 180 wide, it is 180.
@@ -296,17 +295,17 @@ internal static class WorkbenchWidgets
         return val;
     }
 
-    public static Border CreateLinkButton(Theme theme, string text, Brush Fg, Brush BrushOutline, System.Action click,
+    public static Border CreateLinkButton(Theme theme, string text, Brush foreground, Brush hoverBackground, System.Action click,
         string tip = null, double fontSize = 11.5)
     {
         Border b = ElementFactory.CreateClickable(new TextBlock
         {
             Text = text,
-            Foreground = Fg,
+            Foreground = foreground,
             FontFamily = theme.Sans,
             FontSize = fontSize,
             VerticalAlignment = VerticalAlignment.Center
-        }, click, Brushes.Transparent, BrushOutline, tip);
+        }, click, Brushes.Transparent, hoverBackground, tip);
         b.Padding = new Thickness(5.0, 1.0, 5.0, 1.0);
         b.CornerRadius = new CornerRadius(3.0);
         ((FrameworkElement)b).VerticalAlignment = VerticalAlignment.Center;
@@ -340,40 +339,40 @@ internal static class WorkbenchWidgets
         return b;
     }
 
-    public static Border CreateSection(Theme theme, string Title, string Sub, out StackPanel body,
+    public static Border CreateSection(Theme theme, string title, string subtitle, out StackPanel body,
         UIElement headerExtra = null)
     {
-        StackPanel Body = new StackPanel();
-        DockPanel Head = new DockPanel
+        StackPanel section = new StackPanel();
+        DockPanel header = new DockPanel
         {
             Margin = new Thickness(0.0, 0.0, 0.0, 6.0),
             LastChildFill = true
         };
-        // Sub must not be null because Length is read on it. An empty Sub adds no subtitle.
-        if (Sub.Length > 0)
+        // subtitle must not be null because Length is read on it. An empty subtitle adds no subtitle.
+        if (subtitle.Length > 0)
         {
-            TextBlock subText = ElementFactory.CreateText(theme, Sub, theme.Dim, 11.5, false, false);
+            TextBlock subText = ElementFactory.CreateText(theme, subtitle, theme.Dim, 11.5, false, false);
             subText.Margin = new Thickness(10.0, 0.0, 0.0, 0.0);
             DockPanel.SetDock(subText, System.Windows.Controls.Dock.Right);
             // The subtitle is docked right and added before the title. LastChildFill gives the
             // remaining width to the last child added, which is the title row.
-            Head.Children.Add(subText);
+            header.Children.Add(subText);
         }
-        StackPanel sp = new StackPanel
+        StackPanel titleRow = new StackPanel
         {
             Orientation = Orientation.Horizontal
         };
-        sp.Children.Add(ElementFactory.CreateText(theme, Title, theme.Text, 12.5, false, true));
+        titleRow.Children.Add(ElementFactory.CreateText(theme, title, theme.Text, 12.5, false, true));
         if (headerExtra != null)
         {
-            sp.Children.Add(headerExtra);
+            titleRow.Children.Add(headerExtra);
         }
-        Head.Children.Add(sp);
-        Body.Children.Add(Head);
+        header.Children.Add(titleRow);
+        section.Children.Add(header);
         // Callers fill the returned out panel. It sits below the header inside the bordered
         // section.
         body = new StackPanel();
-        Body.Children.Add(body);
+        section.Children.Add(body);
         return new Border
         {
             Background = theme.Chrome,
@@ -381,7 +380,7 @@ internal static class WorkbenchWidgets
             BorderThickness = new Thickness(1.0),
             CornerRadius = new CornerRadius(5.0),
             Padding = new Thickness(12.0, 10.0, 12.0, 10.0),
-            Child = Body
+            Child = section
         };
     }
 

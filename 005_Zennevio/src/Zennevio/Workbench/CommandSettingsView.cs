@@ -19,7 +19,7 @@ public sealed class CommandSettingsView : Border
     private readonly Theme _theme;
 
     /// <summary>Every command row, keyed by feature id.</summary>
-    private readonly Dictionary<string, FeatureRow> _boxes = new();
+    private readonly Dictionary<string, FeatureRow> _rows = new();
 
     private readonly StackPanel _list = new();
     private readonly TextBlock _meta;
@@ -131,7 +131,7 @@ public sealed class CommandSettingsView : Border
         {
             placeholder.Visibility = search.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
             _filter = search.Text.Trim();
-            Navigate();
+            RefreshList();
         };
         Grid searchStack = new();
         searchStack.Children.Add(search);
@@ -160,13 +160,13 @@ public sealed class CommandSettingsView : Border
 
         foreach (Feature feature in FeatureCatalog.All)
         {
-            _boxes[feature.Id] = BuildFeature(feature);
+            _rows[feature.Id] = BuildFeature(feature);
         }
 
         content.Children.Add(new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = _list });
-        // Fills the list only after every row exists in _boxes, because Navigate indexes _boxes by
+        // Fills the list only after every row exists in _rows, because RefreshList indexes _rows by
         // feature id and would throw on a missing key.
-        Navigate();
+        RefreshList();
         Grid.SetRow(content, 1);
         Grid.SetColumn(content, 1);
         root.Children.Add(content);
@@ -310,7 +310,7 @@ public sealed class CommandSettingsView : Border
     }
 
     /// <summary>Only the commands whose alias or name matches <see cref="_filter"/>.</summary>
-    private void Navigate()
+    private void RefreshList()
     {
         _list.Children.Clear();
         string? group = null;
@@ -329,7 +329,7 @@ public sealed class CommandSettingsView : Border
                 _list.Children.Add(groupLabel);
             }
 
-            FeatureRow item = _boxes[feature.Id];
+            FeatureRow item = _rows[feature.Id];
             // A row frame can have only one visual parent, so it is detached before being
             // re-added; rows are reused rather than rebuilt so their text and caret survive
             // filtering.
@@ -350,7 +350,7 @@ public sealed class CommandSettingsView : Border
             // Setting Text fires each box's TextChanged, which writes the parsed value back to the
             // draft and validates once per row; the final Validate covers the case where no text
             // changed.
-            _boxes[feature.Id].Box.Text = AliasSettings.Format(_draft.For(feature));
+            _rows[feature.Id].Box.Text = AliasSettings.Format(_draft.For(feature));
         }
 
         Validate();
@@ -363,7 +363,7 @@ public sealed class CommandSettingsView : Border
         {
             // Skips features without a row, which happens when Validate runs while rows are still
             // being built.
-            if (!_boxes.TryGetValue(feature.Id, out FeatureRow? item))
+            if (!_rows.TryGetValue(feature.Id, out FeatureRow? item))
             {
                 continue;
             }
@@ -402,11 +402,11 @@ public sealed class CommandSettingsView : Border
             // The box border tints amber for a blocking issue even when the status line shows the
             // empty-alias text instead.
             item.Box.BorderBrush = blocking != null ? _theme.AmberLine : _draft.IsChanged(feature) ? _theme.TealLine : _theme.Line;
-            bool elsewhere = own.Any(issue => issue.Kind == IssueKind.AutoCad);
-            item.Allow.Visibility = elsewhere ? Visibility.Visible : Visibility.Collapsed;
+            bool hasAutoCadClash = own.Any(issue => issue.Kind == IssueKind.AutoCad);
+            item.Allow.Visibility = hasAutoCadClash ? Visibility.Visible : Visibility.Collapsed;
             // Checked only when every AutoCAD clash for this command is non-blocking, which the
             // draft reports for overridden aliases; one unallowed clash leaves it unchecked.
-            item.Allow.IsChecked = elsewhere && own.Where(issue => issue.Kind == IssueKind.AutoCad).All(issue => !issue.Blocking);
+            item.Allow.IsChecked = hasAutoCadClash && own.Where(issue => issue.Kind == IssueKind.AutoCad).All(issue => !issue.Blocking);
         }
 
         int blockingCount = issues.Count(issue => issue.Blocking);

@@ -23,14 +23,14 @@ namespace Zennevio.Workbench
             var v = new CommandSettingsView(current, autocadNames, path, t);
             // Saving raises Saved first and only then closes, so handlers still run while the
             // window is open; cancelling closes without raising Saved.
-            v.Saved += ok;
+            v.Saved += OnViewSaved;
             v.Cancelled += Close;
             Content = v;
         }
 
-        private void ok(AliasSettings a)
+        private void OnViewSaved(AliasSettings settings)
         {
-            Saved?.Invoke(a);
+            Saved?.Invoke(settings);
             Close();
         }
     }

@@ -62,7 +62,7 @@ public sealed class QuickSettingsView : Border
     readonly Theme theme;
     readonly IReadOnlyList<QuickSection> sections;
     readonly Dictionary<string, string> values = new(StringComparer.Ordinal);
-    readonly List<Action> boundValidators = new();
+    readonly List<Action> valueSyncs = new();
     readonly Dictionary<string, Func<string?>> validators = new(StringComparer.Ordinal);
     readonly Dictionary<string, Control> editors = new(StringComparer.Ordinal);
     readonly TextBlock hintText;
@@ -180,7 +180,7 @@ public sealed class QuickSettingsView : Border
     {
         // Copy the current text of every text and numeric box into values first, so the checks
         // below and the Values dictionary see what is on screen even if no change event has fired.
-        foreach (var bind in boundValidators) bind();
+        foreach (var sync in valueSyncs) sync();
         string? firstError = null;
         // Fields are walked in section order. Every numeric editor is recoloured, but only the
         // first failure reaches the footer. Bool and Choice fields have no validator and never
@@ -310,7 +310,7 @@ public sealed class QuickSettingsView : Border
                 if (!string.IsNullOrWhiteSpace(f.Hint)) tb.ToolTip = f.Hint;
                 // Text fields refresh values here as well as on TextChanged, so the two stay in
                 // step at commit.
-                boundValidators.Add(() => values[f.Key] = tb.Text.Trim());
+                valueSyncs.Add(() => values[f.Key] = tb.Text.Trim());
                 tb.TextChanged += (_, _) => values[f.Key] = tb.Text.Trim();
                 tb.GotKeyboardFocus += (_, _) =>
                 {
@@ -342,7 +342,7 @@ public sealed class QuickSettingsView : Border
                     return Validate(f, text);
                 }
                 validators[f.Key] = ValidateInput;
-                boundValidators.Add(() => values[f.Key] = cell.Text.Trim());
+                valueSyncs.Add(() => values[f.Key] = cell.Text.Trim());
 
                 void Refresh()
                 {

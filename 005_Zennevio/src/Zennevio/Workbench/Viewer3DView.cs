@@ -268,16 +268,16 @@ public sealed class Viewer3DView : Border
             radius = 500;
             return;
         }
-        var min = boxes.Min(box => box.X0);
-        var max = boxes.Max(box => box.X1);
-        var min2 = boxes.Min(box => box.Y0);
-        var max2 = boxes.Max(box => box.Y1);
-        var min3 = boxes.Min(box => box.Z0);
-        var max3 = boxes.Max(box => box.Z1);
-        target = new((min + max) / 2, (min2 + max2) / 2, (min3 + max3) / 2);
+        var minX = boxes.Min(box => box.X0);
+        var maxX = boxes.Max(box => box.X1);
+        var minY = boxes.Min(box => box.Y0);
+        var maxY = boxes.Max(box => box.Y1);
+        var minZ = boxes.Min(box => box.Z0);
+        var maxZ = boxes.Max(box => box.Z1);
+        target = new((minX + maxX) / 2, (minY + maxY) / 2, (minZ + maxZ) / 2);
         // Radius is half the bounding-box diagonal, never under 200, so tiny models don't force an
         // extreme close-up or a near far plane.
-        radius = Math.Max(200, Math.Sqrt((max - min) * (max - min) + (max2 - min2) * (max2 - min2) + (max3 - min3) * (max3 - min3)) / 2);
+        radius = Math.Max(200, Math.Sqrt((maxX - minX) * (maxX - minX) + (maxY - minY) * (maxY - minY) + (maxZ - minZ) * (maxZ - minZ)) / 2);
     }
 
     private void SetView(double newYaw, double newPitch)
@@ -316,51 +316,51 @@ public sealed class Viewer3DView : Border
         cameraDirty = false;
         // Yaw 0 places the camera on -Y looking toward +Y (ShowFront); positive pitch raises it
         // above the target.
-        var num = yaw * 3.141592653589793 / 180;
-        var num2 = pitch * 3.141592653589793 / 180;
-        Vector3D vector3D = new(Math.Sin(num) * Math.Cos(num2), -Math.Cos(num) * Math.Cos(num2), Math.Sin(num2));
+        var yawRadians = yaw * 3.141592653589793 / 180;
+        var pitchRadians = pitch * 3.141592653589793 / 180;
+        Vector3D offset = new(Math.Sin(yawRadians) * Math.Cos(pitchRadians), -Math.Cos(yawRadians) * Math.Cos(pitchRadians), Math.Sin(pitchRadians));
         var center = target + panOffset;
-        camera.Position = center + vector3D * distance;
+        camera.Position = center + offset * distance;
         // Look vector length equals distance, so the camera points exactly at target plus
         // panOffset.
-        camera.LookDirection = -vector3D * distance;
+        camera.LookDirection = -offset * distance;
     }
 
     private void BuildGrid()
     {
-        Model3DGroup model3DGroup = new();
+        Model3DGroup grid = new();
         // Grid covers the model footprint plus a 240-unit margin, or ±500 when empty.
-        var num = (boxes.Count <= 0) ? (-500) : boxes.Min(box => box.X0) - 240;
-        var num2 = (boxes.Count <= 0) ? 500 : (boxes.Max(box => box.X1) + 240);
-        var num3 = (boxes.Count <= 0) ? (-500) : boxes.Min(box => box.Y0) - 240;
-        var num4 = (boxes.Count <= 0) ? 500 : (boxes.Max(box => box.Y1) + 240);
+        var minX = (boxes.Count <= 0) ? (-500) : boxes.Min(box => box.X0) - 240;
+        var maxX = (boxes.Count <= 0) ? 500 : (boxes.Max(box => box.X1) + 240);
+        var minY = (boxes.Count <= 0) ? (-500) : boxes.Min(box => box.Y0) - 240;
+        var maxY = (boxes.Count <= 0) ? 500 : (boxes.Max(box => box.Y1) + 240);
         // Grid sits half a unit below the lowest box so it does not z-fight with bottom faces.
-        var num5 = (boxes.Count <= 0 ? 0 : boxes.Min(box => box.Z0)) - 0.5;
+        var gridZ = (boxes.Count <= 0 ? 0 : boxes.Min(box => box.Z0)) - 0.5;
         const double gridStep = 200;
         BoardMeshBuilder builder = new();
         // Lines snap to multiples of 200 so they stay fixed in world space when the model changes
         // size.
-        var num7 = Math.Floor(num / gridStep) * gridStep;
-        while (num7 <= num2)
+        var x = Math.Floor(minX / gridStep) * gridStep;
+        while (x <= maxX)
         {
-            builder.qd(num7 - 0.6, num3, num5, num7 + 0.6, num4, num5 + 0.6, null);
-            num7 += gridStep;
+            builder.qd(x - 0.6, minY, gridZ, x + 0.6, maxY, gridZ + 0.6, null);
+            x += gridStep;
         }
 
-        var num8 = Math.Floor(num3 / gridStep) * gridStep;
-        while (num8 <= num4)
+        var y = Math.Floor(minY / gridStep) * gridStep;
+        while (y <= maxY)
         {
-            builder.qd(num, num8 - 0.6, num5, num2, num8 + 0.6, num5 + 0.6, null);
-            num8 += gridStep;
+            builder.qd(minX, y - 0.6, gridZ, maxX, y + 0.6, gridZ + 0.6, null);
+            y += gridStep;
         }
 
         var geometryModel3D = builder.CreateModel(BoardMeshBuilder.CreateSolidMaterial(Color.FromArgb(45, 130, 140, 152), false), false);
         if (geometryModel3D != null)
         {
-            model3DGroup.Children.Add(geometryModel3D);
+            grid.Children.Add(geometryModel3D);
         }
 
-        gridVisual.Content = model3DGroup;
+        gridVisual.Content = grid;
     }
 
     private void BuildModel()
@@ -375,27 +375,27 @@ public sealed class Viewer3DView : Border
         BoardMeshBuilder frontEdges = new();
         BoardMeshBuilder bodyOutlineEdges = new();
         BoardMeshBuilder frontOutlineEdges = new();
-        var num = 0;
+        var count = 0;
         foreach (var box in boxes)
         {
-            var flag = box.Kind == Box3DKind.Front;
+            var isFront = box.Kind == Box3DKind.Front;
             // Hidden fronts are skipped entirely and are not counted in ModelCount.
-            if (flag && frontsHidden)
+            if (isFront && frontsHidden)
             {
                 continue;
             }
 
-            num++;
+            count++;
             Color item;
-            string item2;
+            string grain;
             if (!colorByKind)
             {
-                (item, item2) = BoardMeshBuilder.ResolveBoardColor(box.MaterialId, box.Kind, materials, null);
+                (item, grain) = BoardMeshBuilder.ResolveBoardColor(box.MaterialId, box.Kind, materials, null);
             }
             else
             {
                 var color = BoardMeshBuilder.GetFaceColor(box.Kind, false);
-                item2 = Localization.UiText.dru();
+                grain = Localization.UiText.dru();
                 item = color;
             }
 
@@ -404,21 +404,21 @@ public sealed class Viewer3DView : Border
             // cuboids.
             if (outline != null && outline.Count >= 3)
             {
-                GetGroup(item, item2, flag, true).AddPolygon(box, outline);
-                (flag ? frontOutlineEdges : bodyOutlineEdges).AddProfileEdges(box, outline, 0.7);
+                GetGroup(item, grain, isFront, true).AddPolygon(box, outline);
+                (isFront ? frontOutlineEdges : bodyOutlineEdges).AddProfileEdges(box, outline, 0.7);
             }
             else
             {
-                GetGroup(item, item2, flag, false).qd(box.X0, box.Y0, box.Z0, box.X1, box.Y1, box.Z1, box);
-                (flag ? frontEdges : bodyEdges).AddBeveledBox(box.X0, box.Y0, box.Z0, box.X1, box.Y1, box.Z1, 0.65);
+                GetGroup(item, grain, isFront, false).qd(box.X0, box.Y0, box.Z0, box.X1, box.Y1, box.Z1, box);
+                (isFront ? frontEdges : bodyEdges).AddBeveledBox(box.X0, box.Y0, box.Z0, box.X1, box.Y1, box.Z1, 0.65);
             }
         }
 
-        modelCount = num;
-        foreach (var (item3, group) in groups)
+        modelCount = count;
+        foreach (var (key, group) in groups)
         {
-            var (color2, wallMaterialId, isFront, drawOutline) = item3;
-            var material = isFront && frontsTransparent ? BoardMeshBuilder.CreateWoodGrainMaterial(color2, wallMaterialId, 95) : BoardMeshBuilder.CreateWoodGrainMaterial(color2, wallMaterialId, 255);
+            var (color, grain, isFront, drawOutline) = key;
+            var material = isFront && frontsTransparent ? BoardMeshBuilder.CreateWoodGrainMaterial(color, grain, 95) : BoardMeshBuilder.CreateWoodGrainMaterial(color, grain, 255);
             // Outlined polygons and transparent fronts are built with the flag set; other groups
             // without it.
             var geometryModel3D = group.CreateModel(material, drawOutline || isFront && frontsTransparent);
@@ -459,9 +459,9 @@ public sealed class Viewer3DView : Border
             frontGroup.Children.Add(geometryModel3D5);
         }
 
-        BoardMeshBuilder GetGroup(Color color, string materialId, bool front, bool outlined)
+        BoardMeshBuilder GetGroup(Color color, string grain, bool front, bool outlined)
         {
-            var key = (color, materialId, front, outlined);
+            var key = (color, grain, front, outlined);
             if (!groups.TryGetValue(key, out var builder))
             {
                 builder = new BoardMeshBuilder();

@@ -41,9 +41,9 @@ public sealed class ModuleStore
 
     public bool IncludeSystem { get; }
 
-    private readonly List<string> s_skipped = new();
+    private readonly List<string> _skipped = new();
 
-    public IReadOnlyList<string> Skipped => s_skipped;
+    public IReadOnlyList<string> Skipped => _skipped;
 
     public ModuleStore(string? root = null, bool? includeSystem = null)
     {
@@ -75,7 +75,7 @@ public sealed class ModuleStore
     {
         // Skipped reports only the most recent List call, and only user-library problems;
         // system-library failures are dropped silently.
-        s_skipped.Clear();
+        _skipped.Clear();
         var list = new List<ModuleItem>();
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
@@ -118,7 +118,7 @@ public sealed class ModuleStore
         {
             if (report)
             {
-                s_skipped.Add($"{dir}：{ex.Message}");
+                _skipped.Add($"{dir}：{ex.Message}");
             }
             return;
         }
@@ -150,7 +150,7 @@ public sealed class ModuleStore
             {
                 if (report)
                 {
-                    s_skipped.Add($"{Path.GetFileName(path)}：{ex.Message}");
+                    _skipped.Add($"{Path.GetFileName(path)}：{ex.Message}");
                 }
             }
         }
@@ -271,7 +271,7 @@ public sealed class ModuleStore
             }
             // Only the user library is consulted, so saving an id that exists only in the system
             // library creates a fresh user copy at version 1 with no history.
-            var prev = User(m.Id);
+            var prev = UserPath(m.Id);
             if (File.Exists(prev))
             {
                 // Unreadable old file → replace it instead of hard-failing, so a
@@ -348,7 +348,7 @@ public sealed class ModuleStore
     {
         // UpdateInfo edits only user-library files; a system-only id fails here even though Rename
         // and Move found it through Get.
-        var file = User(meta.Id);
+        var file = UserPath(meta.Id);
         if (file == null)
         {
             throw new ArgumentException(AdminResources.S("admin.module_not_found"));
@@ -391,7 +391,7 @@ public sealed class ModuleStore
     /// <summary>Deletion is a move into the hidden trash folder (recoverable).</summary>
     public bool Delete(string id)
     {
-        var path = User(id);
+        var path = UserPath(id);
         if (path == null || !File.Exists(path))
         {
             return false;
@@ -441,7 +441,7 @@ public sealed class ModuleStore
         // The pattern guarantees exactly three dot-separated fields before ".dkm.json" and ids
         // cannot contain '.', so index 2 is always the id.
         var id = entry.Split('.')[2]; // {ts}.{guid32}.{id}.dkm.json
-        var target = User(id);
+        var target = UserPath(id);
         // Restoring never overwrites: if a module with the same id was saved after the deletion,
         // restore fails and the entry stays in the trash.
         if (File.Exists(target))
@@ -487,7 +487,7 @@ public sealed class ModuleStore
         }
 
         var now = DateTime.Now;
-        var path = System_(m.Id)!;
+        var path = SystemPath(m.Id)!;
         if (File.Exists(path))
         {
             try
@@ -537,7 +537,7 @@ public sealed class ModuleStore
     /// <summary>Deletes a module file from the system library.</summary>
     public bool DeleteSystem(string id)
     {
-        var path = System_(id);
+        var path = SystemPath(id);
         if (path == null || !File.Exists(path))
         {
             return false;
@@ -684,7 +684,7 @@ public sealed class ModuleStore
         var file = ReadModuleFile(sourcePath);
         var m = file.Module;
         // Reject traversal/unsafe / non-strict ids like every other load path.
-        if (!ValidAssetId(m.Id) || File.Exists(User(m.Id)))
+        if (!ValidAssetId(m.Id) || File.Exists(UserPath(m.Id)))
         {
             m.Id = NewId();
         }
@@ -751,7 +751,7 @@ public sealed class ModuleStore
 
     private static string NewId() => Guid.NewGuid().ToString("N");
 
-    private string? User(string id)
+    private string? UserPath(string id)
     {
         if (id == null || !ValidAssetId(id))
         {
@@ -760,7 +760,7 @@ public sealed class ModuleStore
         return Path.Combine(Root, ModuleFileName(id));
     }
 
-    private static string? System_(string id)
+    private static string? SystemPath(string id)
     {
         if (id == null || !ValidAssetId(id))
         {
@@ -773,13 +773,13 @@ public sealed class ModuleStore
     {
         if (IncludeSystem)
         {
-            var sys = System_(id);
+            var sys = SystemPath(id);
             if (sys != null && File.Exists(sys))
             {
                 return (sys, true);
             }
         }
-        var user = User(id);
+        var user = UserPath(id);
         if (user != null && File.Exists(user))
         {
             return (user, false);

@@ -133,15 +133,15 @@ public sealed class DoorCoverPanel : Border
     }
 
     /// <summary>读某一侧的设置（解析成明确的形态）。</summary>
-    private string CoverOf(DoorCoverEdge a) =>
-        Resolve(a, _draft.ValueOf(a.Field.Key));
+    private string CoverOf(DoorCoverEdge edge) =>
+        Resolve(edge, _draft.ValueOf(edge.Field.Key));
 
     /// <summary>先写进草稿，有变化再广播，然后重画。</summary>
-    private void SetCover(DoorCoverEdge a, string d)
+    private void SetCover(DoorCoverEdge edge, string cover)
     {
         // The event fires only when the draft reports a real change. The panel is redrawn either
         // way, so state is never left stale.
-        if (_draft.Set(a.Field.Key, d)) ValueChanged?.Invoke(a.Field.Key, d);
+        if (_draft.Set(edge.Field.Key, cover)) ValueChanged?.Invoke(edge.Field.Key, cover);
         Refresh();
     }
 
@@ -172,9 +172,9 @@ public sealed class DoorCoverPanel : Border
                 // door and not the final value of i.
                 int idx = i; bool sel = i == _selectedIndex;
                 // A tab shows the pending tag if any edge of that door has an unsaved draft value.
-                bool box = Doors[i].Edges.Any(a => _draft.IsPending(a.Field.Key));
+                bool hasPending = Doors[i].Edges.Any(a => _draft.IsPending(a.Field.Key));
                 var head = new DockPanel();
-                if (box)
+                if (hasPending)
                 {
                     var mark = WorkbenchWidgets.CreateTag(_theme, UiText.emz(), _theme.Amber, _theme.AmberLine, _theme.AmberSoft, null);
                     DockPanel.SetDock(mark, Dock.Right);
@@ -219,7 +219,7 @@ public sealed class DoorCoverPanel : Border
 
         // 共用板上仍是全盖的那几侧单独提示。
         var sharedFull = d.Edges.Where(a => a.Shared && CoverOf(a) == UiText.dqa()).Select(a => a.Side + UiText.flp() + a.Board + UiText.flq()).ToList();
-        foreach (var id in sharedFull) _settings.Children.Add(CreateNote(id, _theme.Amber));
+        foreach (var note in sharedFull) _settings.Children.Add(CreateNote(note, _theme.Amber));
 
         _settings.Children.Add(CreateNote(UiText.enh(), _theme.Dim));
 
@@ -233,10 +233,10 @@ public sealed class DoorCoverPanel : Border
         }
     }
 
-    private UIElement CreateEdgeRow(DoorCoverEdge a)
+    private UIElement CreateEdgeRow(DoorCoverEdge edge)
     {
-        var field = a.Field;
-        string value = CoverOf(a);
+        var field = edge.Field;
+        string value = CoverOf(edge);
         bool edited = _draft.IsPending(field.Key);
         bool bad = _draft.Errors.ContainsKey(field.Key);
 
@@ -246,7 +246,7 @@ public sealed class DoorCoverPanel : Border
         grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
-        var label = ElementFactory.CreateText(_theme, a.Side, _theme.Text, 13, false, true);
+        var label = ElementFactory.CreateText(_theme, edge.Side, _theme.Text, 13, false, true);
         grid.Children.Add(label);
 
         // When the field has no options, a fixed set is used, shown in the order inset, half,
@@ -254,12 +254,12 @@ public sealed class DoorCoverPanel : Border
         IReadOnlyList<string> opts = field.Options.Count > 0 ? field.Options : new[] { UiText.dqc(), UiText.dqb(), UiText.dqa() };
         // The control is highlighted when the value is an unsaved draft or the field is an
         // override.
-        var sub = WorkbenchWidgets.CreateSegmentedControl(_theme, opts, value, edited || field.State == ParamState.Override, v => SetCover(a, v), true);
+        var sub = WorkbenchWidgets.CreateSegmentedControl(_theme, opts, value, edited || field.State == ParamState.Override, v => SetCover(edge, v), true);
         Grid.SetColumn(sub, 1);
         grid.Children.Add(sub);
 
         var foot = new WrapPanel { Margin = new Thickness(0, 3, 0, 0) };
-        foot.Children.Add(ElementFactory.CreateText(_theme, a.Board + (a.Shared ? UiText.enj() : UiText.eni()), _theme.Dim, 11, false, false));
+        foot.Children.Add(ElementFactory.CreateText(_theme, edge.Board + (edge.Shared ? UiText.enj() : UiText.eni()), _theme.Dim, 11, false, false));
         // The pending state takes precedence, so the override badge and restore link appear only
         // when there is no draft value.
         if (edited)
@@ -305,24 +305,24 @@ public sealed class DoorCoverPanel : Border
     /// <summary>小间隔。</summary>
     private static FrameworkElement CreateSpacer() => new Border { Width = 6 };
 
-    private Border CreateActionButton(string a, ElementFactory.ButtonKind d, Action e, string? tip = null)
+    private Border CreateActionButton(string text, ElementFactory.ButtonKind kind, Action onClick, string? tip = null)
     {
-        var chip = ElementFactory.CreateButton(_theme, a, d, e, tip);
+        var chip = ElementFactory.CreateButton(_theme, text, kind, onClick, tip);
         chip.Padding = new Thickness(9, 2, 9, 3);
         chip.Margin = new Thickness(0, 0, 6, 6);
         return chip;
     }
 
-    private TextBlock CreateNote(string a, Brush d) => new TextBlock { Text = a, Foreground = d, FontFamily = _theme.Sans, FontSize = 11.5,
+    private TextBlock CreateNote(string text, Brush brush) => new TextBlock { Text = text, Foreground = brush, FontFamily = _theme.Sans, FontSize = 11.5,
         TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 2) };
 
     /// <summary>左边的图：点一侧就把它换到下一种。</summary>
-    private void CycleEdge(int a)
+    private void CycleEdge(int edgeIndex)
     {
         var d = Current;
         // Clicks on an edge index that the current door lacks are ignored.
-        if (d is null || a < 0 || a >= d.Edges.Count) return;
-        var edge = d.Edges[a];
+        if (d is null || edgeIndex < 0 || edgeIndex >= d.Edges.Count) return;
+        var edge = d.Edges[edgeIndex];
         string current = CoverOf(edge);
         // Each click moves to the next form: UiText.dqa() → dqb → dqc → dqa. CoverOf always
         // resolves to one of these three, so the final branch only handles dqc.
