@@ -285,7 +285,7 @@ namespace AppCore
                 if (group != null)
                 {
                     // A module width with no positive value falls back to 50 for display.
-                    string modeText = group.WidthMode == ComposerWidthMode.Module ? UiText.eri() + ComposerLayout.Num(group.WidthValue > 0d ? group.WidthValue : 50d) : ComposerText.Name(group.WidthMode);
+                    string modeText = group.WidthMode == ComposerWidthMode.Module ? UiText.eri() + ComposerLayout.Num(group.WidthValue > 0d ? group.WidthValue : ComposerLayout.DefaultModule) : ComposerText.Name(group.WidthMode);
                     Brush widthBrush = group.WidthMode == ComposerWidthMode.Auto ? theme.Teal : group.WidthMode == ComposerWidthMode.Module ? theme.Text : theme.Muted;
                     // Width numbers need over 34 px between the ticks, and the mode text needs
                     // over 56 px, so narrow units show fewer labels rather than overlapping.

@@ -316,8 +316,8 @@ public sealed class Viewer3DView : Border
         cameraDirty = false;
         // Yaw 0 places the camera on -Y looking toward +Y (ShowFront); positive pitch raises it
         // above the target.
-        var yawRadians = yaw * 3.141592653589793 / 180;
-        var pitchRadians = pitch * 3.141592653589793 / 180;
+        var yawRadians = yaw * Math.PI / 180;
+        var pitchRadians = pitch * Math.PI / 180;
         Vector3D offset = new(Math.Sin(yawRadians) * Math.Cos(pitchRadians), -Math.Cos(yawRadians) * Math.Cos(pitchRadians), Math.Sin(pitchRadians));
         var center = target + panOffset;
         camera.Position = center + offset * distance;
