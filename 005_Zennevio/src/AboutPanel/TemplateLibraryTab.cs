@@ -108,8 +108,7 @@ namespace AboutPanel
             {
                 Width = new GridLength(330.0)
             });
-            FrameworkElement frameworkElement = BuildGallery();
-            grid.Children.Add(frameworkElement);
+            grid.Children.Add(BuildGallery());
             FrameworkElement detailPanel = BuildDetailPanel();
             Grid.SetColumn(detailPanel, 2);
             grid.Children.Add(detailPanel);
@@ -318,7 +317,7 @@ namespace AboutPanel
                 }
                 AddBendSection(sidePanel);
             }
-            Border border = new Border
+            return new Border
             {
                 BorderBrush = Th.LineSoft,
                 BorderThickness = new Thickness(1.0),
@@ -326,7 +325,6 @@ namespace AboutPanel
                 Background = Th.Chrome,
                 Child = InputFactory.CreateScrollViewer(sidePanel)
             };
-            return border;
         }
 
         private void AddParamGroup(StackPanel panel, ParamGroup group)
@@ -402,7 +400,6 @@ namespace AboutPanel
             {
                 result = bend.Summary;
             }
-            string text = result;
             Border border = new Border
             {
                 BorderBrush = (bend.Ok ? Th.TealLine : Th.AmberLine),
@@ -411,7 +408,7 @@ namespace AboutPanel
                 CornerRadius = new CornerRadius(3.0),
                 Padding = new Thickness(8.0, 4.0, 8.0, 4.0),
                 Margin = new Thickness(0.0, 0.0, 0.0, 6.0),
-                Child = ElementFactory.CreateText(Th, text + UiText.ewm() + bend.At.ToString(UiText.gcc(), InputFactory.InvariantCulture), bend.Ok ? Th.Teal : Th.Amber, 12.0, false, false)
+                Child = ElementFactory.CreateText(Th, result + UiText.ewm() + bend.At.ToString(UiText.gcc(), InputFactory.InvariantCulture), bend.Ok ? Th.Teal : Th.Amber, 12.0, false, false)
             };
             panel.Children.Add(border);
             foreach (BendCase @case in bend.Cases)

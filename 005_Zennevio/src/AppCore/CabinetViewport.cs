@@ -633,7 +633,7 @@ internal sealed class CabinetViewport : Border
         stackPanel.Children.Add(hintText);
         stackPanel.Children.Add(toolStatusText);
         stackPanel.Children.Add(valueBox);
-        Border border = new Border
+        return new Border
         {
             Background = theme.Chrome,
             BorderBrush = theme.Line,
@@ -642,7 +642,6 @@ internal sealed class CabinetViewport : Border
             Padding = new Thickness(8.0, 3.0, 6.0, 3.0),
             Child = stackPanel
         };
-        return border;
     }
 
     /// <summary>
@@ -719,8 +718,7 @@ internal sealed class CabinetViewport : Border
             Orientation = Orientation.Horizontal,
             Margin = new Thickness(0.0, 0.0, 12.0, 0.0)
         };
-        UIElementCollection children = stackPanel.Children;
-        Border border = new Border
+        stackPanel.Children.Add(new Border
         {
             Width = 10.0,
             Height = 10.0,
@@ -730,8 +728,7 @@ internal sealed class CabinetViewport : Border
             CornerRadius = new CornerRadius(2.0),
             Margin = new Thickness(0.0, 0.0, 5.0, 0.0),
             VerticalAlignment = VerticalAlignment.Center
-        };
-        children.Add(border);
+        });
         stackPanel.Children.Add(new TextBlock
         {
             Text = label,

@@ -457,8 +457,7 @@ public sealed class ModuleStore
     {
         var loc = Locate(id)
             ?? throw new FileNotFoundException(AdminResources.S("admin.module_not_found"));
-        var file = ReadModuleFile(loc.FilePath);
-        WriteAtomic(targetPath, file);
+        WriteAtomic(targetPath, ReadModuleFile(loc.FilePath));
     }
 
     /// <summary>

@@ -91,9 +91,8 @@ public sealed class TemplateLibraryVm
 
         try
         {
-            var list = read();
             // A null list from the host counts as an empty library, not as an error.
-            Rows = list?.ToList() ?? new List<TemplateRow>();
+            Rows = read()?.ToList() ?? new List<TemplateRow>();
         }
         catch (Exception ex)
         {

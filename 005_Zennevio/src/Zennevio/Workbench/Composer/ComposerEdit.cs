@@ -278,8 +278,7 @@ public static class ComposerEdit
         var b = m.FindBoard(id);
         if (b is null) return false;
         // Any axis other than X or Y, including lowercase z or an unknown letter, is treated as Z.
-        var a = char.ToUpperInvariant(axis);
-        switch (a)
+        switch (char.ToUpperInvariant(axis))
         {
             case 'X':
                 (b.Depth, b.Height) = (b.Height, b.Depth);

@@ -210,8 +210,7 @@ public sealed class CabinetParamsView : Border
         _rows.Clear();
         _doorPanels.Clear();
         ParamSheet sheet = Draft.Sheet;
-        var head = ElementFactory.CreateText(_theme, sheet.Title, _theme.Text, 15, false, true);
-        _sections.Children.Add(head);
+        _sections.Children.Add(ElementFactory.CreateText(_theme, sheet.Title, _theme.Text, 15, false, true));
         if (sheet.Subtitle.Length > 0)
             _sections.Children.Add(ElementFactory.CreateText(_theme, sheet.Subtitle, _theme.Muted, 12, false, false));
 

@@ -246,8 +246,7 @@ public sealed class DoorCoverPanel : Border
         grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
-        var label = ElementFactory.CreateText(_theme, edge.Side, _theme.Text, 13, false, true);
-        grid.Children.Add(label);
+        grid.Children.Add(ElementFactory.CreateText(_theme, edge.Side, _theme.Text, 13, false, true));
 
         // When the field has no options, a fixed set is used, shown in the order inset, half,
         // full.
