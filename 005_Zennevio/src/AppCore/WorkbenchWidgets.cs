@@ -32,7 +32,7 @@ internal static class WorkbenchWidgets
         // A frozen brush cannot be changed afterwards and can be shared across threads and
         // elements.
         SolidColorBrush brush = new SolidColorBrush(color);
-        ((Freezable)brush).Freeze();
+        brush.Freeze();
         return brush;
     }
 
@@ -116,7 +116,7 @@ internal static class WorkbenchWidgets
         {
             Orientation = Orientation.Horizontal
         };
-        ((Decorator)wrap).Child = Host;
+        wrap.Child = Host;
         System.Action rebuild = null;
         // rebuild refers to itself from inside the click handlers it creates, so it is declared as
         // null first and assigned here. Each call rebuilds every segment from the captured
@@ -130,8 +130,8 @@ internal static class WorkbenchWidgets
                 bool cur = lbl == selected;
                 // The selected segment uses amber or teal depending on the flag. All other
                 // segments use Muted on a transparent background.
-                Brush FG = (Brush)(cur ? (amber ? ((object)theme.Amber) : ((object)theme.Teal)) : ((object)theme.Muted));
-                Brush BG = (Brush)(cur ? (amber ? ((object)theme.AmberSoft) : ((object)theme.TealSoft)) : ((object)Brushes.Transparent));
+                Brush FG = cur ? (amber ? theme.Amber : theme.Teal) : theme.Muted;
+                Brush BG = cur ? (amber ? theme.AmberSoft : theme.TealSoft) : Brushes.Transparent;
                 Border segment = ElementFactory.CreateClickable(new TextBlock
                 {
                     Text = lbl,
@@ -156,9 +156,9 @@ internal static class WorkbenchWidgets
                         rebuild();
                         onChange(lbl);
                     }
-                }, BG, (Brush)(object)(cur ? BG : theme.Raise), null);
-                ((Border)(object)segment).BorderBrush = theme.Line;
-                ((Border)(object)segment).BorderThickness = new Thickness(0.0, 0.0, (i < labels.Count - 1) ? 1.0 : 0.0, 0.0);
+                }, BG, cur ? BG : theme.Raise, null);
+                segment.BorderBrush = theme.Line;
+                segment.BorderThickness = new Thickness(0.0, 0.0, (i < labels.Count - 1) ? 1.0 : 0.0, 0.0);
                 segment.ToolTip = lbl;
                 Host.Children.Add(segment);
             }
@@ -225,7 +225,7 @@ internal static class WorkbenchWidgets
                 MinWidth = minWidth
             }
         };
-        Brush restLine = (Brush)(amber ? ((object)theme.AmberLine) : ((object)theme.Line));
+        Brush restLine = amber ? theme.AmberLine : theme.Line;
         // The teal hover outline is shown only in the non-amber style. MouseLeave always restores
         // the resting amber or plain line.
         face.MouseEnter += delegate
@@ -250,7 +250,7 @@ internal static class WorkbenchWidgets
                 menu.Children.Add(ElementFactory.CreateClickable(new TextBlock
                 {
                     Text = lbl,
-                    Foreground = (Brush)((lbl == selected) ? theme.Teal : theme.Text),
+                    Foreground = (lbl == selected) ? theme.Teal : theme.Text,
                     FontFamily = theme.Sans,
                     FontSize = 12.5,
                     Margin = new Thickness(10.0, 4.0, 10.0, 4.0)
@@ -289,9 +289,9 @@ internal static class WorkbenchWidgets
     {
         TextBox val = ElementFactory.CreateTextBox(theme, text, true, false);
         val.Width = width;
-        ((Control)val).Padding = new Thickness(5.0, 2.0, 6.0, 2.0);
-        ((FrameworkElement)val).MinHeight = 24.0;
-        ((FrameworkElement)val).VerticalAlignment = VerticalAlignment.Center;
+        val.Padding = new Thickness(5.0, 2.0, 6.0, 2.0);
+        val.MinHeight = 24.0;
+        val.VerticalAlignment = VerticalAlignment.Center;
         return val;
     }
 
@@ -308,7 +308,7 @@ internal static class WorkbenchWidgets
         }, click, Brushes.Transparent, hoverBackground, tip);
         b.Padding = new Thickness(5.0, 1.0, 5.0, 1.0);
         b.CornerRadius = new CornerRadius(3.0);
-        ((FrameworkElement)b).VerticalAlignment = VerticalAlignment.Center;
+        b.VerticalAlignment = VerticalAlignment.Center;
         return b;
     }
 
@@ -420,13 +420,13 @@ internal static class WorkbenchWidgets
                 Text = lbl,
                 FontFamily = theme.Sans,
                 FontSize = 12.5,
-                Foreground = (Brush)(cur ? ((object)theme.Text) : ((object)theme.Muted)),
+                Foreground = cur ? theme.Text : theme.Muted,
                 Margin = new Thickness(12.0, 8.0, 12.0, 6.0)
             };
             Border b = new Border
             {
                 Child = Tb,
-                BorderBrush = (Brush)(cur ? ((object)theme.Teal) : ((object)Brushes.Transparent)),
+                BorderBrush = cur ? theme.Teal : Brushes.Transparent,
                 BorderThickness = new Thickness(0.0, 0.0, 0.0, 2.0)
             };
             // The strip does not restyle itself on click, and onChange fires even for the current
