@@ -76,25 +76,25 @@ internal static partial class BoardSolidBuilder
                         continue;
 
                     // mortise
-                    foreach (var mt_board in product.Grooves.Where(p => p.BoardId == board.Id))
+                    foreach (var groove in product.Grooves.Where(p => p.BoardId == board.Id))
                     {
                         // Cutting tools are never added to the database, so they are disposed
                         // here.
-                        using var solidMt = BoxSolid(mt_board.Min, mt_board.Max, origin);
-                        if (solidMt is null)
+                        using var grooveSolid = BoxSolid(groove.Min, groove.Max, origin);
+                        if (grooveSolid is null)
                             continue;
 
-                        solid.BooleanOperation(BooleanOperationType.BoolSubtract, solidMt);
+                        solid.BooleanOperation(BooleanOperationType.BoolSubtract, grooveSolid);
                     }
 
                     // hole
-                    foreach (var hl_board in product.Holes.Where(p => p.BoardId == board.Id))
+                    foreach (var hole in product.Holes.Where(p => p.BoardId == board.Id))
                     {
-                        using var solidHl = HoleSolid(hl_board, origin);
-                        if (solidHl is null)
+                        using var holeSolid = HoleSolid(hole, origin);
+                        if (holeSolid is null)
                             continue;
 
-                        solid.BooleanOperation(BooleanOperationType.BoolSubtract, solidHl);
+                        solid.BooleanOperation(BooleanOperationType.BoolSubtract, holeSolid);
                     }
 
                     // This resets the layer to the current one, so it must come before the Layer

@@ -23,9 +23,9 @@ internal static partial class BoardSolidBuilder
         if (extent <= 1e-6) return null;
         using var pl = new Polyline { Closed = true };
         for (int i = 0; i < profile.Points.Count; i++) pl.AddVertexAt(i, new Point2d(profile.Points[i].U, profile.Points[i].V), 0, 0, 0);
-        using var ids = new DBObjectCollection();
-        ids.Add(pl);
-        using DBObjectCollection regs = Region.CreateFromCurves(ids);
+        using var curves = new DBObjectCollection();
+        curves.Add(pl);
+        using DBObjectCollection regs = Region.CreateFromCurves(curves);
         // Only the first region is used; an outline that cannot form a region gives no solid.
         if (regs.Count == 0 || !(regs[0] is Region reg)) return null;
         using (reg)

@@ -25,19 +25,19 @@ internal static class ElevationSynchronizer
         ElevationGroup group,
         bool reset = false)
     {
-        Dictionary<string, Product> intoLocal = new Dictionary<string, Product>();
+        Dictionary<string, Product> productsById = new Dictionary<string, Product>();
 
-        foreach (ElevationMember t in group.Members)
+        foreach (ElevationMember member in group.Members)
         {
-            if (ProductStore.ReadProduct(database, transaction, t.ProductId) is Product p)
+            if (ProductStore.ReadProduct(database, transaction, member.ProductId) is Product p)
             {
-                intoLocal[t.ProductId] = p;
+                productsById[member.ProductId] = p;
             }
         }
         // Members whose product no longer exists are dropped before the engine runs, because the
         // engine only receives the products found in the drawing.
         foreach (string missing in (from m in @group.Members
-                                    where !intoLocal.ContainsKey(m.ProductId)
+                                    where !productsById.ContainsKey(m.ProductId)
                                     select m.ProductId).ToList())
         {
             group = ElevationEdit.Remove(group, missing);
@@ -51,7 +51,7 @@ internal static class ElevationSynchronizer
             return true;
         }
 
-        ElevationOutcome o = ElevationEngine.Apply(group, intoLocal, reset);
+        ElevationOutcome o = ElevationEngine.Apply(group, productsById, reset);
         // On failure nothing is saved or deleted, and the caller decides whether to keep the
         // group.
         if (!o.Ok)
@@ -147,15 +147,15 @@ internal static class ElevationSynchronizer
         Database database,
         Transaction transaction,
         ElevationGroup group,
-        IReadOnlyList<Product> intoOld,
-        IReadOnlyList<Product> cutsOld)
+        IReadOnlyList<Product> products,
+        IReadOnlyList<Product> generatedProducts)
     {
-        Dictionary<string, Product> intoLocal = intoOld.ToDictionary(p => p.Id, StringComparer.Ordinal);
+        Dictionary<string, Product> productsById = products.ToDictionary(p => p.Id, StringComparer.Ordinal);
         // The first composite build takes the true flag and supplies the placements handed to the
         // wall boards; the second build with false is the one that is drawn and saved.
-        Product composite0 = ElevationEngine.BuildComposite(group, intoLocal, cutsOld, true);
+        Product composite0 = ElevationEngine.BuildComposite(group, productsById, generatedProducts, true);
         List<ViewPlacement> cutPlacements = composite0.Views.ToList();
-        Product composite = ElevationEngine.BuildComposite(group, intoLocal, cutsOld, false);
+        Product composite = ElevationEngine.BuildComposite(group, productsById, generatedProducts, false);
         Dictionary<string, string> markup = ProductStore.ReadPageMap(database, transaction, composite.Id);
         // When drawing the composite reports true, its views become the group's sections, and cut
         // placements whose key the composite no longer has are dropped.
@@ -200,39 +200,39 @@ internal static class ElevationSynchronizer
     {
         // Empty ids are ignored, and so are ids with the composite prefix, because composites are
         // not members and are removed only through their group.
-        HashSet<string> hashSet = new HashSet<string>(
+        HashSet<string> removedIds = new HashSet<string>(
             productIds.Where(id => !string.IsNullOrEmpty(id)
                 && !id.StartsWith(StringTable.StringAt129(), StringComparison.Ordinal)),
             StringComparer.Ordinal);
-        if (hashSet.Count == 0)
+        if (removedIds.Count == 0)
         {
             return;
         }
-        foreach (ElevationGroup item2 in ElevationRepository.GetAll(database, transaction))
+        foreach (ElevationGroup group in ElevationRepository.GetAll(database, transaction))
         {
-            if (!item2.Members.Any((ElevationMember m) => hashSet.Contains(m.ProductId)))
+            if (!group.Members.Any((ElevationMember m) => removedIds.Contains(m.ProductId)))
             {
                 continue;
             }
-            ElevationGroup eg = item2;
-            foreach (string memberId in hashSet)
+            ElevationGroup remaining = group;
+            foreach (string memberId in removedIds)
             {
-                if (eg.Find(memberId) != null)
+                if (remaining.Find(memberId) != null)
                 {
-                    eg = ElevationEdit.Remove(eg, memberId);
+                    remaining = ElevationEdit.Remove(remaining, memberId);
                 }
             }
             // EraseGroup gets the original group, since it carries the full list of generated
             // product ids.
-            if (eg.Members.Count == 0)
+            if (remaining.Members.Count == 0)
             {
-                EraseGroup(database, transaction, item2);
-                editor.WriteMessage(StringTable.StringAt118() + item2.Name + StringTable.GroupDeletedText());
+                EraseGroup(database, transaction, group);
+                editor.WriteMessage(StringTable.StringAt118() + group.Name + StringTable.GroupDeletedText());
             }
-            else if (!ApplyElevation(database, transaction, editor, eg))
+            else if (!ApplyElevation(database, transaction, editor, remaining))
             {
-                ElevationRepository.Save(database, transaction, eg);
-                editor.WriteMessage(StringTable.StringAt118() + eg.Name + StringTable.GroupKeptText());
+                ElevationRepository.Save(database, transaction, remaining);
+                editor.WriteMessage(StringTable.StringAt118() + remaining.Name + StringTable.GroupKeptText());
             }
         }
     }
@@ -271,22 +271,22 @@ internal static class ElevationSynchronizer
                 bool markupChanged = !string.Equals(BuildViewKeys(before), BuildViewKeys(after), StringComparison.Ordinal);
                 if (widthChanged || depthChanged || heightChanged || markupChanged)
                 {
-                    ElevationGroup elevationGroup2 = elevationGroup.Clone();
+                    ElevationGroup updated = elevationGroup.Clone();
                     if (widthChanged)
                     {
                         // With a single member the wall length follows the cabinet plus both
                         // trims, for example a width of 600 with trims of 10 and 20 gives 630.
-                        if (elevationGroup2.Members.Count == 1)
+                        if (updated.Members.Count == 1)
                         {
-                            elevationGroup2.WallLength = after.Cabinet.Width + elevationGroup2.LeftTrim + elevationGroup2.RightTrim;
+                            updated.WallLength = after.Cabinet.Width + updated.LeftTrim + updated.RightTrim;
                         }
                         else
                         {
-                            elevationGroup2 = ElevationEdit.SetWidth(elevationGroup2, after.Id, after.Cabinet.Width);
+                            updated = ElevationEdit.SetWidth(updated, after.Id, after.Cabinet.Width);
                         }
                     }
 
-                    ElevationMember elevationMember2 = elevationGroup2.Find(after.Id);
+                    ElevationMember elevationMember2 = updated.Find(after.Id);
                     if (elevationMember2 != null)
                     {
                         if (depthChanged)
@@ -295,13 +295,13 @@ internal static class ElevationSynchronizer
                             // A depth change sets the wall depth when this is the only Hideout
                             // member, or the total depth when it is the only member outside
                             // Hideout.
-                            if (elevationMember.Layer == ElevationLayer.Hideout && elevationGroup2.Members.Count((ElevationMember member) => member.Layer == ElevationLayer.Hideout) == 1)
+                            if (elevationMember.Layer == ElevationLayer.Hideout && updated.Members.Count((ElevationMember member) => member.Layer == ElevationLayer.Hideout) == 1)
                             {
-                                elevationGroup2.WallDepth = after.Cabinet.Depth;
+                                updated.WallDepth = after.Cabinet.Depth;
                             }
-                            else if (elevationMember.Layer != ElevationLayer.Hideout && elevationGroup2.Members.Count((ElevationMember member) => member.Layer != ElevationLayer.Hideout) == 1)
+                            else if (elevationMember.Layer != ElevationLayer.Hideout && updated.Members.Count((ElevationMember member) => member.Layer != ElevationLayer.Hideout) == 1)
                             {
-                                elevationGroup2.TotalDepth = after.Cabinet.Depth;
+                                updated.TotalDepth = after.Cabinet.Depth;
                             }
                         }
 
@@ -309,9 +309,9 @@ internal static class ElevationSynchronizer
                         {
                             // The only Base member sets the group's base height and clears its own
                             // override; any other member keeps the height as its override.
-                            if (elevationMember.Layer == ElevationLayer.Base && elevationGroup2.Members.Count((ElevationMember member) => member.Layer == ElevationLayer.Base) == 1)
+                            if (elevationMember.Layer == ElevationLayer.Base && updated.Members.Count((ElevationMember member) => member.Layer == ElevationLayer.Base) == 1)
                             {
-                                elevationGroup2.BaseHeight = after.Cabinet.Height;
+                                updated.BaseHeight = after.Cabinet.Height;
                                 elevationMember2.HeightOverride = null;
                             }
                             else
@@ -321,11 +321,11 @@ internal static class ElevationSynchronizer
                         }
                     }
 
-                    if (!ApplyElevation(database, transaction, editor, elevationGroup2))
+                    if (!ApplyElevation(database, transaction, editor, updated))
                     {
                         // A failed width change with several members throws; any other failure
                         // falls through to a plain refresh of the unchanged group.
-                        if (widthChanged && elevationGroup2.Members.Count > 1)
+                        if (widthChanged && updated.Members.Count > 1)
                         {
                             throw new InvalidOperationException(StringTable.WidthChangeFailedText());
                         }
@@ -339,15 +339,15 @@ internal static class ElevationSynchronizer
         }
 
         // Refresh the composite and wall boards from the products as they are stored.
-        List<Product> list = (from m in elevationGroup.Members
+        List<Product> members = (from m in elevationGroup.Members
                               select ProductStore.ReadProduct(database, transaction, m.ProductId) into p
                               where p != null
                               select p).ToList();
-        List<Product> list2 = (from id in elevationGroup.GeneratedProductIds
+        List<Product> generated = (from id in elevationGroup.GeneratedProductIds
                                select ProductStore.ReadProduct(database, transaction, id) into p
                                where p != null
                                select p).ToList();
-        ApplyComposite(database, transaction, elevationGroup, list, list2);
+        ApplyComposite(database, transaction, elevationGroup, members, generated);
     }
 
     internal static string NormalizeProductKey(string key)
