@@ -210,13 +210,13 @@ namespace Zennevio.Cad
             if (viewPick.Status != PromptStatus.OK && viewPick.Status != PromptStatus.None) return;
             // Enter selects the default, which is the vertical cut.
             bool vertical = viewPick.Status != PromptStatus.OK || viewPick.StringResult == StringTable.GetCachedString516();
-            var wcs = ed.CurrentUserCoordinateSystem;
+            var ucs = ed.CurrentUserCoordinateSystem;
             var apW = HudOverlay.GetPointWithHud(ed,
                 vertical ? StringTable.GetCachedString522() : StringTable.GetCachedString521(), null);
             if (apW.Status != PromptStatus.OK) return;
             // The picked point is in UCS and is moved into world coordinates before it is compared
             // with view origins.
-            var ap = apW.Value.TransformBy(wcs);
+            var ap = apW.Value.TransformBy(ucs);
 
             if (elevGroup != null && members.Count > 0)
             {
@@ -340,13 +340,13 @@ namespace Zennevio.Cad
             var db = doc.Database;
 
             Product? target = null;
-            string mount = StringTable.GetCachedString2();
+            string boardId = StringTable.GetCachedString2();
             using (var tr = db.TransactionManager.StartOpenCloseTransaction())
             {
                 var picked = PromptPick(ed, tr, db, StringTable.GetCachedString529());
                 if (!picked.HasValue) return;
                 var (pick, found) = picked.Value;
-                mount = pick.BoardId ?? StringTable.GetCachedString2();
+                boardId = pick.BoardId ?? StringTable.GetCachedString2();
                 // A pick on a non-cabinet whose id carries the elevation prefix is treated as an
                 // elevation composite and redirected to one of its members.
                 if (found.Cabinet == null && found.Id.StartsWith(StringTable.GetCachedString141(), StringComparison.Ordinal))
@@ -367,7 +367,7 @@ namespace Zennevio.Cad
                             target = ProductStore.ReadProduct(db, tr, member.ProductId);
                             // The board id is cleared for a redirected pick because it belongs to
                             // the composite, not to the member.
-                            mount = StringTable.GetCachedString2();
+                            boardId = StringTable.GetCachedString2();
                         }
                     }
                 }
@@ -380,7 +380,7 @@ namespace Zennevio.Cad
                     return;
                 }
             }
-            EditObjectCommand.EditCabinetSpec(doc, target, mount);
+            EditObjectCommand.EditCabinetSpec(doc, target, boardId);
         }
 
         /// <summary>Turns automatic dimensions on for one picked product, or on/off
@@ -484,26 +484,26 @@ namespace Zennevio.Cad
 
             // The null check above guarantees Cabinet here, which is what the null-forgiving
             // operator relies on.
-            var opt2 = target.Cabinet!;
+            var spec = target.Cabinet!;
             (string type, double value) par;
             string choice = pick.StringResult;
             if (choice == StringTable.GetCachedString547())
-                par = (StringTable.GetCachedString566(), opt2.Width);
+                par = (StringTable.GetCachedString566(), spec.Width);
             else if (choice == StringTable.GetCachedString549())
-                par = (StringTable.GetCachedString567(), opt2.Depth);
+                par = (StringTable.GetCachedString567(), spec.Depth);
             else if (choice == StringTable.GetCachedString551())
-                par = (StringTable.GetCachedString568(), opt2.Height);
+                par = (StringTable.GetCachedString568(), spec.Height);
             else if (choice == StringTable.GetCachedString553())
-                par = (StringTable.GetCachedString569(), opt2.ShelfCount);
+                par = (StringTable.GetCachedString569(), spec.ShelfCount);
             else if (choice == StringTable.GetCachedString556())
-                par = (StringTable.GetCachedString570(), opt2.EffectiveDoorCount);
+                par = (StringTable.GetCachedString570(), spec.EffectiveDoorCount);
             else if (choice == StringTable.GetCachedString559())
-                par = (StringTable.GetCachedString571(), opt2.EffectiveKickHeight);
+                par = (StringTable.GetCachedString571(), spec.EffectiveKickHeight);
             else if (choice == StringTable.GetCachedString564())
             {
                 // Hinge settings take their own sub-prompt and write directly, bypassing the
                 // numeric prompt below.
-                var hv = PromptHingeDirection(ed, opt2.Hinge);
+                var hv = PromptHingeDirection(ed, spec.Hinge);
                 if (hv == null) return;
                 using (var tx = doc.Database.TransactionManager.StartTransaction())
                 { ApplyOutcome(ed, doc.Database, tx, CabinetEditor.Set(target, hv.Value.Name, hv.Value.Value)); }

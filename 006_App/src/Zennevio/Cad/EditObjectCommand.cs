@@ -53,28 +53,28 @@ namespace Zennevio.Cad
                 }
                 // A pick with no board id gets the fallback value, so it falls through every
                 // prefix test and opens the full cabinet settings.
-                string kind = entry.BoardId ?? StringTable.GetCachedString2();
+                string boardId = entry.BoardId ?? StringTable.GetCachedString2();
                 EditOutcome? outcome = null;
-                if (kind.StartsWith(StringTable.GetCachedString764(), StringComparison.Ordinal))
-                    outcome = EditDrawerUnit(product, CabinetIds.UnitOf(kind));
-                else if (kind.StartsWith(StringTable.GetCachedString408(), StringComparison.Ordinal))
-                    outcome = EditDoor(product, CabinetIds.UnitOf(kind));
-                else if (kind.StartsWith(StringTable.GetCachedString765(), StringComparison.Ordinal))
-                    outcome = EditBoardGroup(product, CabinetIds.UnitOf(kind));
-                else if (kind.StartsWith(StringTable.GetCachedString766(), StringComparison.Ordinal))
-                    outcome = EditAdded(product, kind);
-                else if (kind.StartsWith(StringTable.GetCachedString767(), StringComparison.Ordinal)
-                         || kind.StartsWith(StringTable.GetCachedString768(), StringComparison.Ordinal))
-                    outcome = EditLightOrRod(product, kind);
-                else if (kind.StartsWith(StringTable.GetCachedString769(), StringComparison.Ordinal))
-                    outcome = EditMls(product, kind);
-                else if (kind == StringTable.GetCachedString336() || kind == StringTable.GetCachedString339()
-                         || kind == StringTable.GetCachedString770() || kind == StringTable.GetCachedString771()
-                         || kind.StartsWith(StringTable.GetCachedString328(), StringComparison.Ordinal))
-                    outcome = EditEnd(product, kind);
+                if (boardId.StartsWith(StringTable.GetCachedString764(), StringComparison.Ordinal))
+                    outcome = EditDrawerUnit(product, CabinetIds.UnitOf(boardId));
+                else if (boardId.StartsWith(StringTable.GetCachedString408(), StringComparison.Ordinal))
+                    outcome = EditDoor(product, CabinetIds.UnitOf(boardId));
+                else if (boardId.StartsWith(StringTable.GetCachedString765(), StringComparison.Ordinal))
+                    outcome = EditBoardGroup(product, CabinetIds.UnitOf(boardId));
+                else if (boardId.StartsWith(StringTable.GetCachedString766(), StringComparison.Ordinal))
+                    outcome = EditAdded(product, boardId);
+                else if (boardId.StartsWith(StringTable.GetCachedString767(), StringComparison.Ordinal)
+                         || boardId.StartsWith(StringTable.GetCachedString768(), StringComparison.Ordinal))
+                    outcome = EditLightOrRod(product, boardId);
+                else if (boardId.StartsWith(StringTable.GetCachedString769(), StringComparison.Ordinal))
+                    outcome = EditMls(product, boardId);
+                else if (boardId == StringTable.GetCachedString336() || boardId == StringTable.GetCachedString339()
+                         || boardId == StringTable.GetCachedString770() || boardId == StringTable.GetCachedString771()
+                         || boardId.StartsWith(StringTable.GetCachedString328(), StringComparison.Ordinal))
+                    outcome = EditEnd(product, boardId);
                 else
                 {
-                    EditCabinetSpec(doc, product, kind);
+                    EditCabinetSpec(doc, product, boardId);
                     return;
                 }
 

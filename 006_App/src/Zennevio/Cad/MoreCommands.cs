@@ -1442,17 +1442,17 @@ public sealed class MoreCommands
 
             ed.WriteMessage(StringTable.GetCachedString1176() + p.Name + StringTable.GetCachedString1177());
 
-            foreach (var i in found)
+            foreach (var finding in found)
 
             {
 
-                ed.WriteMessage(StringTable.GetCachedString596() + i.Level + StringTable.GetCachedString99() + i.Text);
+                ed.WriteMessage(StringTable.GetCachedString596() + finding.Level + StringTable.GetCachedString99() + finding.Text);
 
                 // 文本里带板名的先找到那块板
 
-                var b = p.Boards.FirstOrDefault(x => i.Text.Contains(x.Name));
+                var b = p.Boards.FirstOrDefault(x => finding.Text.Contains(x.Name));
 
-                jump.Add((p.Id, b?.Id, i.Level + StringTable.GetCachedString99() + i.Text));
+                jump.Add((p.Id, b?.Id, finding.Level + StringTable.GetCachedString99() + finding.Text));
 
             }
 

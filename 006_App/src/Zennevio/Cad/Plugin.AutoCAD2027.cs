@@ -48,7 +48,7 @@ public sealed class AdminCommands
             // up. After the window closes the first one set wins, in the order template, module,
             // open, insert.
             string? templateId = null, openCode = null, insertCode = null;
-            (ModuleItem Item, string Tag)? editModule = null;
+            (ModuleItem Item, string Payload)? editModule = null;
             var host = new AdminHost
             {
                 Version = typeof(AdminCommands).Assembly.GetName().Version?.ToString() ?? Localizer.AboutVersionUnknown,
@@ -91,7 +91,7 @@ public sealed class AdminCommands
                     }
                     return list.ToArray();
                 },
-                MoveElevationBoundary = (id, row, kind, index, target) =>
+                MoveElevationBoundary = (groupId, revision, leftProductId, rightProductId, offset) =>
                 {
                     var doc = Application.DocumentManager.MdiActiveDocument;
                     if (doc == null) return new CommitResult(false, Localizer.AdminNoDocument);
@@ -100,11 +100,11 @@ public sealed class AdminCommands
                     using (doc.LockDocument())
                     using (var tr = doc.Database.TransactionManager.StartTransaction())
                     {
-                        var group = ElevationRepository.GetAll(doc.Database, tr).SingleOrDefault(g => g.Id == id);
+                        var group = ElevationRepository.GetAll(doc.Database, tr).SingleOrDefault(g => g.Id == groupId);
                         // Optimistic concurrency: the revision the window displayed must still
                         // match the stored group, otherwise the edit is refused so an older view
                         // cannot overwrite a newer change.
-                        if (group == null || group.Revision != row) return new CommitResult(false, Localizer.ElevationRevisionChanged);
+                        if (group == null || group.Revision != revision) return new CommitResult(false, Localizer.ElevationRevisionChanged);
                         var products = new System.Collections.Generic.Dictionary<string, Product>();
                         foreach (var member in group.Members)
                         {
@@ -115,7 +115,7 @@ public sealed class AdminCommands
                         // Boundaries are moved relative to the current layout, so an invalid
                         // layout aborts before any edit is attempted.
                         if (!layout.Ok) return new CommitResult(false, string.Join(" · ", layout.Errors));
-                        var edited = ElevationEdit.MoveBoundary(group, layout, kind, target, out var error, index);
+                        var edited = ElevationEdit.MoveBoundary(group, layout, leftProductId, offset, out var error, rightProductId);
                         // An empty error string means success; any text aborts without committing,
                         // which rolls back the transaction on dispose.
                         if (error.Length > 0) return new CommitResult(false, error);
@@ -226,7 +226,7 @@ public sealed class AdminCommands
 
                 // —— 侯台库 ——
                 SaveFromDrawing = () => ModuleCommands.CaptureModule(win!),
-                InsertModule = (item, tag) =>
+                InsertModule = (item, payload) =>
                 {
                     // An empty or missing payload kind is treated as a plan module. Plan modules
                     // need an interactive placement, so they are deferred until the window closes;
@@ -234,14 +234,14 @@ public sealed class AdminCommands
                     if (item.PayloadKind == "plan" || string.IsNullOrEmpty(item.PayloadKind))
                     {
                         // 平面模块在关窗后插入（必须独占前台，故先关窗）
-                        editModule = (item, tag);
+                        editModule = (item, payload);
                         win?.Close();
                         return new CommitResult(true, Localizer.AdminModulePending);
                     }
                     // 非平面模块无放置命令：就地创建/更新即完成「插入」
-                    return ModuleCommands.CommitModule(win!, item, tag);
+                    return ModuleCommands.CommitModule(win!, item, payload);
                 },
-                ApplyModuleStyle = (item, tag) => ModuleCommands.ApplyModule(win!, item, tag),
+                ApplyModuleStyle = (item, payload) => ModuleCommands.ApplyModule(win!, item, payload),
                 ModulesChanged = () => CloudSyncService.RunPushProfileInBackground(),
 
                 CanEditSystemModules = LicenseHost.Client?.IsAdmin == true,
@@ -250,12 +250,12 @@ public sealed class AdminCommands
                     var (ok, message) = CloudSyncService.FetchSystemModulesAsync().GetAwaiter().GetResult();
                     return new CommitResult(ok, message);
                 },
-                PublishSystemModule = (item, tag) =>
+                PublishSystemModule = (item, payload) =>
                 {
                     var client = LicenseHost.Client;
                     if (client == null || !client.IsAdmin)
                         return new CommitResult(false, Localizer.SystemModuleNoPermission);
-                    var r = client.PublishSystemModuleAsync(item.Id, item.Version, tag).GetAwaiter().GetResult();
+                    var r = client.PublishSystemModuleAsync(item.Id, item.Version, payload).GetAwaiter().GetResult();
                     return r.Ok
                         ? new CommitResult(true, $"{Localizer.SystemModulePublished}{item.Name} v{item.Version}{Localizer.SystemModuleReplaced}")
                         : new CommitResult(false, Localizer.SystemModulePublishFailed + r.Message);
@@ -343,8 +343,8 @@ public sealed class AdminCommands
                     ElevationGroup? group = null;
                     // Read-only lookup; the transaction is disposed before PushElevation works
                     // with the document.
-                    using (var view = doc.Database.TransactionManager.StartOpenCloseTransaction())
-                        group = ElevationRepository.GetAll(doc.Database, view).FirstOrDefault(g => g.Id == openCode);
+                    using (var tr = doc.Database.TransactionManager.StartOpenCloseTransaction())
+                        group = ElevationRepository.GetAll(doc.Database, tr).FirstOrDefault(g => g.Id == openCode);
                     if (group != null)
                         ElevationSync.PushElevation(doc, group);
                 }

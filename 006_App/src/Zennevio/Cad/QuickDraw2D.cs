@@ -382,7 +382,7 @@ public sealed class QuickDraw2D
         var preview = new TransientPreview();
         GapResult? currentGap = null;
         Point3d? lastPoint = null;
-        var progress = HudOverlay.ShowHud(editor, BuildPrompt(null), 2);
+        var hud = HudOverlay.ShowHud(editor, BuildPrompt(null), 2);
         try
         {
             var monitor = new PointMonitorEventHandler(OnPointMonitor);
@@ -475,7 +475,7 @@ public sealed class QuickDraw2D
                 return;
             }
         }
-        finally { progress?.Dispose(); }
+        finally { hud?.Dispose(); }
 
         string BuildPrompt(string? extra = null)
         {
@@ -511,7 +511,7 @@ public sealed class QuickDraw2D
                 string text = !outcome.Ok
                     ? outcome.Message
                     : StringTable.GetCachedString1828() + match.Value.Item3.Gap.ToString(StringTable.GetCachedString22()) + StringTable.GetCachedString152();
-                progress?.UpdateText(BuildPrompt(text));
+                hud?.UpdateText(BuildPrompt(text));
                 currentGap = null;
                 return;
             }
@@ -519,11 +519,11 @@ public sealed class QuickDraw2D
             if (currentGap == null)
             {
                 preview.ClearPreview();
-                progress?.UpdateText(BuildPrompt(null));
+                hud?.UpdateText(BuildPrompt(null));
                 return;
             }
             preview.ShowPreview(new[] { (currentGap.Low.Start, currentGap.Low.End), (currentGap.High.Start, currentGap.High.End) }, currentGap.Lines);
-            progress?.UpdateText(BuildPrompt(StringTable.GetCachedString1829() + currentGap.Gap.ToString(StringTable.GetCachedString22()) + StringTable.GetCachedString152()));
+            hud?.UpdateText(BuildPrompt(StringTable.GetCachedString1829() + currentGap.Gap.ToString(StringTable.GetCachedString22()) + StringTable.GetCachedString152()));
         }
 
         void OnPointMonitor(object? sender, PointMonitorEventArgs args)
@@ -559,7 +559,7 @@ public sealed class QuickDraw2D
             {
                 return false;
             }
-            progress?.UpdateText(BuildPrompt(null));
+            hud?.UpdateText(BuildPrompt(null));
             if (lastPoint.HasValue)
             {
                 // After a keyword the preview is redrawn at the last cursor point so the new mode
@@ -753,7 +753,7 @@ public sealed class QuickDraw2D
         editor.WriteMessage(StringTable.GetCachedString1292());
         var preview = new TransientPreview();
         Point3d? lastPoint = null;
-        var progress = HudOverlay.ShowHud(editor, BuildPrompt(null), 2);
+        var hud = HudOverlay.ShowHud(editor, BuildPrompt(null), 2);
         try
         {
             var monitor = new PointMonitorEventHandler(OnPointMonitor);
@@ -807,7 +807,7 @@ public sealed class QuickDraw2D
                 return;
             }
         }
-        finally { progress?.Dispose(); }
+        finally { hud?.Dispose(); }
 
         string BuildPrompt(string? extra = null)
         {
@@ -828,14 +828,14 @@ public sealed class QuickDraw2D
             if (corner == null || corner.Lines.Count == 0)
             {
                 preview.ClearPreview();
-                progress?.UpdateText(BuildPrompt(null));
+                hud?.UpdateText(BuildPrompt(null));
                 return;
             }
             var hot = new List<(Point2d, Point2d)> { (corner.S1.Start, corner.S1.End), (corner.S2.Start, corner.S2.End) };
             if (corner.I1 is CadSegment inner1) hot.Add((inner1.Start, inner1.End));
             if (corner.I2 is CadSegment inner2) hot.Add((inner2.Start, inner2.End));
             preview.ShowPreview(hot, corner.Lines);
-            progress?.UpdateText(BuildPrompt(StringTable.GetCachedString1838()));
+            hud?.UpdateText(BuildPrompt(StringTable.GetCachedString1838()));
         }
 
         void OnPointMonitor(object? sender, PointMonitorEventArgs args)
@@ -869,7 +869,7 @@ public sealed class QuickDraw2D
             {
                 return false;
             }
-            progress?.UpdateText(BuildPrompt(null));
+            hud?.UpdateText(BuildPrompt(null));
             if (lastPoint.HasValue)
             {
                 OnPointMove(lastPoint.Value);
@@ -896,7 +896,7 @@ public sealed class QuickDraw2D
         Point3d? lastPoint = null;
         string numericInput = StringTable.GetCachedString2();
         var inputTimer = System.Diagnostics.Stopwatch.StartNew();
-        var progress = HudOverlay.ShowHud(editor, BuildPrompt(), 2);
+        var hud = HudOverlay.ShowHud(editor, BuildPrompt(), 2);
         try
         {
             var monitor = new PointMonitorEventHandler(OnPointMonitor);
@@ -972,7 +972,7 @@ public sealed class QuickDraw2D
             }
             editor.WriteMessage(StringTable.GetCachedString1309() + created + StringTable.GetCachedString1310());
         }
-        finally { progress?.Dispose(); }
+        finally { hud?.Dispose(); }
 
         string BuildPrompt()
             => StringTable.GetCachedString1842() + (makePolyline ? StringTable.GetCachedString1300() : StringTable.GetCachedString1299())
@@ -1089,7 +1089,7 @@ public sealed class QuickDraw2D
                     + StringTable.GetCachedString1851() + distance.ToString(StringTable.GetCachedString22())
                     + (numericInput.Length > 0 ? StringTable.GetCachedString1852() + numericInput + StringTable.GetCachedString416() : StringTable.GetCachedString2()));
             }
-            progress?.UpdateText(BuildPrompt());
+            hud?.UpdateText(BuildPrompt());
             if (lastPoint.HasValue)
             {
                 OnPointMove(lastPoint.Value);

@@ -440,9 +440,9 @@ public sealed class QuickDrawCommands
         {
             // The product is read again inside the transaction rather than reused from ViewBounds,
             // so the edit starts from the stored state.
-            Product? ent = ProductStore.ReadProduct(db, tr, pos.Product.Id);
-            if (ent is null) return;
-            EditOutcome outcome = CellEditor.WholeDoors(ent, state.Count);
+            Product? product = ProductStore.ReadProduct(db, tr, pos.Product.Id);
+            if (product is null) return;
+            EditOutcome outcome = CellEditor.WholeDoors(product, state.Count);
             if (!outcome.Ok)
             {
                 ed.WriteMessage(StringTable.GetCachedString127() + outcome.Message);

@@ -16,7 +16,7 @@ internal sealed class CabinetSpecDialog : System.Windows.Window
 {
     private readonly System.Func<CabinetSpec, (bool ok, string message, CabinetSpec? result)>
         _applySpec;
-    private CabinetPropertyAdapter Product;
+    private CabinetPropertyAdapter _adapter;
     private readonly System.Windows.Controls.StackPanel _body = new();
     private readonly System.Windows.Controls.TextBlock _message = new()
     {
@@ -45,10 +45,10 @@ internal sealed class CabinetSpecDialog : System.Windows.Window
         _theme = Theme.Current;
         _applySpec = apply;
         // Works on a clone so edits never touch the caller's spec until the callback accepts them.
-        Product = new CabinetPropertyAdapter(spec.Clone());
+        _adapter = new CabinetPropertyAdapter(spec.Clone());
         // Keeps the requested door only if it exists; otherwise null, which opens the first group
         // instead of the door page.
-        _selectedDoorId = Product.Spec.CellDoors.FirstOrDefault(d => d.Id == doorId)?.Id;
+        _selectedDoorId = _adapter.Spec.CellDoors.FirstOrDefault(d => d.Id == doorId)?.Id;
         Title = $"{StringTable.WorkbenchTitle()}{ownerName}";
         Width = System.Math.Min(760, System.Windows.SystemParameters.WorkArea.Width);
         Height = System.Math.Min(700, System.Windows.SystemParameters.WorkArea.Height);
@@ -107,7 +107,7 @@ internal sealed class CabinetSpecDialog : System.Windows.Window
 
         // Group names come from the browsable properties' categories, in first-seen order.
         foreach (IGrouping<string, PropertyDescriptor> group in
-            TypeDescriptor.GetProperties(Product)
+            TypeDescriptor.GetProperties(_adapter)
                 .Cast<PropertyDescriptor>()
                 .Where(c => c.IsBrowsable)
                 .ToArray()
@@ -118,7 +118,7 @@ internal sealed class CabinetSpecDialog : System.Windows.Window
 
         // The door page is listed only when the spec has doors; BuildCellDoors also returns early
         // on an empty list.
-        if (Product.Spec.CellDoors.Count > 0)
+        if (_adapter.Spec.CellDoors.Count > 0)
         {
             _groups.Items.Add(StringTable.GetCachedString293());
         }
@@ -145,7 +145,7 @@ internal sealed class CabinetSpecDialog : System.Windows.Window
             BuildCellDoors();
             return;
         }
-        foreach (PropertyDescriptor property in TypeDescriptor.GetProperties(Product))
+        foreach (PropertyDescriptor property in TypeDescriptor.GetProperties(_adapter))
         {
             if (!property.IsBrowsable || property.Category != _group) { continue; }
             System.Windows.Controls.Grid row = new()
@@ -184,14 +184,14 @@ internal sealed class CabinetSpecDialog : System.Windows.Window
                 {
                     ItemsSource = property.Converter.GetStandardValues()?.Cast<object>().ToArray()
                 };
-                combo.SelectedItem = property.GetValue(Product);
-                _refreshers.Add(() => combo.SelectedItem = property.GetValue(Product));
+                combo.SelectedItem = property.GetValue(_adapter);
+                _refreshers.Add(() => combo.SelectedItem = property.GetValue(_adapter));
                 combo.SelectionChanged += (_, _) =>
                 {
                     // Ignores refresh-driven changes and reselection of the current value, so only
                     // real user choices call the callback.
                     if (!_suppress && combo.SelectedItem is { } value
-                        && !Equals(value, property.GetValue(Product)))
+                        && !Equals(value, property.GetValue(_adapter)))
                     {
                         ApplyProperty(property, value);
                     }
@@ -237,7 +237,7 @@ internal sealed class CabinetSpecDialog : System.Windows.Window
 
     private void BuildCellDoors()
     {
-        System.Collections.Generic.List<CellDoor> doors = Product.Spec.CellDoors;
+        System.Collections.Generic.List<CellDoor> doors = _adapter.Spec.CellDoors;
         if (doors.Count == 0) { return; }
         // Falls back to the first door when the stored id is no longer in the list, then remembers
         // that id.
@@ -325,14 +325,14 @@ internal sealed class CabinetSpecDialog : System.Windows.Window
                 {
                     // Edits a fresh clone and finds the door by id, since the selected door
                     // belongs to the current spec, not the clone.
-                    CabinetSpec next = Product.Spec.Clone();
+                    CabinetSpec next = _adapter.Spec.Clone();
                     CellDoor door = next.CellDoors.Single(d => d.Id == selected.Id);
                     assign(door, cover);
                     (bool ok, string msg, CabinetSpec? finalized) = _applySpec(next);
                     _message.Text = msg;
-                    // Only an accepted result replaces Product; on rejection the old spec stays
+                    // Only an accepted result replaces _adapter; on rejection the old spec stays
                     // and the rebuild below resets the combo to it.
-                    if (ok) { Product = new CabinetPropertyAdapter((finalized ?? next).Clone()); }
+                    if (ok) { _adapter = new CabinetPropertyAdapter((finalized ?? next).Clone()); }
                 }
                 catch (System.Exception ex)
                 {
@@ -348,14 +348,14 @@ internal sealed class CabinetSpecDialog : System.Windows.Window
     {
         try
         {
-            // Sets the value on a clone so a rejected or throwing setter leaves Product unchanged.
-            CabinetPropertyAdapter next = new(Product.Spec.Clone());
+            // Sets the value on a clone so a rejected or throwing setter leaves _adapter unchanged.
+            CabinetPropertyAdapter next = new(_adapter.Spec.Clone());
             property.SetValue(next, value);
             (bool ok, string message, CabinetSpec? result) = _applySpec(next.Spec);
             _message.Text = ok ? message : $"{property.DisplayName}{StringTable.GetCachedString99()}{message}";
             // Prefers the spec returned by the callback, which may differ from the one sent in,
             // and clones it so later edits do not alias it.
-            if (ok) { Product = new CabinetPropertyAdapter((result ?? next.Spec).Clone()); }
+            if (ok) { _adapter = new CabinetPropertyAdapter((result ?? next.Spec).Clone()); }
         }
         catch (System.Exception ex)
         {
@@ -368,5 +368,5 @@ internal sealed class CabinetSpecDialog : System.Windows.Window
     }
 
     private string Format(PropertyDescriptor property)
-        => property.Converter.ConvertToString(property.GetValue(Product)) ?? StringTable.GetCachedString2();
+        => property.Converter.ConvertToString(property.GetValue(_adapter)) ?? StringTable.GetCachedString2();
 }

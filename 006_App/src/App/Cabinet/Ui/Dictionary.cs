@@ -58,17 +58,17 @@ namespace App.Cabinet.Ui
             if (vals[3].Value is not string boardId) return null;
             if (vals[2].Value is not short vs || vals[4].Value is not short fs) return null;
             var view = (ViewKind)vs;
-            string left;
+            string viewId;
             if (vals.Length >= 7)
             {
-                left = vals[5].Value is string ls ? ls : view.ToString();
+                viewId = vals[5].Value is string id ? id : view.ToString();
             }
             else
             {
-                left = view.ToString();
+                viewId = view.ToString();
             }
             int part = vals.Length >= 7 && vals[6].Value is short p ? p : 0;
-            return new ProductReference(productId, view, boardId, (Face)fs, left, part);
+            return new ProductReference(productId, view, boardId, (Face)fs, viewId, part);
         }
 
         public static string? ReadProductId(DBObject obj)

@@ -79,8 +79,8 @@ namespace App.Cabinet.Ui
                 var stInfo = styleInfo.Data;
                 // Invalid scale or text height falls back to 1 and 2.5, matching GetDimScale and
                 // GetScaledTextHeight. Example: Dimtxt 0 and Dimscale 10 give a text height of 25.
-                double aug = stInfo.Dimscale > 0 ? stInfo.Dimscale : 1.0;
-                double txtH = (stInfo.Dimtxt > 0 ? stInfo.Dimtxt : 2.5) * aug;
+                double dimScale = stInfo.Dimscale > 0 ? stInfo.Dimscale : 1.0;
+                double txtH = (stInfo.Dimtxt > 0 ? stInfo.Dimtxt : 2.5) * dimScale;
                 var suppressed = product.Dims.Suppressed;
                 bool supsChanged = false; // 削除された寸法を抑止リストに加えたか
                 double dlf = 2.5;
@@ -118,20 +118,20 @@ namespace App.Cabinet.Ui
                     {
                         // The key is the chain key plus the segment index, so a segment keeps its
                         // dimension only while the chain's break count and order stay the same.
-                        var pid = c.Key + StringTable.byo() + i;
+                        var dimKey = c.Key + StringTable.byo() + i;
                         // The key is marked seen before the suppression check, so suppressed or
                         // skipped dimensions are not treated as stale and their records survive
                         // the cleanup below.
-                        seen.Add(pid);
-                        if (suppressed.Contains(pid)) continue;
+                        seen.Add(dimKey);
+                        if (suppressed.Contains(dimKey)) continue;
                         // 図面上で削除された寸法は記録から外し、通常は抑止リストに加えて再生成しない
-                        if (handles.TryGetValue(pid, out var oldHandle) && !ProductDrawer.TryGetEntityId(db, oldHandle, out _))
+                        if (handles.TryGetValue(dimKey, out var oldHandle) && !ProductDrawer.TryGetEntityId(db, oldHandle, out _))
                         {
-                            handles.Remove(pid);
+                            handles.Remove(dimKey);
                             changed++;
                             if (!ignoreErased)
                             {
-                                suppressed.Add(pid);
+                                suppressed.Add(dimKey);
                                 supsChanged = true;
                                 continue;
                             }
@@ -153,7 +153,7 @@ namespace App.Cabinet.Ui
                         }
 
                         RotatedDimension rd = null;
-                        if (handles.TryGetValue(pid, out var handleStr) && ProductDrawer.TryGetEntityId(db, handleStr, out var objId))
+                        if (handles.TryGetValue(dimKey, out var handleStr) && ProductDrawer.TryGetEntityId(db, handleStr, out var objId))
                         {
                             rd = tr.GetObject(objId, OpenMode.ForRead) as RotatedDimension;
                         }
@@ -169,14 +169,14 @@ namespace App.Cabinet.Ui
                                 // minus the view's own move in this run. Example: recorded 100,
                                 // now 112, view moved 10, so 2 is kept and added to the new
                                 // position.
-                                double expect = (c.Horizontal ? rd.DimLinePoint.Y : rd.DimLinePoint.X) - sig.LinePos - moveDelta;
+                                double userOffset = (c.Horizontal ? rd.DimLinePoint.Y : rd.DimLinePoint.X) - sig.LinePos - moveDelta;
                                 // Below 1e-6 the line is taken as untouched, so rounding noise
                                 // never shifts a dimension that only followed its view.
-                                if (Math.Abs(expect) > 1e-6)
+                                if (Math.Abs(userOffset) > 1e-6)
                                 {
                                     dlp = c.Horizontal
-                                        ? new Point3d(dlp.X, dlp.Y + expect, 0)
-                                        : new Point3d(dlp.X + expect, dlp.Y, 0);
+                                        ? new Point3d(dlp.X, dlp.Y + userOffset, 0)
+                                        : new Point3d(dlp.X + userOffset, dlp.Y, 0);
                                 }
                             }
                         }
@@ -196,7 +196,7 @@ namespace App.Cabinet.Ui
                             if (!ms.IsWriteEnabled) ms.UpgradeOpen();
                             ms.AppendEntity(rd); tr.AddNewlyCreatedDBObject(rd, true);
                             WriteDimXData(rd, product.Id, c.LinePos, viewKey, viewOffset);
-                            handles[pid] = rd.Handle.ToString();
+                            handles[dimKey] = rd.Handle.ToString();
                             changed++;
                         }
                         else if (!rd.XLine1Point.IsEqualTo(xFrom) || !rd.XLine2Point.IsEqualTo(xTo) || !rd.DimLinePoint.IsEqualTo(dlp) || Math.Abs(rd.Rotation - rotation) > 1e-9 || rd.Layer != want || StyleDiffers(rd, id, stInfo))

@@ -118,20 +118,20 @@ namespace App.Cabinet.Ui
 
                 EditGroupParams = (model, id) => ShowGroupParams(model, id, customSpecs),
 
-                EditBoardPiece = (model, pieceId, boardNodeKind, wDelta, dDelta, hDelta) =>
-                    ResizeBoard(model, pieceId, boardNodeKind, wDelta, dDelta, hDelta, customSpecs),
+                EditBoardPiece = (model, groupId, boardId, wDelta, dDelta, hDelta) =>
+                    ResizeBoard(model, groupId, boardId, wDelta, dDelta, hDelta, customSpecs),
 
-                EditBoardFace = (model, pieceId, boardNodeKind, faceIndex, delta) =>
-                    ShiftBoardFace(model, pieceId, boardNodeKind, faceIndex, delta, customSpecs),
+                EditBoardFace = (model, groupId, boardId, faceIndex, delta) =>
+                    ShiftBoardFace(model, groupId, boardId, faceIndex, delta, customSpecs),
 
-                MoveBoardPiece = (model, pieceId, boardNodeKind, dx, dz, dy) =>
-                    MoveBoard(model, pieceId, boardNodeKind, dx, dz, dy, customSpecs),
+                MoveBoardPiece = (model, groupId, boardId, dx, dz, dy) =>
+                    MoveBoard(model, groupId, boardId, dx, dz, dy, customSpecs),
 
                 SetGroupMaterial = (model, grpId, carcassMat, doorMat) =>
                     ApplyGroupMaterial(model, grpId, carcassMat, doorMat, customSpecs),
 
-                SetBoardMaterial = (model, grpId, boardNodeKind, mat) =>
-                    ApplyBoardMaterial(model, grpId, boardNodeKind, mat, customSpecs),
+                SetBoardMaterial = (model, groupId, boardId, mat) =>
+                    ApplyBoardMaterial(model, groupId, boardId, mat, customSpecs),
 
                 // Return instantiated 3D pieces to the shared WPF viewport.
                 Preview3D = model => BuildPreview(model, customSpecs)
@@ -176,7 +176,7 @@ namespace App.Cabinet.Ui
             }
 
             // Compute depths from specs
-            var ePerGridDepth = grp.TotalDepth
+            var totalDepth = grp.TotalDepth
                 ?? members.Where(x => x.member.Layer != ElevationLayer.Wall
                                        && x.spec is not null)
                           .Select(x => x.spec.Depth)
@@ -200,7 +200,7 @@ namespace App.Cabinet.Ui
                 TotalHeight = Math.Max(grp.TotalHeight,
                                        Math.Max(grp.TopLine,
                                                 grp.BaseHeight + 200)),
-                TotalDepth = ePerGridDepth,
+                TotalDepth = totalDepth,
                 WallDepth = wallLayerDepth,
                 WallGap = grp.WallGap,
                 PanelThickness = grp.PanelThickness > 0 ? grp.PanelThickness : 18.0,
@@ -1119,7 +1119,7 @@ namespace App.Cabinet.Ui
                     ComposerKind.Tall => ElevationLayer.Tall,
                     _ => ElevationLayer.Box
                 };
-                var width = groupModel.WidthMode switch
+                var widthMode = groupModel.WidthMode switch
                 {
                     ComposerWidthMode.Fixed => WidthMode.Fixed,
                     ComposerWidthMode.Module => WidthMode.Module,
@@ -1128,7 +1128,7 @@ namespace App.Cabinet.Ui
                 var place = layout.Find(groupModel.Id);
                 // Without a placement, the width falls back to WidthValue, or 600 when that is 0
                 // or below. Height falls back to the model's height at the layout top line.
-                var dimension = place?.Width
+                var width = place?.Width
                     ?? (groupModel.WidthValue > 0 ? groupModel.WidthValue : 600);
                 var depth = groupModel.Depth.HasValue
                     ? groupModel.Depth.Value
@@ -1145,7 +1145,7 @@ namespace App.Cabinet.Ui
                             : groupModel.Kind == ComposerKind.Wall
                                 ? TemplateCatalog.Wall() : TemplateCatalog.Tall())
                             .NewSpec();
-                    baseSpec.Width = dimension;
+                    baseSpec.Width = width;
                     baseSpec.Depth = depth;
                     baseSpec.Height = height;
                     baseSpec.Name = groupModel.Name;
@@ -1162,7 +1162,7 @@ namespace App.Cabinet.Ui
                             dq.Drawer.Count = Math.Max(2,
                                 Math.Min(4, (int)Math.Round(height / 240.0)));
                             var outcome = CellEditor.AddDrawer(
-                                stub, dimension / 2.0, height / 2.0, dq);
+                                stub, width / 2.0, height / 2.0, dq);
                             if (outcome.Ok && outcome.Result.Cabinet is not null)
                                 baseSpec = outcome.Result.Cabinet;
                         }
@@ -1185,7 +1185,7 @@ namespace App.Cabinet.Ui
                         Name = groupModel.Name,
                         Version = baseSpec.TemplateVersion,
                         Prototype = baseSpec
-                    }, dimension, depth, height, x + (place?.X ?? 0),
+                    }, width, depth, height, x + (place?.X ?? 0),
                         y + (place?.Z ?? 0), out var productMessage);
                     // A failed creation aborts the whole write. The transaction is not committed,
                     // so earlier members are rolled back too.
@@ -1249,8 +1249,8 @@ namespace App.Cabinet.Ui
                 {
                     ProductId = product.Id,
                     Layer = kind,
-                    Mode = width,
-                    FixedWidth = width == WidthMode.Fixed ? dimension
+                    Mode = widthMode,
+                    FixedWidth = widthMode == WidthMode.Fixed ? width
                                : groupModel.WidthValue,
                     Order = order++,
                     DepthOverride = groupModel.Depth,
@@ -1268,7 +1268,7 @@ namespace App.Cabinet.Ui
                 });
                 // The group module takes the last module member's width, so members with different
                 // module values end up sharing one.
-                if (width == WidthMode.Module && groupModel.WidthValue > 0)
+                if (widthMode == WidthMode.Module && groupModel.WidthValue > 0)
                     stored.Module = groupModel.WidthValue;
             }
 

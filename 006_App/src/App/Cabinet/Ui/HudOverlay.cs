@@ -343,10 +343,10 @@ namespace App.Cabinet.Ui
 
                 // World position of the screen center, which is the origin for the pixel
                 // coordinates used by the clamp.
-                var worldOriginX = view.Target
+                var screenCenter = view.Target
                     + (cameraX * view.CenterPoint.X)
                     + (cameraY * view.CenterPoint.Y);
-                var cursorOffset = reportedPoint - worldOriginX;
+                var cursorOffset = reportedPoint - screenCenter;
                 var visibleAnchor = ClampAbove(cursorOffset.DotProduct(cameraX) / unitsPerPixel,
                                                cursorOffset.DotProduct(cameraY) / unitsPerPixel,
                                                screen.X,
@@ -355,7 +355,7 @@ namespace App.Cabinet.Ui
                                                _hudText.ActualHeight / unitsPerPixel);
                 // The clamped pixel position is converted back to world space as the bottom-left
                 // attachment point.
-                _hudText.Location = worldOriginX + (cameraX * (visibleAnchor.X * unitsPerPixel))
+                _hudText.Location = screenCenter + (cameraX * (visibleAnchor.X * unitsPerPixel))
                     + (cameraY * (visibleAnchor.Y * unitsPerPixel));
             }
 

@@ -13,30 +13,30 @@ internal sealed class LineGripOverrule : GripOverrule
     {
         // Only the first midpoint grip in the collection decides the board; other grips are
         // ignored.
-        ProductReference? line = null;
+        ProductReference? reference = null;
         foreach (GripData gd in grips)
         {
-            if (gd is LineMidpointGripData g) { line = g.Tag; break; }
+            if (gd is LineMidpointGripData g) { reference = g.Tag; break; }
         }
 
         // Entities without one of our midpoint grips keep the standard grip behaviour.
-        if (line == null) { base.MoveGripPointsAt(entity, grips, offset, bitFlags); return; }
+        if (reference == null) { base.MoveGripPointsAt(entity, grips, offset, bitFlags); return; }
 
         // The offset is in drawing X/Y; only its component along the tagged face becomes the board
         // edit.
-        var deltaAlongFace = ViewProjection.DeltaAlongFace(line.View, line.Face, offset.X, offset.Y);
+        var deltaAlongFace = ViewProjection.DeltaAlongFace(reference.View, reference.Face, offset.X, offset.Y);
         var db = entity.Database;
 
         // A null ObjectId means a drag copy that is not in the database, so the edit is only
         // previewed and nothing is recorded.
         if (entity.ObjectId.IsNull)
         {
-            TransientOverlay.PreviewEdit(line, deltaAlongFace, db);
+            TransientOverlay.PreviewEdit(reference, deltaAlongFace, db);
             return;
         }
 
-        EditCache.RecordEdit(db, line.ProductId,
-            new EditIntent(line.BoardId, line.Face, deltaAlongFace));
+        EditCache.RecordEdit(db, reference.ProductId,
+            new EditIntent(reference.BoardId, reference.Face, deltaAlongFace));
     }
 
     public override void GetGripPoints(Entity entity, GripDataCollection grips, double curViewUnitSize,
@@ -55,13 +55,13 @@ internal sealed class LineGripOverrule : GripOverrule
 
     public override void MoveStretchPointsAt(Entity entity, IntegerCollection indices, Vector3d offset)
     {
-        ProductReference? line = null;
+        ProductReference? reference = null;
         var db = entity.Database;
 
         if (entity is Line ln && !entity.ObjectId.IsNull)
         {
-            line = BoardEntityReader.ResolveProductRef(entity);
-            if (line != null && EditCache.IsStretchOp(db))
+            reference = BoardEntityReader.ResolveProductRef(entity);
+            if (reference != null && EditCache.IsStretchOp(db))
             {
                 // Stretch point index 0 is the line start and 1 is the end; any other index is
                 // ignored.
@@ -72,18 +72,18 @@ internal sealed class LineGripOverrule : GripOverrule
                     else if (idx == 1) { hasEnd = true; }
                 }
 
-                var product = EditCache.GetProduct(line.ProductId, db);
+                var product = EditCache.GetProduct(reference.ProductId, db);
                 if (product != null)
                 {
                     var startPt = new P2(ln.StartPoint.X, ln.StartPoint.Y);
                     var endPt = new P2(ln.EndPoint.X, ln.EndPoint.Y);
                     var edits = StretchMap.FromStretch(
-                        product, line.ViewId, line.BoardId, line.Face,
+                        product, reference.ViewId, reference.BoardId, reference.Face,
                         startPt, endPt, hasStart, hasEnd,
                         offset.X, offset.Y);
 
                     foreach (var edit in edits)
-                        EditCache.RecordEdit(db, line.ProductId, edit);
+                        EditCache.RecordEdit(db, reference.ProductId, edit);
                 }
             }
         }
@@ -94,8 +94,8 @@ internal sealed class LineGripOverrule : GripOverrule
 
         // The product is marked touched even when the stretch produced no edits or the product
         // lookup failed.
-        if (line != null)
-            EditCache.RecordTouched(db, line.ProductId);
+        if (reference != null)
+            EditCache.RecordTouched(db, reference.ProductId);
     }
 }
 
@@ -112,8 +112,8 @@ internal sealed class EntityTransformOverrule : TransformOverrule
 
         if (entity is Line)
         {
-            var line = BoardEntityReader.ResolveProductRef(entity);
-            if (line == null) return;
+            var reference = BoardEntityReader.ResolveProductRef(entity);
+            if (reference == null) return;
 
             var cs = transform.CoordinateSystem3d;
             // Any rotation, scale or mirror changes the axes, so the transform is treated only as
@@ -127,25 +127,25 @@ internal sealed class EntityTransformOverrule : TransformOverrule
             if (EditCache.IsStretchOp(db) && isPureTranslation)
             {
                 var deltaAlongFace = ViewProjection.DeltaAlongFace(
-                    line.View, line.Face, translation.X, translation.Y);
+                    reference.View, reference.Face, translation.X, translation.Y);
 
                 // Moves across the face, such as a stretch parallel to the board edge, give a
                 // near-zero delta and record no edit.
                 if (Math.Abs(deltaAlongFace) > 1e-6)
                 {
-                    EditCache.RecordEdit(db, line.ProductId,
-                        new EditIntent(line.BoardId, line.Face, deltaAlongFace));
+                    EditCache.RecordEdit(db, reference.ProductId,
+                        new EditIntent(reference.BoardId, reference.Face, deltaAlongFace));
                 }
 
-                EditCache.RecordTouched(db, line.ProductId);
+                EditCache.RecordTouched(db, reference.ProductId);
             }
             else if (EditCache.IsMoveOp(db) && isPureTranslation)
             {
-                EditCache.RecordMove(db, line, translation.X, translation.Y);
+                EditCache.RecordMove(db, reference, translation.X, translation.Y);
             }
             else
             {
-                EditCache.RecordTouched(db, line.ProductId);
+                EditCache.RecordTouched(db, reference.ProductId);
             }
         }
         else

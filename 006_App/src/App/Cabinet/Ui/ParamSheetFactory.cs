@@ -236,21 +236,21 @@ namespace App.Cabinet.Ui
         private static ParamSection Dims(CabinetSpec c, ElevationPlacement? attached = null)
         {
             // Without a placement, the outer extent equals the cabinet size with zero extras.
-            var o0 = attached?.ComputeOuterExtent(c) ?? new ElevationEngine.OuterExtent(c.Width, c.Depth, c.Height, 0, 0, 0);
+            var outer = attached?.ComputeOuterExtent(c) ?? new ElevationEngine.OuterExtent(c.Width, c.Depth, c.Height, 0, 0, 0);
             var section = new ParamSection
             {
                 Key = GetCachedString149(), Title = GetCachedString150(), Wide = true, Columns = 2,
                 Fields =
                 {
-                    Fld(GetCachedString146(), o0.ExtraW > 1e-6 ? GetCachedString151() : GetCachedString25(),
-                        o0.TotalW, c.Limits.MinWidth + o0.ExtraW, c.Limits.MaxWidth + o0.ExtraW, GetCachedString146(),
-                        FormatValueRange(GetCachedString31(), c.Width, o0.ExtraW, c.Limits.MinWidth, c.Limits.MaxWidth, GetCachedString2()), GetCachedString152()),
-                    Fld(GetCachedString147(), o0.ExtraD > 1e-6 ? GetCachedString153() : GetCachedString28(),
-                        o0.TotalD, c.Limits.MinDepth + o0.ExtraD, c.Limits.MaxDepth + o0.ExtraD, GetCachedString147(),
-                        FormatValueRange(GetCachedString31(), c.Depth, o0.ExtraD, c.Limits.MinDepth, c.Limits.MaxDepth, GetCachedString154()), GetCachedString152()),
-                    Fld(GetCachedString148(), o0.ExtraH > 1e-6 ? GetCachedString155() : GetCachedString29(),
-                        o0.TotalH, c.Limits.MinHeight + o0.ExtraH, c.Limits.MaxHeight + o0.ExtraH, GetCachedString148(),
-                        FormatValueRange(GetCachedString31(), c.Height, o0.ExtraH, c.Limits.MinHeight, c.Limits.MaxHeight, GetCachedString2()), GetCachedString152()),
+                    Fld(GetCachedString146(), outer.ExtraW > 1e-6 ? GetCachedString151() : GetCachedString25(),
+                        outer.TotalW, c.Limits.MinWidth + outer.ExtraW, c.Limits.MaxWidth + outer.ExtraW, GetCachedString146(),
+                        FormatValueRange(GetCachedString31(), c.Width, outer.ExtraW, c.Limits.MinWidth, c.Limits.MaxWidth, GetCachedString2()), GetCachedString152()),
+                    Fld(GetCachedString147(), outer.ExtraD > 1e-6 ? GetCachedString153() : GetCachedString28(),
+                        outer.TotalD, c.Limits.MinDepth + outer.ExtraD, c.Limits.MaxDepth + outer.ExtraD, GetCachedString147(),
+                        FormatValueRange(GetCachedString31(), c.Depth, outer.ExtraD, c.Limits.MinDepth, c.Limits.MaxDepth, GetCachedString154()), GetCachedString152()),
+                    Fld(GetCachedString148(), outer.ExtraH > 1e-6 ? GetCachedString155() : GetCachedString29(),
+                        outer.TotalH, c.Limits.MinHeight + outer.ExtraH, c.Limits.MaxHeight + outer.ExtraH, GetCachedString148(),
+                        FormatValueRange(GetCachedString31(), c.Height, outer.ExtraH, c.Limits.MinHeight, c.Limits.MaxHeight, GetCachedString2()), GetCachedString152()),
                     Fld(GetCachedString156(), GetCachedString157(),
                         c.WallGap, 0, 500, GetCachedString156(), GetCachedString158(), GetCachedString152()),
                     new ParamField { Key = GetCachedString159(), Label = GetCachedString160(),
@@ -1140,19 +1140,19 @@ namespace App.Cabinet.Ui
             // 柜门分割覆盖 → 逐边写回
             if (key.StartsWith(GetCachedString408(), StringComparison.Ordinal))
             {
-                var cd = key.Split('.', StringSplitOptions.None);
-                if (cd.Length == 3)
+                var parts = key.Split('.', StringSplitOptions.None);
+                if (parts.Length == 3)
                 {
-                    var cdl = c.CellDoors.FirstOrDefault(d => d.Id == cd[1]);
+                    var door = c.CellDoors.FirstOrDefault(d => d.Id == parts[1]);
                     // An unknown door id or an unparsable cover falls through to the final return
                     // and is accepted with no change.
-                    if (cdl != null && Enum.TryParse<DoorEdgeCover>(value, out var dec))
+                    if (door != null && Enum.TryParse<DoorEdgeCover>(value, out var cover))
                     {
-                        var edge = cd[2];
-                        if (edge == GetCachedString183()) cdl.TopCover = dec;
-                        else if (edge == GetCachedString260()) cdl.BottomCover = dec;
-                        else if (edge == GetCachedString255()) cdl.LeftCover = dec;
-                        else if (edge == GetCachedString257()) cdl.RightCover = dec;
+                        var edge = parts[2];
+                        if (edge == GetCachedString183()) door.TopCover = cover;
+                        else if (edge == GetCachedString260()) door.BottomCover = cover;
+                        else if (edge == GetCachedString255()) door.LeftCover = cover;
+                        else if (edge == GetCachedString257()) door.RightCover = cover;
                         return true;
                     }
                 }

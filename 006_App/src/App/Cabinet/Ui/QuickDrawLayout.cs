@@ -46,12 +46,12 @@ namespace App.Cabinet.Ui
         {
             var segments = new List<(Point3d A, Point3d B)>();
             using var transaction = db.TransactionManager.StartOpenCloseTransaction();
-            var blockTable = (BlockTableRecord)transaction.GetObject(
+            var modelSpace = (BlockTableRecord)transaction.GetObject(
                 SymbolUtilityServices.GetBlockModelSpaceId(db),
                 OpenMode.ForRead
             );
 
-            foreach (ObjectId id in blockTable)
+            foreach (ObjectId id in modelSpace)
             {
                 if (
                     transaction.GetObject(id, OpenMode.ForRead) is not Entity entity

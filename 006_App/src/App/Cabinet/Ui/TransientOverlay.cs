@@ -79,8 +79,8 @@ internal static class TransientOverlay
     }
 
     public static void PreviewEdit(
-        ProductReference anchorValue,
-        double nextHeightMm,
+        ProductReference reference,
+        double deltaAlongFace,
         Database? db = null)
     {
         Database? target = db ?? CurrentDb;
@@ -92,12 +92,12 @@ internal static class TransientOverlay
         if (nowMs - transientState.LastTick < 16) { return; }
         transientState.LastTick = nowMs;
 
-        Product? baseline = EditCache.GetProduct(anchorValue.ProductId, target);
+        Product? baseline = EditCache.GetProduct(reference.ProductId, target);
         if (baseline is null) { return; }
 
         EditOutcome outcome = ProductEditor.Apply(baseline, new[]
         {
-            new EditIntent(anchorValue.BoardId, anchorValue.Face, nextHeightMm)
+            new EditIntent(reference.BoardId, reference.Face, deltaAlongFace)
         });
         // A rejected edit still draws the unedited product, in color 1 instead of 4, so the user
         // sees the edit failed.

@@ -271,9 +271,9 @@ internal static class WorkbenchHost
         }
         return new Dictionary<string, string>();
     }
-    public static void ExecuteFeature(string pluginId)
+    public static void ExecuteFeature(string featureId)
     {
-        var feature = FeatureCatalog.Find(pluginId);
+        var feature = FeatureCatalog.Find(featureId);
         var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
         if (feature == null || doc == null) return;
         // Only features whose internal command is in the registered set are sent. Others show
@@ -387,13 +387,13 @@ internal static class WorkbenchHost
         {
             // The keys are materialized first so the store is not enumerated while products are
             // read inside the same transaction.
-            foreach (var root in ProductStore.EnumerateProductKeys(db, tr).ToList())
+            foreach (var productId in ProductStore.EnumerateProductKeys(db, tr).ToList())
             {
                 // Keys with this prefix, and keys with no drawn entries, are skipped, so they
                 // appear neither in the browser nor in the status counts.
-                if (root.StartsWith(StringTable.GetCachedString141(), StringComparison.Ordinal) ||
-                    !ProductDrawer.HasAnyEntries(db, tr, root)) continue;
-                Product product = ProductStore.ReadProduct(db, tr, root);
+                if (productId.StartsWith(StringTable.GetCachedString141(), StringComparison.Ordinal) ||
+                    !ProductDrawer.HasAnyEntries(db, tr, productId)) continue;
+                Product product = ProductStore.ReadProduct(db, tr, productId);
                 if (product != null) products.Add(product);
             }
             // Elevation placement is computed only for the current product and only when an
