@@ -944,7 +944,7 @@ public sealed class MoreCommands
         {
 
             // hud is assigned before the monitor is attached, so hover updates reach the overlay.
-            var shown = hud = HudOverlay.ShowHud(ed, prompt, 2);
+            var shown = hud = HudOverlay.ShowHud(ed, prompt, HudOverlay.DefaultColorIndex);
 
             try
 

@@ -415,7 +415,7 @@ namespace Zennevio.Cad
             if (EditCache.IsStretchOp(db) || (cmd.Length == 0 && EditCache.GetIntents(db, product.Id).Count > 0))
             {
                 List<EditIntent> intents = EditCache.GetIntents(db, product.Id)
-                    .Where(i => Math.Abs(i.Delta) > 1e-06).ToList();
+                    .Where(i => Math.Abs(i.Delta) > Tolerance.Length).ToList();
                 if (intents.Count != 0)
                     return ProductEditor.Apply(product, intents);
                 return null;
@@ -595,14 +595,14 @@ namespace Zennevio.Cad
                 // dx of 5 with signX -1 gives -5 along axisX.
                 double dx = signX * first.Dx;
                 double dy = signY * first.Dy;
-                if (Math.Abs(dx) > 1e-06)
+                if (Math.Abs(dx) > Tolerance.Length)
                 {
                     // Both faces on an axis are shifted by the same delta, so the board moves as a
                     // block instead of stretching.
                     intents.Add(new EditIntent(group.Key.BoardId, FaceInfo.Of(axisX, false), dx));
                     intents.Add(new EditIntent(group.Key.BoardId, FaceInfo.Of(axisX, true), dx));
                 }
-                if (Math.Abs(dy) > 1e-06)
+                if (Math.Abs(dy) > Tolerance.Length)
                 {
                     intents.Add(new EditIntent(group.Key.BoardId, FaceInfo.Of(axisY, false), dy));
                     intents.Add(new EditIntent(group.Key.BoardId, FaceInfo.Of(axisY, true), dy));
@@ -842,8 +842,8 @@ namespace Zennevio.Cad
                 double startDy = line.StartPoint.Y - change.OldA.Y;
                 double endDx = line.EndPoint.X - change.OldB.X;
                 double endDy = line.EndPoint.Y - change.OldB.Y;
-                bool startMoved = Math.Abs(startDx) > 1e-06 || Math.Abs(startDy) > 1e-06;
-                bool endMoved = Math.Abs(endDx) > 1e-06 || Math.Abs(endDy) > 1e-06;
+                bool startMoved = Math.Abs(startDx) > Tolerance.Length || Math.Abs(startDy) > Tolerance.Length;
+                bool endMoved = Math.Abs(endDx) > Tolerance.Length || Math.Abs(endDy) > Tolerance.Length;
                 if (!startMoved && !endMoved) continue;
 
                 var oldA = new Zennevio.Geometry2.P2(change.OldA.X, change.OldA.Y);

@@ -382,7 +382,7 @@ public sealed class QuickDraw2D
         var preview = new TransientPreview();
         GapResult? currentGap = null;
         Point3d? lastPoint = null;
-        var hud = HudOverlay.ShowHud(editor, BuildPrompt(null), 2);
+        var hud = HudOverlay.ShowHud(editor, BuildPrompt(null), HudOverlay.DefaultColorIndex);
         try
         {
             var monitor = new PointMonitorEventHandler(OnPointMonitor);
@@ -753,7 +753,7 @@ public sealed class QuickDraw2D
         editor.WriteMessage(StringTable.GetCachedString1292());
         var preview = new TransientPreview();
         Point3d? lastPoint = null;
-        var hud = HudOverlay.ShowHud(editor, BuildPrompt(null), 2);
+        var hud = HudOverlay.ShowHud(editor, BuildPrompt(null), HudOverlay.DefaultColorIndex);
         try
         {
             var monitor = new PointMonitorEventHandler(OnPointMonitor);
@@ -896,7 +896,7 @@ public sealed class QuickDraw2D
         Point3d? lastPoint = null;
         string numericInput = StringTable.GetCachedString2();
         var inputTimer = System.Diagnostics.Stopwatch.StartNew();
-        var hud = HudOverlay.ShowHud(editor, BuildPrompt(), 2);
+        var hud = HudOverlay.ShowHud(editor, BuildPrompt(), HudOverlay.DefaultColorIndex);
         try
         {
             var monitor = new PointMonitorEventHandler(OnPointMonitor);

@@ -332,7 +332,7 @@ public sealed class QuickDrawCommands
                 ed.PointMonitor += monitor;
                 PromptPointResult point;
                 // The HUD and the key interceptor live only for this one point prompt.
-                using (HudOverlay.IHud hud = HudOverlay.ShowHud(ed, state.PromptText, 2))
+                using (HudOverlay.IHud hud = HudOverlay.ShowHud(ed, state.PromptText, HudOverlay.DefaultColorIndex))
                 using (KeyInterceptor keys = new(doc, string.Concat(labels.Select(k => k.Key)), HandleKeyword))
                 {
                     // Session points at the HUD only while it is alive. The finally block sets it
