@@ -615,9 +615,7 @@ namespace Zennevio.Cad
             foreach (var info in CabinetEditor.Describe(prod))
                 ed.WriteMessage($"{StringTable.GetCachedString596()}{info.Label,-10}{StringTable.GetCachedString413()}{info.Value,8}{StringTable.GetCachedString601()}{StateLabel(info.State)}");
 
-            var holes = prod.Holes
-                .GroupBy(h => h.Kind);
-            foreach (var g in holes)
+            foreach (var g in prod.Holes.GroupBy(h => h.Kind))
                 ed.WriteMessage(StringTable.GetCachedString596() + Hole.KindName(g.Key)
                     + StringTable.GetCachedString99() + g.Count() + StringTable.GetCachedString91());
             foreach (var w in prod.Warnings)

@@ -149,8 +149,7 @@ namespace Zennevio.Cad
             QuickSection[] sections = { new QuickSection { Title = StringTable.GetCachedString779() + product.Name, Fields = fields } };
             QuickSettingsWindow dialog = new QuickSettingsWindow(StringTable.GetCachedString781(), StringTable.GetCachedString782() + product.Name + StringTable.GetCachedString783(), sections, StringTable.GetCachedString784(), 520, 320);
 
-            bool? accepted = Application.ShowModalWindow(dialog);
-            if (accepted != true) return;
+            if (Application.ShowModalWindow(dialog) != true) return;
 
             double w = dialog.GetDouble(StringTable.GetCachedString359(), first.Size(Axis.X));
             double d = dialog.GetDouble(StringTable.GetCachedString360(), first.Size(Axis.Y));
@@ -540,8 +539,7 @@ namespace Zennevio.Cad
                 },
             };
             QuickSettingsWindow dialog = new QuickSettingsWindow(StringTable.GetCachedString861(), StringTable.GetCachedString862() + product.Name + StringTable.GetCachedString863(), sections, StringTable.GetCachedString784(), 580, 700);
-            bool? accepted = Application.ShowModalWindow(dialog);
-            if (accepted != true) return null;
+            if (Application.ShowModalWindow(dialog) != true) return null;
 
             unit.Count = dialog.GetInt(StringTable.GetCachedString800(), unit.Count);
             unit.AutoHeight = dialog.GetString(StringTable.GetCachedString803()) == StringTable.GetCachedString806();
@@ -615,8 +613,7 @@ namespace Zennevio.Cad
                 },
             };
             QuickSettingsWindow dialog = new QuickSettingsWindow(StringTable.GetCachedString881(), StringTable.GetCachedString782() + product.Name + StringTable.GetCachedString882(), sections, StringTable.GetCachedString784(), 520, 480);
-            bool? accepted = Application.ShowModalWindow(dialog);
-            if (accepted != true) return null;
+            if (Application.ShowModalWindow(dialog) != true) return null;
 
             cell.Count = dialog.GetInt(StringTable.GetCachedString800(), cell.Count);
             // An edge cover choice that fails to parse keeps the old value.
@@ -663,8 +660,7 @@ namespace Zennevio.Cad
                 },
             };
             QuickSettingsWindow dialog = new QuickSettingsWindow(StringTable.GetCachedString906() + title, StringTable.GetCachedString782() + product.Name + StringTable.GetCachedString907() + title, sections, StringTable.GetCachedString784(), 520, 480);
-            bool? accepted = Application.ShowModalWindow(dialog);
-            if (accepted != true) return null;
+            if (Application.ShowModalWindow(dialog) != true) return null;
 
             target.Mode = dialog.GetString(StringTable.GetCachedString889()) == StringTable.GetCachedString892() ? GroupMode.Manual : GroupMode.Even;
             target.Count = dialog.GetInt(StringTable.GetCachedString800(), target.Count);
@@ -704,8 +700,7 @@ namespace Zennevio.Cad
                 },
             };
             QuickSettingsWindow dialog = new QuickSettingsWindow(StringTable.GetCachedString910(), StringTable.GetCachedString906() + target.Name + StringTable.GetCachedString911(), sections, StringTable.GetCachedString784(), 520, 340);
-            bool? accepted = Application.ShowModalWindow(dialog);
-            if (accepted != true) return null;
+            if (Application.ShowModalWindow(dialog) != true) return null;
 
             target.Pos = dialog.GetDouble(StringTable.GetCachedString368(), target.Pos);
             target.Thickness = dialog.GetBool(StringTable.GetCachedString900()) ? (double?)null : dialog.GetDouble(StringTable.GetCachedString369(), target.Thickness ?? defaultThickness);
@@ -804,8 +799,7 @@ namespace Zennevio.Cad
                 },
             };
             QuickSettingsWindow dialog = new QuickSettingsWindow(StringTable.GetCachedString950(), StringTable.GetCachedString782() + product.Name + StringTable.GetCachedString951(), sections, StringTable.GetCachedString784(), 520, 420);
-            bool? accepted = Application.ShowModalWindow(dialog);
-            if (accepted != true) return null;
+            if (Application.ShowModalWindow(dialog) != true) return null;
 
             string style = dialog.GetString(StringTable.GetCachedString935());
             // Style codes are 1, 2 and 3. Any label that matches neither known prefix becomes 1.
@@ -879,8 +873,7 @@ namespace Zennevio.Cad
             string settingsTitle = StringTable.GetCachedString906() + partName + StringTable.GetCachedString970();
             QuickSettingsWindow panelDialog = new QuickSettingsWindow(settingsTitle, StringTable.GetCachedString782() + product.Name + StringTable.GetCachedString53() + partName + StringTable.GetCachedString971(), panelSections, StringTable.GetCachedString784(), 520, isSide ? 640 : 420);
             {
-                bool? accepted = Application.ShowModalWindow(panelDialog);
-                if (accepted != true) return null;
+                if (Application.ShowModalWindow(panelDialog) != true) return null;
 
                 cabinet.FillerTopBottomCoversSides = panelDialog.GetString(StringTable.GetCachedString956()) == StringTable.GetCachedString251();
                 string style = panelDialog.GetString(StringTable.GetCachedString389());

@@ -479,8 +479,7 @@ namespace Zennevio.Cad {
         static ElevationGroup PickTarget(Editor ed, Database db, Transaction tr, string message) {
             var pe = ed.GetEntity(message);
             if (pe.Status != PromptStatus.OK) return null;
-            var ent = tr.GetObject(pe.ObjectId, OpenMode.ForRead);
-            var picked = BoardEntityReader.TryGetProduct(ent);
+            var picked = BoardEntityReader.TryGetProduct(tr.GetObject(pe.ObjectId, OpenMode.ForRead));
             if (picked == null) {
                 ed.WriteMessage(StringTable.ElevPickInvalid());
                 return null;

@@ -119,9 +119,8 @@ internal sealed class CabinetPropertyAdapter
     /// </summary>
     Zennevio.Core.FillerSpec WriteFiller(bool left)
     {
-        var spec = left ? _spec : _spec;
-        return left ? spec.LeftFiller ??= new Zennevio.Core.FillerSpec { Style = Zennevio.Core.FillerStyle.None }
-                    : spec.RightFiller ??= new Zennevio.Core.FillerSpec { Style = Zennevio.Core.FillerStyle.None };
+        return left ? _spec.LeftFiller ??= new Zennevio.Core.FillerSpec { Style = Zennevio.Core.FillerStyle.None }
+                    : _spec.RightFiller ??= new Zennevio.Core.FillerSpec { Style = Zennevio.Core.FillerStyle.None };
     }
 
     /// <summary>

@@ -161,8 +161,7 @@ namespace App.Cabinet.Ui
                         // 使用者が寸法線を動かした分は保持する
                         if (rd != null)
                         {
-                            var signature = ReadDimXData(rd);
-                            if (signature is { } sig)
+                            if (ReadDimXData(rd) is { } sig)
                             {
                                 // Offset the user gave the dimension line: its current coordinate
                                 // across the chain, minus the position recorded at the last write,

@@ -705,10 +705,9 @@ namespace App.Cabinet.Ui
                 {
                     // Each edit is validated by a trial rebuild on a clone. A rejected edit
                     // returns the rebuild message and leaves result unchanged.
-                    var vr = Zennevio.Core.CabinetProducts.TryRebuild(
+                    if (!Zennevio.Core.CabinetProducts.TryRebuild(
                         new Product { Name = group.Name, Cabinet = edited.Clone() },
-                        out var probeMsg);
-                    if (!vr) return (false, probeMsg, null);
+                        out var probeMsg)) return (false, probeMsg, null);
                     result = edited.Clone();
                     return (true, $"Elvavio: {group.Name} 已套用", result);
                 },

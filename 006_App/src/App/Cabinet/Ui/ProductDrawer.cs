@@ -325,9 +325,8 @@ namespace App.Cabinet.Ui
             long value;
             if (!long.TryParse(handleText, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out value))
                 return false;
-            Handle handle = new Handle(value);
             ObjectId found;
-            if (!db.TryGetObjectId(handle, out found))
+            if (!db.TryGetObjectId(new Handle(value), out found))
                 return false;
             id = found;
             return !id.IsNull && id.IsValid && !id.IsErased;
