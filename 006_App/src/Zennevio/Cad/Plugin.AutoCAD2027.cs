@@ -330,9 +330,9 @@ public sealed class AdminCommands
             }
             else if (editModule.HasValue)
             {
-                var (item, tag) = editModule.Value;
+                var (item, payload) = editModule.Value;
                 // A null window is passed because the window is already closed by now.
-                WorkbenchHost.ShowMessage(ModuleCommands.CommitModule(null, item, tag).Message);
+                WorkbenchHost.ShowMessage(ModuleCommands.CommitModule(null, item, payload).Message);
                 WorkbenchHost.RequestIdleRefresh();
             }
             else if (!string.IsNullOrEmpty(openCode))

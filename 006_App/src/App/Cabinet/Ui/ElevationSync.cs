@@ -127,8 +127,8 @@ namespace App.Cabinet.Ui
                 MoveBoardPiece = (model, groupId, boardId, dx, dz, dy) =>
                     MoveBoard(model, groupId, boardId, dx, dz, dy, customSpecs),
 
-                SetGroupMaterial = (model, grpId, carcassMat, doorMat) =>
-                    ApplyGroupMaterial(model, grpId, carcassMat, doorMat, customSpecs),
+                SetGroupMaterial = (model, groupId, carcassMat, doorMat) =>
+                    ApplyGroupMaterial(model, groupId, carcassMat, doorMat, customSpecs),
 
                 SetBoardMaterial = (model, groupId, boardId, mat) =>
                     ApplyBoardMaterial(model, groupId, boardId, mat, customSpecs),
