@@ -38,11 +38,9 @@ namespace Zennevio.Geometry2
             {
                 var segs = ViewProjection.Project(p, v);
                 if (segs.Count == 0) continue;
-                double px0 = segs.Min(s => Math.Min(s.A.X, s.B.X)) - Snap, px1 = segs.Max(s => Math.Max(s.A.X, s.B.X)) + Snap;
-                double py0 = segs.Min(s => Math.Min(s.A.Y, s.B.Y)) - Snap, py1 = segs.Max(s => Math.Max(s.A.Y, s.B.Y)) + Snap;
                 // Both drag ends must fall inside the same view's padded box; the first view that
                 // matches wins.
-                if (!In(a, ref px0, ref px1, ref py0, ref py1) || !In(b, ref px0, ref px1, ref py0, ref py1)) continue;
+                if (!InBox(segs, a, b)) continue;
                 var (H, V) = ViewAxes.Of(v.Kind);
                 if (horiz)                                               // spans between vertical edges → new horizontal plate
                 {
@@ -81,10 +79,7 @@ namespace Zennevio.Geometry2
             foreach (var v in p.Views)
             {
                 var segs = ViewProjection.Project(p, v);
-                if (segs.Count == 0) continue;
-                double px0 = segs.Min(s => Math.Min(s.A.X, s.B.X)) - Snap, px1 = segs.Max(s => Math.Max(s.A.X, s.B.X)) + Snap;
-                double py0 = segs.Min(s => Math.Min(s.A.Y, s.B.Y)) - Snap, py1 = segs.Max(s => Math.Max(s.A.Y, s.B.Y)) + Snap;
-                if (!In(a, ref px0, ref px1, ref py0, ref py1) || !In(b, ref px0, ref px1, ref py0, ref py1)) continue;
+                if (segs.Count == 0 || !InBox(segs, a, b)) continue;
                 var (H, V) = ViewAxes.Of(v.Kind);
                 foreach (var bd in restored)
                 {
@@ -113,6 +108,13 @@ namespace Zennevio.Geometry2
         /// </summary>
         private static bool OnEdge(IReadOnlyList<EdgeSeg> segs, P2 a) { foreach (var s in segs) { if (Math.Abs(s.A.X - s.B.X) > 1e-6) continue; if (Math.Abs(s.A.X - a.X) > Snap) continue; if (a.Y < Math.Min(s.A.Y, s.B.Y) - Snap || a.Y > Math.Max(s.A.Y, s.B.Y) + Snap) continue; return true; } return false; }
         private static bool OnVert(IReadOnlyList<EdgeSeg> segs, P2 a) { foreach (var s in segs) { if (Math.Abs(s.A.Y - s.B.Y) > 1e-6) continue; if (Math.Abs(s.A.Y - a.Y) > Snap) continue; if (a.X < Math.Min(s.A.X, s.B.X) - Snap || a.X > Math.Max(s.A.X, s.B.X) + Snap) continue; return true; } return false; }
+        /// <summary>True when both drag ends lie inside the box of the view's segments, padded by Snap.</summary>
+        private static bool InBox(IReadOnlyList<EdgeSeg> segs, P2 a, P2 b)
+        {
+            double px0 = segs.Min(s => Math.Min(s.A.X, s.B.X)) - Snap, px1 = segs.Max(s => Math.Max(s.A.X, s.B.X)) + Snap;
+            double py0 = segs.Min(s => Math.Min(s.A.Y, s.B.Y)) - Snap, py1 = segs.Max(s => Math.Max(s.A.Y, s.B.Y)) + Snap;
+            return In(a, ref px0, ref px1, ref py0, ref py1) && In(b, ref px0, ref px1, ref py0, ref py1);
+        }
         private static bool In(P2 a, ref double x0, ref double x1, ref double y0, ref double y1) => a.X >= x0 && a.X <= x1 && a.Y >= y0 && a.Y <= y1;
     }
 }
