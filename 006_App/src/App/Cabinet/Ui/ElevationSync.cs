@@ -311,6 +311,32 @@ namespace App.Cabinet.Ui
         }
 
         /// <summary>
+        /// Seeds a default drawer stack into a spec that has none. The stub works on a clone. If the
+        /// rebuild or AddDrawer fails, the spec comes back unchanged.
+        /// </summary>
+        private static CabinetSpec SeedDrawers(CabinetSpec spec, string name)
+        {
+            var stub = new Product { Name = name, Cabinet = spec.Clone() };
+            if (!CabinetProducts.TryRebuild(stub, out _)) return spec;
+            var dq = new Zennevio.Core.QuickDrawSettings();
+            // The drawer count is the height over 240, rounded and clamped to the range 2..4.
+            // Example: 720 gives 3, 300 gives 2, 1200 gives 4.
+            dq.Drawer.Count = Math.Max(2, Math.Min(4, (int)Math.Round(spec.Height / 240.0)));
+            // The cell is picked at the cabinet's centre point (width/2, height/2).
+            var outcome = CellEditor.AddDrawer(stub, spec.Width / 2.0, spec.Height / 2.0, dq);
+            return outcome.Ok && outcome.Result.Cabinet is not null ? outcome.Result.Cabinet : spec;
+        }
+
+        /// <summary>The whole-front door count of a composer door mode; null leaves the template's.</summary>
+        private static int? DoorCountOf(ComposerDoor door) => door switch
+        {
+            ComposerDoor.Open => 0,
+            ComposerDoor.Left => 1,
+            ComposerDoor.Doors => 2,
+            _ => null
+        };
+
+        /// <summary>
         /// Maps a single ComposerGroup + placement to a CabinetSpec.
         /// Seeds from the cached spec if present; otherwise builds from
         /// template defaults.
@@ -382,36 +408,12 @@ namespace App.Cabinet.Ui
                     // A drawer stack is seeded only when the spec has no drawers, so drawers that
                     // already exist are never replaced.
                     if (spec.Drawers.Count == 0)
-                    {
-                        // The stub works on a clone. If the rebuild or AddDrawer fails, spec stays
-                        // a doorless empty shell.
-                        var stub = new Product { Name = group.Name, Cabinet = spec.Clone() };
-                        if (CabinetProducts.TryRebuild(stub, out _))
-                        {
-                            var dq = new Zennevio.Core.QuickDrawSettings();
-                            // The drawer count is the height over 240, rounded and clamped to the
-                            // range 2..4. Example: 720 gives 3, 300 gives 2, 1200 gives 4.
-                            dq.Drawer.Count = Math.Max(2,
-                                Math.Min(4, (int)Math.Round(spec.Height / 240.0)));
-                            // The cell is picked at the cabinet's centre point (width/2,
-                            // height/2).
-                            var outcome = CellEditor.AddDrawer(
-                                stub, spec.Width / 2.0, spec.Height / 2.0, dq);
-                            if (outcome.Ok && outcome.Result.Cabinet is not null)
-                                spec = outcome.Result.Cabinet;
-                        }
-                    }
+                        spec = SeedDrawers(spec, group.Name);
                 }
                 else
                 {
                     spec.Drawers.Clear();
-                    spec.DoorCount = group.Door switch
-                    {
-                        ComposerDoor.Open => 0,
-                        ComposerDoor.Left => 1,
-                        ComposerDoor.Doors => 2,
-                        _ => (int?)null
-                    };
+                    spec.DoorCount = DoorCountOf(group.Door);
                 }
 
                 // End panels and panel wrap fillers
@@ -1168,13 +1170,7 @@ namespace App.Cabinet.Ui
                     }
                     else if (groupModel.Door != ComposerDoor.Drawers)
                     {
-                        baseSpec.DoorCount = groupModel.Door switch
-                        {
-                            ComposerDoor.Open => 0,
-                            ComposerDoor.Left => 1,
-                            ComposerDoor.Doors => 2,
-                            _ => null
-                        };
+                        baseSpec.DoorCount = DoorCountOf(groupModel.Door);
                     }
                     // The new product is positioned at the group origin plus the placement's X and
                     // Z, or at the origin itself when the group is not placed.
@@ -1208,29 +1204,13 @@ namespace App.Cabinet.Ui
                         if (spec.Drawers.Count == 0)
                         {
                             spec.DoorCount = 0;
-                            var stub = new Product { Name = groupModel.Name, Cabinet = spec.Clone() };
-                            if (CabinetProducts.TryRebuild(stub, out _))
-                            {
-                                var dq = new Zennevio.Core.QuickDrawSettings();
-                                dq.Drawer.Count = Math.Max(2,
-                                    Math.Min(4, (int)Math.Round(spec.Height / 240.0)));
-                                var outcome = CellEditor.AddDrawer(
-                                    stub, spec.Width / 2.0, spec.Height / 2.0, dq);
-                                if (outcome.Ok && outcome.Result.Cabinet is not null)
-                                    spec = outcome.Result.Cabinet;
-                            }
+                            spec = SeedDrawers(spec, groupModel.Name);
                         }
                     }
                     else
                     {
                         spec.Drawers.Clear();
-                        spec.DoorCount = groupModel.Door switch
-                        {
-                            ComposerDoor.Open => 0,
-                            ComposerDoor.Left => 1,
-                            ComposerDoor.Doors => 2,
-                            _ => null
-                        };
+                        spec.DoorCount = DoorCountOf(groupModel.Door);
                     }
                     var replaced = CabinetEditor.Replace(product, spec);
                     if (!replaced.Ok)
